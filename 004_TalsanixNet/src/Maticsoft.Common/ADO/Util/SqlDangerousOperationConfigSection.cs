@@ -1,0 +1,42 @@
+using System.Configuration;
+
+namespace Talsanix.Data.ADO.Util
+{
+    public class SqlDangerousOperationConfigSection : ConfigurationSection
+    {
+        [ConfigurationProperty("enabled", DefaultValue = true)]
+        public bool Enabled
+        {
+            get { return (bool)(this["enabled"] ?? true); }
+            set { this["enabled"] = value; }
+        }
+
+        [ConfigurationProperty("action", DefaultValue = "Block")]
+        public string Action
+        {
+            get { return this["action"] == null ? "Block" : this["action"].ToString(); }
+            set { this["action"] = value; }
+        }
+
+        [ConfigurationProperty("allowPatterns")]
+        [ConfigurationCollection(typeof(SqlDangerousOperationAllowPatternCollection), AddItemName = "add")]
+        public SqlDangerousOperationAllowPatternCollection AllowPatterns
+        {
+            get { return (SqlDangerousOperationAllowPatternCollection)this["allowPatterns"]; }
+            set { this["allowPatterns"] = value; }
+        }
+    }
+
+    public class SqlDangerousOperationAllowPatternCollection : ConfigurationElementCollection
+    {
+        protected override ConfigurationElement CreateNewElement()
+        {
+            return new SqlDangerousOperationAllowPatternElement();
+        }
+
+        protected override object GetElementKey(ConfigurationElement element)
+        {
+            return ((SqlDangerousOperationAllowPatternElement)element).Pattern;
+        }
+    }
+}
