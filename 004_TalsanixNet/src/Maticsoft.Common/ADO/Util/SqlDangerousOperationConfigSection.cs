@@ -39,4 +39,17 @@ namespace Talsanix.Data.ADO.Util
             return ((SqlDangerousOperationAllowPatternElement)element).Pattern;
         }
     }
+
+    /// <summary>
+    /// 白名单规则: &lt;add pattern="..." /&gt;
+    /// </summary>
+    public class SqlDangerousOperationAllowPatternElement : ConfigurationElement
+    {
+        [ConfigurationProperty("pattern", IsKey = true, IsRequired = true)]
+        public string Pattern
+        {
+            get { return (string)this["pattern"]; }
+            set { this["pattern"] = value; }
+        }
+    }
 }
