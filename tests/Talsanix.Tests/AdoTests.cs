@@ -1,21 +1,117 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.IO;
 using Talsanix.Data.ADO.Abstract;
 using Talsanix.Data.ADO.DbHandlers;
 using Talsanix.Data.ADO.Template;
+using Talsanix.Data.ADO.Util;
 using Xunit;
 
 namespace Talsanix.Tests
 {
+    /// <summary>ADO-1..ADO-4: 数据访问层 (SQLite 通过 SQLiteHandler)</summary>
     public class AdoTests
     {
-        [Fact]
-        public void SQLiteProviderIsChosen()
+        static string NewDb()
         {
-            var db = Path.Combine(Path.GetTempPath(), "ado_" + Guid.NewGuid().ToString("N") + ".db");
-            var ado = AdsOperater.GetExistAdo("Data Source=" + db, "System.Data.SQLite");
-            Assert.NotNull(ado);
+            return "Data Source=" + Path.Combine(Path.GetTempPath(), "ado_" + Guid.NewGuid().ToString("N") + ".db");
+        }
+
+        [Fact]
+        public void ProviderIsChosenFromConfigAndName()
+        {
+            // App.config: connectionStrings "ConnectionString" providerName System.Data.SQLite
+            Assert.Equal("System.Data.SQLite", ConfigUtil.providerName);
+            Assert.Equal(30, ConfigUtil.TimeOut);
+            Assert.IsType<SQLiteHandler>(AdsOperater.GetExistAdo(null, null));
+            Assert.IsType<SqlHandler>(AdsOperater.GetExistAdo("Data Source=127.0.0.1;Initial Catalog=a", null));
+            Assert.IsType<OdbcHandler>(AdsOperater.GetExistAdo("Dsn=talsanix", "System.Data.Odbc"));
+            Assert.Equal("OleDbHandler", AdsOperater.GetExistAdo("Provider=SQLOLEDB;Data Source=x", "System.Data.OleDb").GetType().Name);
+            Assert.IsType<OracleHandler>(AdsOperater.GetExistAdo("Data Source=orcl;User Id=a", "System.Data.OracleClient"));
+            var db = new DbTemplate();
+            Assert.Equal("1", db.ExecuteScalar("select 1").ToString());
+        }
+
+        [Fact]
+        public void DbTemplateRunsQueriesPagingAndTransactions()
+        {
+            var db = new DbTemplate(NewDb(), "System.Data.SQLite");
+            db.ExecuteNonQuery("create table t_item (id integer primary key autoincrement, name varchar(50), qty int)");
+            for (int i = 1; i <= 7; i++)
+            {
+                Assert.Equal(1, db.ExecuteNonQuery("insert into t_item (name,qty) values (@n,@q)",
+                    db.GetParameter("@n", "item" + i), db.GetParameter("@q", i * 10)));
+            }
+            Assert.Equal(280L, Convert.ToInt64(db.ExecuteScalar("select sum(qty) from t_item")));
+
+            int tot;
+            var page = db.ExecuteDataTable("select id,name,qty from t_item order by id", CommandType.Text, null, 5, 5, out tot);
+            Assert.Equal(7, tot);
+            Assert.Equal(2, page.Rows.Count);
+            Assert.Equal("item6", page.Rows[0]["name"]);
+
+            var ds = db.ExecuteDataSet("select name from t_item where qty > @q", db.GetParameter("@q", 50));
+            Assert.Equal(2, ds.Tables[0].Rows.Count);
+
+            // 委托在事务中执行: 返回 0 时回滚, >0 时提交
+            ExcuteInTran(db, "insert into t_item (name,qty) values ('rolled',1)", 0);
+            ExcuteInTran(db, "insert into t_item (name,qty) values ('kept',1)", 1);
+            Assert.Equal(0L, Convert.ToInt64(db.ExecuteScalar("select count(1) from t_item where name='rolled'")));
+            Assert.Equal(1L, Convert.ToInt64(db.ExecuteScalar("select count(1) from t_item where name='kept'")));
+        }
+
+        static void ExcuteInTran(DbTemplate db, string sql, int result)
+        {
+            db.ExecuteNonQuery(con =>
+            {
+                if (con.State != ConnectionState.Open) con.Open();
+                var cmd = con.CreateCommand();
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+                return result;
+            });
+        }
+
+        [Fact]
+        public void SqlAnalyzerRewritesProductStatements()
+        {
+            var sql = "select a.id,a.name from p_employeetab a where a.isdel=0 order by a.id";
+            var an = new SqlAnalyzer(sql);
+            var count = an.BuildCoutCmdText();
+            Assert.StartsWith("select count(1) tot", count);
+            Assert.Contains("from p_employeetab a", count);
+            Assert.DoesNotContain("order by", count);
+
+            var withWhere = new SqlAnalyzer(sql).InsertWhere(new Dictionary<string, string> { { "name", "and name like '%x%'" } });
+            Assert.Contains("and name like '%x%'", withWhere);
+            Assert.True(withWhere.IndexOf("where") < withWhere.IndexOf("order by"));
+
+            string idx;
+            var page = new SqlAnalyzer(sql).BuildSplitPageCmdText1(20, 10, out idx);
+            Assert.Equal("__RowIndex", idx);
+            Assert.Contains("select top  10 * from(", page);
+            Assert.Contains("ROW_NUMBER() over(order by getdate()) __RowIndex", page);
+            Assert.Contains("__RowIndex>20", page);
+
+            Assert.Contains("select top 1000000000", new SqlAnalyzer(sql).BuildTopText());
+        }
+
+        [Fact]
+        public void DangerousSqlIsRefusedButOwnStatementsPass()
+        {
+            var db = new DbTemplate(NewDb(), "System.Data.SQLite");
+            db.ExecuteNonQuery("create table p_sysWebProLogTab (id integer primary key, msg varchar(50))");
+            var ex = Assert.ThrowsAny<Exception>(() => db.ExecuteNonQuery("drop table p_sysWebProLogTab"));
+            Assert.IsType<CusSqlException>(ex.InnerException ?? ex);
+            Assert.Throws<CusSqlException>(() => SqlDangerousOperationGuard.Check(CommandType.Text, "select 1; waitfor delay '0:0:5'"));
+            // 允许: DbTemplate 自身的分页临时表, 日志表清理, 配置里的白名单, 字符串里的关键字
+            SqlDangerousOperationGuard.Check(CommandType.Text, "select * into #__tempdata from t; drop table #__tempdata;");
+            SqlDangerousOperationGuard.Check(CommandType.Text, "truncate table p_sysWebProLogTab;");
+            SqlDangerousOperationGuard.Check(CommandType.Text, "drop table #allowed_by_config");
+            db.ExecuteNonQuery("insert into p_sysWebProLogTab (msg) values ('drop table x')");
+            Assert.Equal(1L, Convert.ToInt64(db.ExecuteScalar("select count(1) from p_sysWebProLogTab")));
         }
     }
 }

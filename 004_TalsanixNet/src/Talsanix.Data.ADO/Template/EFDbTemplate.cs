@@ -736,6 +736,7 @@ namespace Talsanix.Data.ADO.Template
             {
                 this.Cmd.CommandType = cmdType;
                 this.Cmd.CommandText = cmdText ?? this.Cmd.CommandText;
+                Util.SqlDangerousOperationGuard.Check(cmdType, this.Cmd.CommandText);
                 if (Cmd.Parameters.Count > 0)
                 {
                     Cmd.Parameters.Clear();
@@ -793,7 +794,7 @@ namespace Talsanix.Data.ADO.Template
                 has = (ExecuteScalar("select 1 from dbo.sysobjects where id = object_id(N'[dbo].[p_sysWebProLogTab]') and OBJECTPROPERTY(id, N'IsUserTable') = 1")?.ToString() ?? "") == "1";
                 lock (lockObj)
                 {
-                    hasLogCache[key] = new CheckInfo() { Has = HasLogTab, CheckTime = lastCheckTime };
+                    hasLogCache[key] = new CheckInfo() { Has = has, CheckTime = lastCheckTime };
                 }
             }
             if (!has) return;
