@@ -6,6 +6,10 @@ using System;
 using System.Collections.Generic;
 using Talsanix.Data.ADO.Delegate;
 using Talsanix.Data.ADO.Util;
+using Talsanix.Data.ADO.Operate;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Talsanix.Data.ADO.Abstract
 {
@@ -490,6 +494,241 @@ namespace Talsanix.Data.ADO.Abstract
 				Adapter = null;
 			}
 		}
+
+		#region 按表名/条件查询
+
+		/// <summary>
+		/// 当前连接的数据库类型
+		/// </summary>
+		public virtual DatabaseType DataBase
+		{
+			get
+			{
+				var ado = Ado;
+				if (ado is DbHandlers.OracleHandler) return DatabaseType.Oracle;
+				if (ado is DbHandlers.SQLiteHandler) return DatabaseType.SQLite;
+				if (ado is DbHandlers.OdbcHandler) return DatabaseType.Odbc;
+				if (ado is DbHandlers.OleDbHandler) return DatabaseType.OleDb;
+				return DatabaseType.SqlServer;
+			}
+		}
+
+		/// <summary>
+		/// 数据库类型(同 DataBase, 用于取 SQL 参数前缀)
+		/// </summary>
+		public DatabaseType dbType
+		{
+			get { return DataBase; }
+		}
+
+		/// <summary>
+		/// 上一次按表名查询的表名 (GetList 不给表名时沿用)
+		/// </summary>
+		private string lastTabName;
+
+		/// <summary>
+		/// 执行 SQL 返回 DataTable
+		/// </summary>
+		public virtual DataTable GetDataTable(string cmdText, bool isCloseCon = true)
+		{
+			return ExecuteDataTable(cmdText, isCloseCon);
+		}
+
+		/// <summary>
+		/// 执行带参数的 SQL 返回 DataTable
+		/// </summary>
+		public virtual DataTable GetDataTable(string cmdText, params DbParameter[] pms)
+		{
+			return ExecuteDataTable(cmdText, pms);
+		}
+
+		/// <summary>
+		/// 按表(视图)名和条件查询, 或执行带 :字段/@字段 参数的 SQL
+		/// </summary>
+		/// <param name="tabNameOrSql">表名/视图名, 或 SQL 语句</param>
+		/// <param name="criterias">字段 = 值 条件</param>
+		public virtual DataTable GetDataTable(string tabNameOrSql, params Criteria[] criterias)
+		{
+			var text = (tabNameOrSql ?? "").Trim();
+			if (IsSqlText(text))
+			{
+				var pms = new List<DbParameter>();
+				foreach (var c in criterias ?? new Criteria[0])
+				{
+					text = Regex.Replace(text, "[:@]" + Regex.Escape(c.Field) + @"\b", ParamMarker(c.Field), RegexOptions.IgnoreCase);
+					pms.Add(GetParameter(ParamName(c.Field), c.Value ?? DBNull.Value, ParamDbType(c.Value)));
+				}
+				return ExecuteDataTable(text, pms.ToArray());
+			}
+			return QueryByCriteria("*", text, criterias);
+		}
+
+		/// <summary>
+		/// 按表(视图)名和条件取列表
+		/// </summary>
+		public virtual DataTable GetList(string tabName, params Criteria[] criterias)
+		{
+			return QueryByCriteria("*", tabName, criterias);
+		}
+
+		/// <summary>
+		/// 按上一次查询的表名和新的条件取列表
+		/// </summary>
+		public virtual DataTable GetList(params Criteria[] criterias)
+		{
+			if (string.IsNullOrEmpty(lastTabName))
+				throw new InvalidOperationException("GetList 未指定表名, 且之前没有按表名查询过");
+			return QueryByCriteria("*", lastTabName, criterias);
+		}
+
+		/// <summary>
+		/// 按表(视图)名和条件取第一行, 无数据时返回 null
+		/// </summary>
+		public virtual DataRow GetDataRow(string tabName, params Criteria[] criterias)
+		{
+			var dt = QueryByCriteria("*", tabName, criterias);
+			return dt.Rows.Count > 0 ? dt.Rows[0] : null;
+		}
+
+		/// <summary>
+		/// 按表(视图)名和条件计数
+		/// </summary>
+		public virtual int Count(string tabName, params Criteria[] criterias)
+		{
+			var dt = QueryByCriteria("count(1) tot", tabName, criterias);
+			return dt.Rows.Count > 0 ? Convert.ToInt32(dt.Rows[0][0]) : 0;
+		}
+
+		/// <summary>
+		/// 取系统设置表 p_SystemTab 中的一项设置值 (列名), 无此设置时返回 null
+		/// </summary>
+		/// <param name="configName">设置名(列名)</param>
+		public virtual object GetSingleConfig(string configName)
+		{
+			var col = QuoteName(configName);
+			var has = ExecuteScalar("select count(1) from syscolumns where id=object_id('p_SystemTab') and name=" + ParamMarker("configName"),
+				GetParameter(ParamName("configName"), configName.Trim()));
+			if (Convert.ToInt32(has) == 0) return null;
+			var val = ExecuteScalar("select top 1 " + col + " from p_SystemTab");
+			return val == DBNull.Value ? null : val;
+		}
+
+		/// <summary>
+		/// 列定义缓存 (批量保存时同一张表只查一次)
+		/// </summary>
+		private static Dictionary<string, DataTable> columnDetailCache = new Dictionary<string, DataTable>();
+
+		/// <summary>
+		/// 取表的列定义: name, xtype, length, isnullable, text(默认值定义), colid
+		/// </summary>
+		/// <param name="tabName">表名</param>
+		/// <param name="batchIndex">批量保存序号; 大于 0 时沿用本批次已取得的列定义</param>
+		public virtual DataTable GetColumnDetailsBySql(string tabName, int batchIndex = -1)
+		{
+			var key = ConnectionString + "|" + (tabName ?? "").Trim().ToLower();
+			lock (columnDetailCache)
+			{
+				if (batchIndex > 0 && columnDetailCache.ContainsKey(key))
+					return columnDetailCache[key];
+			}
+			var dt = ExecuteDataTable(@"select col.name, col.xtype, col.length, col.isnullable, col.colid, isnull(com.text,'') text
+from syscolumns col left join syscomments com on com.id=col.cdefault
+where col.id=object_id(" + ParamMarker("tabName") + ") order by col.colid",
+				GetParameter(ParamName("tabName"), (tabName ?? "").Trim()));
+			lock (columnDetailCache)
+			{
+				columnDetailCache[key] = dt;
+			}
+			return dt;
+		}
+
+		/// <summary>
+		/// select {fields} from {tabName} where 字段=值 and ...
+		/// </summary>
+		private DataTable QueryByCriteria(string fields, string tabName, Criteria[] criterias)
+		{
+			var name = (tabName ?? "").Trim();
+			var sql = new StringBuilder("select " + fields + " from " + QuoteName(name));
+			var pms = new List<DbParameter>();
+			var i = 0;
+			foreach (var c in criterias ?? new Criteria[0])
+			{
+				var pn = c.Field + "_" + i++;
+				sql.Append(i == 1 ? " where " : " and ");
+				if (c.Value == null || c.Value == DBNull.Value)
+				{
+					sql.Append(QuoteName(c.Field) + " is null");
+					continue;
+				}
+				sql.Append(QuoteName(c.Field) + "=" + ParamMarker(pn));
+				pms.Add(GetParameter(ParamName(pn), c.Value, ParamDbType(c.Value)));
+			}
+			lastTabName = name;
+			var dt = ExecuteDataTable(sql.ToString(), pms.ToArray());
+			dt.TableName = name;
+			return dt;
+		}
+
+		/// <summary>
+		/// 是否 SQL 语句(而非表名)
+		/// </summary>
+		private static bool IsSqlText(string text)
+		{
+			return Regex.IsMatch(text, @"\s") || text.StartsWith("(");
+		}
+
+		/// <summary>
+		/// 表名/列名加引号, 只允许字母数字下划线和点
+		/// </summary>
+		private string QuoteName(string name)
+		{
+			var n = (name ?? "").Trim();
+			if (!Regex.IsMatch(n, @"^[A-Za-z_#][A-Za-z0-9_#$]*(\.[A-Za-z_#][A-Za-z0-9_#$]*)*$"))
+				throw new ArgumentException("无效的表名或字段名: " + name);
+			if (DataBase == DatabaseType.Oracle) return n;
+			return string.Join(".", n.Split('.').Select(s => "[" + s + "]"));
+		}
+
+		/// <summary>
+		/// SQL 中的参数写法
+		/// </summary>
+		private string ParamMarker(string name)
+		{
+			switch (DataBase)
+			{
+				case DatabaseType.Oracle:
+					return ":" + name;
+				case DatabaseType.Odbc:
+				case DatabaseType.OleDb:
+					return "?";
+				default:
+					return "@" + name;
+			}
+		}
+
+		/// <summary>
+		/// 参数对象的名称
+		/// </summary>
+		private string ParamName(string name)
+		{
+			return DataBase == DatabaseType.Oracle ? name : "@" + name;
+		}
+
+		/// <summary>
+		/// 按值的类型取参数类型
+		/// </summary>
+		private static DbType ParamDbType(object val)
+		{
+			if (val is bool) return DbType.Boolean;
+			if (val is int || val is short || val is byte) return DbType.Int32;
+			if (val is long) return DbType.Int64;
+			if (val is decimal) return DbType.Decimal;
+			if (val is double || val is float) return DbType.Double;
+			if (val is DateTime) return DbType.DateTime;
+			return DbType.String;
+		}
+
+		#endregion
 
 		protected class CheckInfo
 		{
