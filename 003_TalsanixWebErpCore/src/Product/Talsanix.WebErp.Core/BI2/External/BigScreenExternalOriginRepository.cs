@@ -47,7 +47,7 @@ WHERE TeamId=@teamId AND Origin=@origin
         public ExternalOriginDto Create(BigScreenActor actor, CreateExternalOriginCommand command)
         {
             DataTable table = _db.ExecuteDataTable(@"
-DECLARE @id uniqueidentifier=NEWSEQUENTIALID();
+DECLARE @id uniqueidentifier=NEWID();
 INSERT dbo.P_BI2_ExternalOrigin
     (ExternalOriginId,TeamId,Name,Origin,AllowedMethodsJson,
      AllowedHeadersJson,Enabled,CreatedBy,UpdatedBy)

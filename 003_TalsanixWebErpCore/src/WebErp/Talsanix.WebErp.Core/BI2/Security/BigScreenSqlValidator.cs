@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Threading;
-using Talsanix.WebErp.Core.BI;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace Talsanix.WebErp.Core.BI2.Security
