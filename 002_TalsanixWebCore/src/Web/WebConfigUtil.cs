@@ -22,6 +22,9 @@ namespace Talsanix.Web.Core.Util
         public static readonly string weburl_bs_web = "";
         public static string PubModelImgPath = System.Configuration.ConfigurationManager.AppSettings["updImgPath"] ?? "WebUpload/Image/{0}/{1}/";
         public static string PubModelFilePath = System.Configuration.ConfigurationManager.AppSettings["updFilePath"] ?? "WebUpload/{0}/{1}/{2}/";
+        public static string PubModelAccFilePath = System.Configuration.ConfigurationManager.AppSettings["updAccFilePath"] ?? "WebUpload/Attachment/{0}/{1}/{2}/";//模块附件目录: 模块编号/记录值/文件编号
+        public static readonly string SMSUserName = System.Configuration.ConfigurationManager.AppSettings["SMSUserName"];
+        public static readonly string SMSPwd = System.Configuration.ConfigurationManager.AppSettings["SMSPwd"];
         public static string FileVPath = System.Configuration.ConfigurationManager.AppSettings["fileVPath"] ?? "fileRoot";
         private static string _cfgFilePath;
         private static string _filePath;

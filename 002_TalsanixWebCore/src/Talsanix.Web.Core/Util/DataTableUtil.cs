@@ -13,7 +13,7 @@ namespace Talsanix.Web.Core.Util
     public static class DataTableUtil
     {
 
-        public static object GetRowVal(DataRow row, string name, object defaultval)
+        public static object GetRowVal(this DataRow row, string name, object defaultval = null)
         {
             if (string.IsNullOrEmpty(name) || row == null) return defaultval;
             if (row.Table.Columns.Contains(name)) return string.IsNullOrEmpty(row[name]?.ToString() ?? "") ? defaultval : row[name];
@@ -50,7 +50,7 @@ namespace Talsanix.Web.Core.Util
             return obj;
         }
 
-        public static object GetRowVal(DataRow row, string[] names, object defaultval)
+        public static object GetRowVal(this DataRow row, string[] names, object defaultval)
         {
             if (names == null || names.Length == 0 || row == null) return defaultval;
             object obj = defaultval;

@@ -18,6 +18,27 @@ namespace Talsanix.Web.Core.Util
             return (short)ToDouble(obj);
         }
         /// <summary>
+        /// 转换为int, 同 ToInt32
+        /// </summary>
+        public static int ToInt(object obj)
+        {
+            return ToInt32(obj);
+        }
+        /// <summary>
+        /// 转换为字符串, null 为空串
+        /// </summary>
+        public static string ToStr(this object obj)
+        {
+            return obj?.ToString() ?? "";
+        }
+        /// <summary>
+        /// 转换为字符串, null 与 DBNull 为空串
+        /// </summary>
+        public static string ToString(object obj)
+        {
+            return obj == null || obj is DBNull ? "" : obj.ToString();
+        }
+        /// <summary>
         /// 转换为int32   与int.parse 不同，可以转换为浮点数的int,也可以单位，例如：100元
         /// </summary>
         /// <param name="obj"></param>

@@ -64,7 +64,7 @@ namespace Talsanix.Web.Core.Attributes
                 if (db != null && db.dbOperator != null)
                 {
                     LoggerHandler.DbLog(db, db.dbOperator, "warn", moduleId, args.Method.Name, strModuleIdLog,
-                          (EndTime - StartTime).TotalMilliseconds);
+                          (EndTime - StartTime).TotalMilliseconds, msg);
                 }
 
 

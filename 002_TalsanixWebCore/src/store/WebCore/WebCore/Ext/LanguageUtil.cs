@@ -34,6 +34,16 @@ namespace Talsanix.Web.Core.Util
             }
             catch { return ""; }
         }
+        /// <summary>
+        /// 取资源文本并代入参数; 资源中没有该键时返回键名与参数
+        /// </summary>
+        public static string Translate(string key, params object[] args)
+        {
+            var text = GetString(key);
+            if (string.IsNullOrEmpty(text))
+                return args == null || args.Length == 0 ? key : key + ":" + string.Join(",", args);
+            return args == null || args.Length == 0 ? text : string.Format(text, args);
+        }
         #region 指定的资源字段
         #region 通用信息提示
         /// <summary>
