@@ -20,7 +20,7 @@ namespace Talsanix.Web.Core.Api
                 if (ip == "::1")
                     ip = "203.0.113.134";
             }
-            string url = "https://www.opengps.cn/Data/IP/IPLocHiAcc.ashx?ip={0}";
+            string url = WebConfigUtil.Get("IpLocationUrl", "https://www.opengps.cn/Data/IP/IPLocHiAcc.ashx?ip={0}");
             url = string.Format(url, ip);
             bool isok = false;
             var jsonResp = WebUtil.Send(url, null, null, out isok, "GET");

@@ -105,12 +105,47 @@ namespace Talsanix.Web.Core.BLL
 
         private LoginUserInfo _user;
         /// <summary>
-        /// 当前登录用户 (从 Session 读取)
+        /// 当前登录用户: Session 中的用户; 没有时按请求带的令牌 (参数 token 或 Authorization: Bearer) 取登录时缓存的用户
         /// </summary>
         public virtual LoginUserInfo user
         {
-            get { return _user ?? (_user = GetSessionVal(UserSessionName) as LoginUserInfo); }
+            get
+            {
+                if (_user != null) return _user;
+                _user = GetSessionVal(UserSessionName) as LoginUserInfo;
+                if (_user == null)
+                {
+                    var token = Request("token", "");
+                    var auth = req?.Headers["Authorization"] ?? "";
+                    if (string.IsNullOrEmpty(token) && auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
+                        token = auth.Substring(7).Trim();
+                    if (!string.IsNullOrEmpty(token))
+                        _user = CacheUtil.Get(TokenCachePrefix + token, null) as LoginUserInfo;
+                }
+                return _user;
+            }
             set { _user = value; }
+        }
+
+        /// <summary>
+        /// 按令牌缓存登录用户的缓存键前缀
+        /// </summary>
+        public const string TokenCachePrefix = "JwtUser_";
+
+        /// <summary>
+        /// 本次请求的登录方式 (电脑端/手机端)
+        /// </summary>
+        public LoginType LgType
+        {
+            get { return IsWindowsDirver ? LoginType.PC : LoginType.Mobile; }
+        }
+
+        /// <summary>
+        /// 数据库提供程序名称
+        /// </summary>
+        public string ProviderName
+        {
+            get { return ConfigUtil.providerName; }
         }
 
         public object GetSessionVal(string name)

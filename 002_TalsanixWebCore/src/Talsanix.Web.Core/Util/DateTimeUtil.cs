@@ -33,7 +33,7 @@ namespace Talsanix.Web.Core.Util
         {
             if (string.IsNullOrEmpty(url))
             {
-                url = "https://www.baidu.com";
+                url = WebConfigUtil.Get("NetTimeUrl", "https://www.baidu.com");
             }
 
             WebRequest wr = null;
@@ -81,7 +81,7 @@ namespace Talsanix.Web.Core.Util
             }
         }
 
-        private static string[] Servers = new string[] {
+        private static string[] Servers = WebConfigUtil.Get("NistTimeServers", string.Join(",", new string[] {
 			"129.6.15.29",
 			"132.163.4.101",
 			"132.163.4.102",
@@ -94,7 +94,7 @@ namespace Talsanix.Web.Core.Util
 			"208.184.49.9",
 			"207.126.98.204",
 			"205.188.185.33"
-		};
+		})).Split(',');
 
         public static string LastHost = "";
         public static DateTime LastSysTime;

@@ -443,7 +443,7 @@ namespace Talsanix.Web.Core.Util
         public static string GetServerOutIp()
         {
             #region 查询IP
-            var pms = new RequestParams("https://www.ip.cn/api/index?ip=&type=0");
+            var pms = new RequestParams(WebConfigUtil.Get("ServerOutIpUrl", "https://www.ip.cn/api/index?ip=&type=0"));
 
             pms.DataType = SendDataType.Json;
             Send(pms);
