@@ -466,6 +466,7 @@ IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systembillinfo' AND xtype=
 CREATE TABLE [dbo].[p_systembillinfo] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [typeCode] varchar(50) NULL,
+    [privilegeView] nvarchar(max) NULL,
     [FieldName] nvarchar(200) NULL,
     [FieldCaption] nvarchar(200) NULL,
     [username] nvarchar(200) NULL,
@@ -539,6 +540,7 @@ IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systembilldetail' AND xtyp
 CREATE TABLE [dbo].[p_systembilldetail] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [typecode] varchar(50) NULL,
+    [privilegeView] nvarchar(max) NULL,
     [FieldName] nvarchar(200) NULL,
     [FieldCaption] nvarchar(200) NULL,
     [username] nvarchar(200) NULL,
@@ -760,16 +762,18 @@ CREATE TABLE [dbo].[p_systemformidtoidenttab] (
     [Sql] nvarchar(max) NULL,
     [defaultvalue] nvarchar(200) NULL,
     [whereson] nvarchar(200) NULL,
-    [ispowersql] int NULL
+    [ispowersql] int NULL,
+    [moduleid] varchar(50) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemaddgroup' AND xtype='U')
 CREATE TABLE [dbo].[p_systemaddgroup] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [formkey] nvarchar(200) NULL,
-    [groupname] nvarchar(200) NULL,
+    [groupName] nvarchar(200) NULL,
     [orderid] int NULL,
-    [fields] nvarchar(2000) NULL
+    [fields] nvarchar(2000) NULL,
+    [isexpand] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemclientcondtab' AND xtype='U')
@@ -1241,6 +1245,7 @@ CREATE TABLE [dbo].[p_systemcheckcommenttab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [moduleid] varchar(50) NULL,
     [keyValue] varchar(100) NULL,
+    [stepCode] int NULL,
     [pdataguid] int NULL,
     [comment_text] nvarchar(max) NULL,
     [commenttype] int NULL,
@@ -1598,7 +1603,31 @@ CREATE TABLE [dbo].[p_validcode] (
     [validcode] nvarchar(200) NULL,
     [ip] nvarchar(200) NULL,
     [sendtime] datetime NULL DEFAULT getdate(),
-    [used] int NULL DEFAULT 0
+    [used] int NULL DEFAULT 0,
+    [username] varchar(100) NULL,
+    [uuid] varchar(100) NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_ClientUserTab' AND xtype='U')
+CREATE TABLE [dbo].[p_ClientUserTab] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [docCode] nvarchar(200) NULL,
+    [coid] int NULL,
+    [linkPhone] nvarchar(200) NULL,
+    [clientName] nvarchar(200) NULL,
+    [disabled] int NULL DEFAULT 0
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='Crm_EmployeeLocation' AND xtype='U')
+CREATE TABLE [dbo].[Crm_EmployeeLocation] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [employeeId] int NULL,
+    [createTime] datetime NULL DEFAULT getdate(),
+    [lng] decimal(18,8) NULL,
+    [lat] decimal(18,8) NULL,
+    [address] nvarchar(500) NULL,
+    [imgs1] varchar(5000) NULL,
+    [attcfreetype] varchar(20) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_wxuserbindcustomer' AND xtype='U')
@@ -2100,11 +2129,15 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_logtab' AND xtype='U')
 CREATE TABLE [dbo].[p_logtab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [Content] nvarchar(max) NULL,
-    [operatorid] int NULL,
-    [operatorname] nvarchar(200) NULL,
-    [logtype] int NULL,
-    [logdate] datetime NULL DEFAULT getdate()
+    [Operator] nvarchar(100) NULL,
+    [OperatorId] varchar(50) NULL,
+    [OperateDate] datetime NULL DEFAULT getdate(),
+    [Content] varchar(max) NULL,
+    [Object] varchar(5000) NULL,
+    [LogType] varchar(100) NULL,
+    [Ip] varchar(100) NULL,
+    [ModuleId] varchar(100) NULL,
+    [LoginType] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_errlogtab' AND xtype='U')
@@ -2143,10 +2176,12 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_sydbgrouptab' AND xtype='U')
 CREATE TABLE [dbo].[p_sydbgrouptab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [groupname] nvarchar(200) NULL,
+    [groupName] nvarchar(200) NULL,
+    [serverIp] nvarchar(200) NULL,
     [localIp] nvarchar(200) NULL,
-    [dbname] nvarchar(200) NULL,
-    [serverid] int NULL
+    [dbName] nvarchar(200) NULL,
+    [dbUser] nvarchar(200) NULL,
+    [dbPwd] nvarchar(200) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemdevhistab' AND xtype='U')

@@ -12,7 +12,9 @@
 --   (prefix = MenuPrefix of the module; stepcode 0 = not submitted).
 -- Return values: 1 done; 0 refused (reason in @msg).
 
--- p_system_flowmodule: table, key field and column prefix of a base module (@modType=1) or bill type (2).
+-- p_system_flowmodule: table, key field and column prefix of a base module (@modType=1) or bill type (2), found as
+-- the code finds them (BaseModule: sqldt1/TableName, id field of p_systemformidtoidenttab; BillModule: MasterTable,
+-- prefix = p_systemtables.column_prefix, id field = prefix + billdocument_id).
 IF OBJECT_ID('p_system_flowmodule') IS NOT NULL DROP PROCEDURE p_system_flowmodule
 GO
 CREATE PROCEDURE p_system_flowmodule
@@ -25,12 +27,24 @@ AS
 BEGIN
     SET NOCOUNT ON
     SET @table = NULL
+    SET @idField = NULL
+    SET @prefix = NULL
     IF @modType = 1
-        SELECT TOP 1 @table = TableName, @idField = IdField, @prefix = ISNULL(MenuPrefix, '')
+    BEGIN
+        SELECT TOP 1 @table = ISNULL(NULLIF(sqldt1, ''), TableName), @idField = NULLIF(IdField, ''), @prefix = NULLIF(MenuPrefix, '')
         FROM p_systemdlltab WHERE DllCoid = @modid
+        IF @idField IS NULL
+            SELECT TOP 1 @idField = q.fieldname FROM p_systemformidtoidenttab q
+            INNER JOIN p_systemcmptab c ON c.cmpid = q.id AND c.FormKey = @modid WHERE q.modulename = 'tab'
+    END
     ELSE
-        SELECT TOP 1 @table = MasterTable, @idField = IdField, @prefix = ISNULL(MenuPrefix, '')
+        SELECT TOP 1 @table = MasterTable, @idField = NULLIF(IdField, ''), @prefix = NULLIF(MenuPrefix, '')
         FROM p_systembilltype WHERE typeCode = @modid
+    IF @prefix IS NULL
+        SELECT TOP 1 @prefix = column_prefix FROM p_systemtables WHERE table_name = @table
+    SET @prefix = ISNULL(@prefix, '')
+    IF @modType = 2 AND @idField IS NULL
+        SET @idField = @prefix + 'billdocument_id'
 END
 GO
 
