@@ -527,6 +527,14 @@ namespace Talsanix.Data.ADO.Abstract
 		private string lastTabName;
 
 		/// <summary>
+		/// 执行 SQL/存储过程返回 DataSet (不指定表名)
+		/// </summary>
+		public virtual DataSet ExecuteDataSet(string cmdText, CommandType cmdType, DbParameter[] pma)
+		{
+			return ExecuteDataSet(cmdText, cmdType, pma, null, true);
+		}
+
+		/// <summary>
 		/// 执行 SQL 返回 DataTable
 		/// </summary>
 		public virtual DataTable GetDataTable(string cmdText, bool isCloseCon = true)
