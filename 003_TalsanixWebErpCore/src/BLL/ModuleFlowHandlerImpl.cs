@@ -5,15 +5,12 @@ using System.Linq;
 using System.Collections.Generic;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.BLL.Impl.Entities;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.DALProxy;
 using System.Security.Cryptography;
 using System.Web;
 using System.Data.SqlClient;
 using Talsanix.WebErp.Core.Util;
-using Talsanix.WebErp.Core.Core.BLL.Impl;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

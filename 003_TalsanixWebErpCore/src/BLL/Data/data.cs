@@ -10,7 +10,6 @@ using Talsanix.Web.Core.Util;
 using System.Collections;
 using System.IO;
 using System.Web;
-using Talsanix.WebErp.Core.DataAccessors;
 using Talsanix.Web.Core.Attributes;
 using Talsanix.WebErp.Core.Aspect;
 using System.Data.SqlClient;
@@ -93,9 +92,9 @@ namespace Talsanix.WebErp.Core.BLL.Data
                     nextOper = 1,
                     nextSelectStepCode = nextSelectStepCode.Value?.ToString() ?? "",
                     nextSelectStepOper = ms,
-                    nextSelectStepFlag = GetNextSelectStepFlag(module.ModuleId, stateEn),
+                    nextSelectStepFlag = GetNextStepSelectInfo(module.ModuleId, stateEn),
                     nextSelectStepList = GetNextSelectStepList(module.ModuleId, nextSelectStepCode.Value?.ToString() ?? ""),
-                    nextSelectOperList = GetNextSelectOperList(ms)
+                    nextSelectOperList = GetNextSelectStepOperList(ms)
                 };
             }
             else if (n == 99)

@@ -6,7 +6,6 @@ using Talsanix.Web.Core.Entities.Enums;
 using Talsanix.Web.Core.Resource;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.BLL.Interface.Baseinfo;
 using Talsanix.WebErp.Core.Entities.Enums;
 using Talsanix.WebErp.Core.Util;
 using System;
@@ -17,7 +16,6 @@ using System.Data.Common;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.Web.Core.Cache;
 using System.Web;
 
 namespace Talsanix.WebErp.Core.BLL.Impl

@@ -1,10 +1,8 @@
 using System;
-using Talsanix.Web.Core.BLL.Impl.Base;
 using Talsanix.Data.ADO;
 using System.Collections;
 using System.Data;
 using Talsanix.Web.Core.Entities;
-using Talsanix.Web.Core.BLL.Impl;
 using Talsanix.WebErp.Core.BLL.Impl;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
@@ -14,35 +12,18 @@ using Talsanix.Web.Core.Entities.Enums;
 using System.Collections.Generic;
 using System.Linq;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.Util.plugin;
-using Talsanix.Web.Core.Util.File;
-using Talsanix.Web.Core.Entities.STU;
 using Talsanix.Web.Core.BLL.Interface;
-using Talsanix.Web.Core.BLL.Impl.page;
-using Talsanix.Web.Core.Util.MpUpsoft;
-using Talsanix.WebErp.Core.Entities.UpSoft;
-using MPUpSoftWS;
 using Talsanix.Web.Core.Log;
 using Talsanix.Data.ADO.Util;
 using System.Data.Common;
-using Talsanix.Web.Core.Cache;
-using Talsanix.WebErp.Core.Util.Impl;
-using Talsanix.WebErp.Core.Util.page;
-using Talsanix.Web.Core.Util.Cache;
-using Talsanix.Web.Core.Util.Impl;
-using Talsanix.WebErp.Core.Util.ex;
 using System.Data.SqlTypes;
 using System.Security.Cryptography;
 using Talsanix.Web.Core.Util.safety;
 using System.Text.RegularExpressions;
-using Talsanix.WebErp.Core.BLL.Impl.PageData;
 using System.Reflection.Emit;
 using System.Collections.Concurrent;
-using Talsanix.PubJPush;
 using Newtonsoft.Json.Linq;
 using System.Web;
-using Talsanix.Web.Core.Util.cache.loader;
-using Talsanix.WebErp.Core.function.keti;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

@@ -11,14 +11,9 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 
-using Talsanix.Web.Core.Aspects;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Util;
-using Talsanix.Web.Core.Config;
-using PostSharp;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.Entities.Module;
-using Talsanix.WebErp.Core.BLL.Base;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

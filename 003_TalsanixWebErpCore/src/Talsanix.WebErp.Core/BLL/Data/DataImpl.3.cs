@@ -5,18 +5,9 @@ using System.Data.Common;
 
 
 using Talsanix.Data.ADO.Util;
-using Talsanix.Data.ADO.DbProvider;
 
-using Talsanix.Web.Core.Cache;
-using Talsanix.Web.Core.Web;
-using Talsanix.Web.Core.Extend;
-using Talsanix.Web.Core.Config;
-using Talsanix.Web.Core.Bean;
 using Talsanix.Web.Core.Util;
 
-using Talsanix.WebErp.Core.Entity.System;
-using Talsanix.WebErp.Core.Entity.Data;
-using Talsanix.WebErp.Core.Bean;
 using Talsanix.WebErp.Core.BLL.Impl;
 
 namespace Talsanix.WebErp.Core.BLL.Data

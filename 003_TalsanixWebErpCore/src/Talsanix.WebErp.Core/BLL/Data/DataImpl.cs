@@ -9,10 +9,7 @@ using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.Util;
 using Talsanix.WebErp.Core.Entities;
 using Newtonsoft.Json.Linq;
-using Talsanix.Web.Module.Upload;
-using Talsanix.WebErp.Core.DAL;
 using Talsanix.WebErp.Core.BLL.Impl;
-using Talsanix.WebErp.Core.Common;
 
 namespace Talsanix.WebErp.Core.BLL.Data
 {

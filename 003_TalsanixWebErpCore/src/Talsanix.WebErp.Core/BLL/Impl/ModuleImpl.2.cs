@@ -4,12 +4,10 @@ using Talsanix.Web.Core;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.Bill;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.Entities.Enums;
-using Talsanix.WebErp.Core.Jpush;
 using Talsanix.WebErp.Core.Util;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Newtonsoft.Json;
@@ -306,7 +304,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 if (dt != null && dt.Columns.Count > 0)
                 {
                     //将表列的类型放进去
-                    module.MainDataColumns = dt.Columns.Cast<DataColumn>().Select(col => new ad<string, string>(col.ColumnName, PublicUtil.TypeToColumnType(col.DataType))).ToList();
+                    module.MainDataColumns = dt.Columns.Cast<DataColumn>().Select(col => new KeyValuePair<string, string>(col.ColumnName, PublicUtil.TypeToColumnType(col.DataType))).ToList();
                 }
                 //范型下找toHashTable找不到,兼容不了datarows,就放到数据集里面去查询了
                 var rows = dt.ToHashTable(null, (_dictFontColor == null || _dictFontColor.Count == 0) ? null : FillFontColorFunc, (styles == null || styles.Rows.Count == 0) ? null : FillStylesFunc

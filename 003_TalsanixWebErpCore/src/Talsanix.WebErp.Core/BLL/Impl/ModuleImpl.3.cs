@@ -7,26 +7,15 @@ using System.Linq;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Util;
-using Talsanix.WebErp.Core.DAL.Interface;
-using Talsanix.WebErp.Core.DAL.Impl;
 
 using Talsanix.Web.Core.Entities;
-using Talsanix.Web.Core.Interface;
 using Talsanix.Web.Core.Util;
 using Talsanix.Web.Core.Entities.Enums;
 
 using Talsanix.Data.ADO.Abstract;
-using Talsanix.Data.ADO.Enum;
 using Talsanix.Data.ADO.Util;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.Web.Core.Attr;
-using Talsanix.WebErp.Core.Entities.Utils;
-using Talsanix.WebErp.Core.Entities.Extend;
-using Talsanix.WebErp.Core.Handler;
-using Talsanix.Web.Core.Entities.Extend;
-using Talsanix.WebErp.Core.Entities.Exceptions;
 using Newtonsoft.Json;
-using Talsanix.WebErp.Core.Entities.Report;
 using Newtonsoft.Json.Linq;
 using System.Data.SqlClient;
 using ICSharpCode.SharpZipLib.Zip;
@@ -35,7 +24,6 @@ using NPOI.XSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
-using Talsanix.WebErp.Core.Entities.Sale;
 using ICSharpCode.SharpZipLib.GZip;
 using System.Web;
 
@@ -235,7 +223,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     var detlDt = dbOperator.ExecuteDataTable(ssql, dModule.UnionType == 1 ? 0 : startsize, dModule.UnionType != 1 ? (dModule.DisPlayRows == 0 ? pageSize : StructUtil.ToInt32(dModule.DisPlayRows)) : -1, out tot, true);
                     if (detlDt != null && detlDt.Columns.Count > 0)
                     {
-                        module.MainDataColumns = detlDt.Columns.Cast<DataColumn>().Select(col => new ad<string, string>(col.ColumnName, PublicUtil.TypeToColumnType(col.DataType))).ToList();
+                        module.MainDataColumns = detlDt.Columns.Cast<DataColumn>().Select(col => new KeyValuePair<string, string>(col.ColumnName, PublicUtil.TypeToColumnType(col.DataType))).ToList();
                         IList<Hashtable> details = DataTableUtil.ToHashTable(detlDt, dic, fontColors == null || fontColors.Count == 0 ? null : fon, styles == null || styles.Rows.Count == 0 ? null : sty, true, true, false, (r, name, v) =>
                             {
                                 return FillFilePath(picFields, name, v, r);
@@ -353,7 +341,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     List<ComboBox> boxs = dt.Rows.Cast<DataRow>().Where(row => !string.IsNullOrEmpty(DataTableUtil.Get(row, "fieldsql", null) == null ? "" : DataTableUtil.Get(row, "fieldsql", null).ToString())).Select(row => util.CreateControl(row, module, false) as ComboBox).Where(box => box != null && box.valueField != box.displayField).ToList();
                     if (detlDt0 != null && detlDt0.Columns.Count > 0)
                     {
-                        module.MainDataColumns = detlDt0.Columns.Cast<DataColumn>().Select(col => new ad<string, string>(col.ColumnName, PublicUtil.TypeToColumnType(col.DataType))).ToList();
+                        module.MainDataColumns = detlDt0.Columns.Cast<DataColumn>().Select(col => new KeyValuePair<string, string>(col.ColumnName, PublicUtil.TypeToColumnType(col.DataType))).ToList();
                         IList<Hashtable> details = DataTableUtil.ToHashTable(detlDt0);
                         bresp.data = ConvertBoxVal(details, boxs, module.ModuleId + (string.IsNullOrEmpty(dModuleId) ? "" : ("=>" + dModuleId)));
                     }

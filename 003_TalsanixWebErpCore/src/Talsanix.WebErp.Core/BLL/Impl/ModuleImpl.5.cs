@@ -2,7 +2,6 @@ using Talsanix.Web.Core.BLL;
 using Talsanix.Web.Core.BLL.Interface;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Util;
-using Talsanix.Web.Core.WebAspect;
 using Talsanix.WebErp.Core.BLL.Data;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities;

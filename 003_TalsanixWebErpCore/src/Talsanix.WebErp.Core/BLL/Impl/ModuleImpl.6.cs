@@ -10,7 +10,6 @@ using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Audit;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.WebErp.Core.BLL.Core;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Util;
 

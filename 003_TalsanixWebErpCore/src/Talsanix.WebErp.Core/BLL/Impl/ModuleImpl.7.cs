@@ -4,21 +4,15 @@ using System.Linq;
 using System.Text;
 using Talsanix.Web.Core.Entities;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.DataSQL;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Util;
 using Talsanix.WebErp.Core.Entities.Enums;
 using System.Data;
 using Talsanix.WebErp.Core.BLL.Data;
-using Talsanix.WebErp.Core.DataSQL.SQLGeneration;
 using System.Web;
 using Talsanix.Web.Core.Util;
 using Talsanix.Data.ADO;
-using Talsanix.WebErp.Core.Entities.CustomModule;
 using System.Collections;
-using Talsanix.WebErp.Core.Util.Consistent;
-using Talsanix.WebErp.Core.BLL.Data.Interface;
-using Talsanix.WebErp.Core.BLL.Event;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

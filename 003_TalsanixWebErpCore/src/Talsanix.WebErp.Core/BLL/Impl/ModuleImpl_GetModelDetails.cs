@@ -9,7 +9,6 @@ using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.Util;
-using PostSharp.Patterns.Diagnostics;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

@@ -1,4 +1,3 @@
-using Talsanix.WebErp.Core.DAO.DBFactory;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Enums;
 using Talsanix.Web.Core.Entities;
@@ -7,8 +6,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.Web.Core.DataAccess;
-using Talsanix.Web.Core.Entities.Annotation;
 using Talsanix.Web.Core.BLL.Interface;
 using Talsanix.WebErp.Core.BLL.Interface;
 

@@ -2,10 +2,7 @@ using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.DAL.Impl;
-using Talsanix.WebErp.Core.DAL.Interface;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.WebErp.Core.Entities.Button;
 using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.Data.ADO;
 using System;
@@ -20,7 +17,6 @@ using Talsanix.Web.Core;
 using Talsanix.WebErp.Core.Util;
 using Newtonsoft.Json;
 using Talsanix.Data.ADO.Util;
-using PostSharp.Patterns.Diagnostics;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {
@@ -129,7 +125,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             else
             {
                 //数据来源(单据引用，将数量统计查询复杂化，不能创建一个虚拟视图查询可能导致报表实时不够
-                var sourceModules = dataImpl.GetBillSource(moduleId, "", "2");
+                var sourceModules = dataImpl.GetBillSourceList(moduleId, "", "2");
                 if (sourceModules.Rows.Count > 0)
                 {
                     var sm = new BillSourceModule(sourceModules.Rows[0]) { ModuleId = moduleId };
@@ -201,7 +197,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 }
                 else
                 {
-                    var sourceModules = dataImpl.GetBillSource(id, "", "2");
+                    var sourceModules = dataImpl.GetBillSourceList(id, "", "2");
                     if (sourceModules.Rows.Count > 0)
                     {
                         var sm = new BillSourceModule(sourceModules.Rows[0]) { ModuleId = id };

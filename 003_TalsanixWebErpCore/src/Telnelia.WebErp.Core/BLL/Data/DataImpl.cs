@@ -5,17 +5,13 @@ using System.Data;
 using Talsanix.Data.ADO.Abstract;
 using Newtonsoft.Json;
 using System.Web;
-using Talsanix.Web.Core.Session;
 using Talsanix.WebErp.Core.BLL.Impl;
 using Talsanix.WebErp.Core.Entities;
 using System.Data.Common;
 using Talsanix.Data.ADO.Template;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.BLL.Common;
 using System.Text.RegularExpressions;
-using Talsanix.Web.Core.Serializer;
 using Talsanix.Web.Core.Log;
-using Talsanix.Schema.SqlProvider;
 
 namespace Talsanix.WebErp.Core.BLL.Data
 {

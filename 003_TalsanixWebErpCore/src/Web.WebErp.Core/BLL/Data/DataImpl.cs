@@ -12,7 +12,6 @@ using Talsanix.WebErp.Core.BLL.Data;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.BLL.Impl;
 using Talsanix.WebErp.Core.Entities.Enums;
-using Talsanix.WebErp.Core.BLL.Data.RQModule;
 using Talsanix.WebErp.Core.Util;
 using Talsanix.Data.ADO.Abstract;
 using Talsanix.Web.Core.Util;

@@ -7,7 +7,6 @@ using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
 using Talsanix.Web.Core.Util;
 
-using Talsanix.WebErp.Core.BLL.Context;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.Util;

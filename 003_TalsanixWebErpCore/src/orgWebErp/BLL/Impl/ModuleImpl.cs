@@ -1,16 +1,10 @@
-using Talsanix.Data.ADOHelper;
-using Talsanix.Data.ADOHelper.Operator;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
-using Talsanix.Web.Core.Entities.safety;
 using Talsanix.Web.Core.Util;
 using Talsanix.Web.Core.Util.safety;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.DAL.Interface;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.WebErp.Core.Entities.event_operat;
-using Talsanix.WebErp.Core.Entities.impl;
 using Talsanix.WebErp.Core.Util;
 using System;
 using System.Collections;

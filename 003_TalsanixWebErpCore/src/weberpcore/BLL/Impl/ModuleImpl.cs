@@ -6,16 +6,11 @@ using System.Data;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.BLL.Data;
 using Talsanix.Data.ADO.Util;
-using Talsanix.Data.ADO.Data;
-using Talsanix.Data.ADO.Storage;
 using Talsanix.Web.Core.Util;
-using Talsanix.Data.ADO.Core.Config;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
 using Talsanix.WebErp.Core.Entities.Enums;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.WebErp.Core.BLL.Attr;
-using PostSharp.Aspects;
 using Talsanix.Web.Core.Log;
 using Talsanix.Data.ADO;
 

@@ -5,22 +5,16 @@ using System.Linq;
 using System.Web;
 using Talsanix.Data;
 using Talsanix.Web.Core;
-using Talsanix.WebErp.Core.AOP;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.WebErp.Core.Entities.Control.GridReport;
 using Talsanix.WebErp.Core.Entities.Enums;
-using Talsanix.WebErp.Core.Extend;
 using Talsanix.WebErp.Core.Util;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Util;
 using Talsanix.Web.Core.Util.safety;
 using Talsanix.WebErp.Core.BLL.Data;
 using Talsanix.Data.ADO;
-using Talsanix.Web.Core.Cache;
-using Talsanix.WebErp.Core.Events;
-using Talsanix.WebErp.Core.Entities.Control.Menuitems;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

@@ -1,24 +1,8 @@
-using Talsanix.Data.ADO.Parameters;
-using Talsanix.Data.ADO.Providers;
-using Talsanix.PubJPush;
-using Talsanix.Web.Core.Cache;
-using Talsanix.Web.Core.Config;
-using Talsanix.Web.Core.DAL.Interface;
-using Talsanix.Web.Core.Exceptions;
 using Talsanix.Web.Core.Log;
-using Talsanix.Web.Core.Task.ImportRes;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.Comm;
-using Talsanix.WebErp.Core.DAL.Interface;
-using Talsanix.WebErp.Core.DAL.Interface.Imp;
-using Talsanix.WebErp.Core.Db.DDL;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.WebErp.Core.Entities.Api;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.WebErp.Core.Entities.Moduel;
-using Talsanix.WebErp.Core.Property;
-using Talsanix.WebErp.Core.Service;
 using Talsanix.WebErp.Core.Util;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Newtonsoft.Json;
@@ -37,7 +21,7 @@ using System.Web;
 namespace Talsanix.WebErp.Core.BLL.Impl
 {
 
-    public class ModuleImpl : OptBaseImpl, IModule
+    public partial class ModuleImpl : OptBaseImpl, IModule
     {
         #region 其他
         /// <summary>

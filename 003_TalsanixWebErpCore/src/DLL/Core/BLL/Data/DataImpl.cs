@@ -24,7 +24,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return StructUtil.ToBoolean(dbOperator.ExecuteScalar(@"select 1 from p_systemdlltab where dllcoid=@dllcoid", dbOperator.GetParameter("@dllcoid", moduleId)));
         }
 
-        private string GetTreeClickSchemeSql(string moduleCode)
+        public string GetTreeClickSchemeSql(string moduleCode)
         {
             String sql = "select TreeClickSchemeSql from p_systemdlltab where DllCoid=@menuCode";
             String lookUpSql = (((dbOperator.ExecuteScalar(sql, dbOperator.GetParameter("@MenuCode", moduleCode, DbType.String)))) ?? "").ToString();
@@ -122,7 +122,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return datatable;
         }
 
-        private Hashtable GetNextStepSelectInfo(string moduleId, BillStateEn stateEn)
+        public Hashtable GetNextStepSelectInfo(string moduleId, BillStateEn stateEn)
         {
             Hashtable hashtable = new Hashtable();
             string sql = string.Format(@"select nextStepSelect, --步骤选择标记
@@ -166,7 +166,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return hashtable;
         }
 
-        private DataTable GetNextSelectStepList(string typeCode, string nextSelectStepCode)
+        public DataTable GetNextSelectStepList(string typeCode, string nextSelectStepCode)
         {
             string sql = string.Format(@"select stepcode,stepname 
                     from {2}
@@ -178,7 +178,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                 );
         }
 
-        private DataTable GetNextSelectStepOperList(string nextSelectStepOper)
+        public DataTable GetNextSelectStepOperList(string nextSelectStepOper)
         {
             var opers = ListUtil.SJoin(nextSelectStepOper.Split(';'), ",").Split(',');
             List<string> distinctOpers = new List<string>();
@@ -229,7 +229,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                         dbOperator.GetParameter("@MenuCode", moduleCode, DbType.String));
         }
 
-        private DataTable GetBillSourceGridFields(string sourceId, string userId)
+        public DataTable GetBillSourceGridFields(string sourceId, string userId)
         {
             String sql = @"SELECT a.id,a.FieldName,isnull(ISNULL(a.username,a.sysname),a.FieldName) FieldCaption,isnull(gcfg.fieldwidth, a.width) width,a.dataformat,a.dataAlignment textalign,a.labelAlign,a.isSum [sum],'' sumCond FROM p_systembillsourcegrid a 
                 left join P_systemGridConfigTab gcfg on  @gridPrefix+convert(varchar(100), a.sourcekey)=gcfg.formkey and a.fieldName=gcfg.fieldname and gcfg.operatorid=@userId
@@ -240,7 +240,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                 , dbOperator.GetParameter("@gridPrefix", CusGridColumnPrefix.BillSourceGridView, DbType.String));
         }
 
-        private DataTable GetBillSourceDetailFields(string sourceId, string userId)
+        public DataTable GetBillSourceDetailFields(string sourceId, string userId)
         {
             String sql = @"SELECT a.id,a.FieldName,isnull(CONVERT(varchar(200),gcfg.userName),isnull(ISNULL(a.username,a.sysname),a.FieldName)) FieldCaption,isnull(gcfg.fieldwidth, width)width,a.dataformat,isSum [sum],'' sumCond 
                 FROM p_systembillsourcedetail a 
@@ -304,7 +304,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return datatable;
         }
 
-        private DataTable GetBillSourceList(string moduleCode, [Optional] string id, [Optional] string sourceType)
+        public DataTable GetBillSourceList(string moduleCode, [Optional] string id, [Optional] string sourceType)
         {
             string sourceFilter = string.Empty;
             var dbParameters = new List<DbParameter>() { dbOperator.GetParameter("@typeCode", moduleCode, DbType.String) };

@@ -1,4 +1,3 @@
-using Talsanix.WebErp.Core.Auth.Aspect;
 using Talsanix.WebErp.Core.BLL.Impl;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Util;

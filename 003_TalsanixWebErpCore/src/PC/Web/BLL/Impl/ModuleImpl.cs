@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using Talsanix.Web.Core.Entities;
-using Talsanix.Data.ADO.Entities;
 using Talsanix.Data.ADO;
 using Talsanix.WebErp.Core.Entities;
 using System.Data;

@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.Data;
 using System.Web;
 using Talsanix.Web.Core.Entities;
-using Talsanix.Web.Core.DAL;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.BLL.Impl;
 

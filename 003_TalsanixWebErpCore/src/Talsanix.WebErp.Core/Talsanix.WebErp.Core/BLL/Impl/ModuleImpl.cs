@@ -2,7 +2,6 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 {
     #region
     using Talsanix.WebErp.Core.BLL.Interface;
-    using Talsanix.Data.ADO.Collections;
     using Talsanix.WebErp.Core.Entities;
     using System;
     using System.Data;

@@ -1,7 +1,5 @@
 using Talsanix.Web.Core.Entities;
-using Talsanix.Web.Core.Extend;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.DAO;
 using Talsanix.WebErp.Core.Entities;
 using Newtonsoft.Json;
 using System;

@@ -3,19 +3,12 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Talsanix.Web.Core.Exception;
 using Talsanix.Web.Core.Util;
-using Talsanix.Web.Core.Web;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.Cache;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.WebErp.Core.Entities.AI;
 using Talsanix.WebErp.Core.Entities.Audit;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.WebErp.Core.Entities.Erp;
 using Talsanix.WebErp.Core.Util;
-using Talsanix.WebErp.Core.DAO;
-using Talsanix.WebErp.Core.Entities.ICBC;
 
 
 namespace Talsanix.WebErp.Core.BLL.Impl

@@ -4,22 +4,15 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Talsanix.Web.Core.Cache;
-using Talsanix.Web.Core.Design;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
 using Talsanix.Web.Core.Log;
 using Talsanix.Web.Core.Util;
-using Z.TransSql;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.Entities.Enums;
-using Talsanix.WebErp.Core.Entities.Request;
-using Talsanix.WebErp.Core.Entities.Response;
-using Talsanix.WebErp.Core.Properties;
 using Talsanix.WebErp.Core.Util;
-using Talsanix.WebErp.Core.Entities.Constants;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

@@ -8,19 +8,13 @@ using System.Web;
 
 
 using Talsanix.Data.ADO.Util;
-using Talsanix.Web.Core.Config;
 using Talsanix.Web.Core.Entities;
-using Talsanix.Web.Core.Entities.Helper;
-using Talsanix.Web.Core.Entities.Json;
-using Talsanix.Web.Core.Entities.Operate;
 using Talsanix.Web.Core.Log;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.BLL.Caches;
 using Talsanix.WebErp.Core.BLL.Data;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.WebErp.Core.Entities.Control.Attr;
 using Talsanix.WebErp.Core.Entities.Enums;
 using Talsanix.WebErp.Core.Util;
 using Talsanix.Web.Core.Entities.Enums;

@@ -7,15 +7,11 @@ using System.Data;
 using Talsanix.Web.Core.Entities;
 using System.Data.Common;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.Template;
-using Talsanix.Data.ADO.Pool;
 using Talsanix.Data.ADO.Util;
-using Talsanix.WebErp.Core.Exceptions;
 using System.Collections;
 using Talsanix.PostSharp;
 using System.Data.SqlClient;
 using Talsanix.Data.ADO.Abstract;
-using Talsanix.WebErp.Core.Components.Threading.Timer;
 
 namespace Talsanix.WebErp.Core.BLL.Data
 {
@@ -256,7 +252,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// <param name="nextSelectStepCode">下一步骤编码</param>
         /// <returns></returns>
         [InterceptNormalException]
-        public DataTable GetNextSelectStepList(string typeCode, string nextSelectStepCode)
+        public DataTable GetNextSelectRoleUserList(string typeCode, string nextSelectStepCode)
         {
             string strSql = "select 1 as isSelect, userName as opername , userId as opercode, userName as operName,userName as description " +
                              " from wms_users where roleId = @roleId and usersWorkStatus = 1 and isdeleted=0";

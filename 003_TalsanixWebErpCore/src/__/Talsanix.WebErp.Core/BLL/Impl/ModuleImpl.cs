@@ -14,7 +14,6 @@ using Talsanix.Data.ADO;
 using Talsanix.Web.Core.Util.safety;
 using Talsanix.WebErp.Core.Util;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.Web.Core.Exceptions;
 using Talsanix.Web.Core.Attributes;
 
 namespace Talsanix.WebErp.Core.BLL.Impl

@@ -2,22 +2,15 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using Talsanix.WebErp.Core.Data.ADO;
 using Talsanix.WebErp.Core.Entities;
 using System.Data;
 
-using Talsanix.WebErp.Core.Entities.ADO;
-using Talsanix.WebErp.Core.Entities.ADO.Enum;
-using Talsanix.WebErp.Core.BLL.ADO;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.Web.Core.Entities;
 using Talsanix.WebErp.Core.Util;
-using Talsanix.WebErp.Core.Enums;
-using Talsanix.WebErp.Core.Common.Attributes;
 
 using Talsanix.Web.Core.Util;
 using Talsanix.Data.ADO.Util;
-using Talsanix.WebErp.Core.Data.ADO.Impl;
 
 
 

@@ -4,14 +4,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Talsanix.Web.Core;
-using Talsanix.Web.Core.Aspect;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Util;
-using Talsanix.WebErp.Core.Aspect.FilterAspect;
-using Talsanix.WebErp.Core.Aspect.LogAspect;
-using Talsanix.WebErp.Core.Aspect.UnitOfWork;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

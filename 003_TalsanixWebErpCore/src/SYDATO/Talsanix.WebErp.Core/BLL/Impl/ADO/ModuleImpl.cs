@@ -11,28 +11,15 @@ using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.BLL.Impl.ADO.PubModuleImpl;
 using Talsanix.WebErp.Core.Util;
-using Talsanix.WebErp.Core.DAL.Impl.ADO;
 using Talsanix.Data.ADO.Util;
 
 using ICSharpCode.SharpZipLib.Zip;
-using Talsanix.WebErp.Core.DAL.Ext.ModuleExtDAL;
-using Talsanix.WebErp.Core.DAL.Interface;
-using Talsanix.WebErp.Core.BLL.Impl.ADO.InterfaceImp;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {
     public partial class ModuleImpl : OptBaseImpl, IModule
     {
-
-        /// <summary>
-        /// 获取事件处理实例
-        /// </summary>
-        private static ModuleEventImpl eventHandler
-        {
-            get { return ModuleEventImpl.Instance; }
-        }
 
         /// <summary>
         /// 右键处理程序
@@ -393,9 +380,9 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     showtype = 1,
                     selectpsc=selectpsc.Value + "",       //选择步骤,
                     selectpo = selectPo,       //选择操作员,
-                    selectflag= dataImpl.GetNextSelectStepFlag(btn.ModuleId, GetBillState(module)),//选择步骤标识
+                    selectflag= dataImpl.GetNextStepSelectInfo(btn.ModuleId, GetBillState(module)),//选择步骤标识
                     dataSource = dataImpl.GetNextSelectStepList(btn.ModuleId, selectpsc.Value + ""),
-                    operSource = dataImpl.GetNextSelectOperList(selectPo)
+                    operSource = dataImpl.GetNextSelectStepOperList(selectPo)
                 };
             }
             else if (result == 99)

@@ -1,5 +1,4 @@
-using PostSharp.Patterns.Diagnostics;
-using Talsanix.Web.Core.Inter;
+using Talsanix.Data.ADO.Operate;
 using Talsanix.WebErp.Core.BLL.Impl;
 using System;
 using System.Collections.Generic;

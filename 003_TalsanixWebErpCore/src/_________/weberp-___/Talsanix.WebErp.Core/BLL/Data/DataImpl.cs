@@ -464,7 +464,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// 启用的角色数据
         /// </summary>
         /// <returns></returns>
-        private DataTable GetEnabledRoles()
+        public DataTable GetEnabledRoles()
         {
             var sql =
                 @"select id,roleName,ReadPurview,EditPurview from  p_systemRoleSetTab where isnull(enableflag,0)=0";

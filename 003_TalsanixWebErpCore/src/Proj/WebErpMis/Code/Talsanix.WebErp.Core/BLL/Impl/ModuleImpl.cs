@@ -5,14 +5,10 @@ using System.Linq;
 using System.Text;
 using System.Web;
 using Talsanix.Web.Core.Entities;
-using Talsanix.Web.Core.Interface;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.Data.Impl;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Util;
-using PostSharp.Aspects;
-using PostSharp.Extensibility;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

@@ -2,16 +2,12 @@ using Talsanix.WebErp.Core.BLL.Data;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Audit;
-using Talsanix.WebErp.Core.Entities.Basis;
 using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.Entities.Enums;
-using Talsanix.WebErp.Core.Entities.Installer;
-using Talsanix.WebErp.Core.Entities.Wea;
 using Talsanix.WebErp.Core.Util;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Log;
 using Talsanix.Web.Core.Util;
-using Talsanix.Web.Core.Util.Excel;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -146,7 +142,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         public virtual List<BillSourceModule> GetBillSourceModule(string moduleId, string id, string sourceType,
             bool moduleOnly = false)
         {
-            DataTable dt = dataImpl.GetBillSource(moduleId, id, sourceType);
+            DataTable dt = dataImpl.GetBillSourceList(moduleId, id, sourceType);
             var lis = new List<BillSourceModule>();
             List<object> rightMenu = null;
             foreach (DataRow row in dt.Rows)
@@ -185,12 +181,12 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                                 PageAble = true,
                                 TbarItems = dbill.TbarItems,
                                 RightMenu = GetRightMenu(PublicUtil.GetBillConMenuKey(Entities.Enums.BillMenuEnum.BillSource) + dbill.Fromkey, 0, out rightMenu),
-                                columns = ToColumns(dataImpl.GetBillSourceColumns(dbill.SourceId + "", user.UserId), false),
+                                columns = ToColumns(dataImpl.GetBillSourceGridFields(dbill.SourceId + "", user.UserId), false),
                                 store = store
                             };
                             break;
                     }
-                    DataTable dtdetail = dataImpl.GetBillSourceDetailColumns(dbill.SourceId + "", user.UserId);
+                    DataTable dtdetail = dataImpl.GetBillSourceDetailFields(dbill.SourceId + "", user.UserId);
                     dbill.Details = new GridPanel[]
                     { 
                         new GridPanel()
