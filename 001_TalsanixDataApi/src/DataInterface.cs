@@ -1,6 +1,4 @@
-using Talsanix.Data.Api.Handler;
 using Talsanix.Web.Core.BLL;
-using Talsanix.Web.Core.Common;
 using Talsanix.Web.Core.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -6,7 +6,7 @@ namespace Talsanix.Data.Api.BLL
 {
     public class UpdateImpl : Talsanix.WebErp.Core.BLL.Impl.ADO.UpdateImpl, IUpdate
     {
-        private string _version = "1.0.0.4";
+        private string _version = "1.0.0.5";
         private void UpdateApiTab()
         {
             StringBuilder str = new StringBuilder();
@@ -104,7 +104,8 @@ namespace Talsanix.Data.Api.BLL
 	                                      exec('alter table {0} add dataIndex int;')", "p_systemEventApiLogTab"));
             str.AppendFormat(@"if not exists (select 1 from dbo.sysobjects where id = object_id(N'[dbo].[{0}]') and OBJECTPROPERTY(id, N'IsUserTable') = 1)
                                    exec('create table {0}(
-	                                    logId bigint not null identity primary key,
+	                                    id int not null identity primary key,
+	                                    logId int,--p_systemEventApiLogTab.id
 	                                    errorType varchar(200),
 	                                    repushErrorMsg varchar(200),
 	                                    repushMsg varchar(1000),
@@ -146,6 +147,30 @@ namespace Talsanix.Data.Api.BLL
             dbOperator.ExecuteNonQuery(str.ToString(), true);
         }
 
+        /// <summary>
+        /// ApiModel/ApiPmModel 读取而建表时没有的字段
+        /// </summary>
+        private void UpdateApiTab_1005()
+        {
+            StringBuilder str = new StringBuilder();
+            string[] apiCols = { "repeaterUrl varchar(1000)", "finshDataOrder int", "ContentType varchar(200)", "isSucceedCond varchar(100)", "isTokenErrorCond varchar(100)",
+                "isDisableWriteLog int", "isSourceNullNotSend int", "allowShowMsg int", "customMsg varchar(8000)", "isFailedRepush varchar(10)", "pmsType int",
+                "tokenApiId int", "isTokenReuse int", "tokenType int", "dynamicToken varchar(8000)" };
+            string[] pmsCols = { "valueType int", "valueDataType int", "unionPmsId int", "orderId int", "valueEncryptType int", "encryptKey varchar(8000)",
+                "pmsDataSource varchar(8000)", "allowNull int", "compareTabName varchar(200)" };
+            foreach (var col in apiCols)
+            {
+                str.Append(string.Format(@"if col_length('{0}', '{1}') is null 
+	                                      exec('alter table {0} add {2};')", "p_systemEventApiTab", col.Split(' ')[0], col));
+            }
+            foreach (var col in pmsCols)
+            {
+                str.Append(string.Format(@"if col_length('{0}', '{1}') is null 
+	                                      exec('alter table {0} add {2};')", "P_systemEventApiPmsTab", col.Split(' ')[0], col));
+            }
+            dbOperator.ExecuteNonQuery(str.ToString(), true);
+        }
+
         #region -- 检查更新 --
         /// <summary>
         /// 检查更新
@@ -158,6 +183,8 @@ namespace Talsanix.Data.Api.BLL
                 if (dataVer <= 1002) UpdateLogTab();
                 if (dataVer <= 1003) UpdateActionTab();
                 if (dataVer <= 1004) UpdateLogTab_20250814();
+                if (dataVer <= 1005) UpdateApiTab_1005();
+                SaveUpdateVersion(_version, "SysApiVersion");
                 return true;
             }
             return false;

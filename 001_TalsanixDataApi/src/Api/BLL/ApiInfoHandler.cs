@@ -13,9 +13,7 @@ using Talsanix.WebErp.Core.BLL.Data;
 using Talsanix.WebErp.Core.BLL.Impl;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.WebErp.Core.Entities.Report;
 using Talsanix.WebErp.Core.Util;
-using Talsanix.WebErp.Core.Entities.Extends;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 
@@ -461,7 +459,7 @@ namespace Talsanix.Data.Api.BLL
                         break;
                 }
 
-                btn.dllname = this.util.GetDefaultValue(btn.dllname ?? "", record);
+                btn.dllname = this.util.GetDefaultValue(btn.dllname ?? "", record, null);
                 btn.action = pmtype == PmType.Comfirm ? btn.action :
                     this.util.GetDefaultValue(btn.action, record, null, pmtype == PmType.Comfirm ? PmType.Action : pmtype);
 
@@ -592,7 +590,7 @@ namespace Talsanix.Data.Api.BLL
                 var sourceType = module.SourceType; //单据源取值方式
                 if (!isDetail)
                 {
-                    sqlstr = sourceType != 1 ? ReqSearchCondition(module.Fromkey, sqlstr, pms) : sqlstr;
+                    sqlstr = sourceType != 1 ? ReqSearchCondition(module.Fromkey, sqlstr, pms, null) : sqlstr;
                     sqlstr = new Regex(@"(#)(.|\n)*?(#)").Replace(sqlstr, "1=1");
                     sqlstr = PublicUtil.ReqSqlPms(null, null, sqlstr,
                                                       PmType.Select, user);
@@ -607,7 +605,7 @@ namespace Talsanix.Data.Api.BLL
                                 var conditions = dataImpl.GetCondition(module.Fromkey, 0);
                                 if (conditions.Rows.Count > 0)
                                 {
-                                    sqlstr = ReqSearchCondition(conditions, sqlstr, pms);
+                                    sqlstr = ReqSearchCondition(conditions, sqlstr, pms, null);
                                 }
                                 else if (pms != null)
                                 {

@@ -1,7 +1,6 @@
 using Talsanix.WebErp.Core.BLL;
 using Talsanix.WebErp.Core.BLL.Abstract;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.Web.Core.App;
 using Talsanix.Web.Core.Log;
 using Talsanix.Web.Core.Util;
 using System;
@@ -11,20 +10,14 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Talsanix.WebErp.Core.Abstract;
 using System.Data;
-using Talsanix.Web.Core.Enum;
-using Talsanix.Data.ADO.Form;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Talsanix.Data.ADO.Template;
 using Talsanix.Data.Api.Entities;
 using System.Xml;
 using System.Xml.Linq;
-using Talsanix.Web.Core.Exceptions;
-using Talsanix.WebErp.Core.Exceptions;
 using Talsanix.Data.ADO.Abstract;
-using Talsanix.Web.Core.Extensions;
 
 namespace Talsanix.Data.Api.BLL
 {

@@ -1,4 +1,5 @@
 using Talsanix.Web.Core.BLL;
+using Talsanix.Web.Core.Util;
 using System;
 
 namespace Talsanix.Data.Api.BLL
@@ -38,7 +39,7 @@ namespace Talsanix.Data.Api.BLL
                                 var timestamp = (long)ts.TotalMilliseconds;
                                 var str = $"company_id={id}&mobile_no={tel}&timestamp={timestamp}";
                                 var signature = EncryptByPrivateKey.RSAEncode(str, key);
-                                url = $"https://www.ihr360.com/gateway/login/free?loginfree_licence={allowInfo}&signature={signature}&redirect_url={item}&from_app=";
+                                url = $"{WebConfigUtil.Get("Ihr360LoginUrl", "https://www.ihr360.com/gateway/login/free")}?loginfree_licence={allowInfo}&signature={signature}&redirect_url={item}&from_app=";
                             }
                             break;
                     }

@@ -1,6 +1,6 @@
 namespace Talsanix.Data.Api.Entities
 {
-    public enum PmType
+    public enum ApiPmType
     {
         Post,
         Response,

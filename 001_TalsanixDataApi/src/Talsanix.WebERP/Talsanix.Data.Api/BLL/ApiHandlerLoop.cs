@@ -3,14 +3,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Talsanix.Base.DAL;
-using Talsanix.Data.Api.DAL;
 using Talsanix.WebErp.Core.BLL.Abstract;
 using Talsanix.WebErp.Core.Entities.Enums;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.Data.Api.Entities;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.Entities.Control.PageEntities;
 using Talsanix.Web.Core.Log;
 
 using Newtonsoft.Json;

@@ -501,11 +501,12 @@ namespace Talsanix.Data.Api.BLL
                     reqPms = new RequestParams(api.RepeaterUrl);
                     reqPms.Method = "POST";
                     Dictionary<string, string> dataModel = new Dictionary<string, string>();
-                    dataModel.Add("Method", api.Method);
-                    dataModel.Add("pms", JsonConvert.SerializeObject(pms));
-                    dataModel.Add("DataType", ((int)api.ReqDataType).ToString() ?? "");
-                    dataModel.Add("ResDataType", ((int)api.ResDataType).ToString() ?? "");
-                    dataModel.Add("repeaterUrl", api.Url);
+                    dataModel.Add("method", api.Method);
+                    dataModel.Add("header", JsonConvert.SerializeObject(apiReqModel.Headers ?? new Dictionary<string, string>()));
+                    dataModel.Add("data", JsonConvert.SerializeObject(apiReqModel.PostPms ?? new Hashtable()));
+                    dataModel.Add("dataType", ((int)api.ReqDataType).ToString() ?? "");
+                    dataModel.Add("resDataType", ((int)api.ResDataType).ToString() ?? "");
+                    dataModel.Add("repeaterUrl", url);
                     reqPms.SendData = dataModel;
                 }
                 else
@@ -534,7 +535,7 @@ namespace Talsanix.Data.Api.BLL
                 reqPms.Cookie = cookie = cookie ?? new CookieContainer();
                 reqPms.ShowInfo += (msg, infoType) =>
                 {
-                    if (infoType == InfoType.错误)
+                    if (infoType == InfoType.Error)
                     {
                         LoggerHandler.Error(this, msg);
                     }
@@ -567,17 +568,17 @@ namespace Talsanix.Data.Api.BLL
                         {
                             switch (apiModel.ResDataType)
                             {
-                                case SendDataType.正则表达式://正则
+                                case SendDataType.Script://正则
                                     var pmConfig = m.Value;
                                     var patterString = !string.IsNullOrEmpty(pmConfig) ? pmConfig : reqPms.Result;
                                     var temp = reqPms.Result;
                                     model.ResultPms.Add((m.Name ?? "").ToLower(), ApiUtil.GetRegexValueStr(patterString, temp));
                                     break;
-                                case SendDataType.JSON://json
+                                case SendDataType.Json://json
                                     var returnJson = reqPms.JResult;
                                     model.ResultPms.Add((m.Name ?? "").ToLower(), (ApiUtil.GetJSONValue(returnJson, m.Value)));
                                     break;
-                                case SendDataType.XML://xml
+                                case SendDataType.Xml://xml
                                     var returnStr = reqPms.Result;
                                     var patterStr = !string.IsNullOrEmpty(m.Value) ? m.Value : "";
                                     model.ResultPms.Add((m.Name ?? "").ToLower(), ApiUtil.GetXmlValueStr(patterStr, returnStr));
@@ -739,7 +740,7 @@ namespace Talsanix.Data.Api.BLL
                 int i = 0;
                 switch (apiModel.ResDataType)
                 {
-                    case SendDataType.JSON:
+                    case SendDataType.Json:
                         if (finshData == null && reqPms.JResult != null)
                         {
                             finshData = ApiUtil.GetJSONValue(reqPms.JResult, dataPm);
@@ -908,9 +909,9 @@ namespace Talsanix.Data.Api.BLL
                             }
                         }
                         break;
-                    case SendDataType.XML:
+                    case SendDataType.Xml:
                         break;
-                    case SendDataType.正则表达式:
+                    case SendDataType.Script:
                         break;
                 }
                 if (sb.Length > 0)

@@ -1,4 +1,3 @@
-using Talsanix.WebErp.Core.DAL.Data;
 using System.Data;
 
 namespace Talsanix.Data.Api

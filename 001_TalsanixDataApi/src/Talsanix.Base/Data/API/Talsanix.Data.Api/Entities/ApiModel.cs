@@ -7,7 +7,7 @@ using System.Data;
 
 namespace Talsanix.Data.Api.Entities
 {
-    public class ApiModel : RowBase
+    public partial class ApiModel : RowBase
     {
         public ApiModel(DataRow row) : base(row)
         {
