@@ -1,0 +1,61 @@
+// SQL Server 替身: 目录视图 (sysobjects, syscolumns, systypes, sys.objects/tables/columns/..., INFORMATION_SCHEMA) —
+// 每个会话建成 SQLite 临时视图, 内容来自 SQLite 自己的目录 (sqlite_master, pragma_table_info) 与存下的过程表.
+namespace SqlServerStandIn
+{
+    public static class Catalog
+    {
+        const string UserObjects = @"SELECT name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS t, sql FROM main.sqlite_master
+            WHERE type IN ('table','view') AND name NOT LIKE 'sqlite!_%' ESCAPE '!' AND name NOT LIKE '!_!_tsql!_%' ESCAPE '!'
+            UNION ALL SELECT name, type, definition FROM main.__tsql_procs";
+
+        const string Types = @"SELECT * FROM (VALUES ('int',56,4,10,0),('bigint',127,8,19,0),('smallint',52,2,5,0),('tinyint',48,1,3,0),('bit',104,1,1,0),
+            ('decimal',106,17,38,38),('numeric',108,17,38,38),('float',62,8,53,0),('real',59,4,24,0),('money',60,8,19,4),('smallmoney',122,4,10,4),
+            ('datetime',61,8,23,3),('smalldatetime',58,4,16,0),('datetime2',42,8,27,7),('date',40,3,10,0),('time',41,5,16,7),('uniqueidentifier',36,16,0,0),
+            ('char',175,8000,0,0),('varchar',167,8000,0,0),('nchar',239,8000,0,0),('nvarchar',231,8000,0,0),('text',35,16,0,0),('ntext',99,16,0,0),
+            ('binary',173,8000,0,0),('varbinary',165,8000,0,0),('image',34,16,0,0),('xml',241,-1,0,0),('sysname',231,256,0,0))";
+
+        public static void CreateViews(Session s)
+        {
+            var views = new Dictionary<string, string>
+            {
+                ["sysobjects"] = $@"SELECT name, tsql_objid(name) AS id, t AS xtype, t AS type, 1 AS uid, 0 AS parent_obj, 0 AS status, 0 AS category, '2020-01-01 00:00:00.000' AS crdate, '2020-01-01 00:00:00.000' AS refdate FROM ({UserObjects})",
+                ["sys_objects"] = $@"SELECT name, tsql_objid(name) AS object_id, 1 AS schema_id, 0 AS parent_object_id, t AS type,
+                    CASE t WHEN 'U' THEN 'USER_TABLE' WHEN 'V' THEN 'VIEW' WHEN 'P' THEN 'SQL_STORED_PROCEDURE' WHEN 'TR' THEN 'SQL_TRIGGER' ELSE 'SQL_SCALAR_FUNCTION' END AS type_desc,
+                    '2020-01-01 00:00:00.000' AS create_date, '2020-01-01 00:00:00.000' AS modify_date, 0 AS is_ms_shipped FROM ({UserObjects})",
+                ["sys_all_objects"] = "SELECT * FROM sys_objects",
+                ["sys_tables"] = "SELECT * FROM sys_objects WHERE type = 'U'",
+                ["sys_views"] = "SELECT * FROM sys_objects WHERE type = 'V'",
+                ["sys_procedures"] = "SELECT * FROM sys_objects WHERE type = 'P'",
+                ["sys_sql_modules"] = "SELECT tsql_objid(name) AS object_id, definition FROM main.__tsql_procs",
+                ["sys_schemas"] = "SELECT 'dbo' AS name, 1 AS schema_id, 1 AS principal_id",
+                ["sys_types"] = $"SELECT column1 AS name, column2 AS system_type_id, column2 AS user_type_id, column3 AS max_length, column4 AS precision, column5 AS scale, 1 AS schema_id, 0 AS is_user_defined FROM ({Types})",
+                ["systypes"] = $"SELECT column1 AS name, column2 AS xtype, column2 AS xusertype, column3 AS length, column4 AS prec, column5 AS scale, 1 AS uid FROM ({Types})",
+                ["syscolumns"] = $@"SELECT tsql_objid(m.name) AS id, p.name AS name, p.cid + 1 AS colid, p.cid + 1 AS colorder, tsql_typeinfo(p.type, 'xtype') AS xtype, tsql_typeinfo(p.type, 'xtype') AS xusertype,
+                    tsql_typeinfo(p.type, 'length') AS length, tsql_typeinfo(p.type, 'prec') AS prec, tsql_typeinfo(p.type, 'scale') AS scale,
+                    CASE WHEN p.""notnull"" THEN 0 ELSE 1 END AS isnullable, CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 128 ELSE 0 END AS status, 0 AS iscomputed
+                    FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
+                ["sys_columns"] = $@"SELECT tsql_objid(m.name) AS object_id, p.name AS name, p.cid + 1 AS column_id, tsql_typeinfo(p.type, 'xtype') AS system_type_id, tsql_typeinfo(p.type, 'xtype') AS user_type_id,
+                    tsql_typeinfo(p.type, 'length') AS max_length, tsql_typeinfo(p.type, 'prec') AS precision, tsql_typeinfo(p.type, 'scale') AS scale,
+                    CASE WHEN p.""notnull"" THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 1 ELSE 0 END AS is_identity, 0 AS is_computed
+                    FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
+                ["sys_identity_columns"] = "SELECT * FROM sys_columns WHERE is_identity = 1",
+                ["sys_indexes"] = @"SELECT tsql_objid(tbl_name) AS object_id, name, rowid AS index_id, 2 AS type, CASE WHEN sql LIKE 'CREATE UNIQUE%' THEN 1 ELSE 0 END AS is_unique, CASE WHEN name LIKE 'sqlite!_autoindex%' ESCAPE '!' THEN 1 ELSE 0 END AS is_primary_key FROM main.sqlite_master WHERE type = 'index'",
+                ["sysindexes"] = "SELECT tsql_objid(tbl_name) AS id, name, rowid AS indid FROM main.sqlite_master WHERE type = 'index'",
+                ["sys_foreign_keys"] = "SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS referenced_object_id WHERE 0",
+                ["sys_default_constraints"] = "SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS parent_column_id, NULL AS definition WHERE 0",
+                ["sys_key_constraints"] = "SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS type WHERE 0",
+                ["sys_triggers"] = "SELECT name, object_id, 0 AS parent_id FROM sys_objects WHERE type = 'TR'",
+                ["sys_databases"] = "SELECT 'master' AS name, 1 AS database_id",
+                ["sysdatabases"] = "SELECT 'master' AS name, 1 AS dbid",
+                ["information_schema_tables"] = $"SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE t WHEN 'U' THEN 'BASE TABLE' ELSE 'VIEW' END AS TABLE_TYPE FROM ({UserObjects}) WHERE t IN ('U','V')",
+                ["information_schema_columns"] = $@"SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.dflt_value AS COLUMN_DEFAULT,
+                    CASE WHEN p.""notnull"" THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, CASE WHEN p.type = 'INTEGER' THEN 'int' ELSE tsql_typeinfo(p.type, 'name') END AS DATA_TYPE,
+                    tsql_typeinfo(p.type, 'charlen') AS CHARACTER_MAXIMUM_LENGTH, tsql_typeinfo(p.type, 'numprec') AS NUMERIC_PRECISION, tsql_typeinfo(p.type, 'numscale') AS NUMERIC_SCALE
+                    FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
+                ["information_schema_routines"] = "SELECT 'master' AS ROUTINE_CATALOG, 'dbo' AS ROUTINE_SCHEMA, name AS ROUTINE_NAME, CASE type WHEN 'P' THEN 'PROCEDURE' ELSE 'FUNCTION' END AS ROUTINE_TYPE, definition AS ROUTINE_DEFINITION FROM main.__tsql_procs WHERE type IN ('P','FN')",
+                ["information_schema_views"] = "SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, sql AS VIEW_DEFINITION FROM main.sqlite_master WHERE type = 'view'",
+            };
+            foreach (var kv in views) s.Exec("CREATE TEMP VIEW IF NOT EXISTS " + Gen.Q(kv.Key) + " AS " + kv.Value);
+        }
+    }
+}
