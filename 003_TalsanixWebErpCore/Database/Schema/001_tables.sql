@@ -40,7 +40,8 @@ CREATE TABLE [dbo].[p_SystemTab] (
     [MobileDevOnly] int NULL,
     [MultMobileDev] int NULL,
     [sbsh] nvarchar(200) NULL,
-    [DefaultServerId] int NULL
+    [DefaultServerId] int NULL,
+    [mrpType] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_subsystemtab' AND xtype='U')
@@ -361,7 +362,6 @@ CREATE TABLE [dbo].[p_systemwordbooktab] (
     [DataFormat] nvarchar(200) NULL,
     [FontColor] nvarchar(200) NULL,
     [FontSize] int NULL,
-    [fontSize] int NULL,
     [TitleColor] nvarchar(200) NULL,
     [width] int NULL,
     [height] int NULL,
@@ -387,7 +387,6 @@ CREATE TABLE [dbo].[p_systemwordbooktab] (
     [DisplayMember] int NULL,
     [ValueMember] nvarchar(200) NULL,
     [FieldSQL] nvarchar(max) NULL,
-    [fieldsql] nvarchar(max) NULL,
     [fieldsqlid] int NULL,
     [fieldsqlname] nvarchar(200) NULL,
     [fieldsqlTag] nvarchar(200) NULL,
@@ -450,7 +449,6 @@ CREATE TABLE [dbo].[p_systemwordbooktab] (
     [mobile_order] int NULL,
     [ShowMobile] int NULL,
     [ShowMobile1] int NULL,
-    [showmobile1] int NULL,
     [bs_field] nvarchar(200) NULL,
     [bs_color] nvarchar(200) NULL,
     [bs_fontsize] int NULL,
@@ -607,20 +605,32 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemdlltabdetail' AND xtype='U')
 CREATE TABLE [dbo].[p_systemdlltabdetail] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [tab] varchar(50) NULL,
+    [tabKey] varchar(100) NULL,
+    [detailName] nvarchar(100) NULL,
+    [detailSQL] nvarchar(max) NULL,
+    [detailType] int NULL DEFAULT 0,
+    [autoRefresh] int NULL,
+    [UnionModule] varchar(50) NULL,
+    [unionValue] nvarchar(200) NULL,
     [DllCoid] varchar(50) NULL,
     [formkey] varchar(100) NULL,
     [detailKey] nvarchar(200) NULL,
     [title] nvarchar(200) NULL,
     [attachname] nvarchar(200) NULL,
     [UnionKey] nvarchar(200) NULL,
+    [UnionMenuCode] nvarchar(200) NULL,
     [UnionField] nvarchar(200) NULL,
     [unionparentfield] nvarchar(200) NULL,
     [unionCond] nvarchar(2000) NULL,
+    [UnionSQL] nvarchar(max) NULL,
+    [Refresh] bit NULL,
+    [displayrows] int NULL,
     [sql] nvarchar(max) NULL,
     [TableName] nvarchar(200) NULL,
     [IdField] nvarchar(200) NULL,
     [orderid] int NULL DEFAULT 0,
-    [isVisible] int NULL DEFAULT 1,
+    [isVisible] int NULL DEFAULT 0,
     [visibleCond] nvarchar(1000) NULL,
     [fieldCond] nvarchar(1000) NULL,
     [disableField] nvarchar(1000) NULL,
@@ -648,6 +658,7 @@ CREATE TABLE [dbo].[p_systemdlltabdetailgrid] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [detailId] int NULL,
     [formkey] varchar(100) NULL,
+    [detailKey] varchar(100) NULL,
     [FieldName] nvarchar(200) NULL,
     [FieldCaption] nvarchar(200) NULL,
     [username] nvarchar(200) NULL,
@@ -1847,6 +1858,7 @@ CREATE TABLE [dbo].[p_systemwebprint] (
     [tab] nvarchar(200) NULL,
     [printname] nvarchar(200) NULL,
     [content] nvarchar(max) NULL,
+    [downloadCount] int NULL DEFAULT 0,
     [operatorid] int NULL,
     [operatedate] datetime NULL DEFAULT getdate()
 )
@@ -2092,6 +2104,7 @@ IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemwebupdatetab' AND xt
 CREATE TABLE [dbo].[p_systemwebupdatetab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [versioncode] int NULL,
+    [version] varchar(50) NULL,
     [minUpdVerCode] int NULL,
     [maxUpdVerCode] int NULL,
     [download] nvarchar(1000) NULL,
@@ -2181,7 +2194,8 @@ CREATE TABLE [dbo].[p_sydbgrouptab] (
     [localIp] nvarchar(200) NULL,
     [dbName] nvarchar(200) NULL,
     [dbUser] nvarchar(200) NULL,
-    [dbPwd] nvarchar(200) NULL
+    [dbPwd] nvarchar(200) NULL,
+    [isDefault] int NULL DEFAULT 0
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemdevhistab' AND xtype='U')

@@ -1,0 +1,270 @@
+-- Seed data for runs and tests (applied after 003_TalsanixWebErpCore/Database/Schema/*.sql, batch by batch on GO lines).
+-- Users (sign in by EmployeeName; Password = MD5Util.UserMd5(password) = upper-case hex MD5 of the UTF-8 text):
+--   管理员 / admin   (EmployeeId 1, role 系统管理员: every menu)
+--   zhangsan / 123456 (EmployeeId 2, role 业务员; first audit step)
+--   lisi / 123456     (EmployeeId 3, role 业务员; second audit step)
+-- Modules:
+--   BM01 客户档案 (base module, table bas_customer, key id, flow columns prefix cu_) with detail grid BM02 联系人
+--        (base module, table bas_custcontact, linked by cust_id = bas_customer.id); audit flow of two steps.
+--   PO01 采购申请单 (bill, master bil_purchase key pu_billdocument_id, detail bil_purchasedetail linked by
+--        pd_billdocument_id, detail rows staged in bil_purchasedetail_temp by sysstr); audit flow of two steps:
+--        1 部门审核 (zhangsan) -> 2 经理审批 (lisi).
+-- Menus: MenuId 1 客户档案 (BM01), 2 采购申请单 (PO01), 3 联系人 (BM02).
+
+IF NOT EXISTS (SELECT 1 FROM p_SystemTab)
+    INSERT INTO p_SystemTab (ClientCode, ClientName, ClientEnName, WebClientName, Copyright, OAUrl, AttcPath, AuditChangeRecord, JPushAppKey, JPushMaster_Secret)
+    VALUES ('TSX', N'塔尔萨尼克斯', 'Talsanix', N'塔尔萨尼克斯ERP', 'Talsanix', 'http://127.0.0.1', 'fileRoot', 0, 'testappkey', 'testsecret')
+GO
+
+-- users, department, roles
+IF NOT EXISTS (SELECT 1 FROM p_employeetab)
+BEGIN
+    INSERT INTO p_departmenttab (departmentname, speciesno, parentid) VALUES (N'总部', '01', 0)
+    INSERT INTO p_employeespectab (speciesno, speciesname, parentid) VALUES ('01', N'总部', 0)
+    INSERT INTO p_employeetab (EmployeeName, LoginAccount, Password, DepartmentId, SpeciesNo, Sign, UseFlag, jobNumber, p_emp_phone)
+    VALUES (N'管理员', 'admin', '21232F297A57A5A743894A0E4A801FC3', 1, '01', 0, 1, 'A001', '13800000001')
+    INSERT INTO p_employeetab (EmployeeName, LoginAccount, Password, DepartmentId, SpeciesNo, Sign, UseFlag, jobNumber, p_emp_phone)
+    VALUES ('zhangsan', 'zhangsan', 'E10ADC3949BA59ABBE56E057F20F883E', 1, '01', 0, 1, 'A002', '13800000002')
+    INSERT INTO p_employeetab (EmployeeName, LoginAccount, Password, DepartmentId, SpeciesNo, Sign, UseFlag, jobNumber, p_emp_phone)
+    VALUES ('lisi', 'lisi', 'E10ADC3949BA59ABBE56E057F20F883E', 1, '01', 0, 1, 'A003', '13800000003')
+    INSERT INTO p_systemrolesettab (roleName, enableflag, EditPurview, ReadPurview) VALUES (N'系统管理员', 1, '1,2,3', '')
+    INSERT INTO p_systemrolesettab (roleName, enableflag, EditPurview, ReadPurview) VALUES (N'业务员', 1, '1,2', '3')
+    INSERT INTO p_systemroleopersettab (roleId, roleOperatorId, operatorname) VALUES (1, 1, N'管理员')
+    INSERT INTO p_systemroleopersettab (roleId, roleOperatorId, operatorname) VALUES (2, 2, 'zhangsan')
+    INSERT INTO p_systemroleopersettab (roleId, roleOperatorId, operatorname) VALUES (2, 3, 'lisi')
+END
+GO
+
+-- subsystems and menus
+IF NOT EXISTS (SELECT 1 FROM p_formmenuconfigtab)
+BEGIN
+    INSERT INTO p_subsystemtab (SubSysName, orderid, UseEd, visible, webshow) VALUES (N'基础资料', 1, 1, 1, 1)
+    INSERT INTO p_subsystemtab (SubSysName, orderid, UseEd, visible, webshow) VALUES (N'采购管理', 2, 1, 1, 1)
+    INSERT INTO p_formmenuconfigtab (SubSysId, ParentId, MenuCaption, MenuStruct, UrlParams, PurviewId, DllFileName, TargetMode, UseFlag, OrderId)
+    VALUES (1, 0, N'客户档案', '0101', 'BM01', 'BM01', 'Talsanix.PubBrower.dll', 0, 1, 1)
+    INSERT INTO p_formmenuconfigtab (SubSysId, ParentId, MenuCaption, MenuStruct, UrlParams, PurviewId, DllFileName, TargetMode, UseFlag, OrderId, billFlag)
+    VALUES (2, 0, N'采购申请单', '0201', 'PO01', 'PO01', 'Talsanix.PubAccraditation.dll', 0, 1, 2, 1)
+    INSERT INTO p_formmenuconfigtab (SubSysId, ParentId, MenuCaption, MenuStruct, UrlParams, PurviewId, DllFileName, TargetMode, UseFlag, OrderId)
+    VALUES (1, 1, N'联系人', '010101', 'BM02', 'BM02', 'Talsanix.PubBrower.dll', 0, 1, 3)
+END
+GO
+
+-- business tables of the seeded modules
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='bas_customer' AND xtype='U')
+CREATE TABLE bas_customer (
+    id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    CustCode VARCHAR(50) NULL,
+    CustName NVARCHAR(100) NULL,
+    Phone VARCHAR(50) NULL,
+    Remark NVARCHAR(500) NULL,
+    cu_stepcode INT NULL DEFAULT 0,
+    cu_billtype INT NULL DEFAULT 0,
+    cu_stepover INT NULL DEFAULT 0,
+    cu_cancelFlag INT NULL DEFAULT 0,
+    cu_operatorid INT NULL,
+    cu_Operatedate DATETIME NULL,
+    cu_affirmer INT NULL,
+    cu_AffirmDate DATETIME NULL,
+    cu_StepOverName NVARCHAR(50) NULL,
+    cu_StepOverTime DATETIME NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='bas_custcontact' AND xtype='U')
+CREATE TABLE bas_custcontact (
+    id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    cust_id INT NULL,
+    ContactName NVARCHAR(50) NULL,
+    Mobile VARCHAR(50) NULL,
+    Title NVARCHAR(50) NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='bil_purchase' AND xtype='U')
+CREATE TABLE bil_purchase (
+    pu_billdocument_id VARCHAR(50) NOT NULL PRIMARY KEY,
+    pu_billdate DATETIME NULL DEFAULT getdate(),
+    pu_supplier NVARCHAR(100) NULL,
+    pu_amount DECIMAL(18,2) NULL DEFAULT 0,
+    pu_remark NVARCHAR(500) NULL,
+    pu_operator NVARCHAR(50) NULL,
+    pu_stepcode INT NULL DEFAULT 0,
+    pu_billtype INT NULL DEFAULT 0,
+    pu_stepover INT NULL DEFAULT 0,
+    pu_cancelFlag INT NULL DEFAULT 0,
+    pu_operatorid INT NULL,
+    pu_Operatedate DATETIME NULL,
+    pu_affirmer INT NULL,
+    pu_AffirmDate DATETIME NULL,
+    pu_StepOverName NVARCHAR(50) NULL,
+    pu_StepOverTime DATETIME NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='bil_purchasedetail' AND xtype='U')
+CREATE TABLE bil_purchasedetail (
+    id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    pd_billdocument_id VARCHAR(50) NULL,
+    pd_goods NVARCHAR(100) NULL,
+    pd_qty DECIMAL(18,2) NULL DEFAULT 0,
+    pd_price DECIMAL(18,2) NULL DEFAULT 0,
+    pd_amount DECIMAL(18,2) NULL DEFAULT 0
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='bil_purchasedetail_temp' AND xtype='U')
+CREATE TABLE bil_purchasedetail_temp (
+    id INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    pd_billdocument_id VARCHAR(50) NULL,
+    pd_goods NVARCHAR(100) NULL,
+    pd_qty DECIMAL(18,2) NULL DEFAULT 0,
+    pd_price DECIMAL(18,2) NULL DEFAULT 0,
+    pd_amount DECIMAL(18,2) NULL DEFAULT 0,
+    sysstr VARCHAR(100) NULL
+)
+GO
+
+-- column prefixes of the business tables (BillModule.MenuPrefix / detailprefix)
+IF NOT EXISTS (SELECT 1 FROM p_systemtables)
+BEGIN
+    INSERT INTO p_systemtables (table_name, column_prefix, typeCode) VALUES ('bas_customer', 'cu_', 'BM01')
+    INSERT INTO p_systemtables (table_name, column_prefix, typeCode) VALUES ('bas_custcontact', 'cc_', 'BM02')
+    INSERT INTO p_systemtables (table_name, column_prefix, typeCode) VALUES ('bil_purchase', 'pu_', 'PO01')
+    INSERT INTO p_systemtables (table_name, column_prefix, typeCode) VALUES ('bil_purchasedetail', 'pd_', 'PO01')
+END
+GO
+
+-- base module BM01 客户档案 and its detail module BM02 联系人
+IF NOT EXISTS (SELECT 1 FROM p_systemdlltab WHERE DllCoid = 'BM01')
+BEGIN
+    INSERT INTO p_systemdlltab (DllCoid, MenuCode, ToolsName, TableName, sqldt1, [SQL], formkey, IdField, MenuPrefix, IsBase, dlltype, dirid, BmpSpec,
+        pagerflag, pagesize, searchable, AddFlag, SaveFlag, DeleteFlag, EditFlag, SaveApplyFlag, newVer, newWFVer, IsReport, ReportFlag,
+        CountSql, tasksql)
+    VALUES ('BM01', 'BM01', N'客户档案', 'bas_customer', 'bas_customer', 'select * from bas_customer', 'F-BM01', 'id', 'cu_', 1, 0, 1, '0101',
+        1, 20, 1, 1, 1, 1, 1, 1, 1, 1, 0, 0,
+        'select count(1) from bas_customer where isnull(cu_stepover,0)=0 and isnull(cu_stepcode,0)>0',
+        'select * from bas_customer where isnull(cu_stepover,0)=0 and isnull(cu_stepcode,0)>0')
+    INSERT INTO p_systemdlltab (DllCoid, MenuCode, ToolsName, TableName, sqldt1, [SQL], formkey, IdField, MenuPrefix, IsBase, dlltype,
+        pagerflag, pagesize, searchable, AddFlag, SaveFlag, DeleteFlag, EditFlag, newVer, IsReport, ReportFlag)
+    VALUES ('BM02', 'BM02', N'联系人', 'bas_custcontact', 'bas_custcontact', 'select * from bas_custcontact', 'F-BM02', 'id', 'cc_', 1, 0,
+        1, 20, 1, 1, 1, 1, 1, 1, 0, 0)
+
+    -- key field as GetModuleIdField reads it (p_systemformidtoidenttab joined to p_systemcmptab by module code)
+    INSERT INTO p_systemformidtoidenttab (modulename, fieldname, specname, moduleid) VALUES ('tab', 'id', '', 'BM01')
+    INSERT INTO p_systemcmptab (cmpid, FormKey, TabName) VALUES (1, 'BM01', 'bas_customer')
+    INSERT INTO p_systemformidtoidenttab (modulename, fieldname, specname, moduleid) VALUES ('tab', 'id', '', 'BM02')
+    INSERT INTO p_systemcmptab (cmpid, FormKey, TabName) VALUES (2, 'BM02', 'bas_custcontact')
+
+    -- fields (p_systemwordbooktab.tab = module code)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM01', 'id', N'编号', N'编号', N'编号', 0, 60, 1, 1, 1, 0, 1, 0, 1, 1, 120)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM01', 'CustCode', N'客户编码', N'客户编码', N'客户编码', 0, 100, 2, 1, 0, 1, 0, 1, 0, 0, 200)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM01', 'CustName', N'客户名称', N'客户名称', N'客户名称', 0, 160, 3, 1, 0, 1, 0, 1, 0, 0, 200)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM01', 'Phone', N'电话', N'电话', N'电话', 0, 120, 4, 1, 0, 1, 0, 1, 1, 1, 200)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM01', 'Remark', N'备注', N'备注', N'备注', 0, 200, 5, 1, 0, 1, 0, 1, 1, 1, 300)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM02', 'id', N'编号', N'编号', N'编号', 0, 60, 1, 1, 1, 0, 1, 0, 1, 1, 120)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM02', 'cust_id', N'客户', N'客户', N'客户', 0, 60, 2, 1, 1, 1, 0, 1, 1, 1, 120)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM02', 'ContactName', N'联系人', N'联系人', N'联系人', 0, 100, 3, 1, 0, 1, 0, 1, 0, 0, 200)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM02', 'Mobile', N'手机', N'手机', N'手机', 0, 120, 4, 1, 0, 1, 0, 1, 1, 1, 200)
+    INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
+    VALUES ('BM02', 'Title', N'职务', N'职务', N'职务', 0, 100, 5, 1, 0, 1, 0, 1, 1, 1, 200)
+
+    -- the detail grid of BM01: rows of BM02 whose cust_id is the customer's id
+    INSERT INTO p_systemdlltabdetail (tab, tabKey, detailName, detailSQL, detailType, isVisible, formkey, detailKey, orderid,
+        UnionModule, UnionMenuCode, unionValue, UnionField, unionparentfield, UnionKey, autoRefresh, DllCoid, title, attachname, TableName, IdField, AddFlag, DeleteFlag, EditFlag)
+    VALUES ('BM01', 'F-BM01', N'联系人', 'select * from bas_custcontact where cust_id={parent.id}', 0, 0, 'F-BM02', 'BM02', 1,
+        'BM02', 'BM02', 'cust_id', 'cust_id', 'id', 'BM02', 1, 'BM01', N'联系人', N'联系人', 'bas_custcontact', 'id', 1, 1, 1)
+    INSERT INTO p_systemdlltabdetailgrid (detailId, formkey, detailKey, FieldName, username, sysname, width, orderid, isVisible, edited, dataAlign)
+    VALUES (1, 'F-BM02', 'BM02', 'ContactName', N'联系人', N'联系人', 100, 1, 0, 1, 0)
+    INSERT INTO p_systemdlltabdetailgrid (detailId, formkey, detailKey, FieldName, username, sysname, width, orderid, isVisible, edited, dataAlign)
+    VALUES (1, 'F-BM02', 'BM02', 'Mobile', N'手机', N'手机', 120, 2, 0, 1, 0)
+    INSERT INTO p_systemdlltabdetailgrid (detailId, formkey, detailKey, FieldName, username, sysname, width, orderid, isVisible, edited, dataAlign)
+    VALUES (1, 'F-BM02', 'BM02', 'Title', N'职务', N'职务', 100, 3, 0, 1, 0)
+
+    -- audit flow of BM01: 1 部门审核 (zhangsan) -> 2 经理审批 (lisi)
+    INSERT INTO p_systemdlltabflow (typecode, stepcode, stepname, stepgroup, OperUser, ViewUser, stepapplytext, stepbacktext, stepsql, orderid)
+    VALUES ('BM01', 1, N'部门审核', 0, 'zhangsan', 'zhangsan,lisi', N'审核', N'退回', 'select * from bas_customer where id=''{id}''', 1)
+    INSERT INTO p_systemdlltabflow (typecode, stepcode, stepname, stepgroup, OperUser, ViewUser, stepapplytext, stepbacktext, stepsql, orderid)
+    VALUES ('BM01', 2, N'经理审批', 0, 'lisi', 'zhangsan,lisi', N'审批', N'退回', 'select * from bas_customer where id=''{id}''', 2)
+    INSERT INTO p_systemdlltabflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
+    VALUES ('BM01', 0, 1, N'部门审核', 0, 2, 0, 0, 'zhangsan', 'zhangsan,lisi')
+    INSERT INTO p_systemdlltabflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
+    VALUES ('BM01', 0, 2, N'经理审批', 0, 0, 0, 0, 'lisi', 'zhangsan,lisi')
+
+    -- records
+    INSERT INTO bas_customer (CustCode, CustName, Phone, Remark) VALUES ('C001', N'华东贸易有限公司', '021-55550001', N'老客户')
+    INSERT INTO bas_customer (CustCode, CustName, Phone, Remark) VALUES ('C002', N'北方机械厂', '010-55550002', '')
+    INSERT INTO bas_custcontact (cust_id, ContactName, Mobile, Title) VALUES (1, N'王经理', '13900000001', N'采购经理')
+    INSERT INTO bas_custcontact (cust_id, ContactName, Mobile, Title) VALUES (1, N'赵会计', '13900000002', N'会计')
+    INSERT INTO bas_custcontact (cust_id, ContactName, Mobile, Title) VALUES (2, N'钱厂长', '13900000003', N'厂长')
+END
+GO
+
+-- bill PO01 采购申请单
+IF NOT EXISTS (SELECT 1 FROM p_systembilltype WHERE typeCode = 'PO01')
+BEGIN
+    INSERT INTO p_systembilltype (typeCode, typename, MenuCode, formkey, MasterTable, MasterSql, DetailTable, DetailSQL, billSeq, BillNoPrefix, BillNoLength,
+        billHeight, dirId, bmpSpec, canCopy, applyComfirm, canImport, canExport, bhasdetail, addEmptyRow, newver, newWFVer, redbill, EmptyDetailFlag,
+        tasksql, CountSql)
+    VALUES ('PO01', N'采购申请单', 'PO01', 'F-PO01', 'bil_purchase', 'select * from bil_purchase',
+        'bil_purchasedetail', 'select * from bil_purchasedetail where pd_billdocument_id=''{pu_billdocument_id}''', 'PO01', 'PO', 4,
+        120, 2, '0201', 1, 0, 0, 1, 1, 0, 1, 1, 0, 0,
+        'select * from bil_purchase where isnull(pu_stepover,0)=0 and isnull(pu_stepcode,0)>0',
+        'select count(1) from bil_purchase where isnull(pu_stepover,0)=0 and isnull(pu_stepcode,0)>0')
+
+    -- master fields
+    INSERT INTO p_systembillinfo (typeCode, FieldName, username, sysname, fieldtypeid, FieldType, ControlWidth, ControlHeight, ControlTop, ControlLeft, OrderId, visible, isVisible, Nullable, edited, dataformat)
+    VALUES ('PO01', 'pu_billdocument_id', N'单据编号', N'单据编号', 0, 0, 200, 22, 10, 10, 1, 1, 0, 1, 0, '')
+    INSERT INTO p_systembillinfo (typeCode, FieldName, username, sysname, fieldtypeid, FieldType, ControlWidth, ControlHeight, ControlTop, ControlLeft, OrderId, visible, isVisible, Nullable, edited, dataformat)
+    VALUES ('PO01', 'pu_billdate', N'单据日期', N'单据日期', 4, 4, 200, 22, 10, 230, 2, 1, 0, 1, 1, 'yyyy-MM-dd')
+    INSERT INTO p_systembillinfo (typeCode, FieldName, username, sysname, fieldtypeid, FieldType, ControlWidth, ControlHeight, ControlTop, ControlLeft, OrderId, visible, isVisible, Nullable, edited, dataformat)
+    VALUES ('PO01', 'pu_supplier', N'供应商', N'供应商', 0, 0, 200, 22, 40, 10, 3, 1, 0, 0, 1, '')
+    INSERT INTO p_systembillinfo (typeCode, FieldName, username, sysname, fieldtypeid, FieldType, ControlWidth, ControlHeight, ControlTop, ControlLeft, OrderId, visible, isVisible, Nullable, edited, dataformat)
+    VALUES ('PO01', 'pu_amount', N'金额', N'金额', 1, 1, 200, 22, 40, 230, 4, 1, 0, 1, 1, '0.00')
+    INSERT INTO p_systembillinfo (typeCode, FieldName, username, sysname, fieldtypeid, FieldType, ControlWidth, ControlHeight, ControlTop, ControlLeft, OrderId, visible, isVisible, Nullable, edited, dataformat)
+    VALUES ('PO01', 'pu_remark', N'备注', N'备注', 0, 0, 420, 22, 70, 10, 5, 1, 0, 1, 1, '')
+
+    -- detail fields
+    INSERT INTO p_systembilldetail (typecode, FieldName, username, sysname, fieldTypeId, FieldType, width, orderid, isvisible, visible, nullable, edited, isSum, dataformat)
+    VALUES ('PO01', 'pd_goods', N'物品', N'物品', 0, 0, 160, 1, 0, 1, 0, 1, 0, '')
+    INSERT INTO p_systembilldetail (typecode, FieldName, username, sysname, fieldTypeId, FieldType, width, orderid, isvisible, visible, nullable, edited, isSum, dataformat)
+    VALUES ('PO01', 'pd_qty', N'数量', N'数量', 1, 1, 80, 2, 0, 1, 1, 1, 1, '0.00')
+    INSERT INTO p_systembilldetail (typecode, FieldName, username, sysname, fieldTypeId, FieldType, width, orderid, isvisible, visible, nullable, edited, isSum, dataformat)
+    VALUES ('PO01', 'pd_price', N'单价', N'单价', 1, 1, 80, 3, 0, 1, 1, 1, 0, '0.00')
+    INSERT INTO p_systembilldetail (typecode, FieldName, username, sysname, fieldTypeId, FieldType, width, orderid, isvisible, visible, nullable, edited, isSum, dataformat, calcExpr)
+    VALUES ('PO01', 'pd_amount', N'金额', N'金额', 1, 1, 100, 4, 0, 1, 1, 0, 1, '0.00', '{pd_qty}*{pd_price}')
+
+    -- audit flow: 1 部门审核 (zhangsan) -> 2 经理审批 (lisi)
+    INSERT INTO p_systembillflow (typecode, stepcode, stepname, stepgroup, OperUser, ViewUser, stepapplytext, stepbacktext, stepsql, billmodifyfields, orderid)
+    VALUES ('PO01', 1, N'部门审核', 0, 'zhangsan', 'zhangsan,lisi', N'审核', N'退回', 'select * from bil_purchase where pu_billdocument_id=''{pu_billdocument_id}''', 'pu_remark', 1)
+    INSERT INTO p_systembillflow (typecode, stepcode, stepname, stepgroup, OperUser, ViewUser, stepapplytext, stepbacktext, stepsql, billmodifyfields, orderid)
+    VALUES ('PO01', 2, N'经理审批', 0, 'lisi', 'zhangsan,lisi', N'审批', N'退回', 'select * from bil_purchase where pu_billdocument_id=''{pu_billdocument_id}''', '', 2)
+    INSERT INTO p_systembillflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
+    VALUES ('PO01', 0, 1, N'部门审核', 0, 2, 0, 0, 'zhangsan', 'zhangsan,lisi')
+    INSERT INTO p_systembillflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
+    VALUES ('PO01', 0, 2, N'经理审批', 0, 0, 0, 0, 'lisi', 'zhangsan,lisi')
+
+    -- bills
+    INSERT INTO bil_purchase (pu_billdocument_id, pu_billdate, pu_supplier, pu_amount, pu_remark, pu_operator) VALUES ('PO202601010001', '2026-01-01', N'东方办公用品', 350, N'办公用品', N'管理员')
+    INSERT INTO bil_purchasedetail (pd_billdocument_id, pd_goods, pd_qty, pd_price, pd_amount) VALUES ('PO202601010001', N'打印纸', 10, 25, 250)
+    INSERT INTO bil_purchasedetail (pd_billdocument_id, pd_goods, pd_qty, pd_price, pd_amount) VALUES ('PO202601010001', N'墨盒', 2, 50, 100)
+    INSERT INTO bil_purchase (pu_billdocument_id, pu_billdate, pu_supplier, pu_amount, pu_remark, pu_operator) VALUES ('PO202601020001', '2026-01-02', N'西部五金', 120, '', 'zhangsan')
+    INSERT INTO bil_purchasedetail (pd_billdocument_id, pd_goods, pd_qty, pd_price, pd_amount) VALUES ('PO202601020001', N'螺丝刀', 4, 30, 120)
+END
+GO
+
+-- map areas, a print template, an attachment species
+IF NOT EXISTS (SELECT 1 FROM p_area)
+BEGIN
+    INSERT INTO p_area (name, parent_id, code, level, short_name, cityname, lng, lat) VALUES (N'上海市', 0, '310000', 1, N'上海', N'上海', 121.47, 31.23)
+    INSERT INTO p_area (name, parent_id, code, level, short_name, cityname, lng, lat) VALUES (N'浦东新区', 1, '310115', 2, N'浦东', N'上海', 121.54, 31.22)
+    INSERT INTO p_area (name, parent_id, code, level, short_name, cityname, lng, lat) VALUES (N'北京市', 0, '110000', 1, N'北京', N'北京', 116.40, 39.90)
+    INSERT INTO p_systemwebprint (tab, printname, content, downloadCount) VALUES ('PO01', N'采购申请单', '{"panels":[]}', 0)
+    INSERT INTO bmp_productspeciestab (SpeciesNo, SpeciesName, ParentId, uploadOper, downloadOper, deleteOper, previewOper) VALUES ('0101', N'客户资料', 0, '', '', '', '')
+    INSERT INTO bmp_productspeciestab (SpeciesNo, SpeciesName, ParentId, uploadOper, downloadOper, deleteOper, previewOper) VALUES ('0201', N'采购附件', 0, 'zhangsan', '', N'管理员', '')
+END
+GO
