@@ -294,7 +294,7 @@ namespace Talsanix.WebErp.Core.Util
         /// </summary>
         /// <param name="str"></param>
         /// <returns></returns>
-        public static string SqlToCode(string str)
+        public static string SqlToCode(this string str)
         {
             if (string.IsNullOrEmpty(str)) return "";
             if (str.StartsWith("@") || str.StartsWith("!")) return str;
@@ -352,7 +352,7 @@ namespace Talsanix.WebErp.Core.Util
         /// </summary>
         /// <param name="param"></param>
         /// <returns></returns>
-        public static List<string> GetParamValue(string param)
+        public static List<string> GetParamValue(this string param)
         {
             List<string> pms = new List<string>();
             Regex reg = new Regex("{([^{|}])+}");
@@ -486,7 +486,7 @@ namespace Talsanix.WebErp.Core.Util
             return result;
         }
 
-        public static string GetFormatByCType(int ctype)
+        public static string GetFormatByCType(this int ctype)
         {
             var stype = (BD.Enums.ControlType)Enum.Parse(typeof(BD.Enums.ControlType), ctype + "");
             return GetFormatByCType(stype);

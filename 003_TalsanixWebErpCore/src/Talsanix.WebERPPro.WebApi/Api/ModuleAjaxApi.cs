@@ -1,5 +1,3 @@
-using Talsanix.Data.ADO.Entity;
-using Talsanix.Data.ADO.Handler;
 using Talsanix.Web.Core.Attributes;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
@@ -84,7 +82,7 @@ namespace Talsanix.WebErp.Core.Api
                 if (ModuleId == "2005_1")//附件管理特殊处理
                 {
                     string id = bImpl.Request("idValue", "") ?? "";
-                    response.other = moduleImpl.CheckAttcAuthory(moduleImpl.GetModule(_targetModuleId), id) ? 1 : 0;
+                    response.other = moduleImpl.CheckAttcAuthory(moduleImpl.GetModule(_targetModuleId), id) == 1 ? 1 : 0;
                 }
             }
             response.success = true;
@@ -375,7 +373,7 @@ namespace Talsanix.WebErp.Core.Api
             }
             else
             {
-                response = moduleImpl.GetTaskData(ModuleId, taskModuleId, lrecord, pms);
+                response = moduleImpl.GetTaskData(ModuleId, taskModuleId, lrecord, pms, StructUtil.ToInt32(bImpl.Request("taskType", "0")));
             }
         }
 
@@ -1045,7 +1043,7 @@ namespace Talsanix.WebErp.Core.Api
         [RequestCheck(CheckParams = "moduleId")]
         public void GetAttcTreeData()
         {
-            response = moduleImpl.GetAcctTreeData(ModuleId);
+            response = moduleImpl.GetAcctTreeData(ModuleId, bImpl.Request("specNo", ""));
         }
 
         /// <summary>
@@ -1371,7 +1369,7 @@ namespace Talsanix.WebErp.Core.Api
             string name = bImpl.Request("name", "") ?? "";
             string record = bImpl.Request("record", "") ?? "";
             bool loadBase = StructUtil.ToBoolean(bImpl.Request("base", ""));//是否加载基本内容
-            response = moduleImpl.GetWebPrintInfo( ModuleId, name, record, loadBase);
+            response = moduleImpl.GetWebPrintInfo( ModuleId, name, record, StructUtil.ToInt32(bImpl.Request("printId", "0")), loadBase);
         }
         /// <summary>
         /// 更新Word打印模板

@@ -3,7 +3,6 @@ using Talsanix.Web.Core.Log;
 using Talsanix.Web.Core.Util;
 using Talsanix.Web.Core.Util.Storage;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.Cache;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Util;
 using Newtonsoft.Json;

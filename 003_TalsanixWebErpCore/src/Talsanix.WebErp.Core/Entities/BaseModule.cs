@@ -2,9 +2,7 @@ using System;
 using System.Data;
 using Talsanix.Web.Core.Entities.Enums;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.Cache;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.WebErp.Core.Exception;
 using Talsanix.WebErp.Core.Util;
 using Newtonsoft.Json;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Talsanix.Web.Core.UI;
 using Newtonsoft.Json;
 using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.Util;

@@ -264,7 +264,7 @@ namespace Talsanix.WebErp.Core.Entities
                     {
                         foreach (var s1 in RoleReadIds.Split(','))
                         {
-                            var roleIds = this.user.RoleIds;
+                            var roleIds = this.user.RoleIds.Split(',');
                             if (ListUtil.IndexOf(roleIds, s1) > -1)
                             {
                                 readable = true;
@@ -297,7 +297,7 @@ namespace Talsanix.WebErp.Core.Entities
                     {
                         foreach (var s1 in RoleOperIds.Split(','))
                         {
-                            var roleIds = this.user.RoleIds;
+                            var roleIds = this.user.RoleIds.Split(',');
                             if (ListUtil.IndexOf(roleIds, s1) > -1)
                             {
                                 operable = true;

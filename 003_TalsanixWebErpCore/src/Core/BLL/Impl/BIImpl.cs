@@ -6,13 +6,8 @@ using Talsanix.WebErp.Core.Entities.BI;
 using System.Data;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.PostSharp;
-using Talsanix.WebErp.Core.AOP;
-using Talsanix.WebErp.Core.Util.SqlBuilder;
-using Talsanix.WebErp.Core.Util.SqlBuilder.Models;
 using System.Data.Common;
 using Talsanix.WebErp.Core.Util;
-using Talsanix.WebErp.Core.Factory;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {

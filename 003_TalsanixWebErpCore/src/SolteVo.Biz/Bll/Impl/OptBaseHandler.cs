@@ -2,7 +2,6 @@ using System.Web;
 using Talsanix.Web.Core.Api;
 using Talsanix.Web.Core.BLL;
 using Talsanix.WebErp.Core.BLL.Impl;
-using Talsanix.WebErp.Core.BusinessModel;
 
 namespace Talsanix.WebErp.Core.Api
 {

@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Web;
-using Talsanix.Web.Core.Context;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.Authorization;
-using Talsanix.WebErp.Core.BusinessModel;
 
 namespace Talsanix.WebErp.Core.Api
 {

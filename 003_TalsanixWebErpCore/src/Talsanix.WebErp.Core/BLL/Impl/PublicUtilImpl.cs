@@ -16,11 +16,8 @@ using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.Entities.Enums;
 
 using Talsanix.WebErp.Core.BLL.Impl.ADO;
-using Talsanix.WebErp.Core.ORM.Enums;
 
-using Talsanix.WebErp.Core.ORM.DbSets;
 
-using Talsanix.WebErp.Core.ORM.DbSets.Core;
 using System.Text.RegularExpressions;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
@@ -47,6 +44,17 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 base.language = value;
             }
         }
+        /// <summary>
+        /// 当前使用的数据库操作器
+        /// </summary>
+        public Talsanix.Data.ADO.Abstract.AdsOperater GetOperater()
+        {
+            return dbOperator;
+        }
+        /// <summary>
+        /// 是否手机端的请求
+        /// </summary>
+        private bool IsPhone => !WindowsDirver;
         private string EscapeSqlLiteral(string value)
         {
             return (value ?? "").Replace("'", "''");

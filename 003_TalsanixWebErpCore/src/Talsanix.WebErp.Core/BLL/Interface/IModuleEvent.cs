@@ -1,12 +1,9 @@
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.DAO.DBFactory;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Enums;
 using System;
 using Talsanix.WebErp.Core.Entities.Control;
-using Talsanix.Web.Core.DataAccess;
-using Talsanix.Web.Core.Entities.Annotation;
 using Talsanix.Web.Core.BLL.Interface;
 using Talsanix.WebErp.Core.BLL.Interface;
 

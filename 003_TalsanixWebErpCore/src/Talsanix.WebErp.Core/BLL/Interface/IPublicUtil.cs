@@ -1,7 +1,6 @@
 using Talsanix.Web.Core.BLL.Interface;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
-using Talsanix.Web.Core.Interface;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.Entities.Control;
 using System;

@@ -2,7 +2,6 @@ using Talsanix.Data.ADO.Abstract;
 using Talsanix.Web.Core.BLL.Interface;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
-using Talsanix.Web.Core.Interface;
 using System;
 
 namespace Talsanix.WebErp.Core.BLL.Interface

@@ -1,13 +1,10 @@
 using System;
 using System.Data;
 using System.Data.Common;
-using Talsanix.Web.Core.DataAccess;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.WebErp.Core.DAO.DBFactory;
 using Talsanix.Data.ADO.Abstract;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
-using Talsanix.Web.Core.Interface;
 using Talsanix.Web.Core.Util;
 using Talsanix.Web.Core.BLL.Interface;
 namespace Talsanix.WebErp.Core.BLL.Interface

@@ -1,9 +1,7 @@
 using System.Data;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.WebErp.Core.DAO.DBFactory;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Entities.Enums;
-using Talsanix.Web.Core.Interface;
 using Talsanix.Web.Core.BLL.Interface;
 using System.Collections;
 namespace Talsanix.WebErp.Core.BLL.Interface

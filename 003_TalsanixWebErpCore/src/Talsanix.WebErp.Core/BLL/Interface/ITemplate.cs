@@ -1,14 +1,11 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Data.Common;
-using Talsanix.Web.Core.DataAccess;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.WebErp.Core.DAO.DBFactory;
 using Talsanix.Data.ADO.Abstract;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.BLL.Interface;
 using Talsanix.Web.Core.Entities.Enums;
-using Talsanix.Web.Core.Interface;
 using Talsanix.Web.Core.Util;
 namespace Talsanix.WebErp.Core.BLL.Interface
 {

@@ -1,14 +1,11 @@
 using System.Data.Common;
-using Talsanix.Web.Core.DataAccess;
 using Talsanix.WebErp.Core.Entities;
-using Talsanix.WebErp.Core.DAO.DBFactory;
 using Talsanix.Data.ADO.Abstract;
 using System.IO.Compression;
 using System.IO.Pipes;
 using ICSharpCode.SharpZipLib.Tar;
 
 using Talsanix.Web.Core.Entities.Enums;
-using Talsanix.Web.Core.Interface;
 using Talsanix.Web.Core.Util;
 using Talsanix.Web.Core.BLL.Interface;
 using Talsanix.Web.Core.Entities;

@@ -36,6 +36,16 @@ namespace Talsanix.WebErp.Core.Entities.Enums
         Delete = 3,
 
         /// <summary>
+        /// 新增(同新建)
+        /// </summary>
+        Insert = Add,
+
+        /// <summary>
+        /// 编辑(同修改)
+        /// </summary>
+        Edit = Update,
+
+        /// <summary>
         /// 作废
         /// </summary>
         Obsolete = 4,
@@ -54,6 +64,11 @@ namespace Talsanix.WebErp.Core.Entities.Enums
         Submit = 21,
 
         EscSubmit = 22,
+
+        /// <summary>
+        /// 撤回(同取消提交)
+        /// </summary>
+        Withdraw = EscSubmit,
 
        
         #endregion

@@ -1,10 +1,6 @@
 using System.Linq;
 using System.Text;
-using Talsanix.Web.Core.bll;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.Web.Core.model;
-using Talsanix.WebErp.Core.Model;
-using Talsanix.Web.Core.utils;
 
 namespace Talsanix.WebErp.Core.BLL.Impl.ADO
 {

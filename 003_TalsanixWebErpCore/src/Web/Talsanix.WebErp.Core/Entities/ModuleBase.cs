@@ -6,7 +6,6 @@ using Talsanix.Web.Core.Util;
 using System.Data.Common;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Newtonsoft.Json;
-using Talsanix.WebErp.Core.Common;
 using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.Util;
 

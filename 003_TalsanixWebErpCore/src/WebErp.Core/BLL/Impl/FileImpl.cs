@@ -1,7 +1,6 @@
 using Talsanix.Data.ADO.Abstract;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Util;
-using Talsanix.WebErp.Core.Log;
 using System;
 using System.Collections;
 using System.Data;
@@ -9,7 +8,7 @@ using System.IO;
 using Talsanix.Data.ADO;
 using Talsanix.WebErp.Core.Util;
 using Talsanix.WebErp.Core.BLL.Impl;
-using WebConfigUtil = Talsanix.WebErp.Core.Util.WebConfigUtil;
+using WebConfigUtil = Talsanix.Web.Core.Util.WebConfigUtil;
 
 namespace Zalrabex.WebErp.Core.BLL.Impl
 {

@@ -2,7 +2,6 @@ using System.Data.Common;
 using Talsanix.WebErp.Core.Entities;
 using Talsanix.WebErp.Core.BLL.Data;
 using Talsanix.WebErp.Core.BLL;
-using Talsanix.WebErp.Core.Log;
 using Talsanix.WebErp.Core.Util;
 using System;
 using Talsanix.Web.Core.Util;

@@ -2,12 +2,12 @@ using Zalrabex.WebErp.Core.BLL.Impl;
 
 using Talsanix.Web.Core.Attributes;
 using Talsanix.Web.Core.Entities;
-using Talsanix.Web.Core.Interface;
 using Talsanix.Web.Core.Log;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.BLL.Data;
 using Talsanix.WebErp.Core.BLL.Impl;
 using Talsanix.WebErp.Core.BLL.Interface;
+using Talsanix.WebErp.Core.Util;
 
 using MediaToolkit;
 using MediaToolkit.Model;
@@ -258,7 +258,7 @@ namespace Talsanix.WebErp.Core.Api
 
             //目录，回到表格后根据目录及Menucode访问预览
             bool isModuleAttc = !string.IsNullOrEmpty(this.ModuleId);
-            string fileVPath = isModuleAttc ? string.Format(Talsanix.WebErp.Core.Util.WebConfigUtil.PubModelAccFilePath, this.ModuleId, idValue, fileNo) : (folder.StartsWith("/") ? folder : string.Format(WebConfigUtil.PubModelFilePath, folder, this.ModuleId, DateTime.Now.ToString("yyyyMMdd") + (string.IsNullOrEmpty(uFolder) ? "" : ("/" + uFolder))));
+            string fileVPath = isModuleAttc ? string.Format(Talsanix.Web.Core.Util.WebConfigUtil.PubModelAccFilePath, this.ModuleId, idValue, fileNo) : (folder.StartsWith("/") ? folder : string.Format(WebConfigUtil.PubModelFilePath, folder, this.ModuleId, DateTime.Now.ToString("yyyyMMdd") + (string.IsNullOrEmpty(uFolder) ? "" : ("/" + uFolder))));
             //相对目录+模块ID+yyyyMMdd
 
             if (isModuleAttc)

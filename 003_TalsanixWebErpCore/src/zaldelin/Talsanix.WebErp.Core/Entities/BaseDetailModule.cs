@@ -1,6 +1,5 @@
 using System;
 using Talsanix.Web.Core.Util;
-using Talsanix.Web.Core.Custom;
 
 namespace Talsanix.WebErp.Core.Entities
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Talsanix.WebErp.Core.Entities.Enums;
 using System.Data;
-using Talsanix.Web.Core.MetaData;
 using Talsanix.Web.Core.Util;
 namespace Talsanix.WebErp.Core.Entities.Control
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.Web.Core.DataSetConvertToModel;
 using System.Text;
 using System.Data.SqlClient;
 using Newtonsoft.Json.Linq;

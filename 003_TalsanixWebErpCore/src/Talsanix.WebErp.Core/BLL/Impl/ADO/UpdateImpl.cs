@@ -1,6 +1,4 @@
 using System.Text;
-using Talsanix.WebErp.Core.Common;
-using Talsanix.WebErp.Core.Model;
 
 namespace Talsanix.WebErp.Core.BLL.Impl.ADO
 {

@@ -1,15 +1,9 @@
 using System.Linq;
 using System.Text;
 using System.Data.SqlClient;
-using ALROVEL.Core.BLL.Interface.Idempotent;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Linq;
 using Talsanix.WebErp.Core.BLL.Impl.ADO;
-using Talsanix.WebErp.Core.Models;
-using ALROVEL.Core.BLL.Interface;
-using Talsanix.Web.Core.UI;
-using ALROVEL.Core.BLL.Impl.DM;
-using ALROVEL.Core.BLL.Interface.DM;
 using ICSharpCode.SharpZipLib.GZip;
 using PostSharp.Aspects;
 

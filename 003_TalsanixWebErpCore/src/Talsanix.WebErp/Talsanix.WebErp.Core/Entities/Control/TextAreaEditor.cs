@@ -1,4 +1,3 @@
-using Talsanix.Web.Core.MetaData;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.Entities.Enums;
 using Newtonsoft.Json;

@@ -1,12 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.Data.DataAccess;
-using Talsanix.Web.Core.Utilities;
-using Talsanix.WebErp.Core.Model;
-using Talsanix.WebErp.Core.Attibutes;
-using Talsanix.WebErp.Core.BLL.Interface.V2;
-using Talsanix.WebErp.Core.DAL.Impl;
 using Talsanix.Web.Core.Log;
 
 namespace Talsanix.WebErp.Core.BLL.Impl.ADO

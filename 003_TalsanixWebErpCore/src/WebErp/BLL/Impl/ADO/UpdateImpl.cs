@@ -1,5 +1,4 @@
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.Common.Attr;
 using System.Linq;
 using System.Text;
 

@@ -1,10 +1,7 @@
 using CSRedis;
 using Talsanix.Web.Core.BLL;
-using Talsanix.Web.Core.Impl.RedisCache;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.BLL.Impl;
-using Talsanix.WebErp.Core.BLL.Impl.Admin;
-using Talsanix.WebErp.Core.BLL.Pub;
 using System;
 using System.Linq;
 using System.Data;

@@ -1,14 +1,9 @@
 using Talsanix.WebErp.Core.BLL.Interface;
-using Talsanix.WebErp.Core.Model;
 using System;
 using System.Linq;
 using System.Text;
-using Talsanix.CeGui5.Web;
-using Talsanix.CeGui5.Web.Model;
 using Talsanix.Data.ADO;
 using PostSharp.Aspects;
-using PostSharp.Aspects.Advices;
-using PostSharp.Aspects.Dependencies;
 
 namespace Talsanix.WebErp.Core.BLL.Impl.ADO
 {

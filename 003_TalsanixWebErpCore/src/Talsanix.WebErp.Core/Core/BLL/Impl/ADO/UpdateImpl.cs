@@ -4,9 +4,7 @@ using System.Text;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.Data.ADO;
 using Talsanix.Data;
-using Talsanix.Web.Encrypt;
 using Talsanix.Web.Core;
-using Talsanix.Web.Core.Security;
 
 
 namespace Talsanix.WebErp.Core.BLL.Impl.ADO

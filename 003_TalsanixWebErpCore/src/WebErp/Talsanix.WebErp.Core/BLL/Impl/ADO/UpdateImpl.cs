@@ -1,4 +1,3 @@
-using Talsanix.WebErp.Core.Helper;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Talsanix.WebErp.Core.BLL.Interface;

@@ -4,8 +4,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.Data.ADO;
-using Talsanix.WebErp.Core.BLL.Model.Enumerate;
-using Talsanix.Web.Core.Provider;
 
 namespace Talsanix.WebErp.Core.BLL.Impl.ADO
 {
