@@ -114,7 +114,7 @@ namespace Talsanix.Web.Core.Api
                     if (check.Log) this.Debug(string.Format("{0}.{1}", GetType().Name, mi.Name));
 
                     string errMsg;
-                    if (check.CheckLogin && string.IsNullOrEmpty(user?.UserId))
+                    if (check.CheckLogin && (string.IsNullOrEmpty(user?.UserId) || user.UserId == BaseImpl.AnonymousUserId))
                     {
                         response = new BaseResponse(false, LanguageUtil.NoAuthory);
                     }

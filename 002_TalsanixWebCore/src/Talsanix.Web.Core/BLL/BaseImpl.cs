@@ -105,7 +105,13 @@ namespace Talsanix.Web.Core.BLL
 
         private LoginUserInfo _user;
         /// <summary>
-        /// 当前登录用户: Session 中的用户; 没有时按请求带的令牌 (参数 token 或 Authorization: Bearer) 取登录时缓存的用户
+        /// 未登录时 user 的 UserId
+        /// </summary>
+        public const string AnonymousUserId = "0";
+
+        /// <summary>
+        /// 当前登录用户: Session 中的用户; 没有时按请求带的令牌 (参数 token 或 Authorization: Bearer) 取登录时缓存的用户;
+        /// 都没有时为 UserId 为 "0" 的匿名用户
         /// </summary>
         public virtual LoginUserInfo user
         {
@@ -122,7 +128,7 @@ namespace Talsanix.Web.Core.BLL
                     if (!string.IsNullOrEmpty(token))
                         _user = CacheUtil.Get(TokenCachePrefix + token, null) as LoginUserInfo;
                 }
-                return _user;
+                return _user ?? new LoginUserInfo { UserId = AnonymousUserId, UserName = "" };
             }
             set { _user = value; }
         }

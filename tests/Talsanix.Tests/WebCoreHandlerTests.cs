@@ -1,0 +1,261 @@
+using System;
+using System.Collections;
+using System.Configuration;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+using Talsanix.Web.Core.Api;
+using Talsanix.Web.Core.Attributes;
+using Talsanix.Web.Core.BLL;
+using Talsanix.Web.Core.Entities;
+using Talsanix.Web.Core.Util;
+using Xunit;
+
+namespace Talsanix.Tests
+{
+    /// <summary>测试用的接口: 动作上的 [RequestCheck] 由 BaseHandler 执行</summary>
+    public class WebCoreProbeApi : BaseHandler
+    {
+        public static int Runs;
+
+        [RequestCheck(CheckLogin = false, CheckParams = "a,b|c")]
+        public void Echo()
+        {
+            response.data = bImpl.Request("a") + bImpl.Request("b") + bImpl.Request("c");
+            response.success = true;
+        }
+
+        [RequestCheck(CheckLogin = false, Cache = true)]
+        public void Count()
+        {
+            response.data = Interlocked.Increment(ref Runs);
+            response.success = true;
+        }
+
+        [RequestCheck]
+        public void Me()
+        {
+            response.data = user.UserName;
+            response.success = true;
+        }
+    }
+
+    /// <summary>
+    /// 测试用网站: 临时目录下的 web.config + bin (测试输出目录的程序集), 用 ApplicationHost 建 ASP.NET 应用域,
+    /// 请求经 HttpRuntime.ProcessRequest 走完整管道 (处理程序按 web.config 的 httpHandlers 注册)
+    /// </summary>
+    public class WebCoreSite : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "wc_" + Guid.NewGuid().ToString("N"));
+        public readonly int LocPort = FreePort();
+        public readonly string DbFile;
+        private readonly Runner runner;
+
+        public WebCoreSite()
+        {
+            var bin = Directory.CreateDirectory(Path.Combine(Dir, "bin")).FullName;
+            foreach (var f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                if (f.EndsWith(".dll") || f.EndsWith(".so")) File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
+            }
+            DbFile = Path.Combine(Dir, "site.db");
+            File.WriteAllText(Path.Combine(Dir, "web.config"), WebConfig.Replace("{db}", DbFile).Replace("{locport}", LocPort.ToString()));
+            runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", Dir);
+        }
+
+        /// <summary>请求 page?query, 返回应答的 JSON</summary>
+        public Hashtable Get(string page, string query)
+        {
+            var text = runner.Get(page, query);
+            if (!text.StartsWith("{")) throw new InvalidOperationException(text);
+            return (Hashtable)JSON.Decode(text);
+        }
+
+        /// <summary>在网站的应用域里执行 WebCoreInSite 的静态方法</summary>
+        public string InSite(string method, params string[] args)
+        {
+            return runner.InSite(method, args);
+        }
+
+        const string WebConfig = @"<?xml version=""1.0""?>
+<configuration>
+  <connectionStrings>
+    <add name=""ConnectionString"" connectionString=""Data Source={db}"" providerName=""System.Data.SQLite"" />
+  </connectionStrings>
+  <appSettings>
+    <add key=""Cache"" value=""true"" />
+    <add key=""IpLocationUrl"" value=""http://127.0.0.1:{locport}/loc?ip={0}"" />
+  </appSettings>
+  <system.web>
+    <compilation debug=""true"" />
+    <httpHandlers>
+      <add verb=""*"" path=""probe.ashx"" type=""Talsanix.Tests.WebCoreProbeApi, Talsanix.Tests"" />
+      <add verb=""*"" path=""BaiduDituApi.ashx"" type=""Talsanix.Web.Core.Api.BaiduDituApi, Talsanix.Web.Core"" />
+    </httpHandlers>
+  </system.web>
+</configuration>";
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+
+        internal static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public class Runner : MarshalByRefObject
+        {
+            public string Get(string page, string query)
+            {
+                var output = new StringWriter();
+                var wr = new Request(page.TrimStart('/'), query, output);
+                HttpRuntime.ProcessRequest(wr);
+                wr.Done.WaitOne(20000);
+                return output.ToString();
+            }
+
+            public string InSite(string method, string[] args)
+            {
+                return (string)typeof(WebCoreInSite).GetMethod(method).Invoke(null, args);
+            }
+
+            public override object InitializeLifetimeService()
+            {
+                return null;
+            }
+        }
+
+        class Request : SimpleWorkerRequest
+        {
+            public readonly ManualResetEvent Done = new ManualResetEvent(false);
+
+            public Request(string page, string query, TextWriter output) : base(page, query, output)
+            {
+            }
+
+            public override void EndOfRequest()
+            {
+                base.EndOfRequest();
+                Done.Set();
+            }
+        }
+    }
+
+    [CollectionDefinition("WebCore")]
+    public class WebCoreCollection : ICollectionFixture<WebCoreSite>
+    {
+    }
+
+    /// <summary>WEB-1 接口分派 (BaseHandler + RequestCheck), WEB-9 WebUtil.Send (BaiduDituApi 经本机 HttpListener)</summary>
+    [Collection("WebCore")]
+    public class WebCoreHandlerTests
+    {
+        private readonly WebCoreSite site;
+
+        public WebCoreHandlerTests(WebCoreSite site)
+        {
+            this.site = site;
+        }
+
+        [Fact]
+        public void UnknownMethodMissingParamAndMissingLoginAnswerWithLanguageText()
+        {
+            var r = site.Get("/probe.ashx", "method=NoSuch");
+            Assert.False((bool)r["success"]);
+            Assert.Equal("接口名错误:NoSuch", r["msg"]);
+
+            r = site.Get("/probe.ashx", "method=Echo&a=1");
+            Assert.False((bool)r["success"]);
+            Assert.Equal("参数无效:b或c", r["msg"]);
+
+            r = site.Get("/probe.ashx", "method=Echo&c=3");
+            Assert.Equal("参数无效:a", r["msg"]);
+
+            r = site.Get("/probe.ashx", "method=echo&a=1&c=3");
+            Assert.True((bool)r["success"]);
+            Assert.Equal("13", r["data"]);
+
+            r = site.Get("/probe.ashx", "method=Me");
+            Assert.False((bool)r["success"]);
+            Assert.Equal("没有访问权限", r["msg"]);
+        }
+
+        [Fact]
+        public void SignedInUserComesFromSessionOrToken()
+        {
+            var token = Guid.NewGuid().ToString("N");
+            site.InSite("SignIn", token, "wang");
+            var r = site.Get("/probe.ashx", "method=Me&token=" + token);
+            Assert.True((bool)r["success"]);
+            Assert.Equal("wang", r["data"]);
+        }
+
+        [Fact]
+        public void CacheFlagReusesTheAnswerWhenCacheSettingIsOn()
+        {
+            {
+                var first = site.Get("/probe.ashx", "method=Count&x=" + Guid.NewGuid());
+                var again = site.Get("/probe.ashx", "method=Count&x=" + Guid.NewGuid());
+                Assert.NotEqual(first["data"], again["data"]);
+                var q = "method=Count&x=" + Guid.NewGuid();
+                first = site.Get("/probe.ashx", q);
+                again = site.Get("/probe.ashx", q);
+                Assert.Equal(first["data"], again["data"]);
+            }
+        }
+
+        [Fact]
+        public void IpLocationHandlerCallsTheConfiguredServiceThroughWebUtil()
+        {
+            var listener = new HttpListener();
+            int port = site.LocPort;
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            string seenQuery = null;
+            var server = new Thread(() =>
+            {
+                var c = listener.GetContext();
+                seenQuery = c.Request.Url.Query;
+                var body = System.Text.Encoding.UTF8.GetBytes("{\"city\":\"杭州\"}");
+                c.Response.ContentType = "application/json; charset=utf-8";
+                c.Response.OutputStream.Write(body, 0, body.Length);
+                c.Response.Close();
+            });
+            server.Start();
+            try
+            {
+                var token = Guid.NewGuid().ToString("N");
+                site.InSite("SignIn", token, "wang");
+                var r = site.Get("/BaiduDituApi.ashx", "method=GetWeizhi&ip=1.2.3.4&token=" + token);
+                server.Join(5000);
+                Assert.True((bool)r["success"], r["msg"] as string);
+                Assert.Contains("杭州", r["data"].ToString());
+                Assert.StartsWith("?ip=1.2.3.4", seenQuery);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+    }
+
+    /// <summary>在测试网站的应用域里执行的准备步骤</summary>
+    public static class WebCoreInSite
+    {
+        /// <summary>按令牌登记登录用户 (与登录后按令牌缓存用户相同)</summary>
+        public static string SignIn(string token, string userName)
+        {
+            CacheUtil.Set(BaseImpl.TokenCachePrefix + token, new LoginUserInfo { UserId = "7", UserName = userName }, TimeSpan.FromMinutes(1));
+            return token;
+        }
+    }
+}
