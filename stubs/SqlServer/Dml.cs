@@ -24,7 +24,6 @@ namespace SqlServerStandIn
             string sql = with + (spec != null ? g.Spec(spec, names) : g.Query(q));
             var stat = StaticTypes(q, g);
             var rs = Query(sql, g.Pars, stat);
-            for (int i = 0; i < names.Count && i < rs.Names.Count; i++) if (names[i] != null) rs.Names[i] = names[i];
             if (sel.Into != null)
             {
                 var target = g.TableName(sel.Into);
@@ -34,7 +33,7 @@ namespace SqlServerStandIn
                 InsertRows(target, null, rs);
                 SchemaChanged();
                 RowCount = rs.Rows.Count;
-                Done(f, RowCount);
+                Done(f, RowCount, true, 0xC3);
                 return;
             }
             RowCount = rs.Rows.Count;
@@ -160,7 +159,7 @@ namespace SqlServerStandIn
                         try { DoExecSpec(es.Execute, f); } finally { o = saved; }
                         long total = 0;
                         foreach (var rs0 in cap.Results) { InsertRows(table, cols.Count > 0 ? cols : null, rs0); total += rs0.Rows.Count; }
-                        RowCount = total; Done(f, total);
+                        RowCount = total; Done(f, total, true, 0xC3);
                         return;
                     }
                 default: throw new TsqlError(40000, 16, "Unsupported INSERT source");
@@ -176,7 +175,7 @@ namespace SqlServerStandIn
             }
             if (outCols != null) Output(res, sp.OutputClause, sp.OutputIntoClause, f, g);
             RowCount = changes;
-            Done(f, changes);
+            Done(f, changes, true, 0xC3);
         }
 
         /// <summary>从 FROM 树中摘掉更新目标表, 其 ON 条件移到 WHERE</summary>
@@ -284,7 +283,7 @@ namespace SqlServerStandIn
             else if (varSets.Count > 0 && res.Rows.Count > 0)
                 for (int i = 0; i < varSets.Count; i++) SetVar(f, varSets[i].name, res.Rows[^1][i]);
             RowCount = changes;
-            Done(f, changes);
+            Done(f, changes, true, 0xC5);
         }
         static string StripTarget(string e) => e;
 
@@ -311,7 +310,7 @@ namespace SqlServerStandIn
             long changes = outCols != null ? res.Rows.Count : RowChanges;
             if (outCols != null) Output(res, sp.OutputClause, sp.OutputIntoClause, f, g);
             RowCount = changes;
-            Done(f, changes);
+            Done(f, changes, true, 0xC4);
         }
 
         // ---------- DDL ----------
@@ -699,7 +698,7 @@ namespace SqlServerStandIn
     {
         public List<Rs> Results = new();
         public void Result(Rs rs) => Results.Add(rs);
-        public void Done(bool inProc, long count, bool counted) { }
+        public void Done(bool inProc, long count, bool counted, int cmd = 0xC1) { }
         public void Error(TsqlError e) => throw e;
         public void Info(string msg, int number = 0) { }
         public void Tran(int kind, long id) { }

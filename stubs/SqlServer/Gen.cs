@@ -112,9 +112,19 @@ namespace SqlServerStandIn
         }
 
         /// <summary>不含 SELECT 列表的赋值 (SELECT @x = ...) 与 FOR XML PATH 的一般查询</summary>
+        /// <summary>ROW_NUMBER() OVER (ORDER BY 常量) 时按所在查询的 ORDER BY 编号 (与 SQL Server 的实际行为一致)</summary>
+        OrderByClause curOrder;
+
         public string Spec(QuerySpecification qs, List<string> names = null)
         {
             if (qs.ForClause is XmlForClause) return XmlPath(qs);
+            var savedOrder = curOrder;
+            curOrder = qs.OrderByClause;
+            try { return Spec0(qs, names); } finally { curOrder = savedOrder; }
+        }
+
+        string Spec0(QuerySpecification qs, List<string> names)
+        {
             var sb = new StringBuilder("SELECT ");
             if (qs.UniqueRowFilter == UniqueRowFilter.Distinct) sb.Append("DISTINCT ");
             sb.Append(SelectList(qs.SelectElements, names));
@@ -394,9 +404,12 @@ namespace SqlServerStandIn
             var ps = fc.Parameters;
             string A(int i) => i < ps.Count ? Expr(ps[i]) : "NULL";
             string All() => string.Join(", ", ps.Select(Expr));
+            var overOrder = fc.OverClause?.OrderByClause;
+            if (overOrder != null && curOrder != null && fc.OverClause.Partitions.Count == 0 && overOrder.OrderByElements.All(o => o.Expression is not ColumnReferenceExpression && Kind(o.Expression) != 'N' || o.Expression is ScalarSubquery))
+                overOrder = curOrder;
             string over = fc.OverClause == null ? "" : " OVER (" +
                 (fc.OverClause.Partitions.Count > 0 ? "PARTITION BY " + string.Join(", ", fc.OverClause.Partitions.Select(Expr)) : "") +
-                (fc.OverClause.OrderByClause != null ? OrderBy(fc.OverClause.OrderByClause) : "") + ")";
+                (overOrder != null ? OrderBy(overOrder) : "") + ")";
             string distinct = fc.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "";
             if (fc.CallTarget != null && !(fc.CallTarget is MultiPartIdentifierCallTarget mt && mt.MultiPartIdentifier.Identifiers.Last().Value.Equals("dbo", StringComparison.OrdinalIgnoreCase)))
                 throw new TsqlError(4121, 16, $"Cannot find either column or the user-defined function or aggregate \"{fc.FunctionName.Value}\", or the name is ambiguous.");

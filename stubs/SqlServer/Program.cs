@@ -64,7 +64,7 @@ namespace SqlServerStandIn
         public int Errors;
         public ConsoleOut(string f) { file = f; }
         public void Result(Rs rs) { }
-        public void Done(bool inProc, long count, bool counted) { }
+        public void Done(bool inProc, long count, bool counted, int cmd = 0xC1) { }
         public void Error(TsqlError e) { Errors++; Console.Error.WriteLine($"{file}: Msg {e.Number}, Level {e.Severity}: {e.Message}"); }
         public void Info(string msg, int number = 0) { if (Program.Verbose) Console.Error.WriteLine(file + ": " + msg); }
         public void Tran(int kind, long id) { }

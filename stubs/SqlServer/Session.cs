@@ -269,7 +269,7 @@ namespace SqlServerStandIn
             return Flow.Normal;
         }
 
-        void Done(Frame f, long count, bool counted = true) => o.Done(f.InProc, count, counted && !NoCount);
+        void Done(Frame f, long count, bool counted = true, int cmd = 0xC1) => o.Done(f.InProc, count, counted && !NoCount, cmd);
 
         // ---------- 表达式求值 ----------
         public object Eval(ScalarExpression e, Frame f)

@@ -18,7 +18,7 @@ namespace SqlServerStandIn
     public interface IOut
     {
         void Result(Rs rs);
-        void Done(bool inProc, long count, bool counted);
+        void Done(bool inProc, long count, bool counted, int cmd = 0xC1);
         void Error(TsqlError e);
         void Info(string msg, int number = 0);
         void Tran(int kind, long id);
@@ -69,8 +69,8 @@ namespace SqlServerStandIn
             }
         }
 
-        public void Done(bool inProc, long count, bool counted) => DoneTok(inProc ? (byte)0xFF : (byte)0xFD, (ushort)(0x01 | (counted ? 0x10 : 0)), count);
-        public void DoneTok(byte tok, ushort status, long count) { B(tok); U16(status); U16(0xC1); I64(count); }
+        public void Done(bool inProc, long count, bool counted, int cmd = 0xC1) => DoneTok(inProc ? (byte)0xFF : (byte)0xFD, (ushort)(0x01 | (counted ? 0x10 : 0)), count, cmd);
+        public void DoneTok(byte tok, ushort status, long count, int cmd = 0xC1) { B(tok); U16(status); U16(cmd); I64(count); }
 
         public void Error(TsqlError e) { HadError = true; Msg(0xAA, e.Number, e.State, e.Severity, e.Message, e.Proc, e.Line); }
         public void Info(string msg, int number = 0) => Msg(0xAB, number, 1, 0, msg, "", 1);
