@@ -257,5 +257,16 @@ namespace Talsanix.Tests
             CacheUtil.Set(BaseImpl.TokenCachePrefix + token, new LoginUserInfo { UserId = "7", UserName = userName }, TimeSpan.FromMinutes(1));
             return token;
         }
+
+        /// <summary>网站根目录|IpLocationUrl|Cache</summary>
+        public static string Settings()
+        {
+            return string.Join("|", WebConfigUtil.ServerPath, WebConfigUtil.Get("IpLocationUrl", ""), WebConfigUtil.Get("Cache", ""));
+        }
+
+        public static string Eval(string statement)
+        {
+            return JsEngine.Eval(statement, (stmt, ex) => "err:" + stmt)?.ToString();
+        }
     }
 }
