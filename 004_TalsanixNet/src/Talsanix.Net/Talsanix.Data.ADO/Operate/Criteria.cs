@@ -11,7 +11,8 @@ namespace Talsanix.Data.ADO.Operate
 		Oracle,
 		SQLite,
 		Odbc,
-		OleDb
+		OleDb,
+		MySql
 	}
 
 	/// <summary>
