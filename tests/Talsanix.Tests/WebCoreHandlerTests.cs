@@ -62,7 +62,7 @@ namespace Talsanix.Tests
                 if (f.EndsWith(".dll") || f.EndsWith(".so")) File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
             }
             DbFile = Path.Combine(Dir, "site.db");
-            File.WriteAllText(Path.Combine(Dir, "web.config"), WebConfig.Replace("{db}", DbFile).Replace("{locport}", LocPort.ToString()));
+            File.WriteAllText(Path.Combine(Dir, "web.config"), WebConfig.Replace("{dir}", Dir).Replace("{db}", DbFile).Replace("{locport}", LocPort.ToString()));
             runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", Dir);
         }
 
@@ -82,6 +82,32 @@ namespace Talsanix.Tests
 
         const string WebConfig = @"<?xml version=""1.0""?>
 <configuration>
+  <configSections>
+    <sectionGroup name=""common"">
+      <section name=""logging"" type=""Common.Logging.ConfigurationSectionHandler, Common.Logging"" />
+    </sectionGroup>
+    <section name=""log4net"" type=""log4net.Config.Log4NetConfigurationSectionHandler, log4net"" />
+  </configSections>
+  <common>
+    <logging>
+      <factoryAdapter type=""Common.Logging.Log4Net.Log4NetLoggerFactoryAdapter, Talsanix.Web.Core"">
+        <arg key=""configType"" value=""INLINE"" />
+      </factoryAdapter>
+    </logging>
+  </common>
+  <log4net>
+    <appender name=""File"" type=""log4net.Appender.FileAppender"">
+      <file value=""{dir}/logs/talsanix.log"" />
+      <lockingModel type=""log4net.Appender.FileAppender+MinimalLock"" />
+      <layout type=""Talsanix.Web.Core.Log.MyLayout, Talsanix.Web.Core"">
+        <conversionPattern value=""%date %-5level [%property{classname}] [%property{operatorId}] %property{msg}%newline"" />
+      </layout>
+    </appender>
+    <root>
+      <level value=""DEBUG"" />
+      <appender-ref ref=""File"" />
+    </root>
+  </log4net>
   <connectionStrings>
     <add name=""ConnectionString"" connectionString=""Data Source={db}"" providerName=""System.Data.SQLite"" />
   </connectionStrings>
@@ -197,6 +223,9 @@ namespace Talsanix.Tests
             var r = site.Get("/probe.ashx", "method=Me&token=" + token);
             Assert.True((bool)r["success"]);
             Assert.Equal("wang", r["data"]);
+            // 请求日志 (RequestCheck.Log) 经 Common.Logging 到 log4net, MyLayout 取 LogInfo 的属性: 类代码与遮蔽的用户名
+            var log = File.ReadAllText(Path.Combine(site.Dir, "logs", "talsanix.log"));
+            Assert.Contains("DEBUG [WP_15] [W***] WebCoreProbeApi.Me", log);
         }
 
         [Fact]
