@@ -277,6 +277,7 @@ BEGIN
                 SELECT @next = MIN(stepcode) FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode > @cur
         END
         SET @action = CASE WHEN ISNULL(@next, 0) <= 0 OR @next >= 999 THEN 'F' ELSE 'A' END
+        IF @action = 'F' SET @next = @cur
     END
     ELSE IF @Direction = 'R'
     BEGIN
@@ -296,6 +297,7 @@ BEGIN
                 SELECT @next = MAX(stepcode) FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode > 0 AND stepcode < @cur
         END
         SET @action = CASE WHEN ISNULL(@next, 0) <= 0 THEN 'D' ELSE 'A' END
+        SET @next = ISNULL(@next, 0)
     END
     ELSE IF @Direction = 'Q'
     BEGIN
@@ -667,10 +669,13 @@ AS
 BEGIN
     SET NOCOUNT ON
     DECLARE @typeCode VARCHAR(50), @detailTable VARCHAR(100), @detailPrefix VARCHAR(20), @tmp VARCHAR(120)
-    DECLARE @cols NVARCHAR(4000), @name VARCHAR(128), @colid INT, @maxcol INT, @sql NVARCHAR(MAX)
+    DECLARE @cols NVARCHAR(4000), @name VARCHAR(128), @colid INT, @maxcol INT, @cmd NVARCHAR(MAX)
     SET @msg = ''
-    SELECT TOP 1 @typeCode = typeCode, @detailTable = DetailTable, @detailPrefix = ISNULL(detailprefix, '')
+    SELECT TOP 1 @typeCode = typeCode, @detailTable = DetailTable, @detailPrefix = NULLIF(detailprefix, '')
     FROM p_systembilltype WHERE billSeq = @operateway OR typeCode = @operateway
+    IF @detailPrefix IS NULL
+        SELECT TOP 1 @detailPrefix = column_prefix FROM p_systemtables WHERE table_name = @detailTable
+    SET @detailPrefix = ISNULL(@detailPrefix, '')
     IF @typeCode IS NULL
     BEGIN
         SET @msg = N'未找到单据类型【' + ISNULL(@operateway, '') + N'】'
@@ -695,19 +700,20 @@ BEGIN
             WHILE @colid <= ISNULL(@maxcol, 0)
             BEGIN
                 SET @name = NULL
-                SELECT @name = name FROM syscolumns WHERE id = OBJECT_ID(@detailTable) AND colid = @colid AND (colstat & 1) = 0
+                SELECT @name = name FROM syscolumns WHERE id = OBJECT_ID(@detailTable) AND colid = @colid
+                IF COLUMNPROPERTY(OBJECT_ID(@detailTable), @name, 'IsIdentity') = 1 SET @name = NULL
                 IF @name IS NOT NULL AND EXISTS (SELECT 1 FROM syscolumns WHERE id = OBJECT_ID(@tmp) AND name = @name)
                     SET @cols = @cols + CASE WHEN @cols = '' THEN '' ELSE ',' END + '[' + @name + ']'
                 SET @colid = @colid + 1
             END
             IF EXISTS (SELECT 1 FROM syscolumns WHERE id = OBJECT_ID(@tmp) AND name = 'sysstr')
             BEGIN
-                SET @sql = 'delete from [' + @detailTable + '] where [' + @detailPrefix + 'billdocument_id]=''' + REPLACE(@billdocument_id, '''', '''''') + ''''
-                EXEC (@sql)
-                SET @sql = 'insert into [' + @detailTable + '] (' + @cols + ') select ' + @cols + ' from [' + @tmp + '] where sysstr=''' + REPLACE(@tmpstr, '''', '''''') + ''''
-                IF @cols <> '' EXEC (@sql)
-                SET @sql = 'delete from [' + @tmp + '] where sysstr=''' + REPLACE(@tmpstr, '''', '''''') + ''''
-                EXEC (@sql)
+                SET @cmd = 'delete from [' + @detailTable + '] where [' + @detailPrefix + 'billdocument_id]=''' + REPLACE(@billdocument_id, '''', '''''') + ''''
+                EXEC (@cmd)
+                SET @cmd = 'insert into [' + @detailTable + '] (' + @cols + ') select ' + @cols + ' from [' + @tmp + '] where sysstr=''' + REPLACE(@tmpstr, '''', '''''') + ''''
+                IF @cols <> '' EXEC (@cmd)
+                SET @cmd = 'delete from [' + @tmp + '] where sysstr=''' + REPLACE(@tmpstr, '''', '''''') + ''''
+                EXEC (@cmd)
             END
         END
         COMMIT
