@@ -59,6 +59,9 @@ namespace Talsanix.Tests
             Assert.Equal("ab", site.InSite("Eval", "'a'+'b'"));
             Assert.Equal("err:1+*", site.InSite("Eval", "1+*"));
             Assert.True(File.Exists(Path.Combine(site.Dir, "bin", "Talsanix.Evaluator.dll")));
+            var vsa = new JsEvel();
+            Assert.Equal(3.0, Convert.ToDouble(vsa.Eval("var n = 1; n + 2")));
+            Assert.Equal("x1", vsa.Eval("'x' + n"));
         }
 
         [Fact]
