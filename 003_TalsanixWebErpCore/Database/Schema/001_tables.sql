@@ -707,9 +707,11 @@ CREATE TABLE [dbo].[p_systemdlltabdetailflowtab] (
     [detailKey] nvarchar(200) NULL,
     [detailName] nvarchar(200) NULL,
     [modifyFields] nvarchar(2000) NULL,
-    [isvisible] int NULL DEFAULT 1,
+    [isvisible] int NULL DEFAULT 0,
     [displayMode] int NULL DEFAULT 0,
-    [addShowMode] int NULL DEFAULT 0
+    [addShowMode] int NULL DEFAULT 0,
+    [hintMsg] varchar(2000) NULL,
+    [eventType] varchar(20) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemwordbookgrid' AND xtype='U')
@@ -898,6 +900,7 @@ CREATE TABLE [dbo].[p_systemcardtab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [formkey] nvarchar(200) NULL,
     [sourceKey] nvarchar(200) NULL,
+    [maincard] int NULL,
     [name] nvarchar(200) NULL,
     [groupname] nvarchar(200) NULL,
     [groupvisible] int NULL,
@@ -943,6 +946,7 @@ CREATE TABLE [dbo].[p_systemcharttab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [dllcoid] nvarchar(200) NULL,
     [formkey] nvarchar(200) NULL,
+    [tabkey] varchar(100) NULL,
     [title] nvarchar(200) NULL,
     [charttype] int NULL,
     [sql] nvarchar(max) NULL,
@@ -1074,6 +1078,24 @@ CREATE TABLE [dbo].[p_systembillflowtypestep] (
     [remindOper] nvarchar(2000) NULL,
     [comfirmOper] nvarchar(2000) NULL,
     [sta] int NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemdlltabflowtypestepcfg' AND xtype='U')
+CREATE TABLE [dbo].[p_systemdlltabflowtypestepcfg] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [typeCode] varchar(10) NULL,
+    [billType] varchar(10) NULL,
+    [option] varchar(4000) NULL,
+    [cfgName] varchar(200) NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systembillflowtypestepcfg' AND xtype='U')
+CREATE TABLE [dbo].[p_systembillflowtypestepcfg] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [typeCode] varchar(10) NULL,
+    [billType] varchar(10) NULL,
+    [option] varchar(4000) NULL,
+    [cfgName] varchar(200) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemdlltabflowstepgrid' AND xtype='U')
@@ -1571,11 +1593,33 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_announcement' AND xtype='U')
 CREATE TABLE [dbo].[p_announcement] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [Billdocument_Id] varchar(50) NULL,
     [title] nvarchar(500) NULL,
     [content] nvarchar(max) NULL,
-    [operatorid] int NULL,
-    [operatorname] nvarchar(200) NULL,
-    [operatedate] datetime NULL DEFAULT getdate(),
+    [OperatorId] int NULL,
+    [Operatorname] varchar(50) NULL,
+    [OperateDate] datetime NULL DEFAULT getdate(),
+    [notice] varchar(5000) NULL,
+    [str] varchar(200) NULL,
+    [ban] int NULL,
+    [Affirmer] int NULL,
+    [AffirmDate] datetime NULL,
+    [stepcode] int NULL,
+    [stepTime] decimal(8,2) NULL,
+    [endTime] datetime NULL,
+    [stepOver] int NULL DEFAULT 0,
+    [stepOverTime] datetime NULL,
+    [stepOverId] int NULL,
+    [stepOverName] varchar(20) NULL,
+    [billType] int NULL,
+    [stepDirection] varchar(50) NULL,
+    [happentime] datetime NULL,
+    [pStepCode] varchar(100) NULL,
+    [cancelFlag] int NULL,
+    [cancelTime] datetime NULL,
+    [cancelOper] int NULL,
+    [bz] int NULL,
+    [date] datetime NULL,
     [enableFlag] int NULL DEFAULT 1
 )
 GO
@@ -1612,6 +1656,7 @@ CREATE TABLE [dbo].[p_validcode] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [phone] nvarchar(200) NULL,
     [validcode] nvarchar(200) NULL,
+    [type] int NULL,
     [ip] nvarchar(200) NULL,
     [sendtime] datetime NULL DEFAULT getdate(),
     [used] int NULL DEFAULT 0,
@@ -1647,7 +1692,9 @@ CREATE TABLE [dbo].[p_wxuserbindcustomer] (
     [openid] nvarchar(200) NULL,
     [userid] int NULL,
     [customerid] nvarchar(200) NULL,
-    [bindtime] datetime NULL DEFAULT getdate()
+    [Coid] varchar(100) NULL,
+    [bindtime] datetime NULL DEFAULT getdate(),
+    [CreateTime] datetime NULL DEFAULT getdate()
 )
 GO
 
@@ -1866,15 +1913,20 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemwebprinttab' AND xtype='U')
 CREATE TABLE [dbo].[p_systemwebprinttab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [operatorId] int NULL,
+    [operatorName] varchar(100) NULL,
+    [dllcoId] varchar(100) NULL,
     [tab] nvarchar(200) NULL,
     [printname] nvarchar(200) NULL,
+    [printName2] nvarchar(200) NULL,
     [content] nvarchar(max) NULL,
-    [printSta] int NULL,
-    [billdocumentId] nvarchar(200) NULL,
-    [sql1] nvarchar(max) NULL,
-    [sql2] nvarchar(max) NULL,
-    [sql3] nvarchar(max) NULL,
-    [sql4] nvarchar(max) NULL,
+    [billdocumentId] varchar(100) NULL,
+    [contextMenuId] int NULL,
+    [printSta] int NULL DEFAULT 0,
+    [sql1] varchar(8000) NULL,
+    [sql2] varchar(8000) NULL,
+    [sql3] varchar(8000) NULL,
+    [sql4] varchar(8000) NULL,
     [downloadCount] int NULL DEFAULT 0,
     [visible] int NULL DEFAULT 1,
     [orderid] int NULL
@@ -2103,12 +2155,14 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemwebupdatetab' AND xtype='U')
 CREATE TABLE [dbo].[p_systemwebupdatetab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [version] varchar(100) NULL,
     [versioncode] int NULL,
-    [version] varchar(50) NULL,
+    [name] varchar(50) NULL,
+    [note] varchar(500) NULL,
+    [download] varchar(500) NULL,
+    [desc] varchar(50) NULL,
     [minUpdVerCode] int NULL,
     [maxUpdVerCode] int NULL,
-    [download] nvarchar(1000) NULL,
-    [note] nvarchar(max) NULL,
     [force] int NULL DEFAULT 0,
     [ignore] int NULL DEFAULT 0,
     [createDate] datetime NULL DEFAULT getdate()
@@ -2117,9 +2171,14 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemwebupdatehistab' AND xtype='U')
 CREATE TABLE [dbo].[p_systemwebupdatehistab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [version] int NULL,
+    [oaurl] varchar(100) NULL,
+    [webver] varchar(100) NULL,
+    [sysinfo] varchar(max) NULL,
     [versioncode] int NULL,
     [operatorid] int NULL,
-    [updateDate] datetime NULL DEFAULT getdate()
+    [updateDate] datetime NULL DEFAULT getdate(),
+    [createDate] datetime NULL DEFAULT getdate()
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_area' AND xtype='U')
@@ -2156,11 +2215,18 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_errlogtab' AND xtype='U')
 CREATE TABLE [dbo].[p_errlogtab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [ErrCode] nvarchar(200) NULL,
-    [ErrMethod] nvarchar(200) NULL,
-    [ErrStack] nvarchar(max) NULL,
-    [ErrMsg] nvarchar(max) NULL,
-    [ErrDate] datetime NULL DEFAULT getdate()
+    [SubID] int NULL DEFAULT 0,
+    [Operator] varchar(100) NULL,
+    [Operatedate] datetime NULL DEFAULT getdate(),
+    [Content] varchar(500) NULL,
+    [ErrMethod] varchar(100) NULL,
+    [ErrMsg] varchar(8000) NULL,
+    [ErrStack] varchar(8000) NULL,
+    [ErrCode] varchar(100) NULL,
+    [MsgAsert] varchar(500) NULL,
+    [MsgPic] varchar(500) NULL,
+    [Ws] varchar(30) NULL,
+    [ErrParam] varchar(8000) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systembillnotab' AND xtype='U')
@@ -2239,8 +2305,13 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='bi_timechangelist' AND xtype='U')
 CREATE TABLE [dbo].[bi_timechangelist] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [name] nvarchar(200) NULL,
-    [value] nvarchar(max) NULL
+    [dllcoid] varchar(100) NULL,
+    [loadDll] varchar(200) NULL,
+    [title] varchar(300) NULL,
+    [desp] varchar(1000) NULL,
+    [showTime] int NULL,
+    [showMode] int NULL,
+    [refreshTime] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='BI_NodeTagTab' AND xtype='U')
@@ -2274,6 +2345,23 @@ CREATE TABLE [dbo].[BI_StructureTab] (
     [dllfilename] varchar(50) NULL,
     [dllparams] varchar(1000) NULL,
     [Orderid] int NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='t_templatedata' AND xtype='U')
+CREATE TABLE [dbo].[t_templatedata] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [tplName] varchar(100) NULL,
+    [cmpKey] varchar(100) NULL,
+    [moduleId] varchar(100) NULL,
+    [dataProvider] varchar(100) NULL,
+    [dataSource] varchar(8000) NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='LBC_ExamGroupListTab' AND xtype='U')
+CREATE TABLE [dbo].[LBC_ExamGroupListTab] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [groupname] nvarchar(200) NULL,
+    [choiceimg] varchar(500) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='P_designBI_BoardTab' AND xtype='U')
