@@ -582,6 +582,26 @@ namespace SqlServerStandIn
             return frame.ReturnValue == null ? 0 : Convert.ToInt64(Val.To(frame.ReturnValue, SqlT.Of("int")));
         }
 
+        /// <summary>标量用户函数 (CREATE FUNCTION ... RETURNS 类型): 在 SQLite 函数回调里执行其函数体</summary>
+        public object CallFunction(string name, List<object> args)
+        {
+            var fn = LoadModule(name) as FunctionStatementBody;
+            if (fn == null || fn.ReturnType is not ScalarFunctionReturnType rt) throw new TsqlError(4121, 16, $"Cannot find either column or the user-defined function or aggregate \"dbo.{name}\", or the name is ambiguous.");
+            var frame = new Frame { InProc = true, ProcName = name };
+            for (int i = 0; i < fn.Parameters.Count; i++)
+            {
+                var p = fn.Parameters[i];
+                var t = SqlT.From(p.DataType);
+                frame.Vars[p.VariableName.Value] = new Var { Type = t, Value = Val.To(i < args.Count ? args[i] : p.Value != null ? Eval(p.Value, frame) : null, t) };
+            }
+            var savedOut = o; var savedRc = RowCount; var savedErr = LastError;
+            o = new CaptureOut();
+            nest++;
+            try { ExecList(fn.StatementList?.Statements ?? new List<TSqlStatement>(), frame); }
+            finally { nest--; o = savedOut; RowCount = savedRc; LastError = savedErr; DropTableVars(frame); }
+            return Val.To(frame.ReturnValue, SqlT.From(rt.DataType));
+        }
+
         TSqlFragment LoadModule(string name)
         {
             var rs = Query("SELECT definition FROM main.__tsql_procs WHERE name = @n", new() { ["@n"] = name });

@@ -13,6 +13,7 @@ namespace SqlServerStandIn
         public static void Register(Session s)
         {
             var db = s.Db;
+            db.CreateCollation("CHINESE_PRC", PinyinCompare);
             void F(string name, Func<object[], object> fn)
             {
                 db.CreateFunction<object>("tsql_" + name, (Func<object[], object>)(args =>
@@ -159,6 +160,7 @@ namespace SqlServerStandIn
                 return "[" + string.Join(",", parts.Select(p => "\"" + p.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")) + "]";
             });
             F("serverproperty", a => (Val.Str(a[0]) ?? "").ToLowerInvariant() switch { "productversion" => "11.0.3000.0", "edition" => "Standalone stand-in", "servername" or "machinename" => "TALSANIX", "collation" => "Chinese_PRC_CI_AS", _ => null });
+            F("udf", a => s.CallFunction((string)a[0], a.Skip(1).ToList()));
             // 目录函数
             F("objid", a => a[0] == null ? null : (object)ObjId(Val.Str(a[0])));
             F("object_id", a =>
@@ -218,6 +220,33 @@ namespace SqlServerStandIn
                     _ => null
                 };
             });
+        }
+
+        // Chinese_PRC 排序的近似: GB2312 一级汉字按其编码 (即拼音序); 下面这些字是各声母段的末尾字 (A..Z, 无 I U V);
+        // 其余汉字排在一级汉字之后.
+        static readonly int[] LetterStart = { 0xB0A1, 0xB0C5, 0xB2C1, 0xB4EE, 0xB6EA, 0xB7A2, 0xB8C1, 0xB9FE, 0xBBF7, 0xBFA6, 0xC0AC, 0xC2E8, 0xC4C3, 0xC5B6, 0xC5BE, 0xC6DA, 0xC8BB, 0xC8F6, 0xCBFA, 0xCDDA, 0xCEF4, 0xD1B9, 0xD4D1, 0xD7FA };
+        const string LetterLast = "驁簿錯鵽樲鰒腂夻攈穒鱳旀桛漚曝囕鶸蜶籜鶩鑂韻咗";
+        static Encoding gbk;
+
+        static int PinyinKey(char c)
+        {
+            if (c < 0x80) return char.ToUpperInvariant(c);
+            int li = LetterLast.IndexOf(c);
+            if (li >= 0) return (LetterStart[li + 1] - 1) * 2 + 1;
+            gbk ??= Encoding.GetEncoding(936);
+            var b = gbk.GetBytes(new[] { c });
+            if (b.Length == 2) { int code = b[0] << 8 | b[1]; if (code >= 0xB0A1 && code < 0xD7FA) return code * 2; }
+            return 0x100000 + c;
+        }
+
+        public static int PinyinCompare(string x, string y)
+        {
+            for (int i = 0; i < Math.Min(x.Length, y.Length); i++)
+            {
+                int d = PinyinKey(x[i]).CompareTo(PinyinKey(y[i]));
+                if (d != 0) return d;
+            }
+            return x.TrimEnd().Length.CompareTo(y.TrimEnd().Length);
         }
 
         static bool IdentTable(Session s, string t)

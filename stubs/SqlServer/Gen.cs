@@ -58,7 +58,15 @@ namespace SqlServerStandIn
                     }
                 case UnqualifiedJoin uj:
                     if (uj.UnqualifiedJoinType == UnqualifiedJoinType.CrossJoin) return TableSource(uj.FirstTableReference) + " CROSS JOIN " + TableSource(uj.SecondTableReference);
-                    throw new TsqlError(40000, 16, "The stand-in does not support CROSS/OUTER APPLY.");
+                    if (uj.SecondTableReference is QueryDerivedTable ad && ad.Alias != null && ad.QueryExpression is QuerySpecification aq)
+                    {
+                        // APPLY (返回一行的相关子查询): 其列在外层用相关标量子查询代替; CROSS APPLY 再要求子查询有行
+                        var left = TableSource(uj.FirstTableReference);
+                        applies[ad.Alias.Value] = aq;
+                        if (uj.UnqualifiedJoinType == UnqualifiedJoinType.CrossApply) pendingWhere.Add("EXISTS (" + Query(aq) + ")");
+                        return left;
+                    }
+                    throw new TsqlError(40000, 16, "The stand-in supports CROSS/OUTER APPLY only over a derived table.");
                 case QueryDerivedTable qd:
                     {
                         var sql = Query(qd.QueryExpression);
@@ -114,6 +122,18 @@ namespace SqlServerStandIn
         /// <summary>不含 SELECT 列表的赋值 (SELECT @x = ...) 与 FOR XML PATH 的一般查询</summary>
         /// <summary>ROW_NUMBER() OVER (ORDER BY 常量) 时按所在查询的 ORDER BY 编号 (与 SQL Server 的实际行为一致)</summary>
         OrderByClause curOrder;
+        readonly Dictionary<string, QuerySpecification> applies = new(StringComparer.OrdinalIgnoreCase);
+        List<string> pendingWhere = new();
+
+        string ApplyColumn(QuerySpecification aq, string col)
+        {
+            var el = aq.SelectElements.OfType<SelectScalarExpression>().FirstOrDefault(e =>
+                (e.ColumnName?.Value ?? (e.Expression as ColumnReferenceExpression)?.MultiPartIdentifier?.Identifiers.Last().Value ?? "").Equals(col, StringComparison.OrdinalIgnoreCase));
+            if (el == null) throw new TsqlError(207, 16, $"Invalid column name '{col}'.", true);
+            var one = new QuerySpecification { FromClause = aq.FromClause, WhereClause = aq.WhereClause, GroupByClause = aq.GroupByClause, HavingClause = aq.HavingClause, OrderByClause = aq.OrderByClause, TopRowFilter = aq.TopRowFilter };
+            one.SelectElements.Add(new SelectScalarExpression { Expression = el.Expression });
+            return "(" + Spec(one) + ")";
+        }
 
         public string Spec(QuerySpecification qs, List<string> names = null)
         {
@@ -127,9 +147,15 @@ namespace SqlServerStandIn
         {
             var sb = new StringBuilder("SELECT ");
             if (qs.UniqueRowFilter == UniqueRowFilter.Distinct) sb.Append("DISTINCT ");
+            var savedPending = pendingWhere;
+            pendingWhere = new List<string>();
+            string from = qs.FromClause != null ? " FROM " + string.Join(", ", qs.FromClause.TableReferences.Select(TableSource)) : "";
             sb.Append(SelectList(qs.SelectElements, names));
-            if (qs.FromClause != null) sb.Append(" FROM ").Append(string.Join(", ", qs.FromClause.TableReferences.Select(TableSource)));
-            if (qs.WhereClause != null) sb.Append(" WHERE ").Append(Bool(qs.WhereClause.SearchCondition));
+            sb.Append(from);
+            var wh = new List<string>(pendingWhere);
+            pendingWhere = savedPending;
+            if (qs.WhereClause != null) wh.Add(Bool(qs.WhereClause.SearchCondition));
+            if (wh.Count > 0) sb.Append(" WHERE ").Append(string.Join(" AND ", wh));
             if (qs.GroupByClause != null)
                 sb.Append(" GROUP BY ").Append(string.Join(", ", qs.GroupByClause.GroupingSpecifications.Select(g => g is ExpressionGroupingSpecification eg ? Expr(eg.Expression) : throw new TsqlError(40000, 16, "Unsupported GROUP BY form"))));
             if (qs.HavingClause != null) sb.Append(" HAVING ").Append(Bool(qs.HavingClause.SearchCondition));
@@ -215,6 +241,7 @@ namespace SqlServerStandIn
                         };
                         var l = Expr(c.FirstExpression); var r = Expr(c.SecondExpression);
                         if (Kind(c.FirstExpression) == 'D' || Kind(c.SecondExpression) == 'D') { l = "tsql_dnorm(" + l + ")"; r = "tsql_dnorm(" + r + ")"; }
+                        if (HasCollation(c.FirstExpression) || HasCollation(c.SecondExpression)) return "(" + l + " " + op + " " + r + ")";
                         return "(" + l + ") " + op + " (" + r + ") COLLATE NOCASE";
                     }
                 case BooleanBinaryExpression bb:
@@ -321,7 +348,18 @@ namespace SqlServerStandIn
             return null;
         }
 
+        static bool HasCollation(ScalarExpression e) => e is PrimaryExpression pe && pe.Collation != null;
+
+        /// <summary>显式 COLLATE: Chinese_PRC_* 按 GBK 编码 (即拼音) 排序, 其余不区分大小写</summary>
         public string Expr(ScalarExpression e)
+        {
+            var sql = Expr0(e);
+            if (e is PrimaryExpression pe && pe.Collation != null)
+                sql = "(" + sql + ") COLLATE " + (pe.Collation.Value.StartsWith("Chinese_PRC", StringComparison.OrdinalIgnoreCase) ? "CHINESE_PRC" : pe.Collation.Value.Contains("_CS_", StringComparison.OrdinalIgnoreCase) || pe.Collation.Value.EndsWith("_BIN", StringComparison.OrdinalIgnoreCase) ? "BINARY" : "NOCASE");
+            return sql;
+        }
+
+        string Expr0(ScalarExpression e)
         {
             switch (e)
             {
@@ -341,6 +379,7 @@ namespace SqlServerStandIn
                         if (cr.ColumnType == ColumnType.Wildcard) return "*";
                         if (cr.MultiPartIdentifier == null) return "*";
                         var ids = cr.MultiPartIdentifier.Identifiers;
+                        if (ids.Count >= 2 && applies.TryGetValue(ids[ids.Count - 2].Value, out var aq)) return ApplyColumn(aq, ids[ids.Count - 1].Value);
                         if (ids.Count == 1) return Q(ids[0].Value);
                         return Q(ids[ids.Count - 2].Value) + "." + Q(ids[ids.Count - 1].Value);
                     }
@@ -411,8 +450,12 @@ namespace SqlServerStandIn
                 (fc.OverClause.Partitions.Count > 0 ? "PARTITION BY " + string.Join(", ", fc.OverClause.Partitions.Select(Expr)) : "") +
                 (overOrder != null ? OrderBy(overOrder) : "") + ")";
             string distinct = fc.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "";
-            if (fc.CallTarget != null && !(fc.CallTarget is MultiPartIdentifierCallTarget mt && mt.MultiPartIdentifier.Identifiers.Last().Value.Equals("dbo", StringComparison.OrdinalIgnoreCase)))
-                throw new TsqlError(4121, 16, $"Cannot find either column or the user-defined function or aggregate \"{fc.FunctionName.Value}\", or the name is ambiguous.");
+            if (fc.CallTarget != null)
+            {
+                if (s.ObjectType(fc.FunctionName.Value) != "FN")
+                    throw new TsqlError(4121, 16, $"Cannot find either column or the user-defined function or aggregate \"{fc.FunctionName.Value}\", or the name is ambiguous.");
+                return "tsql_udf(" + Lit(fc.FunctionName.Value) + (ps.Count > 0 ? ", " + All() : "") + ")";
+            }
             switch (name)
             {
                 case "isnull": return "ifnull(" + A(0) + ", " + A(1) + ")";
@@ -450,6 +493,7 @@ namespace SqlServerStandIn
                 case "is_srvrolemember": case "is_member": case "has_perms_by_name": return "1";
                 case "serverproperty": return "tsql_serverproperty(" + A(0) + ")";
                 default:
+                    if (s.ObjectType(fc.FunctionName.Value) == "FN") return "tsql_udf(" + Lit(fc.FunctionName.Value) + (ps.Count > 0 ? ", " + All() : "") + ")";
                     return "tsql_" + name + "(" + All() + ")";
             }
         }

@@ -34,6 +34,7 @@ namespace SqlServerStandIn
             }
             if (data == null) { Console.Error.WriteLine("usage: SqlServerStandIn --port N --data file.sqlite [--init script.sql] [--exec] [--verbose]"); return 2; }
             SQLitePCL.Batteries_V2.Init();
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             int errors = 0;
             foreach (var file in inits)
             {

@@ -43,7 +43,7 @@ namespace SqlServerStandIn
         public int TranCount;
         long tranId = 0x100;
         readonly HashSet<string> savepoints = new(StringComparer.OrdinalIgnoreCase);
-        public bool NoCount, XactAbort;
+        public bool NoCount, XactAbort, ParseOnly;
         public long RowCount;
         public int LastError;
         public object Identity;
@@ -253,6 +253,7 @@ namespace SqlServerStandIn
         {
             foreach (var st in list)
             {
+                if (ParseOnly && st is not PredicateSetStatement) continue;
                 Flow fl;
                 try { fl = Exec(st, f); LastError = 0; }
                 catch (TsqlError e)
@@ -440,6 +441,7 @@ namespace SqlServerStandIn
                 case PredicateSetStatement pss:
                     if ((pss.Options & SetOptions.NoCount) != 0) NoCount = pss.IsOn;
                     if ((pss.Options & SetOptions.XactAbort) != 0) XactAbort = pss.IsOn;
+                    if ((pss.Options & SetOptions.ParseOnly) != 0) ParseOnly = pss.IsOn;
                     return Flow.Normal;
                 case SetTransactionIsolationLevelStatement: case SetIdentityInsertStatement: case UseStatement:
                 case SetRowCountStatement: case SetCommandStatement: case SetOnOffStatement: case WaitForStatement: case LabelStatement: case SetErrorLevelStatement:
