@@ -2,10 +2,10 @@
 -- The columns are the ones the code reads and writes (003 DataImpl/ModuleImpl/UpdateImpl/PublicUtilImpl/FileImpl/Attc/MapImpl,
 -- 002 LoggerHandler, 004 DbTemplate); keys and identity columns the code relies on; defaults for columns its inserts leave out.
 -- 001's api tables (p_systemEventApi*) are created by 001's own UpdateImpl; BI2 tables by Database/BI2.
+-- Left out on purpose: the optional extension tables p_systemFlowExOper / p_baseflowOperex / wms_billflowOperex
+-- (the code switches to them only when they exist).
 -- Applied batch by batch (split on GO lines); every batch may run again on an existing database.
 
-
--- table: columns   ("+" after a column = identity primary key; "!" = primary key; ":type" overrides the guessed type; "=default")
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_SystemTab' AND xtype='U')
 CREATE TABLE [dbo].[p_SystemTab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -1156,34 +1156,6 @@ CREATE TABLE [dbo].[wms_billflowoper] (
     [serverId] int NULL
 )
 GO
-IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_baseflowoperex' AND xtype='U')
-CREATE TABLE [dbo].[p_baseflowoperex] (
-    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [modid] varchar(50) NULL,
-    [keyvalue] varchar(100) NULL,
-    [billtype] int NULL DEFAULT 0,
-    [stepcode] int NULL,
-    [stepover] int NULL DEFAULT 0,
-    [operators] nvarchar(2000) NULL,
-    [browsers] nvarchar(2000) NULL,
-    [operatorid] int NULL,
-    [operatedate] datetime NULL DEFAULT getdate()
-)
-GO
-IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='wms_billflowoperex' AND xtype='U')
-CREATE TABLE [dbo].[wms_billflowoperex] (
-    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [modid] varchar(50) NULL,
-    [keyvalue] varchar(100) NULL,
-    [billtype] int NULL DEFAULT 0,
-    [stepcode] int NULL,
-    [stepover] int NULL DEFAULT 0,
-    [operators] nvarchar(2000) NULL,
-    [browsers] nvarchar(2000) NULL,
-    [operatorid] int NULL,
-    [operatedate] datetime NULL DEFAULT getdate()
-)
-GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_baseflowstep' AND xtype='U')
 CREATE TABLE [dbo].[p_baseflowstep] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -1248,15 +1220,6 @@ CREATE TABLE [dbo].[wms_billflowconfirm] (
     [comfirmAdvice] nvarchar(2000) NULL
 )
 GO
-IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemflowexoper' AND xtype='U')
-CREATE TABLE [dbo].[p_systemflowexoper] (
-    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [typecode] varchar(50) NULL,
-    [stepcode] int NULL,
-    [operators] nvarchar(2000) NULL,
-    [browsers] nvarchar(2000) NULL
-)
-GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemauditchangelog' AND xtype='U')
 CREATE TABLE [dbo].[p_systemauditchangelog] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -1299,6 +1262,15 @@ CREATE TABLE [dbo].[p_systemchecktab] (
     [stepover] int NULL DEFAULT 0,
     [operatorid] int NULL,
     [operatedate] datetime NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemUserDataAccessTab' AND xtype='U')
+CREATE TABLE [dbo].[p_systemUserDataAccessTab] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [userId] int NULL,
+    [tabName] varchar(100) NULL,
+    [colList] nvarchar(2000) NULL,
+    [allowflag] int NULL DEFAULT 0
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemcheckparamtab' AND xtype='U')

@@ -614,7 +614,6 @@ BEGIN
         IF @SaveType = 3 AND ISNULL(@KeyValue, '') <> ''
         BEGIN
             DELETE FROM p_baseflowoper WHERE modid = @modid AND keyvalue = @KeyValue
-            DELETE FROM p_baseflowoperex WHERE modid = @modid AND keyvalue = @KeyValue
         END
         COMMIT
         RETURN 1
