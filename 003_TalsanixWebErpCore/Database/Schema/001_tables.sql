@@ -719,7 +719,10 @@ CREATE TABLE [dbo].[p_systemwordbookgrid] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [tab] nvarchar(200) NULL,
     [FieldName] nvarchar(200) NULL,
-    [username] nvarchar(200) NULL
+    [username] nvarchar(200) NULL,
+    [width] int NULL,
+    [visible] int NULL DEFAULT 0,
+    [orderid] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemwordbookcolor' AND xtype='U')
@@ -763,7 +766,12 @@ CREATE TABLE [dbo].[p_systemcmptab] (
     [cmpid] int NULL,
     [FormKey] nvarchar(200) NULL,
     [TabName] nvarchar(200) NULL,
-    [Style] nvarchar(200) NULL
+    [Style] nvarchar(200) NULL,
+    [ControlID] varchar(100) NULL,
+    [dtlCButtonClick] nvarchar(max) NULL,
+    [dtlsqljson] nvarchar(max) NULL,
+    [styleid] int NULL,
+    [IsVisible] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemformidtoidenttab' AND xtype='U')
@@ -776,7 +784,13 @@ CREATE TABLE [dbo].[p_systemformidtoidenttab] (
     [defaultvalue] nvarchar(200) NULL,
     [whereson] nvarchar(200) NULL,
     [ispowersql] int NULL,
-    [moduleid] varchar(50) NULL
+    [moduleid] varchar(50) NULL,
+    [DefaultSql] nvarchar(max) NULL,
+    [OnPowerSql] nvarchar(max) NULL,
+    [AllowTotal] int NULL,
+    [QueryName] nvarchar(200) NULL,
+    [alias] nvarchar(200) NULL,
+    [IsVisible] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemaddgroup' AND xtype='U')
@@ -961,7 +975,8 @@ CREATE TABLE [dbo].[p_chartcfg] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [dllcoid] nvarchar(200) NULL,
     [formkey] nvarchar(200) NULL,
-    [cfg] nvarchar(max) NULL
+    [cfg] nvarchar(max) NULL,
+    [styleid] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_chartstyle' AND xtype='U')
@@ -1354,7 +1369,9 @@ CREATE TABLE [dbo].[p_systembillsourcedetail] (
     [sysname] nvarchar(200) NULL,
     [dataformat] nvarchar(200) NULL,
     [isVisible] int NULL DEFAULT 1,
-    [orderid] int NULL
+    [orderid] int NULL,
+    [width] int NULL,
+    [isSum] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systembillsourcegrid' AND xtype='U')
@@ -1551,7 +1568,10 @@ CREATE TABLE [dbo].[p_systemnotification_cloud] (
     [ModuleName] nvarchar(200) NULL,
     [DllFileName] nvarchar(200) NULL,
     [menuid] int NULL,
-    [ringName] nvarchar(200) NULL
+    [ringName] nvarchar(200) NULL,
+    [msg] nvarchar(max) NULL,
+    [billdocument_id] varchar(100) NULL,
+    [stepcode] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemnoticesheet' AND xtype='U')
@@ -1921,7 +1941,8 @@ CREATE TABLE [dbo].[p_systemformprinttab] (
     [printName] nvarchar(200) NULL,
     [xml] nvarchar(max) NULL,
     [multiple] int NULL,
-    [defaultFlag] int NULL
+    [defaultFlag] int NULL,
+    [printOrder] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemformdefaultconfigtab' AND xtype='U')
@@ -1929,7 +1950,8 @@ CREATE TABLE [dbo].[p_systemformdefaultconfigtab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [formKey] nvarchar(200) NULL,
     [printName] nvarchar(200) NULL,
-    [cfg] nvarchar(max) NULL
+    [cfg] nvarchar(max) NULL,
+    [defaultPrintFormKey] varchar(100) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemprintxlsconfigtab' AND xtype='U')

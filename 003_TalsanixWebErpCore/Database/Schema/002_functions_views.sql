@@ -192,7 +192,7 @@ IF OBJECT_ID('v_systemcontrollocation') IS NOT NULL DROP VIEW v_systemcontrolloc
 GO
 CREATE VIEW v_systemcontrollocation
 AS
-SELECT w.tab AS formKey, w.FieldName, w.username AS userName, w.FieldType AS fieldtypeid,
+SELECT w.id, w.tab AS formKey, w.FieldName, w.username AS userName, w.FieldType AS fieldtypeid,
        ISNULL(l.controlWidth, w.ControlWidth) AS ControlWidth, ISNULL(l.controlHeight, w.ControlHeight) AS ControlHeight,
        ISNULL(l.controlTop, w.ControlTop) AS ControlTop, ISNULL(l.controlLeft, w.ControlLeft) AS ControlLeft,
        w.visible, w.Nullable AS nullable, w.edited, w.lookupSql, w.lookupKeyField, w.lookupResult, w.calcExpr, w.calcOrder,
