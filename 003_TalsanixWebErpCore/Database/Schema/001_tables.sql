@@ -761,6 +761,24 @@ CREATE TABLE [dbo].[p_systemcontrolparent] (
     [direction] int NULL
 )
 GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_formcolumnattributetab' AND xtype='U')
+CREATE TABLE [dbo].[p_formcolumnattributetab] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [furmkey] nvarchar(200) NULL,
+    [userId] int NULL,
+    [name] nvarchar(200) NULL,
+    [colname] nvarchar(200) NULL,
+    [width] int NULL,
+    [AllowAdd] int NULL,
+    [AllowModify] int NULL,
+    [GroupTitle] nvarchar(200) NULL,
+    [OrderBy] nvarchar(200) NULL,
+    [IsFilter] int NULL,
+    [sql] nvarchar(max) NULL,
+    [ordinal_position] nvarchar(200) NULL,
+    [COLUMN_NAME] nvarchar(200) NULL
+)
+GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemcmptab' AND xtype='U')
 CREATE TABLE [dbo].[p_systemcmptab] (
     [cmpid] int NULL,
@@ -827,16 +845,48 @@ IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemcolumnsstyletab' AND
 CREATE TABLE [dbo].[p_systemcolumnsstyletab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [modulename] nvarchar(200) NULL,
+    [tablename] nvarchar(200) NULL,
+    [cols] nvarchar(2000) NULL,
+    [userid] int NULL,
     [name] nvarchar(200) NULL,
     [colname] nvarchar(200) NULL,
     [alias] nvarchar(200) NULL,
+    [width] int NULL,
+    [hide] int NULL,
+    [ordernum] int NULL,
+    [ifsum] int NULL,
+    [isforbidden] int NULL,
+    [displayformat] nvarchar(200) NULL,
+    [fontstyle] nvarchar(200) NULL,
+    [fontsize] int NULL,
+    [fontcolor] nvarchar(200) NULL,
+    [forecolor] nvarchar(200) NULL,
+    [horizontalalign] int NULL,
+    [verticalalign] int NULL,
+    [font] nvarchar(200) NULL,
+    [align] int NULL,
+    [textformat] int NULL,
+    [controltype] int NULL,
+    [ColMinWidth] int NULL,
+    [ShowTotal] int NULL,
+    [AllowExport] int NULL,
+    [AllowModify] int NULL,
+    [AllowAdd] int NULL,
+    [AllowTotal] int NULL,
+    [GroupTitle] nvarchar(200) NULL,
+    [MaxLength] int NULL,
+    [OrderBy] nvarchar(200) NULL,
+    [IsFilter] int NULL,
+    [istoexcel] int NULL DEFAULT 0,
+    [DefaultValue] nvarchar(200) NULL,
+    [BelongToGrid] int NULL,
     [masterField] nvarchar(200) NULL,
     [detialDataField] nvarchar(200) NULL,
     [masterFieldValueFrom] nvarchar(200) NULL,
     [JSControl] nvarchar(200) NULL,
     [DataControl] nvarchar(200) NULL,
     [specName] nvarchar(200) NULL,
-    [tablename] nvarchar(200) NULL
+    [sort] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemcolumnstyletab' AND xtype='U')
@@ -844,6 +894,8 @@ CREATE TABLE [dbo].[p_systemcolumnstyletab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [modulename] nvarchar(200) NULL,
     [colname] nvarchar(200) NULL,
+    [alias] nvarchar(200) NULL,
+    [IsFilter] int NULL,
     [style] nvarchar(200) NULL,
     [cond] nvarchar(1000) NULL
 )
@@ -915,6 +967,7 @@ CREATE TABLE [dbo].[p_systemcardtab] (
     [formkey] nvarchar(200) NULL,
     [sourceKey] nvarchar(200) NULL,
     [maincard] int NULL,
+    [sort] int NULL,
     [name] nvarchar(200) NULL,
     [groupname] nvarchar(200) NULL,
     [groupvisible] int NULL,
@@ -1474,6 +1527,7 @@ CREATE TABLE [dbo].[bmp_productspeciestab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [SpeciesNo] varchar(200) NULL,
     [SpeciesName] nvarchar(200) NULL,
+    [remark] nvarchar(200) NULL,
     [ParentId] int NULL,
     [uploadOper] nvarchar(2000) NULL,
     [downloadOper] nvarchar(2000) NULL,
@@ -2387,4 +2441,9 @@ CREATE TABLE [dbo].[P_designBI_DataTab] (
     [editTime] datetime NULL,
     [exist] nvarchar(200) NULL
 )
+GO
+
+-- the one settings row the code reads and UpdateImpl.CheckUpdate writes its version into
+IF NOT EXISTS (SELECT 1 FROM p_SystemTab)
+    INSERT INTO p_SystemTab (AuditChangeRecord) VALUES (0)
 GO

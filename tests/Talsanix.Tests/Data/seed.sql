@@ -12,8 +12,10 @@
 -- Menus: MenuId 1 客户档案 (BM01), 2 采购申请单 (PO01), 3 联系人 (BM02).
 
 IF NOT EXISTS (SELECT 1 FROM p_SystemTab)
-    INSERT INTO p_SystemTab (ClientCode, ClientName, ClientEnName, WebClientName, Copyright, OAUrl, AttcPath, AuditChangeRecord, JPushAppKey, JPushMaster_Secret)
-    VALUES ('TSX', N'塔尔萨尼克斯', 'Talsanix', N'塔尔萨尼克斯ERP', 'Talsanix', 'http://127.0.0.1', 'fileRoot', 0, 'testappkey', 'testsecret')
+    INSERT INTO p_SystemTab (AuditChangeRecord) VALUES (0)
+UPDATE p_SystemTab SET ClientCode = 'TSX', ClientName = N'塔尔萨尼克斯', ClientEnName = 'Talsanix', WebClientName = N'塔尔萨尼克斯ERP',
+    Copyright = 'Talsanix', OAUrl = 'http://127.0.0.1', AttcPath = 'fileRoot', JPushAppKey = 'testappkey', JPushMaster_Secret = 'testsecret'
+WHERE ClientCode IS NULL
 GO
 
 -- users, department, roles
