@@ -112,7 +112,6 @@ CREATE TABLE [dbo].[p_employeetab] (
     [p_emp_LoginType] int NULL,
     [p_emp_ClientId] nvarchar(200) NULL,
     [PurviewStr] nvarchar(max) NULL,
-    [ServerId] int NULL,
     [EMail] nvarchar(200) NULL,
     [Mobile] nvarchar(200) NULL,
     [PositionId] int NULL,
@@ -320,7 +319,6 @@ CREATE TABLE [dbo].[p_systembilltype] (
     [newWFVer] int NULL,
     [attatchInfoWidth] int NULL,
     [bmptype] int NULL,
-    [keyvalue] nvarchar(200) NULL,
     [billSeq] nvarchar(200) NULL,
     [BillNoPrefix] nvarchar(200) NULL,
     [BillNoLength] int NULL DEFAULT 4,
@@ -807,8 +805,7 @@ CREATE TABLE [dbo].[p_systemformidtoidenttab] (
     [OnPowerSql] nvarchar(max) NULL,
     [AllowTotal] int NULL,
     [QueryName] nvarchar(200) NULL,
-    [alias] nvarchar(200) NULL,
-    [IsVisible] int NULL
+    [alias] nvarchar(200) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemaddgroup' AND xtype='U')
@@ -1205,8 +1202,7 @@ CREATE TABLE [dbo].[p_baseflowoper] (
     [operators] nvarchar(2000) NULL,
     [browsers] nvarchar(2000) NULL,
     [operatorid] int NULL,
-    [operatedate] datetime NULL DEFAULT getdate(),
-    [serverId] int NULL
+    [operatedate] datetime NULL DEFAULT getdate()
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='wms_billflowoper' AND xtype='U')
@@ -1220,8 +1216,7 @@ CREATE TABLE [dbo].[wms_billflowoper] (
     [operators] nvarchar(2000) NULL,
     [browsers] nvarchar(2000) NULL,
     [operatorid] int NULL,
-    [operatedate] datetime NULL DEFAULT getdate(),
-    [serverId] int NULL
+    [operatedate] datetime NULL DEFAULT getdate()
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_baseflowstep' AND xtype='U')

@@ -148,14 +148,14 @@ CREATE VIEW wms_billflowOperView
 AS
 SELECT o.modid, o.keyvalue, o.modid AS typeCode, d.ToolsName AS typeName,
        m.DllFileName AS dllfilename, o.operators, CAST(NULL AS NVARCHAR(2000)) AS auditoperators, o.stepcode, o.stepover,
-       o.operatorid AS OperatorId, o.operatedate, o.serverId, o.modid AS targetdllcoid, m.DllFileName AS targetdllname
+       o.operatorid AS OperatorId, o.operatedate, CAST(NULL AS INT) AS serverId, o.modid AS targetdllcoid, m.DllFileName AS targetdllname
 FROM p_baseflowoper o
 LEFT JOIN p_systemdlltab d ON d.DllCoid = o.modid
 LEFT JOIN p_formmenuconfigtab m ON m.MenuId = (SELECT MIN(MenuId) FROM p_formmenuconfigtab x WHERE x.UrlParams = o.modid)
 UNION ALL
 SELECT o.modid, o.keyvalue, o.modid, b.typename,
        m.DllFileName, o.operators, NULL, o.stepcode, o.stepover,
-       o.operatorid, o.operatedate, o.serverId, o.modid, m.DllFileName
+       o.operatorid, o.operatedate, NULL, o.modid, m.DllFileName
 FROM wms_billflowoper o
 LEFT JOIN p_systembilltype b ON b.typeCode = o.modid
 LEFT JOIN p_formmenuconfigtab m ON m.MenuId = (SELECT MIN(MenuId) FROM p_formmenuconfigtab x WHERE x.UrlParams = o.modid)
