@@ -2179,7 +2179,8 @@ CREATE TABLE [dbo].[p_productsyssettab] (
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_productsyssetgrouptab' AND xtype='U')
 CREATE TABLE [dbo].[p_productsyssetgrouptab] (
-    [groupid] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [groupid] int NULL,
     [ItemName] nvarchar(200) NULL,
     [speciesno] nvarchar(200) NULL
 )
