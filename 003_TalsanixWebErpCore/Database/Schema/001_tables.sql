@@ -955,7 +955,9 @@ CREATE TABLE [dbo].[p_systempopupmenu] (
     [defailtImage] nvarchar(200) NULL,
     [disabletype] int NULL DEFAULT 0,
     [hintMsg] nvarchar(max) NULL,
-    [visible] int NULL DEFAULT 1
+    [visible] int NULL DEFAULT 0,
+    [menutype] int NULL DEFAULT 0,
+    [ShowMobile] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemcardtab' AND xtype='U')

@@ -270,3 +270,57 @@ BEGIN
     INSERT INTO bmp_productspeciestab (SpeciesNo, SpeciesName, ParentId, uploadOper, downloadOper, deleteOper, previewOper) VALUES ('0201', N'采购附件', 0, 'zhangsan', '', N'管理员', '')
 END
 GO
+
+-- context menu of BM01: 0 = SQL action, 1 = stored procedure action (ModuleImpl.GoContextMenuClick)
+IF OBJECT_ID('p_demo_customerstat') IS NOT NULL DROP PROCEDURE p_demo_customerstat
+GO
+CREATE PROCEDURE p_demo_customerstat
+    @id INT,
+    @msg NVARCHAR(2000) OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON
+    DECLARE @n INT
+    IF NOT EXISTS (SELECT 1 FROM bas_customer WHERE id = @id)
+    BEGIN
+        SET @msg = N'客户不存在'
+        RETURN 0
+    END
+    SELECT @n = COUNT(1) FROM bas_custcontact WHERE cust_id = @id
+    SET @msg = N'联系人数：' + CAST(@n AS NVARCHAR(20))
+    RETURN 1
+END
+GO
+IF NOT EXISTS (SELECT 1 FROM p_systempopupmenu WHERE tab = 'BM01')
+BEGIN
+    INSERT INTO p_systempopupmenu (tab, formkey, menuname, orderid, actiontype, action, menutype, visible, ifrefresh, beforemsg)
+    VALUES ('BM01', 'F-BM01', N'标记重要客户', 1, 0, 'update bas_customer set Remark=N''重要客户'' where id={id}', 0, 0, 1, N'确定标记为重要客户？')
+    INSERT INTO p_systempopupmenu (tab, formkey, menuname, orderid, actiontype, action, menutype, visible, ifrefresh)
+    VALUES ('BM01', 'F-BM01', N'联系人统计', 2, 1, 'p_demo_customerstat {id}', 0, 0, 0)
+END
+GO
+
+-- saved search schemes, messages, notices, audit comments, desktop items
+IF NOT EXISTS (SELECT 1 FROM P_SystemReportProjectTab)
+BEGIN
+    INSERT INTO P_SystemReportProjectTab (ModuleId, OperatorId, ProjectName, ProjectMode, SearchValue) VALUES ('1', '1', N'上海客户', 1, '{"Phone":"021"}')
+    INSERT INTO P_SystemReportProjectTab (ModuleId, OperatorId, ProjectName, ProjectMode, SearchValue) VALUES ('1', '0', N'全部客户', 1, '{}')
+    INSERT INTO p_systemmessagetab (NoticeUserID, NoticeUserName, Title, Msg, DllCoid, ReadFlag, DeleteFlag, CreateUserID, CreateUserName)
+    VALUES (1, N'管理员', N'采购申请待审', N'采购申请单 PO202601010001 等待审核', 'PO01', 0, 0, 2, 'zhangsan')
+    INSERT INTO p_systemmessagetab (NoticeUserID, NoticeUserName, Title, Msg, DllCoid, ReadFlag, DeleteFlag, CreateUserID, CreateUserName)
+    VALUES (1, N'管理员', N'新客户', N'新增客户 C002', 'BM01', 0, 0, 3, 'lisi')
+    INSERT INTO p_systemNotification (UserId, LoginAccount, DLLCoid, ModuleName, menuid, billdocument_id, stepcode, Msg, Cnt, Status, TypeId)
+    VALUES (2, 'zhangsan', 'PO01', N'采购申请单', 2, 'PO202601010001', 1, N'您有一张采购申请单需要审核', 1, 0, 1)
+    INSERT INTO p_systemNotification (UserId, LoginAccount, DLLCoid, ModuleName, menuid, billdocument_id, stepcode, Msg, Cnt, Status, TypeId)
+    VALUES (1, 'admin', 'BM01', N'客户档案', 1, '1', 1, N'客户档案待审核', 1, 0, 1)
+    INSERT INTO P_SystemCheckCommentTab (moduleid, keyValue, stepCode, comment_text, commenttype, operatorid, operatorname)
+    VALUES ('PO01', 'PO202601010001', 1, N'请尽快采购', 0, 1, N'管理员')
+    INSERT INTO P_SystemCheckCommentTab (moduleid, keyValue, stepCode, comment_text, commenttype, operatorid, operatorname)
+    VALUES ('PO01', 'PO202601010001', 1, N'已联系供应商', 0, 2, 'zhangsan')
+    INSERT INTO p_systemfirstpagesettab (itemCode, itemTitle, itemType, itemOrder, itemWidth, itemHeight, itemRowNo, enableFlag, itemDataSource, operatorName)
+    VALUES ('todo', N'待办事项', 'grid', 1, 6, 4, 1, 1, 'select * from bil_purchase where isnull(pu_stepover,0)=0', N'管理员')
+    INSERT INTO p_systemfirstpagesettab (itemCode, itemTitle, itemType, itemOrder, itemWidth, itemHeight, itemRowNo, enableFlag, itemDataSource, operatorName)
+    VALUES ('customers', N'客户数', 'count', 2, 3, 2, 1, 1, 'select count(1) from bas_customer', N'管理员')
+    INSERT INTO p_systemwebprint (tab, printname, content, downloadCount) VALUES ('BM01', N'客户卡片', '{"panels":[]}', 0)
+END
+GO
