@@ -135,10 +135,10 @@ GO
 -- base module BM01 客户档案 and its detail module BM02 联系人
 IF NOT EXISTS (SELECT 1 FROM p_systemdlltab WHERE DllCoid = 'BM01')
 BEGIN
-    INSERT INTO p_systemdlltab (DllCoid, MenuCode, ToolsName, TableName, sqldt1, [SQL], formkey, IdField, MenuPrefix, IsBase, dlltype, dirid, BmpSpec,
+    INSERT INTO p_systemdlltab (DllCoid, MenuCode, ToolsName, TableName, sqldt1, [SQL], formkey, condkey, IdField, MenuPrefix, IsBase, dlltype, dirid, BmpSpec,
         pagerflag, pagesize, searchable, AddFlag, SaveFlag, DeleteFlag, EditFlag, SaveApplyFlag, newVer, newWFVer, IsReport, ReportFlag,
         CountSql, tasksql)
-    VALUES ('BM01', 'BM01', N'客户档案', 'bas_customer', 'bas_customer', 'select * from bas_customer', 'F-BM01', 'id', 'cu_', 1, 0, 1, '0101',
+    VALUES ('BM01', 'BM01', N'客户档案', 'bas_customer', 'bas_customer', 'select * from bas_customer', 'F-BM01', 'C-BM01', 'id', 'cu_', 1, 0, 1, '0101',
         1, 20, 1, 1, 1, 1, 1, 1, 1, 1, 0, 0,
         'select count(1) from bas_customer where isnull(cu_stepover,0)=0 and isnull(cu_stepcode,0)>0',
         'select * from bas_customer where isnull(cu_stepover,0)=0 and isnull(cu_stepcode,0)>0')
@@ -197,6 +197,12 @@ BEGIN
     INSERT INTO p_systemdlltabflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
     VALUES ('BM01', 0, 2, N'经理审批', 0, 0, 0, 0, 'lisi', 'zhangsan,lisi')
 
+    -- search conditions of BM01 (condkey C-BM01; DataImpl.GetCondition reads wms_control by formkey)
+    INSERT INTO wms_control (formkey, visible, FieldName, FieldCaption, FieldType, ControlWidth, ControlHeight, TabOrderId, orderid, Nullable, WhereCond)
+    VALUES ('C-BM01', 1, 'CustName', N'客户名称', 0, 160, 21, 1, 1, 1, 'CustName like ''%{CustName}%''')
+    INSERT INTO wms_control (formkey, visible, FieldName, FieldCaption, FieldType, ControlWidth, ControlHeight, TabOrderId, orderid, Nullable, WhereCond)
+    VALUES ('C-BM01', 1, 'Phone', N'电话', 0, 120, 21, 2, 2, 1, 'Phone like ''%{Phone}%''')
+
     -- records
     INSERT INTO bas_customer (CustCode, CustName, Phone, Remark) VALUES ('C001', N'华东贸易有限公司', '021-55550001', N'老客户')
     INSERT INTO bas_customer (CustCode, CustName, Phone, Remark) VALUES ('C002', N'北方机械厂', '010-55550002', '')
@@ -249,6 +255,18 @@ BEGIN
     VALUES ('PO01', 0, 1, N'部门审核', 0, 2, 0, 0, 'zhangsan', 'zhangsan,lisi')
     INSERT INTO p_systembillflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
     VALUES ('PO01', 0, 2, N'经理审批', 0, 0, 0, 0, 'lisi', 'zhangsan,lisi')
+
+    -- master fields as SaveBill reads them (DataImpl.GetBillMasterRows: wms_control_property, model 'w', menuid = bill type)
+    INSERT INTO wms_control_property (model, menuid, FieldName, FieldCaption, FieldType, FieldDataType, ControlWidth, ControlTop, ControlLeft, TabOrderId, orderid, Nullable, DataFormat)
+    VALUES ('w', 'PO01', 'pu_billdocument_id', N'单据编号', 0, 0, 200, 10, 10, 1, 1, 1, '')
+    INSERT INTO wms_control_property (model, menuid, FieldName, FieldCaption, FieldType, FieldDataType, ControlWidth, ControlTop, ControlLeft, TabOrderId, orderid, Nullable, DataFormat)
+    VALUES ('w', 'PO01', 'pu_billdate', N'单据日期', 4, 4, 200, 10, 230, 2, 2, 1, 'yyyy-MM-dd')
+    INSERT INTO wms_control_property (model, menuid, FieldName, FieldCaption, FieldType, FieldDataType, ControlWidth, ControlTop, ControlLeft, TabOrderId, orderid, Nullable, DataFormat)
+    VALUES ('w', 'PO01', 'pu_supplier', N'供应商', 0, 0, 200, 40, 10, 3, 3, 0, '')
+    INSERT INTO wms_control_property (model, menuid, FieldName, FieldCaption, FieldType, FieldDataType, ControlWidth, ControlTop, ControlLeft, TabOrderId, orderid, Nullable, DataFormat)
+    VALUES ('w', 'PO01', 'pu_amount', N'金额', 1, 1, 200, 40, 230, 4, 4, 1, '0.00')
+    INSERT INTO wms_control_property (model, menuid, FieldName, FieldCaption, FieldType, FieldDataType, ControlWidth, ControlTop, ControlLeft, TabOrderId, orderid, Nullable, DataFormat)
+    VALUES ('w', 'PO01', 'pu_remark', N'备注', 0, 0, 420, 70, 10, 5, 5, 1, '')
 
     -- bills
     INSERT INTO bil_purchase (pu_billdocument_id, pu_billdate, pu_supplier, pu_amount, pu_remark, pu_operator) VALUES ('PO202601010001', '2026-01-01', N'东方办公用品', 350, N'办公用品', N'管理员')
