@@ -214,3 +214,71 @@ LEFT JOIN p_departmenttab d ON d.departmentid = e.DepartmentId
 LEFT JOIN p_employeespectab s ON s.speciesno = e.SpeciesNo
 WHERE ISNULL(e.Sign, 0) = 0
 GO
+
+-- Views the DataImpl (____/ERP copy) reads by name through AdsOperater.GetList/GetDataTable/GetDataRow/Count,
+-- over the product's own tables:
+-- wms_menu1: the base modules (DataImpl.IsBaseModule counts menuid).
+IF OBJECT_ID('wms_menu1') IS NOT NULL DROP VIEW wms_menu1
+GO
+CREATE VIEW wms_menu1
+AS
+SELECT DllCoid AS menuid, ToolsName AS menuname, ISNULL(NULLIF(sqldt1, ''), TableName) AS tablename, formkey
+FROM p_systemdlltab
+GO
+
+-- WMS_MENU_PROPERTY: context-menu buttons of a module (DataImpl.GetRightMenuRows by formkey, menutype, id),
+-- with the names GetPopupMenus gives them.
+IF OBJECT_ID('WMS_MENU_PROPERTY') IS NOT NULL DROP VIEW WMS_MENU_PROPERTY
+GO
+CREATE VIEW WMS_MENU_PROPERTY
+AS
+SELECT tab AS formkey, ISNULL(menutype, 0) AS menutype, visible, ShowMobile, orderid, id, privilegeoper, dllname AS library, action,
+       dllpar1 AS param1, dllpar2 AS param2, dllpar3 AS param3, dllpar4 AS param4, dllpar5 AS param5, dllpar6 AS param6,
+       dllpar7 AS param7, dllpar8 AS param8, dllpar9 AS param9, dllpar10 AS param10, maxwindow, menuname AS menucaption, menucond,
+       actiontype, beforemsg, ifrefresh AS refresh, DBClickEvent AS dbclick, ifMoreClick AS multi, mergeExec AS [merge],
+       showtoolbar AS toBar, showMode, isCopy, beforeTab, ISNULL(isStartRun, 0) AS notRec, defailtImage AS icon,
+       ISNULL(disabletype, 0) AS disabletype, ISNULL(hintMsg, '') AS desp, ISNULL(countSql, '') AS countSql, isMrpClickBtn
+FROM p_systempopupmenu
+GO
+
+-- ERPformatColumns: display formats of a module's fields (DataImpl.GetFormatColumns by ModuleId).
+IF OBJECT_ID('ERPformatColumns') IS NOT NULL DROP VIEW ERPformatColumns
+GO
+CREATE VIEW ERPformatColumns
+AS
+SELECT tab AS ModuleId, FieldName AS fieldname, DataFormat AS dataformat
+FROM p_systemwordbooktab WHERE ISNULL(DataFormat, '') <> ''
+GO
+
+-- ERPcolorAndboxColumns: coloured and lookup fields of a module (DataImpl.GetColorAndBoxColumns by ModuleId).
+IF OBJECT_ID('ERPcolorAndboxColumns') IS NOT NULL DROP VIEW ERPcolorAndboxColumns
+GO
+CREATE VIEW ERPcolorAndboxColumns
+AS
+SELECT tab AS ModuleId, FieldName AS fieldname, fieldsqlTag AS FieldType, FieldSQL AS fieldsql, fieldsqlid AS valuemember,
+       fieldsqlname AS displaymember, TitleColor AS fontcolor
+FROM p_systemwordbooktab
+WHERE ISNULL(TitleColor, '') <> '' OR (ISNULL(FieldSQL, '') <> '' AND ISNULL(fieldsqlname, '') <> '' AND ISNULL(fieldsqlid, '') <> '')
+GO
+
+-- GetColumnDescribe: a column's kind (DataImpl.GetTableColumnType by tablename, colname): 4 integer, 2 decimal, 7 date, 0 text.
+IF OBJECT_ID('GetColumnDescribe') IS NOT NULL DROP VIEW GetColumnDescribe
+GO
+CREATE VIEW GetColumnDescribe
+AS
+SELECT o.name AS tablename, c.name AS colname,
+       CASE WHEN c.xtype IN (48, 52, 56, 127) THEN 4
+            WHEN c.xtype IN (59, 60, 62, 106, 108, 122) THEN 2
+            WHEN c.xtype IN (40, 42, 58, 61) THEN 7
+            ELSE 0 END AS type
+FROM syscolumns c INNER JOIN sysobjects o ON o.id = c.id
+GO
+
+-- AttcModules: attachment modules of a module (DataImpl.GetAttcModules by ModuleId).
+IF OBJECT_ID('AttcModules') IS NOT NULL DROP VIEW AttcModules
+GO
+CREATE VIEW AttcModules
+AS
+SELECT tab AS ModuleId, id, attachname, attachType, attachIMG, unionmodule, unionvalue, unionCond, library, params, orderid, isVisible
+FROM p_systemdlltabattach
+GO
