@@ -35,6 +35,14 @@ namespace Talsanix.Tests
             response.success = true;
         }
 
+        /// <summary>登录后把用户放进 Session (与登录动作相同的做法)</summary>
+        [RequestCheck(CheckLogin = false, CheckParams = "name")]
+        public void SignIn()
+        {
+            bImpl.SetSessionVal(bImpl.UserSessionName, new LoginUserInfo { UserId = "8", UserName = bImpl.Request("name") });
+            response.success = true;
+        }
+
         [RequestCheck]
         public void Me()
         {
@@ -66,10 +74,13 @@ namespace Talsanix.Tests
             runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", Dir);
         }
 
+        /// <summary>会话 cookie (ASP.NET_SessionId), 随后的请求带上</summary>
+        public string Cookie = "";
+
         /// <summary>请求 page?query, 返回应答的 JSON</summary>
         public Hashtable Get(string page, string query)
         {
-            var text = runner.Get(page, query);
+            var text = runner.Get(page, query, ref Cookie);
             if (!text.StartsWith("{")) throw new InvalidOperationException(text);
             return (Hashtable)JSON.Decode(text);
         }
@@ -140,12 +151,13 @@ namespace Talsanix.Tests
 
         public class Runner : MarshalByRefObject
         {
-            public string Get(string page, string query)
+            public string Get(string page, string query, ref string cookie)
             {
                 var output = new StringWriter();
-                var wr = new Request(page.TrimStart('/'), query, output);
+                var wr = new Request(page.TrimStart('/'), query, output) { Cookie = cookie };
                 HttpRuntime.ProcessRequest(wr);
                 wr.Done.WaitOne(20000);
+                cookie = wr.Cookie;
                 return output.ToString();
             }
 
@@ -164,8 +176,27 @@ namespace Talsanix.Tests
         {
             public readonly ManualResetEvent Done = new ManualResetEvent(false);
 
+            public string Cookie;
+
             public Request(string page, string query, TextWriter output) : base(page, query, output)
             {
+            }
+
+            public override string GetKnownRequestHeader(int index)
+            {
+                return index == HeaderCookie && !string.IsNullOrEmpty(Cookie) ? Cookie : base.GetKnownRequestHeader(index);
+            }
+
+            public override void SendKnownResponseHeader(int index, string value)
+            {
+                if (index == HeaderSetCookie) Cookie = value.Split(';')[0];
+                base.SendKnownResponseHeader(index, value);
+            }
+
+            public override void SendUnknownResponseHeader(string name, string value)
+            {
+                if (name.Equals("Set-Cookie", StringComparison.OrdinalIgnoreCase)) Cookie = value.Split(';')[0];
+                base.SendUnknownResponseHeader(name, value);
             }
 
             public override void EndOfRequest()
@@ -218,6 +249,14 @@ namespace Talsanix.Tests
         [Fact]
         public void SignedInUserComesFromSessionOrToken()
         {
+            site.Cookie = "";
+            Assert.True((bool)site.Get("/probe.ashx", "method=SignIn&name=zhao")["success"]);
+            Assert.StartsWith("ASP.NET_SessionId=", site.Cookie);
+            var me = site.Get("/probe.ashx", "method=Me");
+            Assert.True((bool)me["success"]);
+            Assert.Equal("zhao", me["data"]);
+            site.Cookie = "";
+
             var token = Guid.NewGuid().ToString("N");
             site.InSite("SignIn", token, "wang");
             var r = site.Get("/probe.ashx", "method=Me&token=" + token);
