@@ -36,6 +36,7 @@ namespace SqlServerStandIn
                 Done(f, RowCount, true, 0xC3);
                 return;
             }
+            if (FmtOnly) rs.Rows.Clear();
             RowCount = rs.Rows.Count;
             o.Result(rs);
             Done(f, RowCount);
@@ -150,7 +151,13 @@ namespace SqlServerStandIn
             switch (sp.InsertSource)
             {
                 case ValuesInsertSource vs when vs.IsDefaultValues: src = " DEFAULT VALUES"; break;
-                case ValuesInsertSource vs: src = " VALUES " + string.Join(", ", vs.RowValues.Select(r => "(" + string.Join(", ", r.ColumnValues.Select(g.Expr)) + ")")); break;
+                case ValuesInsertSource vs:
+                    {
+                        var types = ColumnTypes(table);
+                        var names = cols.Count > 0 ? cols : types.Keys.ToList();
+                        src = " VALUES " + string.Join(", ", vs.RowValues.Select(r => "(" + string.Join(", ", r.ColumnValues.Select((v, i) => i < names.Count ? ValueFor(types, names[i], v, g) : g.Expr(v))) + ")"));
+                        break;
+                    }
                 case SelectInsertSource ss: src = " " + g.Query(ss.Select) + (ss.Select is QuerySpecification { FromClause: not null } ? "" : ""); break;
                 case ExecuteInsertSource es:
                     {
@@ -176,6 +183,24 @@ namespace SqlServerStandIn
             if (outCols != null) Output(res, sp.OutputClause, sp.OutputIntoClause, f, g);
             RowCount = changes;
             Done(f, changes, true, 0xC3);
+        }
+
+        /// <summary>表的列与声明类型 (按列序)</summary>
+        Dictionary<string, SqlT> ColumnTypes(string table)
+        {
+            var d = new Dictionary<string, SqlT>(StringComparer.OrdinalIgnoreCase);
+            foreach (var r in Query("SELECT name, type FROM pragma_table_info(@t)", new() { ["@t"] = table }).Rows) d[(string)r[0]] = SqlT.Parse((string)r[1]);
+            return d;
+        }
+
+        /// <summary>写入日期列的字符串常量先规范成存储格式 (与参数, getdate() 的格式一致, 比较才对)</summary>
+        static string ValueFor(Dictionary<string, SqlT> types, string col, ScalarExpression v, Gen g)
+        {
+            if (v is StringLiteral sl && types.TryGetValue(col, out var t) && t != null && t.IsDate)
+            {
+                try { return Gen.Lit(Val.Str(Val.To(sl.Value, t))); } catch (TsqlError) { }
+            }
+            return g.Expr(v);
         }
 
         /// <summary>从 FROM 树中摘掉更新目标表, 其 ON 条件移到 WHERE</summary>
@@ -241,7 +266,7 @@ namespace SqlServerStandIn
             foreach (var sc in sp.SetClauses)
             {
                 if (sc is not AssignmentSetClause a) throw new TsqlError(40000, 16, "Unsupported SET clause");
-                string val = g.Expr(a.NewValue);
+                string val = a.Column != null ? ValueFor(ColumnTypes(table), a.Column.MultiPartIdentifier.Identifiers.Last().Value, a.NewValue, g) : g.Expr(a.NewValue);
                 if (a.Column != null)
                 {
                     var col = Gen.Q(a.Column.MultiPartIdentifier.Identifiers.Last().Value);
@@ -520,11 +545,18 @@ namespace SqlServerStandIn
                         var parts = from.Split('.').Select(p => p.Trim('[', ']')).ToArray();
                         if (kind != null && kind.Equals("column", StringComparison.OrdinalIgnoreCase))
                             Exec("ALTER TABLE " + Gen.Q(parts[^2]) + " RENAME COLUMN " + Gen.Q(parts[^1]) + " TO " + Gen.Q(to));
-                        else if (ObjectType(parts[^1]) is "P" or "FN")
+                        else if (ObjectType(parts[^1]) is "P" or "FN" or "TR")
                             Query("UPDATE main.__tsql_procs SET name = @t WHERE name = @n", new() { ["@t"] = to, ["@n"] = parts[^1] });
                         else Exec("ALTER TABLE " + Gen.Q(parts[^1]) + " RENAME TO " + Gen.Q(to));
                         SchemaChanged();
                         return 0;
+                    }
+                case "sp_tablecollations_100": case "sp_tablecollations_90": case "sp_tablecollations":
+                    {
+                        var t = Functions.ObjName(Val.Str(args[0].Value));
+                        var rs = Query("SELECT cid + 1 AS colid, name, CASE WHEN type LIKE '%char%' OR type LIKE '%text%' THEN X'0408D00034' END AS tds_collation_100, CASE WHEN type LIKE '%char%' OR type LIKE '%text%' THEN 'Chinese_PRC_CI_AS' END AS collation_name FROM pragma_table_info(@t)",
+                            new() { ["@t"] = t }, new[] { SqlT.Of("int"), SqlT.Of("nvarchar", 128), SqlT.Of("varbinary", 5), SqlT.Of("nvarchar", 128) });
+                        o.Result(rs); Done(caller, rs.Rows.Count); return 0;
                     }
                 case "sp_help": case "sp_columns":
                     {

@@ -206,7 +206,7 @@ namespace SqlServerStandIn
             F("ident_current", a =>
             {
                 var t = ObjName(Val.Str(a[0])); if (t == null) return null;
-                try { var rs = s.Query("SELECT seq FROM sqlite_sequence WHERE name = @n COLLATE NOCASE", new() { ["@n"] = t }); return rs.Rows.Count > 0 ? rs.Rows[0][0] : null; }
+                try { var rs = s.Query("SELECT seq FROM " + (t.StartsWith('#') ? "temp" : "main") + ".sqlite_sequence WHERE name = @n COLLATE NOCASE", new() { ["@n"] = t }); return rs.Rows.Count > 0 ? rs.Rows[0][0] : null; }
                 catch { return null; }
             });
             F("typeinfo", a =>

@@ -240,7 +240,7 @@ namespace SqlServerStandIn
                             BooleanComparisonType.NotLessThan => ">=", BooleanComparisonType.NotGreaterThan => "<=", _ => "<>"
                         };
                         var l = Expr(c.FirstExpression); var r = Expr(c.SecondExpression);
-                        if (Kind(c.FirstExpression) == 'D' || Kind(c.SecondExpression) == 'D') { l = "tsql_dnorm(" + l + ")"; r = "tsql_dnorm(" + r + ")"; }
+                        if (Kind(c.FirstExpression) == 'D' || Kind(c.SecondExpression) == 'D' || IsDateLit(c.FirstExpression) || IsDateLit(c.SecondExpression)) { l = "tsql_dnorm(" + l + ")"; r = "tsql_dnorm(" + r + ")"; }
                         if (HasCollation(c.FirstExpression) || HasCollation(c.SecondExpression)) return "(" + l + " " + op + " " + r + ")";
                         return "(" + l + ") " + op + " (" + r + ") COLLATE NOCASE";
                     }
@@ -264,6 +264,8 @@ namespace SqlServerStandIn
                         return "(" + left + (ip.NotDefined ? " NOT IN (" : " IN (") + right + "))";
                     }
                 case ExistsPredicate ex: return "EXISTS (" + Query(ex.Subquery.QueryExpression) + ")";
+                case BooleanTernaryExpression bt when IsDateLit(bt.SecondExpression) || IsDateLit(bt.ThirdExpression) || Kind(bt.SecondExpression) == 'D':
+                    return "(tsql_dnorm(" + Expr(bt.FirstExpression) + (bt.TernaryExpressionType == BooleanTernaryExpressionType.NotBetween ? ") NOT BETWEEN tsql_dnorm(" : ") BETWEEN tsql_dnorm(") + Expr(bt.SecondExpression) + ") AND tsql_dnorm(" + Expr(bt.ThirdExpression) + "))";
                 case BooleanTernaryExpression bt:
                     return "(" + Expr(bt.FirstExpression) + (bt.TernaryExpressionType == BooleanTernaryExpressionType.NotBetween ? " NOT BETWEEN " : " BETWEEN ") + Expr(bt.SecondExpression) + " AND " + Expr(bt.ThirdExpression) + ")";
                 case SubqueryComparisonPredicate sq:
@@ -291,8 +293,8 @@ namespace SqlServerStandIn
                 case ParenthesisExpression p: return Kind(p.Expression);
                 case VariableReference v: { var t = f.TypeOfVar(v.Name); return t == null ? '0' : t.IsString ? 'S' : t.IsNum ? 'N' : t.IsDate ? 'D' : '0'; }
                 case GlobalVariableExpression: return 'N';
-                case CastCall c: { var t = SqlT.From(c.DataType); return t.IsString ? 'S' : t.IsNum ? 'N' : t.IsDate ? 'D' : '0'; }
-                case ConvertCall c: { var t = SqlT.From(c.DataType); return t.IsString ? 'S' : t.IsNum ? 'N' : t.IsDate ? 'D' : '0'; }
+                case CastCall c: { var t = CastType(c.DataType); return t.IsString ? 'S' : t.IsNum ? 'N' : t.IsDate ? 'D' : '0'; }
+                case ConvertCall c: { var t = CastType(c.DataType); return t.IsString ? 'S' : t.IsNum ? 'N' : t.IsDate ? 'D' : '0'; }
                 case BinaryExpression b: { var k1 = Kind(b.FirstExpression); var k2 = Kind(b.SecondExpression); return k1 == 'D' || k2 == 'D' ? 'D' : k1 == 'S' && (k2 == 'S' || k2 == '0') || k2 == 'S' && k1 == '0' ? 'S' : k1 == 'N' && k2 == 'N' ? 'N' : '0'; }
                 case UnaryExpression: return 'N';
                 case LeftFunctionCall or RightFunctionCall: return 'S';
@@ -323,8 +325,8 @@ namespace SqlServerStandIn
             {
                 case ParenthesisExpression p: return TypeOf(p.Expression);
                 case VariableReference v: return f.TypeOfVar(v.Name);
-                case CastCall c: return SqlT.From(c.DataType);
-                case ConvertCall c: return SqlT.From(c.DataType);
+                case CastCall c: return CastType(c.DataType);
+                case ConvertCall c: return CastType(c.DataType);
                 case StringLiteral sl: return SqlT.Of(sl.IsNational ? "nvarchar" : "varchar", Math.Max(1, sl.Value.Length));
                 case FunctionCall fc:
                     switch (fc.FunctionName.Value.ToLowerInvariant())
@@ -347,6 +349,16 @@ namespace SqlServerStandIn
             }
             return null;
         }
+
+        /// <summary>CAST/CONVERT 中不写长度的 (n)varchar 是 30</summary>
+        public static SqlT CastType(DataTypeReference dt)
+        {
+            var t = SqlT.From(dt);
+            if ((t.IsString || t.IsBinary) && !(dt is ParameterizedDataTypeReference p && p.Parameters.Count > 0) && t.Name is not ("text" or "ntext" or "image")) t.Len = 30;
+            return t;
+        }
+
+        static bool IsDateLit(ScalarExpression e) => e is StringLiteral sl && Val.LooksDate(sl.Value);
 
         static bool HasCollation(ScalarExpression e) => e is PrimaryExpression pe && pe.Collation != null;
 
@@ -406,10 +418,10 @@ namespace SqlServerStandIn
                             default: return "((" + l + " | " + r + ") - (" + l + " & " + r + "))";
                         }
                     }
-                case CastCall c: return "tsql_convert(" + Lit(SqlT.From(c.DataType).ToString()) + ", " + Expr(c.Parameter) + ", -1)";
-                case ConvertCall c: return "tsql_convert(" + Lit(SqlT.From(c.DataType).ToString()) + ", " + Expr(c.Parameter) + ", " + (c.Style != null ? Expr(c.Style) : "-1") + ")";
-                case TryCastCall c: return "tsql_tryconvert(" + Lit(SqlT.From(c.DataType).ToString()) + ", " + Expr(c.Parameter) + ", -1)";
-                case TryConvertCall c: return "tsql_tryconvert(" + Lit(SqlT.From(c.DataType).ToString()) + ", " + Expr(c.Parameter) + ", " + (c.Style != null ? Expr(c.Style) : "-1") + ")";
+                case CastCall c: return "tsql_convert(" + Lit(CastType(c.DataType).ToString()) + ", " + Expr(c.Parameter) + ", -1)";
+                case ConvertCall c: return "tsql_convert(" + Lit(CastType(c.DataType).ToString()) + ", " + Expr(c.Parameter) + ", " + (c.Style != null ? Expr(c.Style) : "-1") + ")";
+                case TryCastCall c: return "tsql_tryconvert(" + Lit(CastType(c.DataType).ToString()) + ", " + Expr(c.Parameter) + ", -1)";
+                case TryConvertCall c: return "tsql_tryconvert(" + Lit(CastType(c.DataType).ToString()) + ", " + Expr(c.Parameter) + ", " + (c.Style != null ? Expr(c.Style) : "-1") + ")";
                 case SearchedCaseExpression sc:
                     return "CASE " + string.Join(" ", sc.WhenClauses.Select(w => "WHEN " + Bool(w.WhenExpression) + " THEN " + Expr(w.ThenExpression))) + (sc.ElseExpression != null ? " ELSE " + Expr(sc.ElseExpression) : "") + " END";
                 case SimpleCaseExpression sc2:

@@ -43,7 +43,8 @@ namespace SqlServerStandIn
         public int TranCount;
         long tranId = 0x100;
         readonly HashSet<string> savepoints = new(StringComparer.OrdinalIgnoreCase);
-        public bool NoCount, XactAbort, ParseOnly;
+        public bool NoCount, XactAbort, ParseOnly, FmtOnly;
+        string bulkTable;
         public long RowCount;
         public int LastError;
         public object Identity;
@@ -254,6 +255,7 @@ namespace SqlServerStandIn
             foreach (var st in list)
             {
                 if (ParseOnly && st is not PredicateSetStatement) continue;
+                if (FmtOnly && st is not (PredicateSetStatement or SelectStatement)) continue;
                 Flow fl;
                 try { fl = Exec(st, f); LastError = 0; }
                 catch (TsqlError e)
@@ -442,6 +444,7 @@ namespace SqlServerStandIn
                     if ((pss.Options & SetOptions.NoCount) != 0) NoCount = pss.IsOn;
                     if ((pss.Options & SetOptions.XactAbort) != 0) XactAbort = pss.IsOn;
                     if ((pss.Options & SetOptions.ParseOnly) != 0) ParseOnly = pss.IsOn;
+                    if ((pss.Options & SetOptions.FmtOnly) != 0) FmtOnly = pss.IsOn;
                     return Flow.Normal;
                 case SetTransactionIsolationLevelStatement: case SetIdentityInsertStatement: case UseStatement:
                 case SetRowCountStatement: case SetCommandStatement: case SetOnOffStatement: case WaitForStatement: case LabelStatement: case SetErrorLevelStatement:
@@ -449,6 +452,7 @@ namespace SqlServerStandIn
                 case EnableDisableTriggerStatement: case GrantStatement: case DenyStatement: case RevokeStatement:
                     if (st is UseStatement us) Database = us.DatabaseName.Value;
                     return Flow.Normal;
+                case InsertBulkStatement ib: bulkTable = new Gen(this, f).TableName(ib.To); return Flow.Normal;
                 case CreateTableStatement ct:
                     {
                         var name = new Gen(this, f).TableName(ct.SchemaObjectName);
@@ -506,7 +510,7 @@ namespace SqlServerStandIn
                     {
                         var name = new Gen(this, f).TableName(tt.TableName);
                         Exec("DELETE FROM " + Gen.Q(name));
-                        try { Query("DELETE FROM sqlite_sequence WHERE name = @n", new() { ["@n"] = name }); } catch { }
+                        try { Query("DELETE FROM " + (name.StartsWith('#') ? "temp" : "main") + ".sqlite_sequence WHERE name = @n", new() { ["@n"] = name }); } catch { }
                         return Flow.Normal;
                     }
                 case ViewStatementBody vb: CreateView(vb, f); return Flow.Normal;
@@ -611,6 +615,25 @@ namespace SqlServerStandIn
             }
             catch (TsqlError e) { w.Error(e); }
             catch (SqliteException e) { w.Error(SqliteErr(e.Message)); }
+        }
+
+        /// <summary>SqlBulkCopy: 先发 "insert bulk 表 (...)", 再发这批数据</summary>
+        public void BulkLoad(TdsReader r, TdsWriter w)
+        {
+            o = w;
+            long n = 0;
+            try
+            {
+                if (bulkTable == null) throw new TsqlError(4804, 16, "The bulk load request has no INSERT BULK statement before it.");
+                var (names, rows) = r.BulkRows();
+                var rs = new Rs { Names = names, Rows = rows };
+                InsertRows(bulkTable, names, rs);
+                n = rows.Count;
+            }
+            catch (TsqlError e) { w.Error(e); }
+            catch (SqliteException e) { w.Error(SqliteErr(e.Message)); }
+            bulkTable = null;
+            w.DoneTok(0xFD, (ushort)(w.HadError ? 0x02 : 0x10), n, 0xF0);
         }
 
         // ---------- 对象 ----------

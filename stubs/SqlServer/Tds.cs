@@ -231,93 +231,162 @@ namespace SqlServerStandIn
             return ms.ToArray();
         }
 
-        /// <summary>读 RPC 参数的 TYPE_INFO 与值, 返回 (类型, 存储形式的值)</summary>
-        public (SqlT, object) TypedValue()
+        /// <summary>TYPE_INFO 的内容</summary>
+        public class TInfo { public byte T; public int Max; public byte Prec, Scale; public SqlT Type; }
+
+        /// <summary>读 TYPE_INFO (RPC 参数, 批量导入的 COLMETADATA)</summary>
+        public TInfo TypeInfo()
         {
-            byte tt = B();
-            switch (tt)
+            var ti = new TInfo { T = B() };
+            switch (ti.T)
             {
-                case 0x26: { B(); int n = B(); if (n == 0) return (SqlT.Of(n == 8 ? "bigint" : "int"), null); long v = n switch { 1 => B(), 2 => (short)U16(), 4 => I32(), _ => I64() }; return (SqlT.Of(n == 8 ? "bigint" : n == 2 ? "smallint" : n == 1 ? "tinyint" : "int"), v); }
-                case 0x30: return (SqlT.Of("tinyint"), (long)B());
-                case 0x34: return (SqlT.Of("smallint"), (long)(short)U16());
-                case 0x38: return (SqlT.Of("int"), (long)I32());
-                case 0x7F: return (SqlT.Of("bigint"), I64());
-                case 0x32: return (SqlT.Of("bit"), (long)B());
-                case 0x68: { B(); int n = B(); return (SqlT.Of("bit"), n == 0 ? null : (object)(long)B()); }
-                case 0x6D: { B(); int n = B(); if (n == 0) return (SqlT.Of("float"), null); return (SqlT.Of(n == 4 ? "real" : "float"), n == 4 ? (double)BitConverter.ToSingle(Bytes(4)) : BitConverter.ToDouble(Bytes(8))); }
-                case 0x3E: return (SqlT.Of("float"), BitConverter.ToDouble(Bytes(8)));
-                case 0x3B: return (SqlT.Of("real"), (double)BitConverter.ToSingle(Bytes(4)));
-                case 0x6E: case 0x3C: case 0x7A:
-                    {
-                        int n = tt == 0x6E ? (B() > 0 ? B() : 0) : (tt == 0x3C ? 8 : 4);
-                        if (n == 0) return (SqlT.Of("money", 0, 19, 4), null);
-                        long m = n == 8 ? ((long)I32() << 32) | (uint)I32() : I32();
-                        return (SqlT.Of("money", 0, 19, 4), Val.Norm(m / 10000m));
-                    }
-                case 0x6A: case 0x6C:
-                    {
-                        B(); byte p = B(), s = B(); int n = B();
-                        var t = SqlT.Of("decimal", 0, p, s);
-                        if (n == 0) return (t, null);
-                        int sign = B(); var raw = Bytes(n - 1); var full = new byte[16]; Array.Copy(raw, full, Math.Min(16, raw.Length));
-                        var d = new decimal(BitConverter.ToInt32(full, 0), BitConverter.ToInt32(full, 4), BitConverter.ToInt32(full, 8), sign == 0, s);
-                        return (t, Val.Norm(d));
-                    }
-                case 0x6F: case 0x3D: case 0x3A:
-                    {
-                        int n = tt == 0x6F ? (B() > 0 ? B() : 0) : (tt == 0x3D ? 8 : 4);
-                        if (n == 0) return (SqlT.Of("datetime"), null);
-                        DateTime d;
-                        if (n == 8) { int days = I32(); uint tk = (uint)I32(); d = new DateTime(1900, 1, 1).AddDays(days).AddTicks((long)Math.Round(tk * (TimeSpan.TicksPerSecond / 300.0))); }
-                        else { int days = U16(); int mins = U16(); d = new DateTime(1900, 1, 1).AddDays(days).AddMinutes(mins); }
-                        return (SqlT.Of("datetime"), Val.Norm(d));
-                    }
-                case 0x28: { int n = B(); if (n == 0) return (SqlT.Of("date"), null); int dn = B() | (B() << 8) | (B() << 16); return (SqlT.Of("date"), DateTime.MinValue.AddDays(dn).ToString("yyyy-MM-dd")); }
-                case 0x29: case 0x2A: case 0x2B:
-                    {
-                        int scale = B(); int n = B();
-                        var t = SqlT.Of(tt == 0x29 ? "time" : "datetime2");
-                        if (n == 0) return (t, null);
-                        int tl = scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
-                        long tk = 0; for (int i = 0; i < tl; i++) tk |= (long)B() << (8 * i);
-                        for (int i = scale; i < 7; i++) tk *= 10;
-                        if (tt == 0x29) return (t, new TimeSpan(tk).ToString(@"hh\:mm\:ss\.fffffff"));
-                        int dn = B() | (B() << 8) | (B() << 16);
-                        if (tt == 0x2B) U16();
-                        return (t, Val.Norm(DateTime.MinValue.AddDays(dn).AddTicks(tk)));
-                    }
-                case 0x24: { B(); int n = B(); if (n == 0) return (SqlT.Of("uniqueidentifier"), null); return (SqlT.Of("uniqueidentifier"), new Guid(Bytes(16)).ToString().ToUpperInvariant()); }
+                case 0x30: ti.Type = SqlT.Of("tinyint"); ti.Max = 1; break;
+                case 0x34: ti.Type = SqlT.Of("smallint"); ti.Max = 2; break;
+                case 0x38: ti.Type = SqlT.Of("int"); ti.Max = 4; break;
+                case 0x7F: ti.Type = SqlT.Of("bigint"); ti.Max = 8; break;
+                case 0x32: ti.Type = SqlT.Of("bit"); ti.Max = 1; break;
+                case 0x3E: ti.Type = SqlT.Of("float"); ti.Max = 8; break;
+                case 0x3B: ti.Type = SqlT.Of("real"); ti.Max = 4; break;
+                case 0x3C: ti.Type = SqlT.Of("money", 0, 19, 4); ti.Max = 8; break;
+                case 0x7A: ti.Type = SqlT.Of("money", 0, 10, 4); ti.Max = 4; break;
+                case 0x3D: ti.Type = SqlT.Of("datetime"); ti.Max = 8; break;
+                case 0x3A: ti.Type = SqlT.Of("datetime"); ti.Max = 4; break;
+                case 0x1F: ti.Type = SqlT.Of("int"); break;
+                case 0x26: ti.Max = B(); ti.Type = SqlT.Of(ti.Max == 8 ? "bigint" : ti.Max == 2 ? "smallint" : ti.Max == 1 ? "tinyint" : "int"); break;
+                case 0x68: ti.Max = B(); ti.Type = SqlT.Of("bit"); break;
+                case 0x6D: ti.Max = B(); ti.Type = SqlT.Of(ti.Max == 4 ? "real" : "float"); break;
+                case 0x6E: ti.Max = B(); ti.Type = SqlT.Of("money", 0, 19, 4); break;
+                case 0x6F: ti.Max = B(); ti.Type = SqlT.Of("datetime"); break;
+                case 0x6A: case 0x6C: ti.Max = B(); ti.Prec = B(); ti.Scale = B(); ti.Type = SqlT.Of("decimal", 0, ti.Prec, ti.Scale); break;
+                case 0x24: ti.Max = B(); ti.Type = SqlT.Of("uniqueidentifier"); break;
+                case 0x28: ti.Type = SqlT.Of("date"); break;
+                case 0x29: case 0x2A: case 0x2B: ti.Scale = B(); ti.Type = SqlT.Of(ti.T == 0x29 ? "time" : "datetime2"); break;
                 case 0xE7: case 0xEF: case 0xA7: case 0xAF:
                     {
-                        int max = U16(); Bytes(5);
-                        bool uni = tt == 0xE7 || tt == 0xEF;
-                        var t = SqlT.Of(uni ? "nvarchar" : "varchar", max == 0xFFFF ? -1 : (uni ? max / 2 : max));
+                        ti.Max = U16(); Bytes(5);
+                        bool uni = ti.T == 0xE7 || ti.T == 0xEF;
+                        ti.Type = SqlT.Of(uni ? "nvarchar" : "varchar", ti.Max == 0xFFFF ? -1 : Math.Max(1, uni ? ti.Max / 2 : ti.Max));
+                        break;
+                    }
+                case 0xA5: case 0xAD: ti.Max = U16(); ti.Type = SqlT.Of("varbinary", ti.Max == 0xFFFF ? -1 : Math.Max(1, ti.Max)); break;
+                case 0x63: case 0x23: case 0x22:
+                    ti.Max = I32(); if (ti.T != 0x22) Bytes(5);
+                    ti.Type = SqlT.Of(ti.T == 0x22 ? "image" : ti.T == 0x63 ? "ntext" : "text", -1);
+                    break;
+                case 0xF1: if (B() != 0) { BVarchar(); BVarchar(); Ucs2(U16()); } ti.Max = 0xFFFF; ti.Type = SqlT.Of("nvarchar", -1); break;
+                default: throw new TsqlError(8009, 16, $"The incoming request has an unsupported data type 0x{ti.T:X2}.");
+            }
+            return ti;
+        }
+
+        /// <summary>按 TYPE_INFO 读一个值 (存储形式); textPtr: 批量导入行里的 text/ntext/image 带文本指针</summary>
+        public object Value(TInfo ti, bool textPtr = false)
+        {
+            switch (ti.T)
+            {
+                case 0x30: return (long)B();
+                case 0x34: return (long)(short)U16();
+                case 0x38: return (long)I32();
+                case 0x7F: return I64();
+                case 0x32: return (long)B();
+                case 0x3E: return BitConverter.ToDouble(Bytes(8));
+                case 0x3B: return (double)BitConverter.ToSingle(Bytes(4));
+                case 0x1F: return null;
+                case 0x3C: case 0x7A: return Money(ti.Max);
+                case 0x3D: case 0x3A: return DateTimeV(ti.Max);
+                case 0x26: { int n = B(); return n switch { 0 => null, 1 => (long)B(), 2 => (long)(short)U16(), 4 => (long)I32(), _ => I64() }; }
+                case 0x68: { int n = B(); return n == 0 ? null : (long)B(); }
+                case 0x6D: { int n = B(); return n == 0 ? null : n == 4 ? (double)BitConverter.ToSingle(Bytes(4)) : BitConverter.ToDouble(Bytes(8)); }
+                case 0x6E: { int n = B(); return n == 0 ? null : Money(n); }
+                case 0x6F: { int n = B(); return n == 0 ? null : DateTimeV(n); }
+                case 0x6A: case 0x6C:
+                    {
+                        int n = B(); if (n == 0) return null;
+                        int sign = B(); var raw = Bytes(n - 1); var full = new byte[16]; Array.Copy(raw, full, Math.Min(16, raw.Length));
+                        return Val.Norm(new decimal(BitConverter.ToInt32(full, 0), BitConverter.ToInt32(full, 4), BitConverter.ToInt32(full, 8), sign == 0, ti.Scale));
+                    }
+                case 0x24: { int n = B(); return n == 0 ? null : new Guid(Bytes(16)).ToString().ToUpperInvariant(); }
+                case 0x28: { int n = B(); if (n == 0) return null; int dn = B() | (B() << 8) | (B() << 16); return DateTime.MinValue.AddDays(dn).ToString("yyyy-MM-dd"); }
+                case 0x29: case 0x2A: case 0x2B:
+                    {
+                        int n = B(); if (n == 0) return null;
+                        int tl = ti.Scale <= 2 ? 3 : ti.Scale <= 4 ? 4 : 5;
+                        long tk = 0; for (int i = 0; i < tl; i++) tk |= (long)B() << (8 * i);
+                        for (int i = ti.Scale; i < 7; i++) tk *= 10;
+                        if (ti.T == 0x29) return new TimeSpan(tk).ToString(@"hh\:mm\:ss\.fffffff");
+                        int dn = B() | (B() << 8) | (B() << 16);
+                        if (ti.T == 0x2B) U16();
+                        return Val.Norm(DateTime.MinValue.AddDays(dn).AddTicks(tk));
+                    }
+                case 0xE7: case 0xEF: case 0xA7: case 0xAF:
+                    {
                         byte[] b;
-                        if (max == 0xFFFF) b = Plp();
+                        if (ti.Max == 0xFFFF) b = Plp();
                         else { int n = U16(); b = n == 0xFFFF ? null : Bytes(n); }
-                        if (b == null) return (t, null);
-                        return (t, uni ? Encoding.Unicode.GetString(b) : Encoding.UTF8.GetString(b));
+                        if (b == null) return null;
+                        return ti.T == 0xE7 || ti.T == 0xEF ? Encoding.Unicode.GetString(b) : Encoding.UTF8.GetString(b);
                     }
                 case 0xA5: case 0xAD:
                     {
-                        int max = U16();
-                        var t = SqlT.Of("varbinary", max == 0xFFFF ? -1 : max);
-                        if (max == 0xFFFF) return (t, Plp());
-                        int n = U16(); return (t, n == 0xFFFF ? null : Bytes(n));
+                        if (ti.Max == 0xFFFF) return Plp();
+                        int n = U16(); return n == 0xFFFF ? null : Bytes(n);
                     }
                 case 0x63: case 0x23: case 0x22:
                     {
-                        I32(); if (tt != 0x22) Bytes(5);
+                        if (textPtr) { int pl = B(); if (pl == 0) return null; Bytes(pl); Bytes(8); }
                         int n = I32();
-                        var t = SqlT.Of(tt == 0x22 ? "image" : tt == 0x63 ? "ntext" : "text", -1);
-                        if (n == -1) return (t, null);
+                        if (n == -1) return null;
                         var b = Bytes(n);
-                        return (t, tt == 0x22 ? b : tt == 0x63 ? Encoding.Unicode.GetString(b) : Encoding.UTF8.GetString(b));
+                        return ti.T == 0x22 ? b : ti.T == 0x63 ? Encoding.Unicode.GetString(b) : Encoding.UTF8.GetString(b);
                     }
-                case 0xF1: { if (B() != 0) { BVarchar(); BVarchar(); Ucs2(U16()); } var b = Plp(); return (SqlT.Of("nvarchar", -1), b == null ? null : Encoding.Unicode.GetString(b)); }
-                case 0x1F: return (SqlT.Of("int"), null);
-                default: throw new TsqlError(8009, 16, $"The incoming RPC request has an unsupported type 0x{tt:X2}.");
+                case 0xF1: { var b = Plp(); return b == null ? null : Encoding.Unicode.GetString(b); }
             }
+            throw new TsqlError(8009, 16, $"The incoming request has an unsupported data type 0x{ti.T:X2}.");
+        }
+
+        object Money(int n)
+        {
+            long m = n == 8 ? ((long)I32() << 32) | (uint)I32() : I32();
+            return Val.Norm(m / 10000m);
+        }
+
+        object DateTimeV(int n)
+        {
+            DateTime d;
+            if (n == 8) { int days = I32(); uint tk = (uint)I32(); d = new DateTime(1900, 1, 1).AddDays(days).AddTicks((long)Math.Round(tk * (TimeSpan.TicksPerSecond / 300.0))); }
+            else { int days = U16(); int mins = U16(); d = new DateTime(1900, 1, 1).AddDays(days).AddMinutes(mins); }
+            return Val.Norm(d);
+        }
+
+        /// <summary>RPC 参数: TYPE_INFO 与值</summary>
+        public (SqlT, object) TypedValue()
+        {
+            var ti = TypeInfo();
+            return (ti.Type, Value(ti));
+        }
+
+        /// <summary>批量导入 (SqlBulkCopy) 的数据: COLMETADATA, ROW..., DONE</summary>
+        public (List<string> names, List<object[]> rows) BulkRows()
+        {
+            var names = new List<string>(); var infos = new List<TInfo>(); var rows = new List<object[]>();
+            while (!End)
+            {
+                byte tok = B();
+                if (tok == 0x81)
+                {
+                    int n = U16();
+                    for (int i = 0; i < n; i++)
+                    {
+                        I32(); U16();
+                        var ti = TypeInfo();
+                        if (ti.T is 0x63 or 0x23 or 0x22) { int parts = B(); for (int k = 0; k < parts; k++) Ucs2(U16()); }
+                        infos.Add(ti); names.Add(BVarchar());
+                    }
+                }
+                else if (tok == 0xD1) rows.Add(infos.Select(ti => Value(ti, true)).ToArray());
+                else break;
+            }
+            return (names, rows);
         }
     }
 
@@ -404,7 +473,7 @@ namespace SqlServerStandIn
                         case 0x03: Rpc(data, w); break;
                         case 0x0E: session.TranRequest(new TdsReader(data), w); w.DoneTok(0xFD, (ushort)(w.HadError ? 0x02 : 0), 0); break;
                         case 0x06: w.DoneTok(0xFD, 0x20, 0); break;
-                        case 0x07: w.Error(new TsqlError(4801, 16, "Bulk load is not supported by the stand-in.")); w.DoneTok(0xFD, 0x02, 0); break;
+                        case 0x07: session.BulkLoad(new TdsReader(data), w); break;
                         default: continue;
                     }
                     Send(4, w.Buf.ToArray());
