@@ -162,6 +162,8 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return dt;
         }
 
+        // 以下为采购(gubuy)产品的取数 (P_TableName、P_Step5deptab、viewebillcolumninfo 等表), ERP 调用 DLL/Core 里的同职方法; 不参与编译, 见 README
+#if GUBUY
         /// <summary>
         /// 单据字段
         /// </summary>
@@ -197,6 +199,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             module.FillDefaultFieldData(new object[] { this, dt, id, moduleCode, userId, username });
             return dt;
         }
+#endif
 
         /// <summary>
         /// 获取源单数据
@@ -238,6 +241,8 @@ namespace Talsanix.WebErp.Core.BLL.Data
                 cmd.Parameters.Add(param);
             }
         }
+        // 以下为采购(gubuy)产品的取数 (P_TableName、P_Step5deptab、viewebillcolumninfo 等表), ERP 调用 DLL/Core 里的同职方法; 不参与编译, 见 README
+#if GUBUY
         /// <summary>
         /// 获取单据源物料数据
         /// </summary>
@@ -376,6 +381,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return dt;
 
         }
+#endif
 
         /// <summary>
         /// 获取单据对应的弹出框字段
@@ -422,9 +428,11 @@ namespace Talsanix.WebErp.Core.BLL.Data
         public int GetAuditStepCount(string moduleId, bool isBase = true)
         {
             var sql = "select convert(int,[selectStepCount]) from P_TableName where tab= @tab";
-            return dbOperator.ExecuteScalar(sql, dbOperator.GetParameter("@tab", moduleId, DbType.String)).ToInt32(0);
+            return StructUtil.ToInt32(dbOperator.ExecuteScalar(sql, dbOperator.GetParameter("@tab", moduleId, DbType.String)));
         }
 
+        // 以下为采购(gubuy)产品的取数 (P_TableName、P_Step5deptab、viewebillcolumninfo 等表), ERP 调用 DLL/Core 里的同职方法; 不参与编译, 见 README
+#if GUBUY
         /// <summary>
         /// 获取岗位审批节点相关信息
         /// </summary>
@@ -495,6 +503,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             }
             return dt;
         }
+#endif
 
         /// <summary>
         /// 获取个人图片路径
@@ -548,7 +557,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                         }
                     }
                 }
-                return dt.ToJson();
+                return JSON.Encode(dt);
             }
 
             return "[]";

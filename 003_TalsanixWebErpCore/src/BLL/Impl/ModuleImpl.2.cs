@@ -177,7 +177,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             var columns = GetAuditStepColumns(moduleId, "", "998", IsBase);
             if (module.MuitlAudit == true)
             {
-                var dt = dataImpl.GetAuditStepInfos(moduleId, 0, IsBase, "");
+                var dt = dataImpl.GetFlowStepList(moduleId, 0, IsBase, "");
                 var auditStep = dt.AsEnumerable().Select((row) => new AuditStep(row)).FirstOrDefault();
                 if (auditStep != null)
                 {

@@ -102,7 +102,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 ht = JSON.Decode(pams) as Hashtable;
             }
             sql = PublicUtil.ReqSqlPms(null, null, sql, PmType.current, user);
-            sql = ReqSearchCondition(module.CondKey, sql, ht);
+            sql = ReqSearchCondition(module.CondKey, sql, ht, null);
             if (!string.IsNullOrEmpty(where))
             {
                 var wh = new Dictionary<string, string>() {
@@ -128,7 +128,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             {
                 ht = JSON.Decode(pams) as Hashtable;
             }
-            sql = ReqSearchCondition(GetAuditSearchRows(), sql, ht);
+            sql = ReqSearchCondition(GetAuditSearchRows(), sql, ht, null);
             if (!string.IsNullOrEmpty(where))
             {
                 var wh = new Dictionary<string, string>() {
@@ -178,7 +178,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 {
                     if (module.SourceType != 1)
                     {
-                        sql = ReqSearchCondition(module.Fromkey, sql, ht);
+                        sql = ReqSearchCondition(module.Fromkey, sql, ht, null);
                     }
                     sql = new Regex(@"(#)(.|\n)*?(#)").Replace(sql, "1=1");//#between #
                     sql = PublicUtil.ReqSqlPms(null, null, sql, PmType.current, user);
@@ -197,7 +197,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     func = row => FillStyles(row, dtStyle);//赋值样式
                     if (cond.Rows.Count > 0)
                     {
-                        sql = ReqSearchCondition(cond, sql, ht);
+                        sql = ReqSearchCondition(cond, sql, ht, null);
                     }
                     else if (ht != null)
                     {

@@ -182,7 +182,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                         fieldData = dataImpl.GetCondition(null, fieldId);
                         break;
                     case 2:
-                        fieldData = dataImpl.GetBillDetailColumns(null, user.UserId, user.UserName, fieldId);
+                        fieldData = dataImpl.GetBillDetailFields(null, user.UserId, user.UserName, fieldId);
                         break;
                     case 3:
                         BillModule billModule = GetBillModule(ModuleCode, MenuId);

@@ -82,7 +82,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         {
             moduleId = moduleId ?? "";
             billType = billType ?? "";
-            var optionTableName = this.GetFlowChartStepCfgTable(moduleType);
+            var optionTableName = GetFlowChartStepCfgTable(moduleType);
             if (string.IsNullOrEmpty(optionTableName))
             {
                 return new DataTable();
@@ -109,7 +109,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             var rtn = new BaseResponse();
             moduleId = moduleId ?? "";
             billType = billType ?? "";
-            var optionTableName = this.GetFlowChartStepCfgTable(moduleType);
+            var optionTableName = GetFlowChartStepCfgTable(moduleType);
             var intBillType = billType.ToInt32();
 
             if (string.IsNullOrEmpty(optionTableName) || string.IsNullOrEmpty(moduleId) || options == null)

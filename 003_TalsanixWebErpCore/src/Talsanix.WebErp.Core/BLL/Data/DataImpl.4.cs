@@ -150,6 +150,14 @@ namespace Talsanix.WebErp.Core.BLL.Data
         }
 
         /// <summary>
+        /// 系统的 MinIO 附件前缀 (p_SystemTab.minioattachprefix)
+        /// </summary>
+        public string GetSystemMinioAttachPrefix()
+        {
+            return dbOperator.ExecuteScalar("select top 1 isnull(minioattachprefix,'') from p_SystemTab", true) + "";
+        }
+
+        /// <summary>
         /// 账套列表
         /// </summary>
         public DataTable GetSysdbGroup()
@@ -180,12 +188,60 @@ namespace Talsanix.WebErp.Core.BLL.Data
         }
 
         /// <summary>
-        /// 明细模块(fromkey)的查询语句
+        /// 表单(fromkey)配置的查询语句; 没有 fromkey 时为明细模块配置的查询, 条件写在 {where} 处
         /// </summary>
         public string GetFormSql(string fromkey)
         {
-            return dbOperator.ExecuteScalar("select top 1 DetailSql from p_systemdlltabdetail where formkey=@formkey",
-                dbOperator.GetParameter("@formkey", fromkey, DbType.String)) + "";
+            if (string.IsNullOrEmpty(fromkey))
+            {
+                return "select * from p_systemdlltabdetail {where} order by orderid";
+            }
+            return dbOperator.ExecuteScalar(@"select top 1 q.Sql from p_systemformidtoidenttab q
+                inner join p_systemcmptab c on c.cmpid=q.id where c.FormKey=@key",
+                dbOperator.GetParameter("@key", fromkey, DbType.String)) + "";
+        }
+
+        /// <summary>
+        /// 配置查询里使用的内置标识
+        /// </summary>
+        private static class BuiltinFuncs
+        {
+            /// <summary>
+            /// 配置行的主键列
+            /// </summary>
+            public const string IdentifierT = "id";
+        }
+
+        private SqlTemplate _sqlTemp;
+
+        /// <summary>
+        /// 公用 SQL 片段
+        /// </summary>
+        private SqlTemplate sqlTemp
+        {
+            get { return _sqlTemp ?? (_sqlTemp = new SqlTemplate()); }
+        }
+
+        /// <summary>
+        /// 公用 SQL 片段
+        /// </summary>
+        private sealed class SqlTemplate
+        {
+            /// <summary>
+            /// 用户数据权限条件: 用户在 p_systemUserDataAccessTab 中被禁止访问的表/列不取
+            /// </summary>
+            /// <param name="tableField">表名所在的列</param>
+            /// <param name="colsField">列名所在的列</param>
+            /// <param name="userId">用户</param>
+            /// <param name="noRuleVisible">没有设置规则时是否可见</param>
+            public string ForUserDataAccessSql(string tableField, string colsField, string userId, bool noRuleVisible)
+            {
+                string rule = string.Format(@"select 1 from p_systemUserDataAccessTab da where da.userId={0} and da.tabName={1}
+                    and (isnull(da.colList,'')='' or charindex(','+{2}+',', ','+da.colList+',')>0)", StructUtil.ToInt32(userId), tableField, colsField);
+                return noRuleVisible
+                    ? string.Format(" not exists({0} and isnull(da.allowflag,0)=0) ", rule)
+                    : string.Format(" exists({0} and isnull(da.allowflag,0)=1) ", rule);
+            }
         }
 
         /// <summary>
@@ -196,6 +252,91 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return dbOperator.ExecuteDataTable(@"select dll.*, m.MenuId menuid, m.MenuCaption menuname from p_systemdlltab dll
                 left join p_formmenuconfigtab m on m.UrlParams=dll.DllCoid and isnull(m.UseFlag,1)=1
                 where dll.DllCoid=@menuCode", dbOperator.GetParameter("@menuCode", moduleCode, DbType.String));
+        }
+        #endregion
+
+        #region 表权限、移动卡片、列类型
+        private static bool? _exitPrivilegedField = null;
+
+        /// <summary>
+        /// 字段权限表(视图) PrivilegedField 是否存在
+        /// </summary>
+        private bool exitPrivilegedField
+        {
+            get
+            {
+                if (_exitPrivilegedField == null)
+                {
+                    _exitPrivilegedField = StructUtil.ToInt32(dbOperator.ExecuteScalar("select count(1) from sysobjects where id=object_id('PrivilegedField')", true)) > 0;
+                }
+                return _exitPrivilegedField.Value;
+            }
+        }
+
+        /// <summary>
+        /// 取表的列定义, colName 不为空时只取该列
+        /// </summary>
+        private DataTable GetColType(string tableName, string colName)
+        {
+            DataTable dt = GetTableColumns(tableName);
+            if (string.IsNullOrEmpty(colName)) return dt;
+            DataTable ret = dt.Clone();
+            foreach (DataRow row in dt.Rows)
+            {
+                if (string.Equals(row["name"] + "", colName, StringComparison.OrdinalIgnoreCase)) ret.ImportRow(row);
+            }
+            return ret;
+        }
+
+        private HxDataOperator _hxDbOperator;
+
+        /// <summary>
+        /// 表权限与移动端卡片的数据读取
+        /// </summary>
+        private HxDataOperator hxDbOperator
+        {
+            get { return _hxDbOperator ?? (_hxDbOperator = new HxDataOperator(this)); }
+        }
+
+        /// <summary>
+        /// 表权限与移动端卡片的数据读取, 结果以 DataSet 返回
+        /// </summary>
+        private sealed class HxDataOperator
+        {
+            private readonly DataImpl data;
+
+            public HxDataOperator(DataImpl data)
+            {
+                this.data = data;
+            }
+
+            /// <summary>
+            /// 用户在模块上的表权限
+            /// </summary>
+            public DataTable GetTableAuthorization(string userName, string moduleId)
+            {
+                return data.dbOperator.GetList("wms_authorization", new Talsanix.Data.ADO.Operate.Criteria("modelid", moduleId), new Talsanix.Data.ADO.Operate.Criteria("username", userName));
+            }
+
+            /// <summary>
+            /// 移动端卡片列 (主卡片/明细卡片)
+            /// </summary>
+            public DataSet GetMobileCardColumn(string moduleId, bool? isMain, int mxId)
+            {
+                DataSet ds = new DataSet();
+                ds.Tables.Add(data.GetCardData(moduleId, isMain, mxId, data.IsBaseModule(moduleId)));
+                return ds;
+            }
+
+            /// <summary>
+            /// 待办任务的移动端卡片列
+            /// </summary>
+            public DataSet GetTaskMobileCardColumn(string moduleId)
+            {
+                DataSet ds = new DataSet();
+                ds.Tables.Add(data.GetTaskCardData(moduleId, data.IsBaseModule(moduleId)));
+                return ds;
+            }
         }
         #endregion
 

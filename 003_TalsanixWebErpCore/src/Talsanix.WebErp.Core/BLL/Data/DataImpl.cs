@@ -52,7 +52,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             }
             if (!stateEn.IsBack)
             {
-                parameters.Add(dbOperator.GetParameter("@backStepCode", stateEn.BackStepCode.NullOrWhiteSpace("-1").ToInt32(), DbType.Int32));
+                parameters.Add(dbOperator.GetParameter("@backStepCode", (string.IsNullOrWhiteSpace(stateEn.BackStepCode) ? "-1" : stateEn.BackStepCode).ToInt32(), DbType.Int32));
                 parameters.Add(dbOperator.GetParameter("@hint_opers", "", DbType.String));
                 parameters.Add(dbOperator.GetParameter("@comfirm_opers", stateEn.comfirmOpers, DbType.String));
             }
@@ -356,7 +356,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// <returns></returns>
         [AopFilter]
         public virtual BaseResponse GetAttcOperInfo(int operType, string fileName, string dirTabId, 
-            long fileSize, string userId, string userName, string specNo,int fileId,string moduleId, string idValue,int comfirm)
+            long fileSize, string userId, string userName, string specNo,int fileId,string moduleId, string idValue,int comfirm = 0)
         {
             return GetAttcOperInfo(operType, fileName, dirTabId, fileSize, userId, userName, specNo, fileId, moduleId, idValue, comfirm, false);
         }

@@ -195,7 +195,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     {
                         fontColors = dt.Rows.Cast<DataRow>().Where(row => !string.IsNullOrEmpty(DataTableUtil.Get(row, "fontcolor", null) == null ? "" : DataTableUtil.Get(row, "fontcolor", null).ToString())).ToDictionary(row => (DataTableUtil.Get(row, "fieldname", "") == null ? "" : DataTableUtil.Get(row, "fieldname", "").ToString()).ToLower(), row => DataTableUtil.Get(row, "fontcolor", "") == null ? "" : DataTableUtil.Get(row, "fontcolor", "").ToString());
                     }
-                    picFields = dt.Rows.Cast<DataRow>().Where(row => StructUtil.ToInt32(DataTableUtil.Get(row, "fieldtype", null)) == (Int32)EditType.TupianXiaoImage || StructUtil.ToInt32(DataTableUtil.Get(row, "fieldtype", null)) == (Int32)EditType.TupianDaImage).Select(row => (DataTableUtil.Get(row, "fieldname", "") == null ? "" : DataTableUtil.Get(row, "fieldname", "").ToString()).ToLower()).ToArray();
+                    picFields = dt.Rows.Cast<DataRow>().Where(row => StructUtil.ToInt32(DataTableUtil.Get(row, "fieldtype", null)) == (Int32)Talsanix.WebErp.Core.Entities.Enums.ControlType.LabPic || StructUtil.ToInt32(DataTableUtil.Get(row, "fieldtype", null)) == (Int32)Talsanix.WebErp.Core.Entities.Enums.ControlType.LabPicEx).Select(row => (DataTableUtil.Get(row, "fieldname", "") == null ? "" : DataTableUtil.Get(row, "fieldname", "").ToString()).ToLower()).ToArray();
                 }
                 styles = GetStyles(fromKey);
                 var fon = new Func<DataRow, Hashtable>(row => FillFontColor(row, fontColors));

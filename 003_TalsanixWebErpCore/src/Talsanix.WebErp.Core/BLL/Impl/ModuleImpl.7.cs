@@ -84,7 +84,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         {
             ModuleBase moduleBase = module;
             DataTable dtSteps = dataImpl.GetBaseFlowStep(idValue, isBase);
-            DataTable dts = dataImpl.GetHisAuditStepInfos(moduleId, atStep, billType, isBase);
+            DataTable dts = dataImpl.GetFlowTypeStepList(moduleId, atStep, billType, isBase);
 
             IList<Hashtable> zfList = new List<Hashtable>();
 
@@ -97,7 +97,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 if (name == "autostep")
                 {
                     var autostepcond = DataTableUtil.Get(r, "autostepcond")?.ToString() ?? "";
-                    if (!string.IsNullOrEmpty(autostepcond) && util.EvalCond(autostepcond, moduleBase.Updrow).ToBoolean())
+                    if (!string.IsNullOrEmpty(autostepcond) && util.EvalCond(autostepcond, moduleBase.Updrow, null).ToBoolean())
                     {
                         return 1;
                     }
@@ -127,7 +127,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                             { "operatorname",zfoper1 },
                             {"applytime",(atStep == 999 || stepCode < atStep)?"抄送":"将抄送" },
                             {"sta",'z' },
-                            {"zfopers",dataImpl.getUserBmps(zfoper1) }
+                            {"zfopers",dataImpl.GetEmployeeSignature(zfoper1) }
                         });
                 }
                 if (atStep != 999)
@@ -295,7 +295,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         public BaseResponse GetAuditBackSteps(string moduleId, string idValue, string stepCode, bool isBase)
         {
             BaseResponse response = new BaseResponse();
-            BaseModule module = GetModule(moduleId);
+            ModuleBase module = GetModule(moduleId);
             module.IdValue = idValue;
             BillStateEn state = GetBillState(module, stepCode);
 

@@ -8,6 +8,8 @@ using Talsanix.Web.Core.Resource;
 using Talsanix.Web.Core.Util;
 using Talsanix.WebErp.Core.BLL.Interface;
 using Talsanix.WebErp.Core.Entities;
+using Talsanix.WebErp.Core.Entities.Audit;
+using Talsanix.WebErp.Core.Entities.Control;
 using Talsanix.WebErp.Core.Util;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
@@ -36,6 +38,36 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         public string DealQuerySql(string querySql, string pms)
         {
             return DealQuerySql(querySql, string.IsNullOrEmpty(pms) ? null : JSON.Decode(pms) as IDictionary);
+        }
+        #endregion
+
+        #region 审核步骤、右键打印
+        /// <summary>
+        /// 审核步骤分组下每个步骤的数据表格
+        /// </summary>
+        /// <param name="steps">同一分组的审核步骤</param>
+        /// <param name="module">模块</param>
+        /// <param name="idField">主键字段</param>
+        private List<Component> GetComponents(IGrouping<string, DataRow> steps, ModuleBase module, string idField)
+        {
+            bool isBase = module is BaseModule;
+            return steps.Select(row => new AuditStep(row)).Select(step => (Component)new GridPanel
+            {
+                title = step.StepName,
+                IdField = idField,
+                columns = GetAuditStepColumns(module.ModuleId, step.ItemId + "", step.StepCode, isBase),
+                MobileCards = WindowsDirver ? null : GetPubModuleColumnCards(module.ModuleId, step.StepCode, isBase),
+                store = new DataStore { extraParams = new { StepId = step.ItemId, module.ModuleId } }
+            }).ToList();
+        }
+
+        /// <summary>
+        /// 右键打印: 模块是否提示再次打印 (p_systemdlltab.printflag)
+        /// </summary>
+        private object ToPrintCommand(SysPoPupMenuBtn btn)
+        {
+            return StructUtil.ToInt32(dbOperator.ExecuteScalar("select isnull(printflag,0) from p_systemdlltab where dllcoid=@moduleId",
+                dbOperator.GetParameter("@moduleId", btn.ModuleId ?? "", DbType.String)));
         }
         #endregion
 

@@ -91,7 +91,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 module.IsSpecModule = isSpecModule;
                 module.LeftUnionField = leftUnionField;
                 module.LeftUnionFieldSql = sql;
-                module.ApplyAble = dataImpl.GetAuditStepCount(moduleCode, true) > 0;
+                module.ApplyAble = dataImpl.GetFlowStepCount(moduleCode, true) > 0;
                 #endregion
                 if (!string.IsNullOrEmpty(menuId) && StructUtil.ToInt32(menuId) > 0)
                 {

@@ -156,7 +156,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 }
                 else
                 {
-                    var module2 = GetBaseModule(unionModule);
+                    var module2 = GetBaseModule(unionModule, MenuId);
                     chartr = module2 != null ? dataImpl.GetChartCfg(module2.Fromkey) : null;
                 }
                 var chartCfgs = chartr == null ? null : chartr.AsEnumerable().Select(chart => new Chart(chart)).ToList().ConvertAll(c => (Component)c);

@@ -360,7 +360,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         }
         private DataTable GetColumnRowsPrivate(string moduleId, string userId, string userName, int id = 0)
         {
-            string sql = @"select p.id,p.colname,p.alias,p.width,p.hide,p.ordernum,p.ifsum,p.isforbidden,p.displayformat,p.fontstyle,p.fontsize,p.fontcolor,p.forecolor,p.horizontalalign,p.verticalalign,p.font,p.align,p.textformat,isnull(p.controltype,0) controltype,isnull(p.ColMinWidth,60) ColMinWidth,isnull(p.ShowTotal,1) ShowTotal,isnull(AllowExport,0) AllowExport,isnull(AllowModify,1) AllowModify,isnull(AllowAdd,1) AllowAdd,GroupTitle,MaxLength,OrderBy,IsFilter from  p_systemcolumnsstyletab p where p.userid='" + user.UserID.ToInt32() + "' and modulename=@moduleId and (p.id=0 or p.id=" + id + ") and ISNULL(istoexcel,0)=0 " +
+            string sql = @"select p.id,p.colname,p.alias,p.width,p.hide,p.ordernum,p.ifsum,p.isforbidden,p.displayformat,p.fontstyle,p.fontsize,p.fontcolor,p.forecolor,p.horizontalalign,p.verticalalign,p.font,p.align,p.textformat,isnull(p.controltype,0) controltype,isnull(p.ColMinWidth,60) ColMinWidth,isnull(p.ShowTotal,1) ShowTotal,isnull(AllowExport,0) AllowExport,isnull(AllowModify,1) AllowModify,isnull(AllowAdd,1) AllowAdd,GroupTitle,MaxLength,OrderBy,IsFilter from  p_systemcolumnsstyletab p where p.userid='" + user.UserID.ToInt32() + "' and modulename=@moduleId and (p.id=0 or p.id=" + id + ") and ISNULL(istoexcel,0)=0 and " +
                         sqlTemp.ForUserDataAccessSql("tablename", "cols", userId, true) +
                        @" select * from
                             --基础模块

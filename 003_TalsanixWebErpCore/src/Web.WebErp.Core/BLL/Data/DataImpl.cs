@@ -453,7 +453,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                 dboper.GetParameter("@tabName", dbo, DbType.String), dboper.GetParameter("@colName", colName, DbType.String)));
             if (type > 0)
             {
-                return type.SqlxtypeToProType();
+                return PublicUtil.SqlxtypeToProType(type);
             }
             return null;
         }

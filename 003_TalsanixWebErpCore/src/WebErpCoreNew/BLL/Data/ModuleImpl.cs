@@ -31,7 +31,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     dt = dataImpl.GetCondition(null, fieldId);
                     break;
                 case 2://从表
-                    dt = dataImpl.GetBillDetailColumns(null, user.UserId, user.UserName, fieldId);
+                    dt = dataImpl.GetBillDetailFields(null, user.UserId, user.UserName, fieldId);
                     break;
                 case 3://查询模块
 

@@ -147,7 +147,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
                 if (colname == "password" && (obj?.ToString() ?? "").Length < 32)
                 {
-                    obj = SafetyUtil.EncryptPassword(obj?.ToString() ?? ""); ;
+                    obj = MD5Util.UserMd5(obj?.ToString() ?? ""); ;
                 }
                 if (isadd && isnullable && string.IsNullOrEmpty(obj?.ToString() ?? "") && colname != idField)
                 {

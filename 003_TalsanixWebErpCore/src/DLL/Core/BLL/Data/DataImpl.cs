@@ -252,7 +252,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                 , dbOperator.GetParameter("@gridPrefix", CusGridColumnPrefix.BillSourceDetailGridView, DbType.String));
         }
 
-        private DataTable GetBillDetailFields(string moduleCode, string userId, string username, int id)
+        public DataTable GetBillDetailFields(string moduleCode, string userId, string username, int id)
         {
             string detFieldFormat;
             DataTable datatable;
@@ -331,7 +331,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return dbOperator.ExecuteDataTable(sql, dbParameters.ToArray());
         }
 
-        private DataTable GetBillSourceButtons(string moduleCode, string ids, [Optional] string sourceType,[Optional] string loginName)
+        public DataTable GetBillSourceButtons(string moduleCode, string ids, [Optional] string sourceType,[Optional] string loginName)
         {
             ids = (ids ?? "").Trim(',');
             var dbParameters = new List<DbParameter>() { dbOperator.GetParameter("@typeCode", moduleCode, DbType.String)
@@ -364,13 +364,13 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return StructUtil.ToInt32(dbOperator.ExecuteScalar(sql, dbOperator.GetParameter("@menuCode", moduleId, DbType.String)));
         }
 
-        private int GetFlowStepCount(string moduleId, [Optional] bool isBase)
+        public int GetFlowStepCount(string moduleId, [Optional] bool isBase)
         {
             String sql = string.Format(@"select count(1)  from  {0} where 1=1 and typeCode=@typeCode", isBase ? "p_systemdlltabflow" : "P_systembillflow");
             return StructUtil.ToInt32(dbOperator.ExecuteScalar(sql, dbOperator.GetParameter("@typeCode", moduleId, DbType.String)));
         }
 
-        private DataTable GetFlowStepList(string moduleId, [Optional] int id, [Optional] bool isBase, [Optional] string stepCode)
+        public DataTable GetFlowStepList(string moduleId, [Optional] int id, [Optional] bool isBase, [Optional] string stepCode)
         {
             string sql = string.Format(@"select id,stepcode,stepgroup,stepname,stepsql {0} from  {1} where 1=1"
                     , @",requiredFields,requiredDetailFields,typecode,stepaction,backaction,billmodifyfields,detailmodifyfields,beforeevent,afterevent,stepapplytext,stepbacktext,
@@ -394,7 +394,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             }
         }
 
-        private DataTable GetFlowTypeStepList(string moduleId, int atStep, int? billType, [Optional] bool isBase)
+        public DataTable GetFlowTypeStepList(string moduleId, int atStep, int? billType, [Optional] bool isBase)
         {
             string sql = string.Format(@"select '' sh,'' operdirection,stepname,'未开始' opeadvice,operUser operatorname,'' applytime,stepcode, case when stepcode=@atStep then 2 else 0 end sta,isnull(remindOper,'')+isnull(comfirmOper,'') zfoper,autostep,autostepcond from {0} where typeCode = @moduleId and stepcode>=@atStep and billtype=@billType   order by stepcode desc", isBase ? "p_systemdlltabflowtypestep" : "p_systembillflowtypestep");
             if (atStep == 999)
@@ -406,7 +406,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                     dbOperator.GetParameter("@billType", billType ?? 0, DbType.Int32));
         }
 
-        private string GetEmployeeSignature(string names)
+        public string GetEmployeeSignature(string names)
         {
             var dbParameters = new List<DbParameter>();
             var clause = BuildCsvInClause(names, "name", dbParameters);

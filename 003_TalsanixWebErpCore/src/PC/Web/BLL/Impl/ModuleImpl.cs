@@ -225,7 +225,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         public IList<Component> GetBaseDetailColumns(String formkey)
         {
             var rows = this.GetBaseDetailColumnRows(formkey);
-            return this.ToColumns(rows);
+            return this.ToColumns(rows, false);
         }
 
         [Logger]
@@ -238,7 +238,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         public IList<Component> GetFieldColumns(String moduleCode, String fieldId)
         {
             var rows = this.GetFieldColumnRows(moduleCode, fieldId);
-            return this.ToColumns(rows);
+            return this.ToColumns(rows, false);
         }
     }
 }

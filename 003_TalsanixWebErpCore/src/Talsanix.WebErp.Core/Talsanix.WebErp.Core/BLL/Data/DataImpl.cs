@@ -111,7 +111,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return resp;
         }
         //已经重构的获取附件挡墙模块的所有附件方法
-        public DataTable GetAttcFiles(string moduleId, string idValue, string dirTabId, string speciesNo, string stepCode)
+        public DataTable GetAttcFiles(string moduleId, string idValue, string dirTabId, string speciesNo = "", string stepCode = "")
         {
             dirTabId = dirTabId ?? "";
             speciesNo = speciesNo ?? "";

@@ -291,7 +291,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 response.msg = "旧版保存，主键值不能为空!请检查主键【"+idField+"】是否配置默认值！";
                 return response;
             }            
-            string fieldValueSql = this.BuildSaveSql(module, module.MasterTable, identityField, fields, fntAdd, out string updSql);            
+            string fieldValueSql = BuildSaveSql(module, module.MasterTable, identityField, fields, fntAdd, out string updSql);            
             response.success = true;
             response.data = fieldValueSql;
             response.other = fntAdd;

@@ -261,7 +261,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// <returns>Talsanix.WebErp.Core.Entities.Audit.AuditStep.</returns>
         protected AuditStep GetAuditStep(int stepId, bool isBase, string moduleId = "", string stepCode = "")
         {
-            var dt = dataImpl.GetAuditStepInfos(moduleId, stepId, isBase, stepCode);
+            var dt = dataImpl.GetFlowStepList(moduleId, stepId, isBase, stepCode);
             return dt.AsEnumerable().Select(row => new AuditStep(row)).FirstOrDefault();
         }
 

@@ -47,7 +47,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
                 var updRow = module.Updrow;
                 if (string.IsNullOrEmpty(module.AttatchModifyCond)) return 1;
-                object obj = util.EvalCond(module.AttatchModifyCond, updRow);
+                object obj = util.EvalCond(module.AttatchModifyCond, updRow, null);
                 return StructUtil.ToInt32(obj) == 2 ? 2 : StructUtil.ToBoolean(obj) ? 1 : 0;
             }
             catch (Exception ex)
@@ -355,7 +355,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             {
                 res = PublicUtil.ReqSqlPms(null, null, res, PmType.Auto, user);
                 if (res.StartsWith("@") && !Regex.IsMatch(res, "\\{(.*?)\\}"))
-                    return StructUtil.ToBoolean(util.GetDefaultValue(res)) ? "1=1" : "1!=1"; //变量模式 使用当前真假
+                    return StructUtil.ToBoolean(util.GetDefaultValue(res, null)) ? "1=1" : "1!=1"; //变量模式 使用当前真假
                 return PublicUtil.SqlToCode(res) ?? "";
             }
             catch (Exception ex)

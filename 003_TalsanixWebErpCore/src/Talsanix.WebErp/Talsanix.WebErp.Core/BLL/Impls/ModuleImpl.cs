@@ -279,7 +279,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 return result;
             }
             
-            DataTable auditStepInfos = dataImpl.GetAuditStepInfos(moduleId,0, isBase);
+            DataTable auditStepInfos = dataImpl.GetFlowStepList(moduleId,0, isBase);
             string idField = module.IdField;
             if (auditStepInfos != null && auditStepInfos.Rows.Count > 0)
             {
@@ -379,7 +379,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             {
                 module = GetBillModule(moduleId, MenuId);
             }
-            DataTable auditStepInfos = dataImpl.GetAuditStepInfos(moduleId, 0, module is BaseModule);
+            DataTable auditStepInfos = dataImpl.GetFlowStepList(moduleId, 0, module is BaseModule);
             Dictionary<string, int> result = null;
             if (auditStepInfos != null && auditStepInfos.Rows.Count > 0)
             {

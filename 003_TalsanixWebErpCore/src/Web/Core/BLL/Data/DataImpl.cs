@@ -227,7 +227,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
 
             DbParameter[] ps = {
                                    this.dbOperator.GetParameter("@ModuleId", moduleId, DbType.String),
-                                   this.dbOperator.GetParameter("@billDocumentId", stateEn.billDocumentId, DbType.String),
+                                   this.dbOperator.GetParameter("@billDocumentId", stateEn.billid, DbType.String),
                                    this.dbOperator.GetParameter("@stepCode", stateEn.StepCode, DbType.Int32)
                                };
             DataTable dt = this.dbOperator.ExecuteDataTable(strSql, ps);

@@ -48,7 +48,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             var eqCloumns =
                 dbOperator.ExecuteDataTable(
                     string.Format("Select name,xtype,length,0 isnullable,'' text,colstat from syscolumns Where ID=OBJECT_ID('{0}') ", tmpDetailTable.Replace("'", "''")), true);
-            var colDts = dataImpl.GetBillDetailColumns(module.ModuleId, user.UserId, user.UserName, 0);
+            var colDts = dataImpl.GetBillDetailFields(module.ModuleId, user.UserId, user.UserName, 0);
             var colList = BuildBillDetailColInfos(
                             identityField
                             , colDts
@@ -220,7 +220,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 {
 
                     //是树形且查找子级新闻资料编号或自动现行成新编号
-                    if (isadd && field.FieldType == PmType.TreeTextBox && !string.IsNullOrEmpty(field.DataSource) && leftRecord != null)
+                    if (isadd && field.FieldType == (int)Talsanix.WebErp.Core.Entities.Enums.ControlType.LabTreeType && !string.IsNullOrEmpty(field.DataSource) && leftRecord != null)
                     {
 
                         if ((!string.IsNullOrEmpty(field.DataSource) && ((value?.ToString()??"")) == "" || StructUtil.ToInt32(this.dbOperator.ExecuteScalar(string.Format("select count(1) from {0} where {1}='{2}'", module.MasterTable, field.name, (value?.ToString() ?? "").Replace("'", "''")), true)) > 0))
@@ -252,7 +252,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
                 if (colname == "password" && (value?.ToString() ?? "").Length < 32)
                 {
-                    value = SafetyUtil.EncryptPassword(value?.ToString() ?? "");
+                    value = MD5Util.UserMd5(value?.ToString() ?? "");
 
                 }
                 var inserting = isadd;
@@ -266,7 +266,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                    
                     modelD.ValidMsg = colCnName + "不能为空!";
                 }
-                if (!string.IsNullOrEmpty(modelD.ValidMsg) && field != null && (field.FieldType == PmType.CheckDropdown || field.FieldType == PmType.MultiplePopup))
+                if (!string.IsNullOrEmpty(modelD.ValidMsg) && field != null && (field.FieldType == (int)Talsanix.WebErp.Core.Entities.Enums.ControlType.LabPic || field.FieldType == (int)Talsanix.WebErp.Core.Entities.Enums.ControlType.LabPicEx))
                 {
                     var valueField = modelD.hasSpecVal ? (modelD.pmFiledValue ?.ToString()??"") : (modelD.FiledValue ?.ToString()??"");
                     if (!string.IsNullOrEmpty(valueField) && valueField.IndexOf("%") < 0)

@@ -24,14 +24,14 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         public BaseResponse GanttGetModuleData(string ModuleId, string _record, string _leftRecord, string _pams, string _where, bool multi = false, bool grid = false, int contextMenuId = 0)
         {
             BaseResponse response = new BaseResponse();
-            BaseModule module = base.GetBaseModule(ModuleId, MenuId);
+            BaseModule module = this.GetBaseModule(ModuleId, MenuId);
             if (module == null)
             {
                 response.success = false;
                 response.msg = "未找到该模块编号对应模块！";
                 return response;
             }
-            DataTable dtColumn = base.GetColumnRows(ModuleId, 0);
+            DataTable dtColumn = this.GetColumnRows(ModuleId, 0);
             string sql_resource = "";
             foreach (DataRow dr in dtColumn.Rows)
             {
@@ -45,14 +45,14 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             }
             if(string.IsNullOrEmpty(sql_resource))
             {
-                response = base.GetModuleData(module, _record, _leftRecord, _pams, _where, multi, grid, contextMenuId);
+                response = this.GetModuleData(module, _record, _leftRecord, _pams, _where, multi, grid, contextMenuId);
                 response.msg = "v1";
                 return response;
             }
 
             var list_resource = dbOperator.ExecuteDataTable(sql_resource, true).ToHashTable(false);
 
-            BaseResponse responseVals = base.GetModuleData(module, _record, _leftRecord, _pams, _where, multi, grid, contextMenuId);
+            BaseResponse responseVals = this.GetModuleData(module, _record, _leftRecord, _pams, _where, multi, grid, contextMenuId);
             var module2 = (BaseModule)responseVals.other;
             var prefix = module2.MenuPrefix;
             var fldname_resource = (prefix + "resourceid").ToLower();

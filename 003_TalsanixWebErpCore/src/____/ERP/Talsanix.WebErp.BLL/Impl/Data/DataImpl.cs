@@ -47,7 +47,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         }
 
         [Triggers]
-        public DataTable GetCondition(string fromkey, int id)
+        public DataTable GetCondition(string fromkey, int id = 0)
         {
             return dbOperator.GetDataTable("wms_control", new Criteria("visible", true), new Criteria("formkey", fromkey));
         }

@@ -34,9 +34,9 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 module.PopBtn = GetContextMenuBtn(module.ContextMenuId.ToInt32(), module.LeftRecord);
                 module.BillSourceIds = module.PopBtn.Pm7;
             }
-            module.SourceTab = dataImpl.GetBillSourceItem(moduleId, module.BillSourceIds, "0,1", user.UserName);
+            module.SourceTab = dataImpl.GetBillSourceButtons(moduleId, module.BillSourceIds, "0,1", user.UserName);
             module.HasSource = module.SourceTab != null && module.SourceTab.Rows.Count > 0;
-            module.ApplyAble = dataImpl.GetAuditStepCount(moduleId, false) > 0;
+            module.ApplyAble = dataImpl.GetFlowStepCount(moduleId, false) > 0;
             module.IdValue = idVal;
             module.Main = GetBillMasterFields(module);
             if (!string.IsNullOrEmpty(idVal))
@@ -180,7 +180,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                                 title = dbill.Title,
                                 PageAble = true,
                                 TbarItems = dbill.TbarItems,
-                                RightMenu = GetRightMenu(PublicUtil.GetBillConMenuKey(Entities.Enums.BillMenuEnum.BillSource) + dbill.Fromkey, 0, out rightMenu),
+                                RightMenu = GetRightMenu(PublicUtil.GetBillConMenuKey(Entities.Enums.BillMenuEnum.BillSource) + dbill.Fromkey, 0, ref rightMenu),
                                 columns = ToColumns(dataImpl.GetBillSourceGridFields(dbill.SourceId + "", user.UserId), false),
                                 store = store
                             };
@@ -192,7 +192,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                         new GridPanel()
                         {
                             PageAble = true,
-                            RightMenu= GetRightMenu(PublicUtil.GetBillConMenuKey(Entities.Enums.BillMenuEnum.BillSourceDetail) + dbill.Fromkey, 0, out rightMenu),
+                            RightMenu= GetRightMenu(PublicUtil.GetBillConMenuKey(Entities.Enums.BillMenuEnum.BillSourceDetail) + dbill.Fromkey, 0, ref rightMenu),
                             columns = ToColumns(dtdetail, false),
                             IdField = dtdetail.AsEnumerable().FirstOrDefault().Get("FieldName", "")+"",
                             store = new DataStore()
@@ -216,7 +216,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         public virtual GridPanel GetBillDetail(BillModule module, string idVal, bool selfEdit = true
             , string editFields = "", string requireFields = "")
         {
-            DataTable dt = dataImpl.GetBillDetailColumns(module.ModuleId, user.UserId, user.UserName, 0);
+            DataTable dt = dataImpl.GetBillDetailFields(module.ModuleId, user.UserId, user.UserName, 0);
             if (!string.IsNullOrEmpty(editFields) && dt.Columns.Contains("Edit"))
             {
                 dt = dt.Copy();
@@ -240,7 +240,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             GridPanel main = new GridPanel()
             {
                 columns = columns,
-                RightMenu = GetRightMenu(PublicUtil.GetBillConMenuKey(Entities.Enums.BillMenuEnum.BillDetail) + module.ModuleId, 0, out rightMenu)
+                RightMenu = GetRightMenu(PublicUtil.GetBillConMenuKey(Entities.Enums.BillMenuEnum.BillDetail) + module.ModuleId, 0, ref rightMenu)
             };
             string lastsql = "";
             if (!string.IsNullOrEmpty(module.IdValue) && !string.IsNullOrEmpty(idVal))
@@ -274,7 +274,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             Func<DataRow, Hashtable> func = null;
             styles = GetStyles(PublicUtil.GetBillConMenuKey(Entities.Enums.BillMenuEnum.BillDetail) + module.Fromkey);
             func = row => FillStyles(row, styles);
-            res.data = dbOperator.ExecuteDataTable(lastsql, true).ToHashTable(styles: (styles != null && styles.Rows.Count > 0) ? func : null);
+            res.data = dbOperator.ExecuteDataTable(lastsql, true).ToHashTable(null, null, (styles != null && styles.Rows.Count > 0) ? func : null);
             res.success = true;
             return res;
         }
