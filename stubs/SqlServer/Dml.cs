@@ -186,12 +186,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>表的列与声明类型 (按列序)</summary>
-        Dictionary<string, SqlT> ColumnTypes(string table)
-        {
-            var d = new Dictionary<string, SqlT>(StringComparer.OrdinalIgnoreCase);
-            foreach (var r in Query("SELECT name, type FROM pragma_table_info(@t)", new() { ["@t"] = table }).Rows) d[(string)r[0]] = SqlT.Parse((string)r[1]);
-            return d;
-        }
+        Dictionary<string, SqlT> ColumnTypes(string table) => TableColumns(table);
 
         /// <summary>写入日期列的字符串常量先规范成存储格式 (与参数, getdate() 的格式一致, 比较才对)</summary>
         static string ValueFor(Dictionary<string, SqlT> types, string col, ScalarExpression v, Gen g)

@@ -47,6 +47,7 @@ namespace SqlServerStandIn
                     {
                         var name = TableName(nt.SchemaObject);
                         var alias = nt.Alias?.Value;
+                        tables[alias ?? nt.SchemaObject.BaseIdentifier.Value] = name;
                         return Q(name) + (alias != null ? " AS " + Q(alias) : "");
                     }
                 case VariableTableReference vt:
@@ -122,6 +123,20 @@ namespace SqlServerStandIn
         /// <summary>不含 SELECT 列表的赋值 (SELECT @x = ...) 与 FOR XML PATH 的一般查询</summary>
         /// <summary>ROW_NUMBER() OVER (ORDER BY 常量) 时按所在查询的 ORDER BY 编号 (与 SQL Server 的实际行为一致)</summary>
         OrderByClause curOrder;
+        readonly Dictionary<string, string> tables = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>列引用的声明类型 (按 FROM 中的表)</summary>
+        SqlT ColType(ColumnReferenceExpression cr)
+        {
+            var ids = cr.MultiPartIdentifier?.Identifiers;
+            if (ids == null || ids.Count == 0) return null;
+            var col = ids[^1].Value;
+            IEnumerable<string> cands = ids.Count >= 2 ? (tables.TryGetValue(ids[^2].Value, out var t) ? new[] { t } : Array.Empty<string>()) : tables.Values.Distinct();
+            foreach (var tb in cands)
+                if (s.TableColumns(tb).TryGetValue(col, out var ct)) return ct;
+            return null;
+        }
+
         readonly Dictionary<string, QuerySpecification> applies = new(StringComparer.OrdinalIgnoreCase);
         List<string> pendingWhere = new();
 
@@ -324,6 +339,7 @@ namespace SqlServerStandIn
             switch (e)
             {
                 case ParenthesisExpression p: return TypeOf(p.Expression);
+                case ColumnReferenceExpression cr: return ColType(cr);
                 case VariableReference v: return f.TypeOfVar(v.Name);
                 case CastCall c: return CastType(c.DataType);
                 case ConvertCall c: return CastType(c.DataType);
@@ -337,7 +353,9 @@ namespace SqlServerStandIn
                         case "count_big": case "row_number": case "rank": case "dense_rank": return SqlT.Of("bigint");
                         case "scope_identity": case "ident_current": return SqlT.Of("decimal", 0, 38, 0);
                         case "newid": return SqlT.Of("uniqueidentifier");
-                        case "isnull": case "max": case "min": case "sum": return fc.Parameters.Count > 0 ? TypeOf(fc.Parameters[0]) : null;
+                        case "isnull": return fc.Parameters.Select(TypeOf).FirstOrDefault(t => t != null);
+                        case "max": case "min": return fc.Parameters.Count > 0 ? TypeOf(fc.Parameters[0]) : null;
+                        case "sum": return fc.Parameters.Count > 0 && TypeOf(fc.Parameters[0]) is SqlT st && !st.IsString ? (st.IsInt && st.Name != "bigint" ? SqlT.Of("int") : st) : null;
                         case "coalesce": return fc.Parameters.Select(TypeOf).FirstOrDefault(t => t != null);
                         case "avg": return TypeOf(fc.Parameters[0]) is SqlT at && at.IsInt ? at : SqlT.Of("float");
                     }

@@ -7,6 +7,32 @@
 //   --exec  只执行 --init 的脚本后退出 (不监听)
 // 连接串:  Data Source=127.0.0.1,14330;Initial Catalog=任意;User ID=任意;Password=任意
 // 启动完成后在 stdout 打印一行 "listening 127.0.0.1:PORT".
+//
+// 协议: PRELOGIN (回答不支持加密), LOGIN7, SQL 批, RPC (sp_executesql; 存储过程调用含输出参数与返回值;
+//   SqlCommandBuilder.DeriveParameters 发的 sp_procedure_params_100_managed), 事务管理请求 (SqlTransaction, TransactionScope),
+//   注意信号 (Cancel), 连接池复位, SqlBulkCopy (insert bulk + BULK LOAD, sp_tablecollations_100, SET FMTONLY).
+// 令牌: COLMETADATA ROW DONE/DONEINPROC/DONEPROC RETURNSTATUS RETURNVALUE ERROR INFO ENVCHANGE LOGINACK;
+//   错误号: 2627/2601 重复键, 515 非空, 547 约束, 208 无此对象, 207 无此列, 2714 已存在, 2812 无此过程, 201 缺参数, 245/241 转换,
+//   8134 除零, 1205 锁超时, 102 语法, 50000 RAISERROR, THROW 自带号.
+// 类型: int bigint smallint tinyint bit decimal/numeric float real money datetime datetime2 date time (n)char (n)varchar(max)
+//   text ntext uniqueidentifier binary varbinary(max) image (xml/sql_variant 当作 nvarchar(max)).
+// T-SQL: SELECT (TOP n / TOP (n), DISTINCT, OFFSET/FETCH, 窗口函数 OVER, CTE 含递归, UNION/EXCEPT/INTERSECT, 子查询,
+//   只返回一行的 CROSS/OUTER APPLY, FOR XML PATH('') 字符串拼接, SELECT INTO #t, SELECT @x = ..., @s = @s + 列 的逐行累加),
+//   INSERT (VALUES 多行, SELECT, EXEC, DEFAULT VALUES, OUTPUT inserted.. [INTO @t]), UPDATE/DELETE (FROM/JOIN, TOP, OUTPUT),
+//   DECLARE (变量, 表变量), SET, IF/ELSE, WHILE/BREAK/CONTINUE, BEGIN..END, RETURN, TRY/CATCH, RAISERROR, THROW, PRINT,
+//   BEGIN/COMMIT/ROLLBACK/SAVE TRAN, SET NOCOUNT/XACT_ABORT/PARSEONLY/FMTONLY (其它 SET 接受不作用), EXEC proc/EXEC(@sql)/sp_executesql,
+//   游标 (DECLARE/OPEN/FETCH/CLOSE/DEALLOCATE), CREATE/ALTER/DROP TABLE/VIEW/PROCEDURE/FUNCTION(标量)/INDEX, ALTER TABLE ADD/DROP COLUMN,
+//   TRUNCATE, sp_rename, sp_getapplock (接受), 表提示 (NOLOCK 等) 接受不作用; 函数 ISNULL COALESCE NULLIF IIF CASE GETDATE SYSDATETIME
+//   GETUTCDATE NEWID DATEADD DATEDIFF DATEPART DATENAME YEAR MONTH DAY EOMONTH CONVERT (日期样式) CAST TRY_CONVERT CHARINDEX PATINDEX
+//   LEN DATALENGTH LEFT RIGHT SUBSTRING REPLACE STUFF LTRIM RTRIM TRIM UPPER LOWER QUOTENAME SPACE REPLICATE REVERSE STR FORMAT CONCAT
+//   ABS ROUND CEILING FLOOR POWER SQRT SIGN ISNUMERIC ISDATE CHECKSUM HASHBYTES STRING_AGG STRING_SPLIT SCOPE_IDENTITY @@IDENTITY
+//   @@ROWCOUNT @@ERROR @@TRANCOUNT @@FETCH_STATUS IDENT_CURRENT OBJECT_ID OBJECT_NAME COL_LENGTH COLUMNPROPERTY OBJECTPROPERTY
+//   ERROR_MESSAGE() 等; 目录 sysobjects syscolumns systypes sysindexes sys.objects/tables/views/procedures/columns/types/indexes/
+//   sql_modules INFORMATION_SCHEMA.TABLES/COLUMNS/ROUTINES/VIEWS (来自 SQLite 自己的目录).
+// 语义: + 对字符串是连接; 字符串比较不区分大小写 (文本列 COLLATE NOCASE); 显式 COLLATE Chinese_PRC_* 按拼音 (GB2312) 排序;
+//   身份列 = INTEGER PRIMARY KEY AUTOINCREMENT (种子可设, 步长固定为 1); #临时表与表变量只在本连接可见; 事务用 SQLite 的 BEGIN IMMEDIATE.
+// 不支持: MERGE, PIVOT/UNPIVOT, 返回多行的 APPLY, 表值函数 (STRING_SPLIT 除外), 触发器 (存下但不触发), 外键/CHECK 约束 (不检查),
+//   计算列, 序列, 全文检索, 分布式事务, 游标变量, GOTO, WAITFOR (接受不等待), 用户定义类型, ALTER COLUMN (接受, 不改类型).
 using System.Net;
 using System.Net.Sockets;
 

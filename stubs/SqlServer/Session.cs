@@ -65,6 +65,9 @@ namespace SqlServerStandIn
         {
             Db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dataFile, Pooling = false }.ToString());
             Db.Open();
+            // "名称" 只当标识符: 关掉 SQLite 把找不到的双引号名当字符串的旧行为 (SQLITE_DBCONFIG_DQS_DML/DDL)
+            raw.sqlite3_db_config(Db.Handle, 1013, 0, out int _);
+            raw.sqlite3_db_config(Db.Handle, 1014, 0, out int _);
             Exec("PRAGMA busy_timeout = 15000");
             Exec("PRAGMA journal_mode = WAL");
             Exec("PRAGMA case_sensitive_like = OFF");
@@ -156,6 +159,8 @@ namespace SqlServerStandIn
         }
         public long RowChanges;
 
+        static readonly Regex DateRe = new(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}$");
+
         static SqlT InferType(Rs rs, int i)
         {
             bool anyD = false, anyS = false, anyB = false, big = false, anyI = false; int maxLen = 1;
@@ -169,6 +174,7 @@ namespace SqlServerStandIn
                     case byte[]: anyB = true; break;
                 }
             }
+            if (anyS && !anyI && !anyD && !anyB && rs.Rows.All(r => r[i] == null || r[i] is string ds && ds.Length == 23 && DateRe.IsMatch(ds))) return SqlT.Of("datetime");
             if (anyS) return SqlT.Of("nvarchar", maxLen > 4000 ? -1 : 4000);
             if (anyB) return SqlT.Of("varbinary", -1);
             if (anyD) return SqlT.Of("float");
@@ -192,7 +198,7 @@ namespace SqlServerStandIn
             if ((m = Regex.Match(msg, @"NOT NULL constraint failed: ([^.\s]+)\.(\S+)")).Success)
                 return new TsqlError(515, 16, $"Cannot insert the value NULL into column '{m.Groups[2].Value}', table '{Database}.dbo.{m.Groups[1].Value}'; column does not allow nulls. INSERT fails.");
             if ((m = Regex.Match(msg, @"no such table: (?:\w+\.)?(.+)$")).Success) return new TsqlError(208, 16, $"Invalid object name '{m.Groups[1].Value}'.", true);
-            if ((m = Regex.Match(msg, @"no such column: (?:.*\.)?(.+)$")).Success) return new TsqlError(207, 16, $"Invalid column name '{m.Groups[1].Value}'.", true);
+            if ((m = Regex.Match(msg, @"no such column: ""?(?:[^""\s]*\.)?([^""\s]+)")).Success) return new TsqlError(207, 16, $"Invalid column name '{m.Groups[1].Value}'.", true);
             if ((m = Regex.Match(msg, @"no such function: (?:tsql_)?(\w+)")).Success) return new TsqlError(195, 15, $"'{m.Groups[1].Value}' is not a recognized built-in function name.", true);
             if ((m = Regex.Match(msg, @"(?:table|view|index) (\S+) already exists")).Success) return new TsqlError(2714, 16, $"There is already an object named '{m.Groups[1].Value.Trim('"')}' in the database.", true);
             if ((m = Regex.Match(msg, @"ambiguous column name: (.+)$")).Success) return new TsqlError(209, 16, $"Ambiguous column name '{m.Groups[1].Value}'.", true);
@@ -645,7 +651,20 @@ namespace SqlServerStandIn
             return rs.Rows.Count > 0 ? (string)rs.Rows[0][0] : null;
         }
 
-        public void SchemaChanged() { identCache.Clear(); Interlocked.Increment(ref SchemaVersion); }
+        public void SchemaChanged() { identCache.Clear(); colCache.Clear(); Interlocked.Increment(ref SchemaVersion); }
+
+        readonly Dictionary<string, Dictionary<string, SqlT>> colCache = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>表 (或视图) 的列与声明类型</summary>
+        public Dictionary<string, SqlT> TableColumns(string table)
+        {
+            if (seenSchema != SchemaVersion) { identCache.Clear(); colCache.Clear(); seenSchema = SchemaVersion; }
+            if (colCache.TryGetValue(table, out var d)) return d;
+            d = new Dictionary<string, SqlT>(StringComparer.OrdinalIgnoreCase);
+            foreach (var r in Query("SELECT name, type FROM pragma_table_info(@t)", new() { ["@t"] = table }).Rows) d[(string)r[0]] = SqlT.Parse((string)r[1]);
+            colCache[table] = d;
+            return d;
+        }
 
         bool HasIdentity(string table)
         {
