@@ -65,6 +65,48 @@ namespace Talsanix.Tests
         }
 
         [Fact]
+        public void RequestParamsPostsJsonAndKeepsTheServersCookie()
+        {
+            var listener = new System.Net.HttpListener();
+            int port = WebCoreSite.FreePort();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            var seen = new System.Collections.Generic.List<string>();
+            var server = new System.Threading.Thread(() =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var c = listener.GetContext();
+                    using (var sr = new StreamReader(c.Request.InputStream))
+                        seen.Add(c.Request.HttpMethod + " " + c.Request.ContentType + " " + sr.ReadToEnd() + " cookie=" + c.Request.Headers["Cookie"]);
+                    c.Response.Headers.Add("Set-Cookie", "sid=abc; path=/");
+                    var body = Encoding.UTF8.GetBytes("{\"ok\":1}");
+                    c.Response.ContentType = "application/json; charset=utf-8";
+                    c.Response.ContentLength64 = body.Length;
+                    c.Response.OutputStream.Write(body, 0, body.Length);
+                    c.Response.Close();
+                }
+            });
+            server.Start();
+            try
+            {
+                var pms = new RequestParams("http://127.0.0.1:" + port + "/api") { DataType = SendDataType.Json, Method = "POST", Cookie = new System.Net.CookieContainer() };
+                pms.SendData = new System.Collections.Hashtable { { "code", "A01" } };
+                WebUtil.Send(pms);
+                Assert.True(pms.Success);
+                Assert.Equal(1L, pms.JResult["ok"]);
+                WebUtil.Send(new RequestParams("http://127.0.0.1:" + port + "/api") { Cookie = pms.Cookie });
+                server.Join(5000);
+                Assert.Equal("POST application/json;charset=utf-8 {\"code\":\"A01\"} cookie=", seen[0]);
+                Assert.EndsWith("cookie=sid=abc", seen[1]);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void EncryptedSqlRoundTripsWithTheDefaultKey()
         {
             var sql = "select * from p_employeetab where name='张三'";

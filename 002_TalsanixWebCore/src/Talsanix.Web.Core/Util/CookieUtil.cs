@@ -22,6 +22,7 @@ namespace Talsanix.Web.Core.Util
             if (container == null || string.IsNullOrEmpty(setCookie) || string.IsNullOrEmpty(host)) return;
             // expires=Thu, 01-Jan-2026 中的逗号不是分隔符
             var parts = Regex.Split(setCookie, @"[;,](?!\s*\d{2}[-\s])");
+            var uri = new Uri("http://" + host + "/");
             string path = "/";
             foreach (var p in parts)
             {
@@ -37,7 +38,7 @@ namespace Talsanix.Web.Core.Util
                 if (idx <= 0) continue;
                 var name = kv.Substring(0, idx).Trim();
                 if (_attrReg.IsMatch(name)) continue;
-                container.Add(new Cookie(name, kv.Substring(idx + 1).Trim(), path, host));
+                container.Add(uri, new Cookie(name, kv.Substring(idx + 1).Trim(), path));
             }
         }
     }
