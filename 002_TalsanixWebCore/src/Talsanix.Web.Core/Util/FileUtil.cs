@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.IO;
@@ -37,6 +38,10 @@ namespace Talsanix.Web.Core.Util
             public string SpecNo { get; set; }
             public long TotSize { get; set; }
             public string StepCode { get; set; }
+            /// <summary>附件记录的 id (登记附件后回填)</summary>
+            public string fileId { get; set; }
+            /// <summary>附件所属记录的数据 (供上传事件使用)</summary>
+            public Hashtable Datas { get; set; }
         }
 
         /// <summary>

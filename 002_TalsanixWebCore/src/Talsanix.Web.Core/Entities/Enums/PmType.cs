@@ -39,9 +39,6 @@ namespace Talsanix.Web.Core.Entities.Enums
         EasyReport,
         SysGetUserName,
         getKeyFieldType,
-        TreeTextBox,
-        MultiplePopup,
-        CheckDropdown,
         非Sql语句,
         获得SQL语句,
         参数字符
