@@ -629,6 +629,20 @@ namespace SqlServerStandIn
             return Val.To(frame.ReturnValue, SqlT.From(rt.DataType));
         }
 
+        /// <summary>sys.parameters 用: 过程/函数的参数 (JSON)</summary>
+        public string ParamsJson(string name)
+        {
+            IList<ProcedureParameter> ps = null;
+            try
+            {
+                var m = LoadModule(name);
+                ps = m is ProcedureStatementBody pb ? pb.Parameters : m is FunctionStatementBody fb ? fb.Parameters : null;
+            }
+            catch (TsqlError) { }
+            if (ps == null) return "[]";
+            return "[" + string.Join(",", ps.Select((p, i) => "{\"name\":\"" + p.VariableName.Value + "\",\"id\":" + (i + 1) + ",\"type\":\"" + SqlT.From(p.DataType) + "\",\"out\":" + (p.Modifier == ParameterModifier.Output ? 1 : 0) + "}")) + "]";
+        }
+
         TSqlFragment LoadModule(string name)
         {
             var rs = Query("SELECT definition FROM main.__tsql_procs WHERE name = @n", new() { ["@n"] = name });

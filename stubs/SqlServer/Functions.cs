@@ -161,6 +161,7 @@ namespace SqlServerStandIn
             });
             F("serverproperty", a => (Val.Str(a[0]) ?? "").ToLowerInvariant() switch { "productversion" => "11.0.3000.0", "edition" => "Standalone stand-in", "servername" or "machinename" => "TALSANIX", "collation" => "Chinese_PRC_CI_AS", _ => null });
             F("udf", a => s.CallFunction((string)a[0], a.Skip(1).ToList()));
+            F("params_json", a => s.ParamsJson(Val.Str(a[0])));
             // 目录函数
             F("objid", a => a[0] == null ? null : (object)ObjId(Val.Str(a[0])));
             F("object_id", a =>

@@ -33,9 +33,6 @@ namespace SqlServerStandIn
                 case "numeric": case "decimal": t.Name = "decimal"; break;
                 case "sysname": t.Name = "nvarchar"; t.Len = 128; break;
                 case "varchar": case "nvarchar": case "char": case "nchar": case "varbinary": case "binary": break;
-                case "num": case "numeric_": t.Name = "float"; break;
-                case "blob": t.Name = "varbinary"; t.Len = -1; break;
-                case "clob": case "string": t.Name = "nvarchar"; t.Len = -1; break;
                 default: return null;
             }
             if (m.Groups[2].Success)
