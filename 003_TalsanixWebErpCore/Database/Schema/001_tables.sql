@@ -41,7 +41,8 @@ CREATE TABLE [dbo].[p_SystemTab] (
     [MultMobileDev] int NULL,
     [sbsh] nvarchar(200) NULL,
     [DefaultServerId] int NULL,
-    [mrpType] int NULL
+    [mrpType] int NULL,
+    [checkIsMulitAuditset] bit NULL DEFAULT 0
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_subsystemtab' AND xtype='U')
@@ -116,7 +117,9 @@ CREATE TABLE [dbo].[p_employeetab] (
     [Mobile] nvarchar(200) NULL,
     [PositionId] int NULL,
     [jobNumber] nvarchar(200) NULL,
-    [department] nvarchar(200) NULL
+    [department] nvarchar(200) NULL,
+    [OperView] nvarchar(max) NULL,
+    [RedView] nvarchar(max) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_employeespectab' AND xtype='U')
@@ -1320,7 +1323,11 @@ CREATE TABLE [dbo].[p_systemdlltabflowtypestep] (
     [operuser] nvarchar(2000) NULL,
     [remindOper] nvarchar(2000) NULL,
     [comfirmOper] nvarchar(2000) NULL,
-    [sta] int NULL
+    [sta] int NULL,
+    [stepcond] varchar(2000) NULL,
+    [nextStepSelect] int NULL,
+    [nextOperSelect] int NULL,
+    [multiAudit] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systembillflowtypestep' AND xtype='U')
@@ -1339,7 +1346,11 @@ CREATE TABLE [dbo].[p_systembillflowtypestep] (
     [operuser] nvarchar(2000) NULL,
     [remindOper] nvarchar(2000) NULL,
     [comfirmOper] nvarchar(2000) NULL,
-    [sta] int NULL
+    [sta] int NULL,
+    [stepcond] varchar(2000) NULL,
+    [nextStepSelect] int NULL,
+    [nextOperSelect] int NULL,
+    [multiAudit] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemdlltabflowtypestepcfg' AND xtype='U')
@@ -1969,23 +1980,6 @@ CREATE TABLE [dbo].[p_systemprivilege] (
     [privTypeId] int NULL,
     [userList] nvarchar(max) NULL,
     [privilegeView] nvarchar(max) NULL
-)
-GO
-IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemsetroleuserpurview' AND xtype='U')
-CREATE TABLE [dbo].[p_systemsetroleuserpurview] (
-    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [roleId] int NULL,
-    [userId] int NULL,
-    [menuId] int NULL,
-    [purview] nvarchar(max) NULL
-)
-GO
-IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemsetuserpurview' AND xtype='U')
-CREATE TABLE [dbo].[p_systemsetuserpurview] (
-    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [userId] int NULL,
-    [menuId] int NULL,
-    [purview] nvarchar(max) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_subsyspurviewtab' AND xtype='U')

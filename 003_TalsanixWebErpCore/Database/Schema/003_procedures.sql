@@ -863,8 +863,9 @@ BEGIN
 END
 GO
 
--- p_getAuthorityByEmpid: a user's rights of one kind (@typeId 1 edit rights "operview", 2 read rights "redview"),
--- gathered from the roles he belongs to; DataImpl reads column pid.
+-- p_getAuthorityByEmpid: a user's rights of one kind (@typeId 1 operate rights "operview", 2 read rights "redview"):
+-- the menu ids of the roles he belongs to (p_systemRoleSetTab.EditPurview / ReadPurview) and his own
+-- (p_employeetab.OperView / RedView); DataImpl.GetUserPrev and SysUserImpl read column pid.
 IF OBJECT_ID('p_getAuthorityByEmpid') IS NOT NULL DROP PROCEDURE p_getAuthorityByEmpid
 GO
 CREATE PROCEDURE p_getAuthorityByEmpid
@@ -890,7 +891,91 @@ BEGIN
         IF ISNULL(@p, '') <> ''
             SET @pid = CASE WHEN @pid = '' THEN @p ELSE @pid + ',' + @p END
     END
+    SELECT @p = CASE WHEN @typeId = 1 THEN OperView ELSE RedView END FROM p_employeetab WHERE EmployeeId = @empid
+    IF ISNULL(@p, '') <> ''
+        SET @pid = CASE WHEN @pid = '' THEN @p ELSE @pid + ',' + @p END
     SELECT @pid AS pid
+END
+GO
+
+-- p_system_cleanlist: a comma list of menu ids without blanks, empty items and repeats.
+IF OBJECT_ID('p_system_cleanlist') IS NOT NULL DROP PROCEDURE p_system_cleanlist
+GO
+CREATE PROCEDURE p_system_cleanlist
+    @list NVARCHAR(MAX),
+    @result NVARCHAR(MAX) OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON
+    DECLARE @item NVARCHAR(100), @pos INT
+    SET @result = ''
+    SET @list = REPLACE(REPLACE(ISNULL(@list, ''), ' ', ''), ';', ',') + ','
+    WHILE LEN(@list) > 0
+    BEGIN
+        SET @pos = CHARINDEX(',', @list)
+        SET @item = LEFT(@list, @pos - 1)
+        SET @list = SUBSTRING(@list, @pos + 1, LEN(@list))
+        IF @item <> '' AND CHARINDEX(',' + @item + ',', ',' + @result + ',') = 0
+            SET @result = CASE WHEN @result = '' THEN @item ELSE @result + ',' + @item END
+    END
+END
+GO
+
+-- p_SystemSetUserPurview: after a user's own rights were saved (ModuleImpl.SaveUserPrev): tidy his right lists.
+IF OBJECT_ID('p_SystemSetUserPurview') IS NOT NULL DROP PROCEDURE p_SystemSetUserPurview
+GO
+CREATE PROCEDURE p_SystemSetUserPurview
+    @operatorid INT,
+    @msg NVARCHAR(2000) OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON
+    DECLARE @oper NVARCHAR(MAX), @read NVARCHAR(MAX)
+    SET @msg = ''
+    IF NOT EXISTS (SELECT 1 FROM p_employeetab WHERE EmployeeId = @operatorid)
+    BEGIN
+        SET @msg = N'用户不存在'
+        RETURN 0
+    END
+    SELECT @oper = OperView, @read = RedView FROM p_employeetab WHERE EmployeeId = @operatorid
+    EXEC p_system_cleanlist @oper, @oper OUTPUT
+    EXEC p_system_cleanlist @read, @read OUTPUT
+    UPDATE p_employeetab SET OperView = @oper, RedView = @read WHERE EmployeeId = @operatorid
+    RETURN 1
+END
+GO
+
+-- p_SystemSetRoleUserPurview: after a role or its users were saved (ModuleImpl.SaveRoleUser / SaveRolePrev,
+-- DataImpl.SaveRolePurv, which passes the role id as @operatorid): tidy the role's right lists and its users'.
+IF OBJECT_ID('p_SystemSetRoleUserPurview') IS NOT NULL DROP PROCEDURE p_SystemSetRoleUserPurview
+GO
+CREATE PROCEDURE p_SystemSetRoleUserPurview
+    @roleid INT = NULL,
+    @msg NVARCHAR(2000) OUTPUT,
+    @operatorid INT = NULL
+AS
+BEGIN
+    SET NOCOUNT ON
+    DECLARE @edit NVARCHAR(MAX), @read NVARCHAR(MAX), @uid INT, @m NVARCHAR(2000)
+    SET @msg = ''
+    SET @roleid = ISNULL(@roleid, @operatorid)
+    IF NOT EXISTS (SELECT 1 FROM p_systemrolesettab WHERE id = @roleid)
+    BEGIN
+        SET @msg = N'角色不存在'
+        RETURN 0
+    END
+    SELECT @edit = EditPurview, @read = ReadPurview FROM p_systemrolesettab WHERE id = @roleid
+    EXEC p_system_cleanlist @edit, @edit OUTPUT
+    EXEC p_system_cleanlist @read, @read OUTPUT
+    UPDATE p_systemrolesettab SET EditPurview = @edit, ReadPurview = @read WHERE id = @roleid
+    SET @uid = 0
+    WHILE 1 = 1
+    BEGIN
+        SELECT @uid = MIN(roleOperatorId) FROM p_systemroleopersettab WHERE roleId = @roleid AND roleOperatorId > @uid
+        IF @uid IS NULL BREAK
+        EXEC p_SystemSetUserPurview @uid, @m OUTPUT
+    END
+    RETURN 1
 END
 GO
 
