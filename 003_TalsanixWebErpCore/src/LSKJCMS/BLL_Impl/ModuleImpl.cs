@@ -285,7 +285,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
                     Hashtable _leftRecord = null;
                     Hashtable _pms = null;
-                    if (cb.FieldType == FieldType.showBillMasterRow && fldcond != "_Cond")//单据主表字段如果设置在左边有的话,那么同一个项目下，规定不同功能之间不允许出现单据字段相同一样的字段 fix 2016-08-06 增加单据明细头部字段
+                    if (cb.FieldType == 4 && fldcond != "_Cond")//单据主表字段如果设置在左边有的话,那么同一个项目下，规定不同功能之间不允许出现单据字段相同一样的字段 fix 2016-08-06 增加单据明细头部字段
                     {
                         if (!string.IsNullOrEmpty(leftRecord))
                         {

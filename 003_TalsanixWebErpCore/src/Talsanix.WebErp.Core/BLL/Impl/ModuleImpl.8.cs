@@ -208,7 +208,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 if (string.IsNullOrEmpty(roleId) || string.IsNullOrEmpty(userId)) continue;
                 if (!roleIds.Contains(roleId)) roleIds.Add(roleId);
                 if (dataImpl.GetRoleUsers(roleId).AsEnumerable().Any(r => (r["userid"] + "") == userId)) continue;
-                adds.Add(new Hashtable { { "roleId", roleId }, { "roleOperatorId", userId } });
+                adds.Add(new Hashtable { { "roleid", roleId }, { "roleoperatorid", userId } });
             }
             if (roleIds.Count == 0)
             {
