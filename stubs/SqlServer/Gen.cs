@@ -185,7 +185,7 @@ namespace SqlServerStandIn
             var inner = new QuerySpecification { FromClause = qs.FromClause, WhereClause = qs.WhereClause, GroupByClause = qs.GroupByClause, HavingClause = qs.HavingClause, OrderByClause = qs.OrderByClause, TopRowFilter = qs.TopRowFilter, UniqueRowFilter = qs.UniqueRowFilter };
             foreach (var e in qs.SelectElements) inner.SelectElements.Add(e);
             var parts = qs.SelectElements.OfType<SelectScalarExpression>().Select(e => Expr(e.Expression));
-            var sb = new StringBuilder("SELECT group_concat(__x, '') FROM (SELECT " + string.Join(" || ", parts.Select(p => "ifnull(" + p + ",'')")) + " AS __x");
+            var sb = new StringBuilder("SELECT group_concat(__x, '') AS \"XML_F52E2B61-18A1-11d1-B105-00805F49916B\" FROM (SELECT " + string.Join(" || ", parts.Select(p => "ifnull(" + p + ",'')")) + " AS __x");
             if (qs.FromClause != null) sb.Append(" FROM ").Append(string.Join(", ", qs.FromClause.TableReferences.Select(TableSource)));
             if (qs.WhereClause != null) sb.Append(" WHERE ").Append(Bool(qs.WhereClause.SearchCondition));
             if (qs.GroupByClause != null) sb.Append(" GROUP BY ").Append(string.Join(", ", qs.GroupByClause.GroupingSpecifications.OfType<ExpressionGroupingSpecification>().Select(g => Expr(g.Expression))));
@@ -348,7 +348,7 @@ namespace SqlServerStandIn
                     switch (fc.FunctionName.Value.ToLowerInvariant())
                     {
                         case "getdate": case "sysdatetime": case "getutcdate": case "sysutcdatetime": return SqlT.Of("datetime");
-                        case "dateadd": return TypeOf(fc.Parameters[2]) ?? SqlT.Of("datetime");
+                        case "dateadd": return TypeOf(fc.Parameters[2]) is SqlT dt && dt.IsDate ? dt : SqlT.Of("datetime");
                         case "count": case "len": case "charindex": case "datediff": case "datepart": case "year": case "month": case "day": case "object_id": case "col_length": case "patindex": case "error_number": case "@@error": return SqlT.Of("int");
                         case "count_big": case "row_number": case "rank": case "dense_rank": return SqlT.Of("bigint");
                         case "scope_identity": case "ident_current": return SqlT.Of("decimal", 0, 38, 0);
@@ -463,8 +463,8 @@ namespace SqlServerStandIn
         static string DatePartName(ScalarExpression e) => e switch
         {
             ColumnReferenceExpression cr => cr.MultiPartIdentifier.Identifiers.Last().Value.ToLowerInvariant(),
-            StringLiteral sl => sl.Value.ToLowerInvariant(),
-            _ => "day"
+            Literal l => l.Value.ToLowerInvariant(),
+            _ => e.ScriptTokenStream != null ? e.ScriptTokenStream[e.FirstTokenIndex].Text.ToLowerInvariant() : "day"
         };
 
         string Func(FunctionCall fc)
