@@ -503,14 +503,16 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
         #region 方案
         /// <summary>
-        /// 树节点点击方案: 按模块配置的方案SQL (默认按左树节点的物料类别取方案组)
+        /// 方案树: 模块在左树选中节点(modCode)下的方案组 (P_SystemModuleSchemeTab)
         /// </summary>
         public IList<Hashtable> GetTreeScheme(string moduleId, string _leftRecord)
         {
             Hashtable left = string.IsNullOrEmpty(_leftRecord) ? new Hashtable() : (JSON.Decode(_leftRecord) as Hashtable ?? new Hashtable());
-            string speciesNo = (left["speciesno"] ?? left["SpeciesNo"] ?? left["speciesNo"]) + "";
-            string sql = string.Format(dataImpl.GetTreeClickSchemeSql(moduleId), speciesNo.Replace("'", "''"));
-            return dbOperator.ExecuteDataTable(sql, true).ToHashTable();
+            string modCode = (left["modcode"] ?? left["modCode"] ?? left["speciesno"] ?? left["speciesNo"]) + "";
+            DataTable dt = dbOperator.ExecuteDataTable(dataImpl.GetTreeSchemeSql(moduleId),
+                dbOperator.GetParameter("@modCode", modCode, DbType.String),
+                dbOperator.GetParameter("@moduleId", moduleId ?? "", DbType.String));
+            return dt.ToHashTable();
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return StructUtil.ToBoolean(dbOperator.ExecuteScalar(@"select 1 from p_systemdlltab where dllcoid=@dllcoid", dbOperator.GetParameter("@dllcoid", moduleId)));
         }
 
-        public string GetTreeClickSchemeSql(string moduleCode)
+        private string GetTreeClickSchemeSql(string moduleCode)
         {
             String sql = "select TreeClickSchemeSql from p_systemdlltab where DllCoid=@menuCode";
             String lookUpSql = (((dbOperator.ExecuteScalar(sql, dbOperator.GetParameter("@MenuCode", moduleCode, DbType.String)))) ?? "").ToString();
