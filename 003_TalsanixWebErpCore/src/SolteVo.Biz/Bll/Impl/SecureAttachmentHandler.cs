@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Web;
 using System.Web.SessionState;
+using Talsanix.Web.Core.BLL;
 using Talsanix.WebErp.Core.BLL.Impl;
 using Talsanix.WebErp.Core.Util;
 
@@ -23,8 +24,9 @@ namespace Talsanix.WebErp.Core.Api
 
         public void ProcessRequest(HttpContext context)
         {
+            var user = new OptBaseImpl().user;
             bool allowed = SecureAttachmentTicketUtil.TryValidate(context.Request.QueryString[SecureAttachmentTicketUtil.TicketKey], requestPath)
-                           || new OptBaseImpl().user != null;
+                           || (user != null && user.UserId != BaseImpl.AnonymousUserId);
             if (!allowed)
             {
                 context.Response.StatusCode = 403;

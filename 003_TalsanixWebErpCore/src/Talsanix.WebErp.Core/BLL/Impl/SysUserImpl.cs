@@ -34,6 +34,18 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// </summary>
         private const int VCodeMinutes = 30;
 
+        /// <summary>
+        /// 当前已登录的用户，未登录(匿名用户)时为 null
+        /// </summary>
+        private LoginUserInfo LoginedUser
+        {
+            get
+            {
+                var u = user;
+                return u == null || u.UserId == AnonymousUserId ? null : u;
+            }
+        }
+
         #region 登录
 
         public BaseResponse Login(string LoginAccount, string Pwd, string seriesId, int serverId, LoginType logintype, string ip = null, string osClinetInfo = "")
@@ -162,7 +174,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
         public string GetCurrentServerName()
         {
-            var serverId = user?.ServerId ?? ServerId;
+            var serverId = LoginedUser?.ServerId ?? ServerId;
             if (serverId <= 0) return "";
             var row = GetServerRow(serverId);
             return row == null ? "" : DataTableUtil.Get(row, "groupName", "")?.ToString();
@@ -367,7 +379,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// </summary>
         public void LoginOut()
         {
-            var luser = user;
+            var luser = LoginedUser;
             if (luser != null && !string.IsNullOrEmpty(luser.Token))
             {
                 JwtSecureHelp.RemoveUserCache(luser.Token);
@@ -384,7 +396,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// </summary>
         public void UpdOsVersion()
         {
-            var luser = user;
+            var luser = LoginedUser;
             if (luser == null) return;
             dbOperator.ExecuteNonQuery("update p_employeetab set LoginOsModel=@os,AppVer=@ver,OsLastLoginDate=getdate() where EmployeeId=@userId",
                 dbOperator.GetParameter("@os", Request("osModel", OsModel ?? ""), DbType.String),
@@ -405,7 +417,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
         public BaseResponse ResetPwd(string pwd, string newpwd, string renewpwd)
         {
-            var luser = user;
+            var luser = LoginedUser;
             if (luser == null) return new BaseResponse(false, LanguageUtil.NoAuthory);
             var r = CheckNewPwd(newpwd, renewpwd);
             if (r != null) return r;
@@ -421,7 +433,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// </summary>
         public BaseResponse ResetPwdComp(string newpwd, string renewpwd)
         {
-            var luser = user;
+            var luser = LoginedUser;
             if (luser == null) return new BaseResponse(false, LanguageUtil.NoAuthory);
             var r = CheckNewPwd(newpwd, renewpwd);
             if (r != null) return r;
@@ -545,7 +557,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// </summary>
         public BaseResponse ResetPwdByPhone()
         {
-            var luser = user;
+            var luser = LoginedUser;
             if (luser == null) return new BaseResponse(false, LanguageUtil.NoAuthory);
             string phone = Request("phone", "");
             if (!RegexUtil.PhoneReg.IsMatch(phone)) return new BaseResponse(false, LanguageUtil.WrongPhoneNumber);

@@ -245,6 +245,7 @@ if object_id(N'dbo.p_systembilldetail', N'U') is not null
                 {
                     throw new InvalidOperationException("BI2数据库升级失败：未能取得当前账套的数据库连接。");
                 }
+                if (dbConnection.State != System.Data.ConnectionState.Open) dbConnection.Open();
 
                 using (DbCommand command = dbConnection.CreateCommand())
                 {

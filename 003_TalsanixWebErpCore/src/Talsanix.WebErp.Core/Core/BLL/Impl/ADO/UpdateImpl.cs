@@ -15,7 +15,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl.ADO
     public partial class UpdateImpl : OptBaseImpl, IUpdate
     {
         private string dataVersion;
-        private static string version = "示例版本";
+        private static string version = "1.1.4.8";//程序版本：CheckUpdate 中最后的升级步骤为 1148
         private void UpdateSystemOtherTab()
         {
             try
