@@ -72,7 +72,7 @@ namespace SqlServerStandIn
                     {
                         var sql = Query(qd.QueryExpression);
                         if (qd.Columns.Count > 0)
-                            sql = "SELECT " + string.Join(", ", qd.Columns.Select((c, i) => "column" + (i + 1) + " AS " + Q(c.Value))) + " FROM (VALUES(" + string.Join(",", qd.Columns.Select(_ => "NULL")) + ") LIMIT 0) UNION ALL SELECT * FROM (" + sql + ")";
+                            sql = "WITH __d(" + string.Join(", ", qd.Columns.Select(c => Q(c.Value))) + ") AS (" + sql + ") SELECT * FROM __d";
                         return "(" + sql + ")" + (qd.Alias != null ? " AS " + Q(qd.Alias.Value) : "");
                     }
                 case InlineDerivedTable it:
@@ -361,6 +361,17 @@ namespace SqlServerStandIn
                     }
                     return null;
                 case CoalesceExpression ce: return ce.Expressions.Select(TypeOf).FirstOrDefault(t => t != null);
+                case BinaryExpression be:
+                    {
+                        var t1 = TypeOf(be.FirstExpression); var t2 = TypeOf(be.SecondExpression);
+                        if (t1 == null || t2 == null) return null;
+                        if (t1.IsString && t2.IsString) return SqlT.Of("nvarchar", t1.Len < 0 || t2.Len < 0 ? -1 : t1.Len + t2.Len);
+                        if (t1.Name is "float" or "real" || t2.Name is "float" or "real") return SqlT.Of("float");
+                        if (t1.Name is "decimal" or "money" || t2.Name is "decimal" or "money")
+                            return SqlT.Of("decimal", 0, 38, (byte)Math.Max(t1.Name is "decimal" or "money" ? t1.Scale : 0, t2.Name is "decimal" or "money" ? t2.Scale : 0));
+                        if (t1.IsInt && t2.IsInt) return t1.Name == "bigint" || t2.Name == "bigint" ? SqlT.Of("bigint") : SqlT.Of("int");
+                        return null;
+                    }
                 case SearchedCaseExpression sc: return sc.WhenClauses.Select(w => TypeOf(w.ThenExpression)).Append(TypeOf(sc.ElseExpression)).FirstOrDefault(t => t != null && !t.IsString) ?? sc.WhenClauses.Select(w => TypeOf(w.ThenExpression)).FirstOrDefault(t => t != null);
                 case GlobalVariableExpression gv: return gv.Name.Equals("@@identity", StringComparison.OrdinalIgnoreCase) ? SqlT.Of("decimal", 0, 38, 0) : SqlT.Of("int");
                 case ParameterlessCall pc: return pc.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp ? SqlT.Of("datetime") : SqlT.Of("nvarchar", 128);
@@ -506,6 +517,9 @@ namespace SqlServerStandIn
                 case "ascii": return "unicode(" + A(0) + ")";
                 case "concat": return "(" + string.Join(" || ", ps.Select(p => "ifnull(" + Expr(p) + ", '')")) + ")";
                 case "newid": return "tsql_newid()";
+                case "newsequentialid":
+                    if (!Inline) throw new TsqlError(302, 16, "The newsequentialid() built-in function can only be used in a DEFAULT expression for a column of type 'uniqueidentifier' in a CREATE TABLE or ALTER TABLE statement.", true);
+                    return "tsql_newid()";
                 case "dateadd": return "tsql_dateadd(" + Lit(DatePartName(ps[0])) + ", " + A(1) + ", " + A(2) + ")";
                 case "datediff": case "datediff_big": return "tsql_datediff(" + Lit(DatePartName(ps[0])) + ", " + A(1) + ", " + A(2) + ")";
                 case "datepart": return "tsql_datepart(" + Lit(DatePartName(ps[0])) + ", " + A(1) + ")";
