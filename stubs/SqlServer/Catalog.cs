@@ -27,6 +27,7 @@ namespace SqlServerStandIn
                 ["sys_views"] = "SELECT * FROM sys_objects WHERE type = 'V'",
                 ["sys_procedures"] = "SELECT * FROM sys_objects WHERE type = 'P'",
                 ["sys_sql_modules"] = "SELECT tsql_objid(name) AS object_id, definition FROM main.__tsql_procs",
+                ["syscomments"] = "SELECT tsql_objid(name) AS id, 1 AS colid, definition AS text FROM main.__tsql_procs UNION ALL SELECT tsql_objid(name), 1, sql FROM main.sqlite_master WHERE type = 'view'",
                 ["sys_schemas"] = "SELECT 'dbo' AS name, 1 AS schema_id, 1 AS principal_id",
                 ["sys_types"] = $"SELECT column1 AS name, column2 AS system_type_id, column2 AS user_type_id, column3 AS max_length, column4 AS precision, column5 AS scale, 1 AS schema_id, 0 AS is_user_defined FROM ({Types})",
                 ["systypes"] = $"SELECT column1 AS name, column2 AS xtype, column2 AS xusertype, column3 AS length, column4 AS prec, column5 AS scale, 1 AS uid FROM ({Types})",

@@ -549,7 +549,7 @@ namespace SqlServerStandIn
                 case "sp_tablecollations_100": case "sp_tablecollations_90": case "sp_tablecollations":
                     {
                         var t = Functions.ObjName(Val.Str(args[0].Value));
-                        var rs = Query("SELECT cid + 1 AS colid, name, CASE WHEN type LIKE '%char%' OR type LIKE '%text%' THEN X'0408D00034' END AS tds_collation_100, CASE WHEN type LIKE '%char%' OR type LIKE '%text%' THEN 'Chinese_PRC_CI_AS' END AS collation_name FROM pragma_table_info(@t)",
+                        var rs = Query("SELECT cid + 1 AS colid, name, CASE WHEN type LIKE '%char%' OR type LIKE '%text%' THEN X'0408D00000' END AS tds_collation_100, CASE WHEN type LIKE '%char%' OR type LIKE '%text%' THEN 'Chinese_PRC_CI_AS' END AS collation_name FROM pragma_table_info(@t)",
                             new() { ["@t"] = t }, new[] { SqlT.Of("int"), SqlT.Of("nvarchar", 128), SqlT.Of("varbinary", 5), SqlT.Of("nvarchar", 128) });
                         o.Result(rs); Done(caller, rs.Rows.Count); return 0;
                     }
@@ -576,7 +576,7 @@ namespace SqlServerStandIn
                 int idx;
                 if (a.Name != null)
                 {
-                    idx = ps.ToList().FindIndex(p => p.VariableName.Value.Equals(a.Name, StringComparison.OrdinalIgnoreCase));
+                    idx = ps.ToList().FindIndex(p => p.VariableName.Value.TrimStart('@').Equals(a.Name.TrimStart('@'), StringComparison.OrdinalIgnoreCase));
                     if (idx < 0) throw new TsqlError(8145, 16, $"{a.Name} is not a parameter for procedure {name}.");
                 }
                 else

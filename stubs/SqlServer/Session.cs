@@ -200,6 +200,7 @@ namespace SqlServerStandIn
             if ((m = Regex.Match(msg, @"no such table: (?:\w+\.)?(.+)$")).Success) return new TsqlError(208, 16, $"Invalid object name '{m.Groups[1].Value}'.", true);
             if ((m = Regex.Match(msg, @"no such column: ""?(?:[^""\s]*\.)?([^""\s]+)")).Success) return new TsqlError(207, 16, $"Invalid column name '{m.Groups[1].Value}'.", true);
             if ((m = Regex.Match(msg, @"table \S+ has no column named (\S+)")).Success) return new TsqlError(207, 16, $"Invalid column name '{m.Groups[1].Value}'.", true);
+            if (msg.Contains("do not have the same number of result columns")) return new TsqlError(205, 16, "All queries combined using a UNION, INTERSECT or EXCEPT operator must have an equal number of expressions in their target lists.", true);
             if (msg.Contains("datatype mismatch")) return new TsqlError(8115, 16, "Arithmetic overflow or type mismatch (stand-in): " + msg);
             if ((m = Regex.Match(msg, @"no such function: (?:tsql_)?(\w+)")).Success) return new TsqlError(195, 15, $"'{m.Groups[1].Value}' is not a recognized built-in function name.", true);
             if ((m = Regex.Match(msg, @"(?:table|view|index) (\S+) already exists")).Success) return new TsqlError(2714, 16, $"There is already an object named '{m.Groups[1].Value.Trim('"')}' in the database.", true);

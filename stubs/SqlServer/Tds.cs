@@ -29,7 +29,7 @@ namespace SqlServerStandIn
     {
         public MemoryStream Buf = new();
         public bool HadError;
-        static readonly byte[] Collation = { 0x04, 0xD0, 0x00, 0x00, 0x34 }; // LCID 2052 (zh-CN), 不区分大小写
+        static readonly byte[] Collation = { 0x04, 0x08, 0xD0, 0x00, 0x00 }; // Chinese_PRC_CI_AS: LCID 0x0804, 不区分大小写/假名/全半角
 
         public void B(byte b) => Buf.WriteByte(b);
         public void U16(int v) { Span<byte> s = stackalloc byte[2]; BinaryPrimitives.WriteUInt16LittleEndian(s, (ushort)v); Buf.Write(s); }
@@ -232,7 +232,15 @@ namespace SqlServerStandIn
         }
 
         /// <summary>TYPE_INFO 的内容</summary>
-        public class TInfo { public byte T; public int Max; public byte Prec, Scale; public SqlT Type; }
+        public class TInfo { public byte T; public int Max; public byte Prec, Scale; public SqlT Type; public Encoding Enc; }
+
+        /// <summary>varchar/char/text 的字节按排序规则 (LCID) 的代码页解码</summary>
+        static Encoding CodePage(byte[] coll)
+        {
+            int lcid = coll[0] | (coll[1] << 8) | ((coll[2] & 0x0F) << 16);
+            int cp = lcid switch { 0x0804 or 0x1004 => 936, 0x0404 or 0x0C04 or 0x1404 => 950, 0x0411 => 932, 0x0412 => 949, 0x0419 => 1251, _ => 1252 };
+            try { return Encoding.GetEncoding(cp); } catch (Exception) { return Encoding.UTF8; }
+        }
 
         /// <summary>读 TYPE_INFO (RPC 参数, 批量导入的 COLMETADATA)</summary>
         public TInfo TypeInfo()
@@ -263,14 +271,14 @@ namespace SqlServerStandIn
                 case 0x29: case 0x2A: case 0x2B: ti.Scale = B(); ti.Type = SqlT.Of(ti.T == 0x29 ? "time" : "datetime2"); break;
                 case 0xE7: case 0xEF: case 0xA7: case 0xAF:
                     {
-                        ti.Max = U16(); Bytes(5);
+                        ti.Max = U16(); ti.Enc = CodePage(Bytes(5));
                         bool uni = ti.T == 0xE7 || ti.T == 0xEF;
                         ti.Type = SqlT.Of(uni ? "nvarchar" : "varchar", ti.Max == 0xFFFF ? -1 : Math.Max(1, uni ? ti.Max / 2 : ti.Max));
                         break;
                     }
                 case 0xA5: case 0xAD: ti.Max = U16(); ti.Type = SqlT.Of("varbinary", ti.Max == 0xFFFF ? -1 : Math.Max(1, ti.Max)); break;
                 case 0x63: case 0x23: case 0x22:
-                    ti.Max = I32(); if (ti.T != 0x22) Bytes(5);
+                    ti.Max = I32(); if (ti.T != 0x22) ti.Enc = CodePage(Bytes(5));
                     ti.Type = SqlT.Of(ti.T == 0x22 ? "image" : ti.T == 0x63 ? "ntext" : "text", -1);
                     break;
                 case 0xF1: if (B() != 0) { BVarchar(); BVarchar(); Ucs2(U16()); } ti.Max = 0xFFFF; ti.Type = SqlT.Of("nvarchar", -1); break;
@@ -324,7 +332,7 @@ namespace SqlServerStandIn
                         if (ti.Max == 0xFFFF) b = Plp();
                         else { int n = U16(); b = n == 0xFFFF ? null : Bytes(n); }
                         if (b == null) return null;
-                        return ti.T == 0xE7 || ti.T == 0xEF ? Encoding.Unicode.GetString(b) : Encoding.UTF8.GetString(b);
+                        return ti.T == 0xE7 || ti.T == 0xEF ? Encoding.Unicode.GetString(b) : ti.Enc.GetString(b);
                     }
                 case 0xA5: case 0xAD:
                     {
@@ -337,7 +345,7 @@ namespace SqlServerStandIn
                         int n = I32();
                         if (n == -1) return null;
                         var b = Bytes(n);
-                        return ti.T == 0x22 ? b : ti.T == 0x63 ? Encoding.Unicode.GetString(b) : Encoding.UTF8.GetString(b);
+                        return ti.T == 0x22 ? b : ti.T == 0x63 ? Encoding.Unicode.GetString(b) : ti.Enc.GetString(b);
                     }
                 case 0xF1: { var b = Plp(); return b == null ? null : Encoding.Unicode.GetString(b); }
             }
