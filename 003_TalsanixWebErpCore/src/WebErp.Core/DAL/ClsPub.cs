@@ -14,8 +14,8 @@ namespace Talsanix.WebErp.Core.BLL.Impl.ADO
         public const string SystemBillauditAttach = "p_systembillauditAttach";
         /// <summary>功能模块附件设置表</summary>
         public const string SystemDlltabAttach = "p_SystemdllTabAttach";
-        /// <summary>功能模块图表设置表</summary>
-        public const string SystemDlltabChart = "p_SystemDllTabChart";
+        /// <summary>功能模块图表设置表(图表控件 Chart 按 DataImpl.GetChartCfg 从此表取配置)</summary>
+        public const string SystemDlltabChart = "p_chartcfg";
         /// <summary>职员表</summary>
         public const string P_EmployeeTab = "P_EmployeeTab";
     }
