@@ -22,6 +22,10 @@ CREATE TABLE [dbo].[t_goods] (
     [createTime] datetime DEFAULT getdate(), [shipTime] datetime2 NULL, [shipDate] date NULL, [shipAt] time NULL, [grade] char(2) NULL, [spec] nchar(4) NULL,
     [memo] nvarchar(max) NULL, [note] text NULL, [remark] ntext NULL, [rid] uniqueidentifier DEFAULT newid(), [sign] binary(4) NULL, [pic] varbinary(max) NULL)
 GO
+IF OBJECT_ID('p_sysWebProLogTab') IS NULL
+    CREATE TABLE p_sysWebProLogTab (id int IDENTITY(1,1) PRIMARY KEY, level varchar(10), operatorId varchar(50), operatorName nvarchar(50), dllcoid varchar(50),
+        className varchar(100), method varchar(100), args nvarchar(max), passTime float, msg nvarchar(max), happenTime datetime DEFAULT getdate())
+GO
 IF OBJECT_ID('p_AddGoods') IS NOT NULL DROP PROCEDURE p_AddGoods
 GO
 CREATE PROCEDURE [dbo].[p_AddGoods] @code varchar(20), @name nvarchar(100), @price decimal(18,2) = 0, @newId int OUTPUT
@@ -130,7 +134,7 @@ END";
         }
 
         [Fact]
-        public void TransactionRolledBackAndProLogLookup()
+        public void TransactionRolledBackAndSlowQueryLogged()
         {
             Insert("T1", "事务", 5m);
             var r = db.ExecuteNonQuery(con =>
@@ -144,8 +148,19 @@ END";
             Assert.Equal(5m, db.ExecuteScalar("select price from t_goods where code = 'T1'"));
 
             const string proLog = "select 1 from dbo.sysobjects where id = object_id(N'[dbo].[{0}]') and OBJECTPROPERTY(id, N'IsUserTable') = 1";
-            Assert.Null(db.ExecuteScalar(string.Format(proLog, "p_sysWebProLogTab")));
-            Assert.Equal(1, db.ExecuteScalar(string.Format(proLog, "t_goods")));
+            Assert.Null(db.ExecuteScalar(string.Format(proLog, "t_nothing")));
+            Assert.Equal(1, db.ExecuteScalar(string.Format(proLog, "p_sysWebProLogTab")));
+
+            // 超过 500 ms 的查询由 ProLog 记入 p_sysWebProLogTab (计时器里另开连接写入)
+            const string slow = "with c(n) as (select 1 union all select n + 1 from c where n < 1000000) select count(*) from c";
+            Assert.Equal(1000000, db.ExecuteDataTable(slow).Rows[0][0]);
+            object logged = null;
+            for (var i = 0; i < 50 && logged == null; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                logged = db.ExecuteScalar("select top 1 passTime from p_sysWebProLogTab where msg = @m", db.GetParameter("@m", slow, DbType.String));
+            }
+            Assert.True(Convert.ToDouble(logged) > 500);
         }
     }
 }
