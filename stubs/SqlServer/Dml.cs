@@ -256,6 +256,7 @@ namespace SqlServerStandIn
             var targetRef = inFrom ?? sp.Target;
             var table = TargetTable(targetRef, g);
             string alias = targetRef switch { NamedTableReference n => n.Alias?.Value, VariableTableReference v => v.Alias?.Value ?? v.Variable.Name, _ => null };
+            g.AddTable(alias ?? table, table);
             var sets = new List<string>();
             var varSets = new List<(string name, string expr)>();
             foreach (var sc in sp.SetClauses)
@@ -314,6 +315,8 @@ namespace SqlServerStandIn
             var inFrom = FindTarget(sp.FromClause, sp.Target);
             var targetRef = inFrom ?? sp.Target;
             var table = TargetTable(targetRef, g);
+            g.AddTable((targetRef as NamedTableReference)?.Alias?.Value ?? table, table);
+            if (sp.FromClause != null) foreach (var tr in sp.FromClause.TableReferences) g.TableSource(tr);
             string where = sp.WhereClause?.SearchCondition != null ? g.Bool(sp.WhereClause.SearchCondition) : null;
             string sql;
             if (sp.FromClause != null || sp.TopRowFilter != null)

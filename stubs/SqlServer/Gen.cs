@@ -124,6 +124,7 @@ namespace SqlServerStandIn
         /// <summary>ROW_NUMBER() OVER (ORDER BY 常量) 时按所在查询的 ORDER BY 编号 (与 SQL Server 的实际行为一致)</summary>
         OrderByClause curOrder;
         readonly Dictionary<string, string> tables = new(StringComparer.OrdinalIgnoreCase);
+        public void AddTable(string alias, string table) => tables[alias] = table;
 
         /// <summary>列引用的声明类型 (按 FROM 中的表)</summary>
         SqlT ColType(ColumnReferenceExpression cr)
@@ -304,6 +305,7 @@ namespace SqlServerStandIn
             switch (e)
             {
                 case StringLiteral: return 'S';
+                case ColumnReferenceExpression cr: { var t = ColType(cr); return t == null ? '0' : t.IsString ? 'S' : t.IsNum ? 'N' : t.IsDate ? 'D' : '0'; }
                 case IntegerLiteral or NumericLiteral or RealLiteral or MoneyLiteral: return 'N';
                 case ParenthesisExpression p: return Kind(p.Expression);
                 case VariableReference v: { var t = f.TypeOfVar(v.Name); return t == null ? '0' : t.IsString ? 'S' : t.IsNum ? 'N' : t.IsDate ? 'D' : '0'; }
