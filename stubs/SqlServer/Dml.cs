@@ -738,6 +738,7 @@ namespace SqlServerStandIn
             try { ret = CallProc(name, args, top); }
             catch (TsqlError e) { Report(e); err = true; }
             catch (Microsoft.Data.Sqlite.SqliteException se) { Report(SqliteErr(se.Message)); err = true; }
+            catch (Exception ex) { Console.Error.WriteLine("stand-in internal error: " + ex); Report(new TsqlError(50000, 16, "SQL Server stand-in internal error: " + ex.Message)); err = true; }
             finally { DropTableVars(top); }
             bool isExecSql = ProcName(name).Equals("sp_executesql", StringComparison.OrdinalIgnoreCase);
             if (!err || !isExecSql)

@@ -242,6 +242,7 @@ namespace SqlServerStandIn
                 var f = frame ?? new Frame();
                 try { ExecList(batch.Statements, f); }
                 catch (TsqlError e) { Report(e); }
+                catch (Exception ex) { Console.Error.WriteLine("stand-in internal error: " + ex); Report(new TsqlError(50000, 16, "SQL Server stand-in internal error: " + ex.Message)); }
                 finally { if (frame == null) DropTableVars(f); }
             }
         }
@@ -267,15 +268,17 @@ namespace SqlServerStandIn
                 if (FmtOnly && st is not (PredicateSetStatement or SelectStatement)) continue;
                 Flow fl;
                 try { fl = Exec(st, f); LastError = 0; }
-                catch (TsqlError e)
+                catch (Exception ex)
                 {
+                    var e = ex as TsqlError;
+                    if (e == null && ex is SqliteException se) e = SqliteErr(se.Message);
+                    if (e == null) { Console.Error.WriteLine("stand-in internal error: " + ex); e = new TsqlError(50000, 16, "SQL Server stand-in internal error: " + ex.Message, true); }
                     LastError = e.Number;
-                    if (tryDepth > 0 || e.AbortBatch || XactAbort) throw;
                     if (e.Proc == "" && f.ProcName != "") e.Proc = f.ProcName;
+                    if (tryDepth > 0 || e.AbortBatch || XactAbort) { if (e == ex) throw; throw e; }
                     o.Error(e);
                     continue;
                 }
-                catch (SqliteException se) { var e = SqliteErr(se.Message); LastError = e.Number; if (tryDepth > 0 || e.AbortBatch || XactAbort) throw e; o.Error(e); continue; }
                 if (fl != Flow.Normal) return fl;
             }
             return Flow.Normal;
