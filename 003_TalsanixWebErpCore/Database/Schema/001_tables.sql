@@ -111,7 +111,7 @@ CREATE TABLE [dbo].[p_employeetab] (
     [p_emp_Phone] nvarchar(200) NULL,
     [p_emp_No] nvarchar(200) NULL,
     [p_emp_LoginType] int NULL,
-    [p_emp_ClientId] nvarchar(200) NULL,
+    [p_emp_ClientId] int NULL,
     [PurviewStr] nvarchar(max) NULL,
     [EMail] nvarchar(200) NULL,
     [Mobile] nvarchar(200) NULL,
@@ -1031,7 +1031,19 @@ CREATE TABLE [dbo].[p_chartcfg] (
     [dllcoid] nvarchar(200) NULL,
     [formkey] nvarchar(200) NULL,
     [cfg] nvarchar(max) NULL,
-    [styleid] int NULL
+    [styleid] int NULL,
+    [IsAbsolutely] int NULL,
+    [YScale] decimal(18,8) NULL,
+    [yvaluefield1] varchar(50) NULL,
+    [yvaluefield2] varchar(50) NULL,
+    [valueVisible] int NULL DEFAULT 0,
+    [labelangle] int NULL DEFAULT 0,
+    [labelvisible] int NULL,
+    [labelsize] int NULL,
+    [legendvisible] int NULL,
+    [labelSpaced] int NULL,
+    [circlejagge] int NULL,
+    [circlehollow] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_chartstyle' AND xtype='U')
