@@ -2430,7 +2430,7 @@ CREATE TABLE [dbo].[p_systemwebupdatehistab] (
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_area' AND xtype='U')
 CREATE TABLE [dbo].[p_area] (
-    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [id] int NOT NULL PRIMARY KEY,
     [name] nvarchar(200) NULL,
     [parent_id] int NULL,
     [code] nvarchar(200) NULL,

@@ -280,9 +280,11 @@ GO
 -- map areas, a print template, an attachment species
 IF NOT EXISTS (SELECT 1 FROM p_area)
 BEGIN
-    INSERT INTO p_area (name, parent_id, code, level, short_name, cityname, lng, lat) VALUES (N'上海市', 0, '310000', 1, N'上海', N'上海', 121.47, 31.23)
-    INSERT INTO p_area (name, parent_id, code, level, short_name, cityname, lng, lat) VALUES (N'浦东新区', 1, '310115', 2, N'浦东', N'上海', 121.54, 31.22)
-    INSERT INTO p_area (name, parent_id, code, level, short_name, cityname, lng, lat) VALUES (N'北京市', 0, '110000', 1, N'北京', N'北京', 116.40, 39.90)
+    -- P_Area.id is the area code; children share the parent's code prefix (MapImpl.GetAreasToTree: id like '31%')
+    INSERT INTO p_area (id, name, parent_id, code, level, short_name, cityname, longitude, latitude, lng, lat) VALUES (310000, N'上海市', 0, '310000', 1, N'上海', N'上海', 121.47, 31.23, 121.47, 31.23)
+    INSERT INTO p_area (id, name, parent_id, code, level, short_name, cityname, longitude, latitude, lng, lat) VALUES (310115, N'浦东新区', 310000, '310115', 2, N'浦东', N'上海', 121.54, 31.22, 121.54, 31.22)
+    INSERT INTO p_area (id, name, parent_id, code, level, short_name, cityname, longitude, latitude, lng, lat) VALUES (110000, N'北京市', 0, '110000', 1, N'北京', N'北京', 116.40, 39.90, 116.40, 39.90)
+    INSERT INTO p_area (id, name, parent_id, code, level, short_name, cityname, longitude, latitude, lng, lat) VALUES (110101, N'东城区', 110000, '110101', 2, N'东城', N'北京', 116.42, 39.93, 116.42, 39.93)
     INSERT INTO p_systemwebprint (tab, printname, content, downloadCount) VALUES ('PO01', N'采购申请单', '{"panels":[]}', 0)
     INSERT INTO bmp_productspeciestab (SpeciesNo, SpeciesName, ParentId, uploadOper, downloadOper, deleteOper, previewOper) VALUES ('0101', N'客户资料', 0, '', '', '', '')
     INSERT INTO bmp_productspeciestab (SpeciesNo, SpeciesName, ParentId, uploadOper, downloadOper, deleteOper, previewOper) VALUES ('0201', N'采购附件', 0, 'zhangsan', '', N'管理员', '')
