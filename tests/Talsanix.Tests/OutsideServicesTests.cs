@@ -23,9 +23,7 @@ namespace Talsanix.Tests
 
         public OutsideStandIn(string role, string args)
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (root != null && !File.Exists(Path.Combine(root, "Talsanix.slnx"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            var stub = Path.Combine(root, "stubs", "OutsideServices");
+            var stub = Path.Combine(OutsideSite.FindRoot(), "stubs", "OutsideServices");
             var dll = Path.Combine(stub, "bin", "Debug", "net10.0", "OutsideServices.dll");
             if (!File.Exists(dll)) Process.Start(new ProcessStartInfo("dotnet", "build \"" + stub + "\"") { UseShellExecute = false }).WaitForExit();
             proc = Process.Start(new ProcessStartInfo("dotnet", string.Format("\"{0}\" {1} --port {2} {3}", dll, role, Port, args))
@@ -34,6 +32,8 @@ namespace Talsanix.Tests
             });
             var line = proc.StandardOutput.ReadLine();
             if (line == null || !line.StartsWith("listening")) throw new InvalidOperationException(role + " did not start: " + proc.StandardError.ReadToEnd());
+            proc.ErrorDataReceived += (o, e) => { };
+            proc.BeginErrorReadLine();
         }
 
         public string Url
@@ -77,7 +77,7 @@ namespace Talsanix.Tests
             runner = (Runner)ApplicationHost.CreateApplicationHost(typeof(Runner), "/", Dir);
         }
 
-        private static string FindRoot()
+        internal static string FindRoot()
         {
             var root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "Talsanix.slnx"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
