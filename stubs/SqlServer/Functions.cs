@@ -16,6 +16,7 @@ namespace SqlServerStandIn
             db.CreateCollation("CHINESE_PRC", PinyinCompare);
             void F(string name, Func<object[], object> fn)
             {
+                s.FuncImpl[name] = a => fn(a.Select(Val.Norm).ToArray());
                 db.CreateFunction<object>("tsql_" + name, (Func<object[], object>)(args =>
                 {
                     try { return fn(args.Select(Val.Norm).ToArray()) ?? DBNull.Value; }
@@ -229,11 +230,21 @@ namespace SqlServerStandIn
         const string LetterLast = "驁簿錯鵽樲鰒腂夻攈穒鱳旀桛漚曝囕鶸蜶籜鶩鑂韻咗";
         static Encoding gbk;
 
+        static readonly int[] keyCache = new int[65536];
+
         static int PinyinKey(char c)
         {
-            if (c < 0x80) return char.ToUpperInvariant(c);
+            var k = keyCache[c];
+            if (k == 0) keyCache[c] = k = PinyinKey0(c);
+            return k;
+        }
+
+        static int PinyinKey0(char c)
+        {
+            if (c < 0x80) return char.ToUpperInvariant(c) + 1;
             int li = LetterLast.IndexOf(c);
             if (li >= 0) return (LetterStart[li + 1] - 1) * 2 + 1;
+            if (c < 0x80) return c + 1;
             gbk ??= Encoding.GetEncoding(936);
             var b = gbk.GetBytes(new[] { c });
             if (b.Length == 2) { int code = b[0] << 8 | b[1]; if (code >= 0xB0A1 && code < 0xD7FA) return code * 2; }

@@ -473,7 +473,7 @@ namespace SqlServerStandIn
             throw new TsqlError(40000, 16, "The stand-in does not support expression " + e.GetType().Name + ".");
         }
 
-        static string DatePartName(ScalarExpression e) => e switch
+        public static string DatePartName(ScalarExpression e) => e switch
         {
             ColumnReferenceExpression cr => cr.MultiPartIdentifier.Identifiers.Last().Value.ToLowerInvariant(),
             Literal l => l.Value.ToLowerInvariant(),

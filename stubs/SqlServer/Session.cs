@@ -292,11 +292,13 @@ namespace SqlServerStandIn
             switch (e)
             {
                 case null: return null;
-                case IntegerLiteral il: return long.TryParse(il.Value, out var l) ? l : double.Parse(il.Value, CultureInfo.InvariantCulture);
+                case IntegerLiteral il: return long.TryParse(il.Value, out var l) ? (object)l : double.Parse(il.Value, CultureInfo.InvariantCulture);
                 case StringLiteral sl: return sl.Value;
                 case NullLiteral: return null;
                 case VariableReference v: return f.GetVar(v.Name);
             }
+            var fv = FastEval(e, f);
+            if (fv != NoFast) return fv;
             var g = new Gen(this, f);
             var sql = "SELECT " + g.Expr(e);
             var rs = Query(sql, g.Pars);
@@ -305,6 +307,8 @@ namespace SqlServerStandIn
 
         bool Cond(BooleanExpression b, Frame f)
         {
+            int fr = FastCond(b, f);
+            if (fr >= 0) return fr == 1;
             var g = new Gen(this, f);
             var rs = Query("SELECT CASE WHEN " + g.Bool(b) + " THEN 1 ELSE 0 END", g.Pars);
             return rs.Rows.Count > 0 && Equals(rs.Rows[0][0], 1L);
