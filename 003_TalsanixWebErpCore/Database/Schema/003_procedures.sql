@@ -84,6 +84,42 @@ BEGIN
 END
 GO
 
+-- p_system_flownotify: audit messages of a record (p_systemNotification, read by DataImpl.GetAuditMsgTab):
+-- closes the record's open messages and, when it waits on a step, opens one for each operator of that step.
+IF OBJECT_ID('p_system_flownotify') IS NOT NULL DROP PROCEDURE p_system_flownotify
+GO
+CREATE PROCEDURE p_system_flownotify
+    @typeCode VARCHAR(50),
+    @keyvalue VARCHAR(100),
+    @stepCode INT,
+    @operators NVARCHAR(2000)
+AS
+BEGIN
+    SET NOCOUNT ON
+    DECLARE @list NVARCHAR(2000), @name NVARCHAR(100), @pos INT, @uid INT, @menuid INT, @title NVARCHAR(200), @stepName NVARCHAR(100)
+    UPDATE p_systemNotification SET Status = 1 WHERE DLLCoid = @typeCode AND billdocument_id = @keyvalue AND ISNULL(Status, 0) = 0
+    IF ISNULL(@stepCode, 0) <= 0 RETURN 0
+    SELECT @menuid = MIN(MenuId) FROM p_formmenuconfigtab WHERE UrlParams = @typeCode
+    SELECT TOP 1 @title = ToolsName FROM p_systemdlltab WHERE DllCoid = @typeCode
+    IF @title IS NULL SELECT TOP 1 @title = typename FROM p_systembilltype WHERE typeCode = @typeCode
+    SET @stepName = dbo.P_GetFlowNextName(@typeCode, @stepCode)
+    SET @list = REPLACE(REPLACE(ISNULL(@operators, ''), ';', ','), ' ', '') + ','
+    WHILE LEN(@list) > 0
+    BEGIN
+        SET @pos = CHARINDEX(',', @list)
+        SET @name = LEFT(@list, @pos - 1)
+        SET @list = SUBSTRING(@list, @pos + 1, LEN(@list))
+        SET @uid = NULL
+        IF @name <> '' SELECT TOP 1 @uid = EmployeeId FROM p_employeetab WHERE EmployeeName = @name AND ISNULL(Sign, 0) = 0
+        IF @uid IS NOT NULL
+            INSERT INTO p_systemNotification (UserId, LoginAccount, DLLCoid, ModuleName, menuid, billdocument_id, stepcode, Msg, Cnt, Cnt1, Status, TypeId, Created)
+            SELECT @uid, LoginAccount, @typeCode, @title, @menuid, @keyvalue, @stepCode, N'待' + ISNULL(@stepName, N'审核'), 1, 1, 0, 1, getdate()
+            FROM p_employeetab WHERE EmployeeId = @uid
+    END
+    RETURN 1
+END
+GO
+
 -- p_system_flowapply: submit (@comfirmType=1) or withdraw (2) a record into/out of its audit flow.
 IF OBJECT_ID('p_system_flowapply') IS NOT NULL DROP PROCEDURE p_system_flowapply
 GO
@@ -99,7 +135,7 @@ AS
 BEGIN
     SET NOCOUNT ON
     DECLARE @table VARCHAR(100), @idField VARCHAR(100), @prefix VARCHAR(20), @sql NVARCHAR(2000)
-    DECLARE @cur INT, @stepover INT, @billtype INT, @first INT, @cnt INT
+    DECLARE @cur INT, @stepover INT, @billtype INT, @first INT, @cnt INT, @operators NVARCHAR(2000)
     SET @msg = ''
     EXEC p_system_flowmodule @typeCode, @modType, @table OUTPUT, @idField OUTPUT, @prefix OUTPUT
     IF @table IS NULL OR ISNULL(@idField, '') = ''
@@ -157,6 +193,7 @@ BEGIN
             VALUES (@billDocumentId, @typeCode, @billtype, @cur, N'撤回', getdate(), getdate(), getdate(), @operatorid, @operatorName, N'撤回', 'Q', 0)
         END
         EXEC p_system_flowsetstate @table, @idField, @prefix, @billDocumentId, 'D', 0, @billtype, @operatorid, @operatorName
+        EXEC p_system_flownotify @typeCode, @billDocumentId, 0, ''
         RETURN 1
     END
 
@@ -198,6 +235,11 @@ BEGIN
         VALUES (@billDocumentId, @typeCode, @billtype, 0, N'提交', getdate(), getdate(), getdate(), @operatorid, @operatorName, N'提交', 'P', 0)
     END
     EXEC p_system_flowsetstate @table, @idField, @prefix, @billDocumentId, 'A', @first, @billtype, @operatorid, @operatorName
+    IF @modType = 1
+        SELECT TOP 1 @operators = operuser FROM p_systemdlltabflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @first
+    ELSE
+        SELECT TOP 1 @operators = operuser FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @first
+    EXEC p_system_flownotify @typeCode, @billDocumentId, @first, @operators
     RETURN 1
 END
 GO
@@ -351,6 +393,13 @@ BEGIN
         VALUES (@billDocumentId, @typeCode, @billtype, @cur, @stepName, getdate(), getdate(), getdate(), @operatorid, @operatorName, @auditAdvice, @Direction, 0, @auditSignature)
 
     EXEC p_system_flowsetstate @table, @idField, @prefix, @billDocumentId, @action, @next, @billtype, @operatorid, @operatorName
+    SET @operators = NULL
+    IF @action = 'A' AND @modType = 1
+        SELECT TOP 1 @operators = operuser FROM p_systemdlltabflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @next
+    IF @action = 'A' AND @modType = 2
+        SELECT TOP 1 @operators = operuser FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @next
+    IF @action <> 'A' SET @next = 0
+    EXEC p_system_flownotify @typeCode, @billDocumentId, @next, @operators
     RETURN 1
 END
 GO

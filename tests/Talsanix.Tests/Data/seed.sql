@@ -10,6 +10,8 @@
 --        pd_billdocument_id, detail rows staged in bil_purchasedetail_temp by sysstr); audit flow of two steps:
 --        1 部门审核 (zhangsan) -> 2 经理审批 (lisi).
 -- Menus: MenuId 1 客户档案 (BM01), 2 采购申请单 (PO01), 3 联系人 (BM02).
+-- Records: customers 1 (2 contacts) and 2 (1 contact), drafts; bills PO202601010001 (2 lines, submitted, waits on
+--   step 1) and PO202601020001 (1 line, draft). Also: context menus, schemes, messages, comments, desktop items, areas.
 
 IF NOT EXISTS (SELECT 1 FROM p_SystemTab)
     INSERT INTO p_SystemTab (AuditChangeRecord) VALUES (0)
@@ -329,10 +331,6 @@ BEGIN
     VALUES (1, N'管理员', N'采购申请待审', N'采购申请单 PO202601010001 等待审核', 'PO01', 0, 0, 2, 'zhangsan')
     INSERT INTO p_systemmessagetab (NoticeUserID, NoticeUserName, Title, Msg, DllCoid, ReadFlag, DeleteFlag, CreateUserID, CreateUserName)
     VALUES (1, N'管理员', N'新客户', N'新增客户 C002', 'BM01', 0, 0, 3, 'lisi')
-    INSERT INTO p_systemNotification (UserId, LoginAccount, DLLCoid, ModuleName, menuid, billdocument_id, stepcode, Msg, Cnt, Status, TypeId)
-    VALUES (2, 'zhangsan', 'PO01', N'采购申请单', 2, 'PO202601010001', 1, N'您有一张采购申请单需要审核', 1, 0, 1)
-    INSERT INTO p_systemNotification (UserId, LoginAccount, DLLCoid, ModuleName, menuid, billdocument_id, stepcode, Msg, Cnt, Status, TypeId)
-    VALUES (1, 'admin', 'BM01', N'客户档案', 1, '1', 1, N'客户档案待审核', 1, 0, 1)
     INSERT INTO P_SystemCheckCommentTab (moduleid, keyValue, stepCode, comment_text, commenttype, operatorid, operatorname)
     VALUES ('PO01', 'PO202601010001', 1, N'请尽快采购', 0, 1, N'管理员')
     INSERT INTO P_SystemCheckCommentTab (moduleid, keyValue, stepCode, comment_text, commenttype, operatorid, operatorname)
@@ -342,5 +340,14 @@ BEGIN
     INSERT INTO p_systemfirstpagesettab (itemCode, itemTitle, itemType, itemOrder, itemWidth, itemHeight, itemRowNo, enableFlag, itemDataSource, operatorName)
     VALUES ('customers', N'客户数', 'count', 2, 3, 2, 1, 1, 'select count(1) from bas_customer', N'管理员')
     INSERT INTO p_systemwebprint (tab, printname, content, downloadCount) VALUES ('BM01', N'客户卡片', '{"panels":[]}', 0)
+END
+GO
+
+-- bill PO202601010001 submitted into its audit flow by the product's own procedure (waits on step 1, zhangsan;
+-- p_systemNotification gets zhangsan's message); PO202601020001 and the customers stay drafts.
+IF NOT EXISTS (SELECT 1 FROM wms_billflowoper WHERE modid = 'PO01' AND keyvalue = 'PO202601010001')
+BEGIN
+    DECLARE @msg NVARCHAR(2000)
+    EXEC p_billApply 'PO01', 'PO202601010001', 1, N'管理员', '1', @msg OUTPUT
 END
 GO
