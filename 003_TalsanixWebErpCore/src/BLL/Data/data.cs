@@ -114,6 +114,8 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return r;
         }
 
+        // 采购(gubuy)产品的单据表信息 (P_TableName); ERP 的单据配置见 DataImpl.GetBillModule (DLL/Core GetBillConfig). 不参与编译, 见 README
+#if GUBUY
         /// <summary>
         /// 获取单据表信息
         /// </summary>
@@ -131,6 +133,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
 
             return r;
         }
+#endif
 
         /// <summary>
         /// 获取源单列

@@ -188,13 +188,13 @@ namespace Talsanix.WebErp.Core.BLL.Data
         }
 
         /// <summary>
-        /// 表单(fromkey)配置的查询语句; 没有 fromkey 时为明细模块配置的查询, 条件写在 {where} 处
+        /// 表单(fromkey)配置的查询语句; 没有 fromkey 时为明细模块配置(p_systemdlltabdetail)的查询
         /// </summary>
         public string GetFormSql(string fromkey)
         {
             if (string.IsNullOrEmpty(fromkey))
             {
-                return "select * from p_systemdlltabdetail {where} order by orderid";
+                return "select * from p_systemdlltabdetail where 1=1 order by orderid";
             }
             return dbOperator.ExecuteScalar(@"select top 1 q.Sql from p_systemformidtoidenttab q
                 inner join p_systemcmptab c on c.cmpid=q.id where c.FormKey=@key",
@@ -249,7 +249,8 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// </summary>
         private DataTable GetDataTable(string moduleCode)
         {
-            return dbOperator.ExecuteDataTable(@"select dll.*, m.MenuId menuid, m.MenuCaption menuname from p_systemdlltab dll
+            return dbOperator.ExecuteDataTable(@"select dll.*, dll.[SQL] TableSQL, dll.formkey fromkey, isnull(m.MenuCaption, dll.ToolsName) menuname, m.MenuId menuid
+                from p_systemdlltab dll
                 left join p_formmenuconfigtab m on m.UrlParams=dll.DllCoid and isnull(m.UseFlag,1)=1
                 where dll.DllCoid=@menuCode", dbOperator.GetParameter("@menuCode", moduleCode, DbType.String));
         }
@@ -339,6 +340,14 @@ namespace Talsanix.WebErp.Core.BLL.Data
             }
         }
         #endregion
+
+        /// <summary>
+        /// 单据模块配置行 (p_systembilltype 及其菜单)
+        /// </summary>
+        public DataTable GetBillModule(string moduleCode, string menuId)
+        {
+            return GetBillConfig(moduleCode, menuId);
+        }
 
         #region 角色用户、打印
         /// <summary>

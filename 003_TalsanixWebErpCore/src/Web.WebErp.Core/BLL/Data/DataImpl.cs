@@ -26,7 +26,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// </summary>
         /// <param name="moduleId"></param>
         /// <returns></returns>
-        private DataTable GetMainColumns(string moduleId, string userId, string userName, Int32 id = 0)
+        public DataTable GetMainColumns(string moduleId, string userId, string userName, Int32 id = 0)
         {
             String sb = String.Format(@"select top 1000 book.id,book.FieldName,isnull(CONVERT(varchar(200),gcfg.userName), isnull(ISNULL(username1,sysname),book.FieldName)) FieldCaption,ControlWidth ,ControlHeight,{1} Disabled ,{0} Disabled2, fieldsqltag FieldType,addModuleId,{2} scanAble,
             ControlTop,ControlLeft,book.tagid nullable,book.cancopy,

@@ -33,7 +33,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         [Logger]
         public DataTable GetColumnRows(string moduleId, int id = 0)
         {
-            DataTable rows = dataImpl.GetColumnRows(moduleId, user.UserId, user.UserName, id);
+            DataTable rows = dataImpl.GetMainColumns(moduleId, user.UserId, user.UserName, id);
             return rows;
         }
 
