@@ -344,9 +344,11 @@ namespace SqlServerStandIn
             var identity = def.ColumnDefinitions.FirstOrDefault(c => c.IdentityOptions != null);
             long seed = 1;
             if (identity?.IdentityOptions?.IdentitySeed != null) seed = Convert.ToInt64(Eval(identity.IdentityOptions.IdentitySeed, f));
-            foreach (var c in def.ColumnDefinitions) cols.Add(ColumnSql(c, g, identity, false));
+            foreach (var c in def.ColumnDefinitions) cols.Add(ColumnSql(c, g, identity, false, temp));
             foreach (var tc in def.TableConstraints)
             {
+                if (tc is ForeignKeyConstraintDefinition fk && !temp)
+                    cols.Add("FOREIGN KEY (" + string.Join(", ", fk.Columns.Select(x => Gen.Q(x.Value))) + ")" + References(fk, g));
                 if (tc is UniqueConstraintDefinition u)
                 {
                     var cs = u.Columns.Select(x => x.Column.MultiPartIdentifier.Identifiers.Last().Value).ToList();
@@ -361,7 +363,17 @@ namespace SqlServerStandIn
             SchemaChanged();
         }
 
-        string ColumnSql(ColumnDefinition c, Gen g, ColumnDefinition identity, bool forAlter)
+        /// <summary>外键 (SQLite 连接上开了 foreign_keys, 违反时报 547)</summary>
+        static string References(ForeignKeyConstraintDefinition fk, Gen g)
+        {
+            static string Act(DeleteUpdateAction a) => a switch { DeleteUpdateAction.Cascade => "CASCADE", DeleteUpdateAction.SetNull => "SET NULL", DeleteUpdateAction.SetDefault => "SET DEFAULT", _ => null };
+            var sql = " REFERENCES " + Gen.Q(g.TableName(fk.ReferenceTableName)) + (fk.ReferencedTableColumns.Count > 0 ? " (" + string.Join(", ", fk.ReferencedTableColumns.Select(x => Gen.Q(x.Value))) + ")" : "");
+            if (Act(fk.DeleteAction) is string d) sql += " ON DELETE " + d;
+            if (Act(fk.UpdateAction) is string u) sql += " ON UPDATE " + u;
+            return sql;
+        }
+
+        string ColumnSql(ColumnDefinition c, Gen g, ColumnDefinition identity, bool forAlter, bool temp = true)
         {
             var sb = new StringBuilder(Gen.Q(c.ColumnIdentifier.Value));
             if (c == identity && !forAlter) return sb.Append(" INTEGER PRIMARY KEY AUTOINCREMENT").ToString();
@@ -373,6 +385,7 @@ namespace SqlServerStandIn
                 {
                     case NullableConstraintDefinition n when !n.Nullable && !(forAlter && c.DefaultConstraint == null): sb.Append(" NOT NULL"); break;
                     case UniqueConstraintDefinition u when !forAlter: sb.Append(u.IsPrimaryKey && identity == null ? " PRIMARY KEY" : " UNIQUE"); break;
+                    case ForeignKeyConstraintDefinition fk when !forAlter && !temp: sb.Append(References(fk, g)); break;
                 }
             }
             if (c.DefaultConstraint != null)

@@ -71,6 +71,7 @@ namespace SqlServerStandIn
             Exec("PRAGMA busy_timeout = 15000");
             Exec("PRAGMA journal_mode = WAL");
             Exec("PRAGMA case_sensitive_like = OFF");
+            Exec("PRAGMA foreign_keys = ON");
             Exec("CREATE TABLE IF NOT EXISTS main.__tsql_procs (name TEXT PRIMARY KEY COLLATE NOCASE, type TEXT, definition TEXT, crdate TEXT)");
             Functions.Register(this);
             Catalog.CreateViews(this);
