@@ -2398,6 +2398,62 @@ CREATE TABLE [dbo].[p_productsyslisttab] (
 )
 GO
 
+-- 001 DataInterface (data push API): configuration it reads when present, and its log (written on every call)
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='P_SystemToLsApiTab' AND xtype='U')
+CREATE TABLE [dbo].[P_SystemToLsApiTab] (
+    [id] varchar(50) NOT NULL PRIMARY KEY,
+    [title] nvarchar(200) NULL,
+    [tableName] varchar(100) NULL,
+    [primaryKey] varchar(100) NULL,
+    [outputKey] varchar(100) NULL,
+    [actionType] varchar(50) NULL,
+    [afterSql] nvarchar(max) NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='P_SystemToLsApiPmsTab' AND xtype='U')
+CREATE TABLE [dbo].[P_SystemToLsApiPmsTab] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [mainId] varchar(50) NULL,
+    [fileName] nvarchar(500) NULL,
+    [condition] nvarchar(max) NULL,
+    [conditionInsert] nvarchar(max) NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='P_SystemToLsApiDtlsTab' AND xtype='U')
+CREATE TABLE [dbo].[P_SystemToLsApiDtlsTab] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [mainId] varchar(50) NULL,
+    [tableName] varchar(100) NULL,
+    [primaryKey] varchar(100) NULL,
+    [fileName] nvarchar(500) NULL,
+    [mainUnionKey] varchar(100) NULL,
+    [dtlUnionKey] varchar(100) NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='P_SystemToLsApiDtlsPmsTab' AND xtype='U')
+CREATE TABLE [dbo].[P_SystemToLsApiDtlsPmsTab] (
+    [pid] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [id] int NULL,
+    [fileName] nvarchar(500) NULL,
+    [condition] nvarchar(max) NULL,
+    [conditionInsert] nvarchar(max) NULL
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='P_SystemToLsApiLogTab' AND xtype='U')
+CREATE TABLE [dbo].[P_SystemToLsApiLogTab] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [url] nvarchar(1000) NULL,
+    [apiNo] varchar(50) NULL,
+    [tableName] varchar(100) NULL,
+    [actionType] varchar(50) NULL,
+    [actionTypeName] nvarchar(100) NULL,
+    [data] nvarchar(max) NULL,
+    [succeed] varchar(10) NULL,
+    [returnMsg] nvarchar(max) NULL,
+    [sendDate] datetime NULL DEFAULT getdate()
+)
+GO
+
 -- other
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemwebupdatetab' AND xtype='U')
 CREATE TABLE [dbo].[p_systemwebupdatetab] (
