@@ -32,7 +32,7 @@
 // 语义: + 对字符串是连接; 字符串比较不区分大小写 (文本列 COLLATE NOCASE); 显式 COLLATE Chinese_PRC_* 按拼音 (GB2312) 排序;
 //   身份列 = INTEGER PRIMARY KEY AUTOINCREMENT (种子可设, 步长固定为 1); #临时表与表变量只在本连接可见; 事务用 SQLite 的 BEGIN IMMEDIATE.
 // 不支持: MERGE, PIVOT/UNPIVOT, 返回多行的 APPLY, 表值函数 (STRING_SPLIT 除外), 触发器 (存下但不触发), CHECK 约束 (不检查; 外键在建表时声明的会检查, 547),
-//   计算列, 序列, 全文检索, 分布式事务, 游标变量, GOTO, WAITFOR (接受不等待), 用户定义类型, ALTER COLUMN (接受, 不改类型),
+//   计算列, 序列, 全文检索, 分布式事务, 游标变量, GOTO, WAITFOR TIME (接受不等待; WAITFOR DELAY 会等), 用户定义类型, ALTER COLUMN (接受, 不改类型),
 //   多个数据库 (Initial Catalog 与 库名.dbo.表 都落在同一个 SQLite 文件), 比较时忽略尾部空格, 默认排序按拼音.
 using System.Net;
 using System.Net.Sockets;

@@ -464,12 +464,16 @@ namespace SqlServerStandIn
                     if ((pss.Options & SetOptions.FmtOnly) != 0) FmtOnly = pss.IsOn;
                     return Flow.Normal;
                 case SetTransactionIsolationLevelStatement: case SetIdentityInsertStatement: case UseStatement:
-                case SetRowCountStatement: case SetCommandStatement: case SetOnOffStatement: case WaitForStatement: case LabelStatement: case SetErrorLevelStatement:
+                case SetRowCountStatement: case SetCommandStatement: case SetOnOffStatement: case LabelStatement: case SetErrorLevelStatement:
                 case CreateSchemaStatement: case CreateTypeStatement: case UpdateStatisticsStatement: case CheckpointStatement: case DbccStatement:
                 case EnableDisableTriggerStatement: case GrantStatement: case DenyStatement: case RevokeStatement:
                     if (st is UseStatement us) Database = us.DatabaseName.Value;
                     return Flow.Normal;
                 case InsertBulkStatement ib: bulkTable = new Gen(this, f).TableName(ib.To); return Flow.Normal;
+                case WaitForStatement wf:
+                    if (wf.WaitForOption == WaitForOption.Delay && TimeSpan.TryParse(Val.Str(Eval(wf.Parameter, f)), CultureInfo.InvariantCulture, out var delay))
+                        Thread.Sleep(delay < TimeSpan.FromMinutes(5) ? delay : TimeSpan.FromMinutes(5));
+                    return Flow.Normal;
                 case CreateTableStatement ct:
                     {
                         var name = new Gen(this, f).TableName(ct.SchemaObjectName);
