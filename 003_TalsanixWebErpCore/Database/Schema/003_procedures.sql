@@ -418,15 +418,16 @@ CREATE PROCEDURE p_baseApply
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @r INT
+    DECLARE @r INT, @own INT
+    SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END
     BEGIN TRY
-        BEGIN TRAN
+        IF @own = 1 BEGIN TRAN
         EXEC @r = p_system_flowapply 1, @typeCode, @billDocumentId, @comfirmType, @Operatorid, @operatorname, @msg OUTPUT
-        IF @r = 1 COMMIT ELSE ROLLBACK
+        IF @own = 1 BEGIN IF @r = 1 COMMIT ELSE ROLLBACK END
         RETURN @r
     END TRY
     BEGIN CATCH
-        IF @@TRANCOUNT > 0 ROLLBACK
+        IF @own = 1 AND @@TRANCOUNT > 0 ROLLBACK
         SET @msg = ERROR_MESSAGE()
         RETURN 0
     END CATCH
@@ -453,15 +454,16 @@ CREATE PROCEDURE p_BaseAudit
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @r INT
+    DECLARE @r INT, @own INT
+    SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END
     BEGIN TRY
-        BEGIN TRAN
+        IF @own = 1 BEGIN TRAN
         EXEC @r = p_system_flowaudit 1, @typeCode, @stepCode, @billDocumentId, @operatorid, @operatorName, @auditAdvice, @Direction, @backStepCode, @auditSignature, @msg OUTPUT
-        IF @r = 1 COMMIT ELSE ROLLBACK
+        IF @own = 1 BEGIN IF @r = 1 COMMIT ELSE ROLLBACK END
         RETURN @r
     END TRY
     BEGIN CATCH
-        IF @@TRANCOUNT > 0 ROLLBACK
+        IF @own = 1 AND @@TRANCOUNT > 0 ROLLBACK
         SET @msg = ERROR_MESSAGE()
         RETURN 0
     END CATCH
@@ -485,15 +487,16 @@ CREATE PROCEDURE p_BaseAuditBack
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @r INT
+    DECLARE @r INT, @own INT
+    SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END
     BEGIN TRY
-        BEGIN TRAN
+        IF @own = 1 BEGIN TRAN
         EXEC @r = p_system_flowaudit 1, @typeCode, @stepCode, @billDocumentId, @operatorid, @operatorName, @auditAdvice, 'R', -1, @auditSignature, @msg OUTPUT
-        IF @r = 1 COMMIT ELSE ROLLBACK
+        IF @own = 1 BEGIN IF @r = 1 COMMIT ELSE ROLLBACK END
         RETURN @r
     END TRY
     BEGIN CATCH
-        IF @@TRANCOUNT > 0 ROLLBACK
+        IF @own = 1 AND @@TRANCOUNT > 0 ROLLBACK
         SET @msg = ERROR_MESSAGE()
         RETURN 0
     END CATCH
@@ -514,16 +517,17 @@ CREATE PROCEDURE p_billApply
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @r INT, @type INT
+    DECLARE @r INT, @type INT, @own INT
     SET @type = CASE WHEN @comfirmType = '2' THEN 2 ELSE 1 END
+    SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END
     BEGIN TRY
-        BEGIN TRAN
+        IF @own = 1 BEGIN TRAN
         EXEC @r = p_system_flowapply 2, @typeCode, @billDocumentId, @type, @operatorId, @operatorName, @msg OUTPUT
-        IF @r = 1 COMMIT ELSE ROLLBACK
+        IF @own = 1 BEGIN IF @r = 1 COMMIT ELSE ROLLBACK END
         RETURN @r
     END TRY
     BEGIN CATCH
-        IF @@TRANCOUNT > 0 ROLLBACK
+        IF @own = 1 AND @@TRANCOUNT > 0 ROLLBACK
         SET @msg = ERROR_MESSAGE()
         RETURN 0
     END CATCH
@@ -550,15 +554,16 @@ CREATE PROCEDURE p_BillAudit
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @r INT
+    DECLARE @r INT, @own INT
+    SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END
     BEGIN TRY
-        BEGIN TRAN
+        IF @own = 1 BEGIN TRAN
         EXEC @r = p_system_flowaudit 2, @typeCode, @stepCode, @billDocumentId, @operatorid, @operatorName, @auditAdvice, @Direction, @backStepCode, @auditSignature, @msg OUTPUT
-        IF @r = 1 COMMIT ELSE ROLLBACK
+        IF @own = 1 BEGIN IF @r = 1 COMMIT ELSE ROLLBACK END
         RETURN @r
     END TRY
     BEGIN CATCH
-        IF @@TRANCOUNT > 0 ROLLBACK
+        IF @own = 1 AND @@TRANCOUNT > 0 ROLLBACK
         SET @msg = ERROR_MESSAGE()
         RETURN 0
     END CATCH
@@ -582,15 +587,16 @@ CREATE PROCEDURE p_BillAuditBack
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @r INT
+    DECLARE @r INT, @own INT
+    SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END
     BEGIN TRY
-        BEGIN TRAN
+        IF @own = 1 BEGIN TRAN
         EXEC @r = p_system_flowaudit 2, @typeCode, @stepCode, @billDocumentId, @operatorid, @operatorName, @auditAdvice, 'R', -1, @auditSignature, @msg OUTPUT
-        IF @r = 1 COMMIT ELSE ROLLBACK
+        IF @own = 1 BEGIN IF @r = 1 COMMIT ELSE ROLLBACK END
         RETURN @r
     END TRY
     BEGIN CATCH
-        IF @@TRANCOUNT > 0 ROLLBACK
+        IF @own = 1 AND @@TRANCOUNT > 0 ROLLBACK
         SET @msg = ERROR_MESSAGE()
         RETURN 0
     END CATCH
@@ -650,6 +656,7 @@ CREATE PROCEDURE p_BaseSave
 AS
 BEGIN
     SET NOCOUNT ON
+    DECLARE @own INT
     SET @msg = ''
     IF @SaveType IN (2, 3) AND ISNULL(@comfirmFlag, 0) <> 3 AND ISNULL(@KeyValue, '') <> ''
        AND EXISTS (SELECT 1 FROM p_baseflowoper WHERE modid = @modid AND keyvalue = @KeyValue AND (ISNULL(stepcode, 0) > 0 OR stepover = 1))
@@ -657,18 +664,19 @@ BEGIN
         SET @msg = CASE WHEN @SaveType = 3 THEN N'数据已提交审核，不能删除' ELSE N'数据已提交审核，不能修改' END
         RETURN 0
     END
+    SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END
     BEGIN TRY
-        BEGIN TRAN
+        IF @own = 1 BEGIN TRAN
         EXEC (@BaseSql)
         IF @SaveType = 3 AND ISNULL(@KeyValue, '') <> ''
         BEGIN
             DELETE FROM p_baseflowoper WHERE modid = @modid AND keyvalue = @KeyValue
         END
-        COMMIT
+        IF @own = 1 COMMIT
         RETURN 1
     END TRY
     BEGIN CATCH
-        IF @@TRANCOUNT > 0 ROLLBACK
+        IF @own = 1 AND @@TRANCOUNT > 0 ROLLBACK
         SET @msg = ERROR_MESSAGE()
         RETURN 0
     END CATCH
@@ -717,7 +725,7 @@ AS
 BEGIN
     SET NOCOUNT ON
     DECLARE @typeCode VARCHAR(50), @detailTable VARCHAR(100), @detailPrefix VARCHAR(20), @tmp VARCHAR(120)
-    DECLARE @cols NVARCHAR(4000), @name VARCHAR(128), @colid INT, @maxcol INT, @cmd NVARCHAR(MAX)
+    DECLARE @cols NVARCHAR(4000), @name VARCHAR(128), @colid INT, @maxcol INT, @cmd NVARCHAR(MAX), @own INT
     SET @msg = ''
     SELECT TOP 1 @typeCode = typeCode, @detailTable = DetailTable, @detailPrefix = NULLIF(detailprefix, '')
     FROM p_systembilltype WHERE billSeq = @operateway OR typeCode = @operateway
@@ -735,8 +743,9 @@ BEGIN
         SET @msg = N'单据已提交审核，不能修改'
         RETURN -1
     END
+    SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END
     BEGIN TRY
-        BEGIN TRAN
+        IF @own = 1 BEGIN TRAN
         EXEC (@Sql)
         SET @tmp = @detailTable + '_temp'
         IF ISNULL(@detailTable, '') <> '' AND OBJECT_ID(@tmp) IS NOT NULL
@@ -764,11 +773,11 @@ BEGIN
                 EXEC (@cmd)
             END
         END
-        COMMIT
+        IF @own = 1 COMMIT
         RETURN 0
     END TRY
     BEGIN CATCH
-        IF @@TRANCOUNT > 0 ROLLBACK
+        IF @own = 1 AND @@TRANCOUNT > 0 ROLLBACK
         SET @msg = ERROR_MESSAGE()
         RETURN -1
     END CATCH
@@ -807,19 +816,20 @@ CREATE PROCEDURE P_create_billdocumentPr
 AS
 BEGIN
     SET NOCOUNT ON
-    DECLARE @prefix VARCHAR(50), @len INT, @day VARCHAR(8), @no INT
+    DECLARE @prefix VARCHAR(50), @len INT, @day VARCHAR(8), @no INT, @own INT
     SELECT TOP 1 @prefix = ISNULL(BillNoPrefix, @billSeq), @len = ISNULL(BillNoLength, 4)
     FROM p_systembilltype WHERE billSeq = @billSeq OR typeCode = @billSeq
     SET @prefix = ISNULL(@prefix, ISNULL(@billSeq, ''))
     SET @len = CASE WHEN ISNULL(@len, 0) <= 0 THEN 4 ELSE @len END
     SET @day = CONVERT(VARCHAR(8), getdate(), 112)
-    BEGIN TRAN
+    SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END
+    IF @own = 1 BEGIN TRAN
     IF EXISTS (SELECT 1 FROM p_systembillnotab WHERE billSeq = @billSeq AND billDate = @day)
         UPDATE p_systembillnotab SET curNo = curNo + 1 WHERE billSeq = @billSeq AND billDate = @day
     ELSE
         INSERT INTO p_systembillnotab (billSeq, billDate, curNo) VALUES (@billSeq, @day, 1)
     SELECT @no = curNo FROM p_systembillnotab WHERE billSeq = @billSeq AND billDate = @day
-    COMMIT
+    IF @own = 1 COMMIT
     SET @billno = @prefix + @day + RIGHT(REPLICATE('0', @len) + CAST(@no AS VARCHAR(20)), @len)
     SELECT @billno AS billno
 END
