@@ -126,6 +126,14 @@ namespace SqlServerStandIn
         readonly Dictionary<string, string> tables = new(StringComparer.OrdinalIgnoreCase);
         public void AddTable(string alias, string table) => tables[alias] = table;
 
+        /// <summary>目录视图 (sysobjects 等) 的列: 其文本不是 NOCASE 列, 比较仍要显式 NOCASE</summary>
+        bool CatalogColumn(ColumnReferenceExpression cr)
+        {
+            var ids = cr.MultiPartIdentifier.Identifiers;
+            if (ids.Count >= 2) return tables.TryGetValue(ids[^2].Value, out var t) && Catalog.Names.Contains(t);
+            return tables.Values.Any(Catalog.Names.Contains);
+        }
+
         /// <summary>列引用的声明类型 (按 FROM 中的表)</summary>
         SqlT ColType(ColumnReferenceExpression cr)
         {
@@ -257,7 +265,7 @@ namespace SqlServerStandIn
                         };
                         var l = Expr(c.FirstExpression); var r = Expr(c.SecondExpression);
                         if (Kind(c.FirstExpression) == 'D' || Kind(c.SecondExpression) == 'D' || IsDateLit(c.FirstExpression) || IsDateLit(c.SecondExpression)) { l = "tsql_dnorm(" + l + ")"; r = "tsql_dnorm(" + r + ")"; }
-                        if (HasCollation(c.FirstExpression) || HasCollation(c.SecondExpression)) return "(" + l + " " + op + " " + r + ")";
+                        if (HasCollation(c.FirstExpression) || HasCollation(c.SecondExpression) || !NeedsNoCase(c.FirstExpression, c.SecondExpression)) return "(" + l + " " + op + " " + r + ")";
                         return "(" + l + ") " + op + " (" + r + ") COLLATE NOCASE";
                     }
                 case BooleanBinaryExpression bb:
@@ -275,7 +283,7 @@ namespace SqlServerStandIn
                     }
                 case InPredicate ip:
                     {
-                        var left = "(" + Expr(ip.Expression) + ") COLLATE NOCASE";
+                        var left = NeedsNoCase(ip.Expression, null) ? "(" + Expr(ip.Expression) + ") COLLATE NOCASE" : Expr(ip.Expression);
                         var right = ip.Subquery != null ? Query(ip.Subquery.QueryExpression) : string.Join(", ", ip.Values.Select(Expr));
                         return "(" + left + (ip.NotDefined ? " NOT IN (" : " IN (") + right + "))";
                     }
@@ -387,6 +395,15 @@ namespace SqlServerStandIn
             var t = SqlT.From(dt);
             if ((t.IsString || t.IsBinary) && !(dt is ParameterizedDataTypeReference p && p.Parameters.Count > 0) && t.Name is not ("text" or "ntext" or "image")) t.Len = 30;
             return t;
+        }
+
+        /// <summary>比较要显式 COLLATE NOCASE 吗: 有一边是已知类型的表列 (文本列建表时已是 NOCASE) 或是数值时不用 (索引可用)</summary>
+        bool NeedsNoCase(ScalarExpression a, ScalarExpression b)
+        {
+            bool Col(ScalarExpression e) => e is ColumnReferenceExpression cr && ColType(cr) != null && !CatalogColumn(cr);
+            if (Col(a) || (b != null && Col(b))) return false;
+            if (Kind(a) == 'N' || (b != null && Kind(b) == 'N')) return false;
+            return true;
         }
 
         static bool IsDateLit(ScalarExpression e) => e is StringLiteral sl && Val.LooksDate(sl.Value);
