@@ -219,8 +219,8 @@ BEGIN
     IF @modType = 1
     BEGIN
         DELETE FROM p_baseflowoper WHERE modid = @typeCode AND keyvalue = @billDocumentId
-        INSERT INTO p_baseflowoper (modid, keyvalue, billtype, stepcode, stepover, operators, browsers, operatorid, operatedate)
-        SELECT TOP 1 @typeCode, @billDocumentId, @billtype, @first, 0, operuser, viewuser, @operatorid, getdate()
+        INSERT INTO p_baseflowoper (modid, keyvalue, billtype, stepcode, pstepcode, stepover, operators, browsers, operatorid, operatedate)
+        SELECT TOP 1 @typeCode, @billDocumentId, @billtype, @first, '', 0, operuser, viewuser, @operatorid, getdate()
         FROM p_systemdlltabflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @first
         INSERT INTO p_baseflowstep (flowSourceKey, modid, billtype, stepCode, stepName, happenTime, applyTime, operTime, operatorId, operatorName, operAdvice, operDirection, autoStep)
         VALUES (@billDocumentId, @typeCode, @billtype, 0, N'提交', getdate(), getdate(), getdate(), @operatorid, @operatorName, N'提交', 'P', 0)
@@ -228,8 +228,8 @@ BEGIN
     ELSE
     BEGIN
         DELETE FROM wms_billflowoper WHERE modid = @typeCode AND keyvalue = @billDocumentId
-        INSERT INTO wms_billflowoper (modid, keyvalue, billtype, stepcode, stepover, operators, browsers, operatorid, operatedate)
-        SELECT TOP 1 @typeCode, @billDocumentId, @billtype, @first, 0, operuser, viewuser, @operatorid, getdate()
+        INSERT INTO wms_billflowoper (modid, keyvalue, billtype, stepcode, pstepcode, stepover, operators, browsers, operatorid, operatedate)
+        SELECT TOP 1 @typeCode, @billDocumentId, @billtype, @first, '', 0, operuser, viewuser, @operatorid, getdate()
         FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @first
         INSERT INTO wms_billflowstep (flowSourceKey, modid, billtype, stepCode, stepName, happenTime, applyTime, operTime, operatorId, operatorName, operAdvice, operDirection, autoStep)
         VALUES (@billDocumentId, @typeCode, @billtype, 0, N'提交', getdate(), getdate(), getdate(), @operatorid, @operatorName, N'提交', 'P', 0)
@@ -266,6 +266,7 @@ BEGIN
     SET NOCOUNT ON
     DECLARE @table VARCHAR(100), @idField VARCHAR(100), @prefix VARCHAR(20)
     DECLARE @cur INT, @stepover INT, @billtype INT, @operators NVARCHAR(2000), @next INT, @stepName NVARCHAR(100), @action VARCHAR(1)
+    DECLARE @passed VARCHAR(1000), @s INT
     SET @msg = ''
     SET @Direction = UPPER(ISNULL(@Direction, 'F'))
     EXEC p_system_flowmodule @typeCode, @modType, @table OUTPUT, @idField OUTPUT, @prefix OUTPUT
@@ -356,6 +357,23 @@ BEGIN
         SET @msg = N'不支持的审核操作【' + @Direction + N'】'
         RETURN 0
     END
+
+    -- steps passed (pstepcode, the flow chart's "oversteps"): the flow's steps before the one the record now waits on
+    SET @passed = ''
+    SET @s = 0
+    WHILE 1 = 1
+    BEGIN
+        IF @modType = 1
+            SELECT @s = MIN(stepcode) FROM p_systemdlltabflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode > @s
+        ELSE
+            SELECT @s = MIN(stepcode) FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode > @s
+        IF @s IS NULL OR (@action = 'A' AND @s >= @next) OR (@action = 'C' AND @s >= @cur) BREAK
+        SET @passed = CASE WHEN @passed = '' THEN '' ELSE @passed + ',' END + CAST(@s AS VARCHAR(20))
+    END
+    IF @modType = 1
+        UPDATE p_baseflowoper SET pstepcode = @passed WHERE modid = @typeCode AND keyvalue = @billDocumentId
+    ELSE
+        UPDATE wms_billflowoper SET pstepcode = @passed WHERE modid = @typeCode AND keyvalue = @billDocumentId
 
     IF @action = 'A'
     BEGIN

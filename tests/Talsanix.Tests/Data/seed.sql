@@ -201,9 +201,9 @@ BEGIN
 
     -- search conditions of BM01 (condkey C-BM01; DataImpl.GetCondition reads wms_control by formkey)
     INSERT INTO wms_control (formkey, visible, FieldName, FieldCaption, FieldType, ControlWidth, ControlHeight, TabOrderId, orderid, Nullable, WhereCond)
-    VALUES ('C-BM01', 1, 'CustName', N'客户名称', 0, 160, 21, 1, 1, 1, 'CustName like ''%{CustName}%''')
+    VALUES ('C-BM01', 1, 'CustName', N'客户名称', 0, 160, 21, 1, 1, 1, 'and CustName like ''%{value}%''')
     INSERT INTO wms_control (formkey, visible, FieldName, FieldCaption, FieldType, ControlWidth, ControlHeight, TabOrderId, orderid, Nullable, WhereCond)
-    VALUES ('C-BM01', 1, 'Phone', N'电话', 0, 120, 21, 2, 2, 1, 'Phone like ''%{Phone}%''')
+    VALUES ('C-BM01', 1, 'Phone', N'电话', 0, 120, 21, 2, 2, 1, 'and Phone like ''%{value}%''')
 
     -- records
     INSERT INTO bas_customer (CustCode, CustName, Phone, Remark) VALUES ('C001', N'华东贸易有限公司', '021-55550001', N'老客户')
