@@ -198,7 +198,7 @@ namespace SqlServerStandIn
             return g.Expr(v);
         }
 
-        /// <summary>从 FROM 树中摘掉更新目标表, 其 ON 条件移到 WHERE</summary>
+        /// <summary>从 FROM 树中摘掉更新目标表, 其 ON 条件移到 WHERE (不改原树: 过程的语法树是缓存共用的)</summary>
         static TableReference Remove(TableReference t, TableReference target, List<BooleanExpression> conds)
         {
             if (t == target) return null;
@@ -208,15 +208,17 @@ namespace SqlServerStandIn
                     {
                         var l = Remove(qj.FirstTableReference, target, conds); var r = Remove(qj.SecondTableReference, target, conds);
                         if (l == null || r == null) { conds.Add(qj.SearchCondition); return l ?? r; }
-                        qj.FirstTableReference = l; qj.SecondTableReference = r; return qj;
+                        if (l == qj.FirstTableReference && r == qj.SecondTableReference) return qj;
+                        return new QualifiedJoin { FirstTableReference = l, SecondTableReference = r, QualifiedJoinType = qj.QualifiedJoinType, SearchCondition = qj.SearchCondition };
                     }
                 case UnqualifiedJoin uj:
                     {
                         var l = Remove(uj.FirstTableReference, target, conds); var r = Remove(uj.SecondTableReference, target, conds);
                         if (l == null || r == null) return l ?? r;
-                        uj.FirstTableReference = l; uj.SecondTableReference = r; return uj;
+                        if (l == uj.FirstTableReference && r == uj.SecondTableReference) return uj;
+                        return new UnqualifiedJoin { FirstTableReference = l, SecondTableReference = r, UnqualifiedJoinType = uj.UnqualifiedJoinType };
                     }
-                case JoinParenthesisTableReference jp: { var inner = Remove(jp.Join, target, conds); if (inner == null) return null; jp.Join = inner; return jp; }
+                case JoinParenthesisTableReference jp: { var inner = Remove(jp.Join, target, conds); if (inner == null) return null; return inner == jp.Join ? jp : new JoinParenthesisTableReference { Join = inner }; }
             }
             return t;
         }
