@@ -30,6 +30,7 @@ namespace SqlServerStandIn
                 if (ObjectType(target) != null) throw new TsqlError(2714, 16, $"There is already an object named '{target}' in the database.");
                 var cols = rs.Names.Select((n, i) => Gen.Q(n == "" ? "column" + (i + 1) : n) + " " + rs.Types[i] + (rs.Types[i].IsString ? " COLLATE NOCASE" : "")).ToList();
                 Exec("CREATE " + (target.StartsWith('#') ? "TEMP " : "") + "TABLE " + Gen.Q(target) + " (" + string.Join(", ", cols) + ")");
+                if (target.StartsWith('#') && f.InProc) f.TempTables.Add(target);
                 InsertRows(target, null, rs);
                 SchemaChanged();
                 RowCount = rs.Rows.Count;

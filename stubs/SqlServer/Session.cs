@@ -16,6 +16,8 @@ namespace SqlServerStandIn
     {
         public Dictionary<string, Var> Vars = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, string> TVars = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>过程/动态 SQL 里建的 #临时表, 其结束时删除</summary>
+        public List<string> TempTables = new();
         public bool InProc;
         public object ScopeIdentity;
         public object ReturnValue;
@@ -257,8 +259,8 @@ namespace SqlServerStandIn
 
         void DropTableVars(Frame f)
         {
-            foreach (var t in f.TVars.Values) { try { Exec("DROP TABLE IF EXISTS temp." + Gen.Q(t)); } catch { } }
-            f.TVars.Clear();
+            foreach (var t in f.TVars.Values.Concat(f.TempTables)) { try { Exec("DROP TABLE IF EXISTS temp." + Gen.Q(t)); } catch { } }
+            f.TVars.Clear(); f.TempTables.Clear();
         }
 
         Flow ExecList(IList<TSqlStatement> list, Frame f)
@@ -478,6 +480,7 @@ namespace SqlServerStandIn
                     {
                         var name = new Gen(this, f).TableName(ct.SchemaObjectName);
                         CreateTable(name, ct.Definition, f, name.StartsWith('#'));
+                        if (name.StartsWith('#') && f.InProc) f.TempTables.Add(name);
                         return Flow.Normal;
                     }
                 case AlterTableAddTableElementStatement at: AlterAdd(at, f); return Flow.Normal;
