@@ -672,9 +672,7 @@ where col.id=object_id(" + ParamMarker("tabName") + ") order by col.colid",
 				pms.Add(GetParameter(ParamName(pn), c.Value, ParamDbType(c.Value)));
 			}
 			lastTabName = name;
-			var dt = ExecuteDataTable(sql.ToString(), pms.ToArray());
-			dt.TableName = name;
-			return dt;
+			return ExecuteDataTable(sql.ToString(), pms.ToArray());
 		}
 
 		/// <summary>
