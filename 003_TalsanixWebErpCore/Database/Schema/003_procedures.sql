@@ -5,7 +5,8 @@
 -- Audit flow as the code reads it (DataImpl.GetBillState, ModuleImpl.6 GetAuditStepData):
 --   steps:         p_systemdlltabflow / p_systembillflow            (typecode, stepcode, stepname, ...)
 --   step routing:  p_systemdlltabflowtypestep / p_systembillflowtypestep (typecode, billtype, stepcode, nextstepcode, operuser, viewuser)
---   record state:  p_baseflowoper / wms_billflowoper (modid, keyvalue, billtype, stepcode, operators, browsers, stepover)
+--   record state:  p_baseflowoper / wms_billflowoper (modid, keyvalue, billtype, stepcode, pstepcode = steps passed,
+--                  operators, browsers, stepover); open audit messages in p_systemNotification
 --   history:       p_baseflowstep / wms_billflowstep (flowSourceKey, stepCode, stepName, operDirection, operAdvice, ...)
 --   master table:  <prefix>stepcode, <prefix>billtype, <prefix>stepover, <prefix>cancelFlag, <prefix>operatorid,
 --                  <prefix>Operatedate, <prefix>affirmer, <prefix>AffirmDate, <prefix>StepOverName, <prefix>StepOverTime
