@@ -386,7 +386,7 @@ namespace SqlServerStandIn
             {
                 switch (con)
                 {
-                    case NullableConstraintDefinition n when !n.Nullable && !(forAlter && c.DefaultConstraint == null): sb.Append(" NOT NULL"); break;
+                    case NullableConstraintDefinition n when !n.Nullable && !(forAlter && !ConstantDefault(c)): sb.Append(" NOT NULL"); break;
                     case UniqueConstraintDefinition u when !forAlter: sb.Append(u.IsPrimaryKey && identity == null ? " PRIMARY KEY" : " UNIQUE"); break;
                     case ForeignKeyConstraintDefinition fk when !forAlter && !temp: sb.Append(References(fk, g)); break;
                 }
@@ -400,6 +400,14 @@ namespace SqlServerStandIn
             }
             if (t.IsString) sb.Append(" COLLATE NOCASE");
             return sb.ToString();
+        }
+
+        /// <summary>列有常量默认值 (ALTER TABLE ADD 时 SQLite 只接受常量默认值的 NOT NULL 列)</summary>
+        static bool ConstantDefault(ColumnDefinition c)
+        {
+            var d = c.DefaultConstraint?.Expression;
+            while (d is ParenthesisExpression p) d = p.Expression;
+            return d is Literal and not NullLiteral || d is UnaryExpression { Expression: Literal };
         }
 
         void AlterAdd(AlterTableAddTableElementStatement at, Frame f)
