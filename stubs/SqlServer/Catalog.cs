@@ -33,12 +33,12 @@ namespace SqlServerStandIn
                 ["sys_schemas"] = "SELECT 'dbo' AS name, 1 AS schema_id, 1 AS principal_id",
                 ["sys_types"] = $"SELECT column1 AS name, column2 AS system_type_id, column2 AS user_type_id, column3 AS max_length, column4 AS precision, column5 AS scale, 1 AS schema_id, 0 AS is_user_defined FROM ({Types})",
                 ["systypes"] = $"SELECT column1 AS name, column2 AS xtype, column2 AS xusertype, column3 AS length, column4 AS prec, column5 AS scale, 1 AS uid FROM ({Types})",
-                ["syscolumns"] = $@"SELECT tsql_objid(m.name) AS id, p.name AS name, p.cid + 1 AS colid, p.cid + 1 AS colorder, tsql_typeinfo(p.type, 'xtype') AS xtype, tsql_typeinfo(p.type, 'xtype') AS xusertype,
-                    tsql_typeinfo(p.type, 'length') AS length, tsql_typeinfo(p.type, 'prec') AS prec, tsql_typeinfo(p.type, 'scale') AS scale,
+                ["syscolumns"] = $@"SELECT tsql_objid(m.name) AS id, p.name AS name, p.cid + 1 AS colid, p.cid + 1 AS colorder, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'xtype') AS xtype, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'xtype') AS xusertype,
+                    tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'length') AS length, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'prec') AS prec, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'scale') AS scale,
                     CASE WHEN p.""notnull"" THEN 0 ELSE 1 END AS isnullable, CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 128 ELSE 0 END AS status, 0 AS iscomputed
                     FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
-                ["sys_columns"] = $@"SELECT tsql_objid(m.name) AS object_id, p.name AS name, p.cid + 1 AS column_id, tsql_typeinfo(p.type, 'xtype') AS system_type_id, tsql_typeinfo(p.type, 'xtype') AS user_type_id,
-                    tsql_typeinfo(p.type, 'length') AS max_length, tsql_typeinfo(p.type, 'prec') AS precision, tsql_typeinfo(p.type, 'scale') AS scale,
+                ["sys_columns"] = $@"SELECT tsql_objid(m.name) AS object_id, p.name AS name, p.cid + 1 AS column_id, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'xtype') AS system_type_id, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'xtype') AS user_type_id,
+                    tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'length') AS max_length, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'prec') AS precision, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'scale') AS scale,
                     CASE WHEN p.""notnull"" THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 1 ELSE 0 END AS is_identity, 0 AS is_computed
                     FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
                 ["sys_identity_columns"] = "SELECT * FROM sys_columns WHERE is_identity = 1",
@@ -49,7 +49,7 @@ namespace SqlServerStandIn
                     tsql_typeinfo(json_extract(j.value, '$.type'), 'xtype') AS system_type_id, tsql_typeinfo(json_extract(j.value, '$.type'), 'xtype') AS user_type_id,
                     tsql_typeinfo(json_extract(j.value, '$.type'), 'length') AS max_length, tsql_typeinfo(json_extract(j.value, '$.type'), 'prec') AS precision,
                     tsql_typeinfo(json_extract(j.value, '$.type'), 'scale') AS scale, json_extract(j.value, '$.out') AS is_output, 0 AS has_default_value
-                    FROM main.__tsql_procs p, json_each(tsql_params_json(p.name)) j WHERE p.type IN ('P','FN')",
+                    FROM main.__tsql_procs p, json_each(tsql_params_json(p.name)) j WHERE tsql_coltype(m.name, p.name, p.type) IN ('P','FN')",
                 ["information_schema_key_column_usage"] = $@"SELECT 'master' AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'PK_' || m.name AS CONSTRAINT_NAME, 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA,
                     m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.pk AS ORDINAL_POSITION FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t = 'U' AND p.pk > 0",
                 ["sys_foreign_keys"] = "SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS referenced_object_id WHERE 0",
@@ -60,8 +60,8 @@ namespace SqlServerStandIn
                 ["sysdatabases"] = "SELECT 'master' AS name, 1 AS dbid",
                 ["information_schema_tables"] = $"SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE t WHEN 'U' THEN 'BASE TABLE' ELSE 'VIEW' END AS TABLE_TYPE FROM ({UserObjects}) WHERE t IN ('U','V')",
                 ["information_schema_columns"] = $@"SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.dflt_value AS COLUMN_DEFAULT,
-                    CASE WHEN p.""notnull"" THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, CASE WHEN p.type = 'INTEGER' THEN 'int' ELSE tsql_typeinfo(p.type, 'name') END AS DATA_TYPE,
-                    tsql_typeinfo(p.type, 'charlen') AS CHARACTER_MAXIMUM_LENGTH, tsql_typeinfo(p.type, 'numprec') AS NUMERIC_PRECISION, tsql_typeinfo(p.type, 'numscale') AS NUMERIC_SCALE
+                    CASE WHEN p.""notnull"" THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, CASE WHEN tsql_coltype(m.name, p.name, p.type) = 'INTEGER' THEN 'int' ELSE tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'name') END AS DATA_TYPE,
+                    tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'charlen') AS CHARACTER_MAXIMUM_LENGTH, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'numprec') AS NUMERIC_PRECISION, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'numscale') AS NUMERIC_SCALE
                     FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
                 ["information_schema_routines"] = "SELECT 'master' AS ROUTINE_CATALOG, 'dbo' AS ROUTINE_SCHEMA, name AS ROUTINE_NAME, CASE type WHEN 'P' THEN 'PROCEDURE' ELSE 'FUNCTION' END AS ROUTINE_TYPE, definition AS ROUTINE_DEFINITION FROM main.__tsql_procs WHERE type IN ('P','FN')",
                 ["information_schema_views"] = "SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, sql AS VIEW_DEFINITION FROM main.sqlite_master WHERE type = 'view'",

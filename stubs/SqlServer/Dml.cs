@@ -379,7 +379,8 @@ namespace SqlServerStandIn
         string ColumnSql(ColumnDefinition c, Gen g, ColumnDefinition identity, bool forAlter, bool temp = true)
         {
             var sb = new StringBuilder(Gen.Q(c.ColumnIdentifier.Value));
-            if (c == identity && !forAlter) return sb.Append(" INTEGER PRIMARY KEY AUTOINCREMENT").ToString();
+            // 身份列是 SQLite 的 rowid 别名 (声明必须是 INTEGER); 原来的类型写在注释里, 结果集按它送 (bigint 身份列仍是 Int64)
+            if (c == identity && !forAlter) return sb.Append(" INTEGER /*" + (c.DataType != null ? SqlT.From(c.DataType) : SqlT.Of("int")) + "*/ PRIMARY KEY AUTOINCREMENT").ToString();
             var t = c.DataType != null ? SqlT.From(c.DataType) : SqlT.Of("nvarchar", -1);
             sb.Append(' ').Append(t);
             foreach (var con in c.Constraints)

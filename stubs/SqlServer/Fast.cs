@@ -91,7 +91,7 @@ namespace SqlServerStandIn
         }
 
         /// <summary>只供翻译用的 tsql_ 函数, 不是 T-SQL 的函数名</summary>
-        static readonly HashSet<string> Internal = new(StringComparer.OrdinalIgnoreCase) { "udf", "objid", "typeinfo", "params_json", "add", "sub", "div", "arith", "dnorm", "like", "split", "convert", "tryconvert" };
+        static readonly HashSet<string> Internal = new(StringComparer.OrdinalIgnoreCase) { "udf", "objid", "typeinfo", "params_json", "coltype", "add", "sub", "div", "arith", "dnorm", "like", "split", "convert", "tryconvert" };
 
         object CallFast(string name, IList<ScalarExpression> ps, Frame f)
         {

@@ -163,6 +163,7 @@ namespace SqlServerStandIn
             F("serverproperty", a => (Val.Str(a[0]) ?? "").ToLowerInvariant() switch { "productversion" => "11.0.3000.0", "edition" => "Standalone stand-in", "servername" or "machinename" => "TALSANIX", "collation" => "Chinese_PRC_CI_AS", _ => null });
             F("udf", a => s.CallFunction((string)a[0], a.Skip(1).ToList()));
             F("params_json", a => s.ParamsJson(Val.Str(a[0])));
+            F("coltype", a => a[2] is string ct && ct.Equals("INTEGER", StringComparison.OrdinalIgnoreCase) ? (s.IdentityType(Val.Str(a[0]), Val.Str(a[1])) ?? SqlT.Of("int")).ToString() : a[2]);
             // 目录函数
             F("objid", a => a[0] == null ? null : (object)ObjId(Val.Str(a[0])));
             F("object_id", a =>

@@ -128,7 +128,13 @@ namespace SqlServerStandIn
                 for (int i = 0; i < n; i++)
                 {
                     rs.Names.Add(raw.sqlite3_column_name(st, i).utf8_to_string());
-                    decl[i] = (staticTypes != null && i < staticTypes.Count ? staticTypes[i] : null) ?? SqlT.Parse(raw.sqlite3_column_decltype(st, i).utf8_to_string());
+                    var dt = raw.sqlite3_column_decltype(st, i).utf8_to_string();
+                    decl[i] = (staticTypes != null && i < staticTypes.Count ? staticTypes[i] : null) ?? SqlT.Parse(dt);
+                    if (string.Equals(dt, "INTEGER", StringComparison.OrdinalIgnoreCase) && (staticTypes == null || i >= staticTypes.Count || staticTypes[i] == null))
+                    {
+                        var tbl = raw.sqlite3_column_table_name(st, i).utf8_to_string();
+                        if (tbl != null) decl[i] = IdentityType(tbl, raw.sqlite3_column_origin_name(st, i).utf8_to_string()) ?? decl[i];
+                    }
                 }
                 while (true)
                 {
@@ -669,7 +675,7 @@ namespace SqlServerStandIn
             return rs.Rows.Count > 0 ? (string)rs.Rows[0][0] : null;
         }
 
-        public void SchemaChanged() { identCache.Clear(); colCache.Clear(); Interlocked.Increment(ref SchemaVersion); }
+        public void SchemaChanged() { identCache.Clear(); colCache.Clear(); identTypes.Clear(); Interlocked.Increment(ref SchemaVersion); }
 
         readonly Dictionary<string, Dictionary<string, SqlT>> colCache = new(StringComparer.OrdinalIgnoreCase);
 
@@ -679,9 +685,27 @@ namespace SqlServerStandIn
             if (seenSchema != SchemaVersion) { identCache.Clear(); colCache.Clear(); seenSchema = SchemaVersion; }
             if (colCache.TryGetValue(table, out var d)) return d;
             d = new Dictionary<string, SqlT>(StringComparer.OrdinalIgnoreCase);
-            foreach (var r in Query("SELECT name, type FROM pragma_table_info(@t)", new() { ["@t"] = table }).Rows) d[(string)r[0]] = SqlT.Parse((string)r[1]);
+            foreach (var r in Query("SELECT name, type FROM pragma_table_info(@t)", new() { ["@t"] = table }).Rows)
+                d[(string)r[0]] = string.Equals((string)r[1], "INTEGER", StringComparison.OrdinalIgnoreCase) ? IdentityType(table, (string)r[0]) ?? SqlT.Of("int") : SqlT.Parse((string)r[1]);
             colCache[table] = d;
             return d;
+        }
+
+        readonly Dictionary<string, (string col, SqlT type)> identTypes = new(StringComparer.OrdinalIgnoreCase);
+        static readonly Regex IdentRe = new(@"""((?:[^""]|"""")+)"" INTEGER /\*([^*]+)\*/ PRIMARY KEY AUTOINCREMENT");
+
+        /// <summary>身份列的原类型 (建表语句注释里), 不是身份列时 null</summary>
+        public SqlT IdentityType(string table, string col)
+        {
+            if (seenSchema != SchemaVersion) { identCache.Clear(); colCache.Clear(); identTypes.Clear(); seenSchema = SchemaVersion; }
+            if (!identTypes.TryGetValue(table, out var it))
+            {
+                var rs = Query("SELECT sql FROM sqlite_temp_master WHERE name = @n COLLATE NOCASE AND type='table' UNION ALL SELECT sql FROM main.sqlite_master WHERE name = @n COLLATE NOCASE AND type='table'", new() { ["@n"] = table });
+                var m = rs.Rows.Count > 0 ? IdentRe.Match((string)rs.Rows[0][0] ?? "") : Match.Empty;
+                it = m.Success ? (m.Groups[1].Value.Replace("\"\"", "\""), SqlT.Parse(m.Groups[2].Value)) : (null, null);
+                identTypes[table] = it;
+            }
+            return it.col != null && it.col.Equals(col, StringComparison.OrdinalIgnoreCase) ? it.type : null;
         }
 
         bool HasIdentity(string table)
