@@ -49,7 +49,7 @@ namespace SqlServerStandIn
                     tsql_typeinfo(json_extract(j.value, '$.type'), 'xtype') AS system_type_id, tsql_typeinfo(json_extract(j.value, '$.type'), 'xtype') AS user_type_id,
                     tsql_typeinfo(json_extract(j.value, '$.type'), 'length') AS max_length, tsql_typeinfo(json_extract(j.value, '$.type'), 'prec') AS precision,
                     tsql_typeinfo(json_extract(j.value, '$.type'), 'scale') AS scale, json_extract(j.value, '$.out') AS is_output, 0 AS has_default_value
-                    FROM main.__tsql_procs p, json_each(tsql_params_json(p.name)) j WHERE tsql_coltype(m.name, p.name, p.type) IN ('P','FN')",
+                    FROM main.__tsql_procs p, json_each(tsql_params_json(p.name)) j WHERE p.type IN ('P','FN')",
                 ["information_schema_key_column_usage"] = $@"SELECT 'master' AS CONSTRAINT_CATALOG, 'dbo' AS CONSTRAINT_SCHEMA, 'PK_' || m.name AS CONSTRAINT_NAME, 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA,
                     m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.pk AS ORDINAL_POSITION FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t = 'U' AND p.pk > 0",
                 ["sys_foreign_keys"] = "SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS referenced_object_id WHERE 0",
