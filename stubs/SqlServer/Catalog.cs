@@ -14,7 +14,8 @@ namespace SqlServerStandIn
             ('char',175,8000,0,0),('varchar',167,8000,0,0),('nchar',239,8000,0,0),('nvarchar',231,8000,0,0),('text',35,16,0,0),('ntext',99,16,0,0),
             ('binary',173,8000,0,0),('varbinary',165,8000,0,0),('image',34,16,0,0),('xml',241,-1,0,0),('sysname',231,256,0,0))";
 
-        public static readonly HashSet<string> Names = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>目录视图名 (第一次建视图时定下, 之后只读)</summary>
+        public static HashSet<string> Names = new(StringComparer.OrdinalIgnoreCase);
 
         public static void CreateViews(Session s)
         {
@@ -66,7 +67,7 @@ namespace SqlServerStandIn
                 ["information_schema_routines"] = "SELECT 'master' AS ROUTINE_CATALOG, 'dbo' AS ROUTINE_SCHEMA, name AS ROUTINE_NAME, CASE type WHEN 'P' THEN 'PROCEDURE' ELSE 'FUNCTION' END AS ROUTINE_TYPE, definition AS ROUTINE_DEFINITION FROM main.__tsql_procs WHERE type IN ('P','FN')",
                 ["information_schema_views"] = "SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, sql AS VIEW_DEFINITION FROM main.sqlite_master WHERE type = 'view'",
             };
-            lock (Names) foreach (var k in views.Keys) Names.Add(k);
+            if (Names.Count == 0) Names = new HashSet<string>(views.Keys, StringComparer.OrdinalIgnoreCase);
             foreach (var kv in views) s.Exec("CREATE TEMP VIEW IF NOT EXISTS " + Gen.Q(kv.Key) + " AS " + kv.Value);
         }
     }
