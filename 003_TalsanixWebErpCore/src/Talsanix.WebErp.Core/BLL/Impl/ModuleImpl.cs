@@ -26,7 +26,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         }
         #endregion
 
-        private static Dictionary<string, bool> TaskModuleCondCache;
+        private static Dictionary<string, bool> TaskModuleCondCache = new Dictionary<string, bool>();
 
         #region 构造函数
         public ModuleImpl() { }
