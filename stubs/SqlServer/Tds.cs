@@ -53,7 +53,16 @@ namespace SqlServerStandIn
         public void EnvChangeStr(byte type, string newV, string oldV)
             => Token(0xE3, w => { w.B(type); w.BVarchar(newV); w.BVarchar(oldV); });
 
+        /// <summary>结果集先写到临时缓冲, 出错时不留半截令牌</summary>
         public void Result(Rs rs)
+        {
+            var w = new TdsWriter();
+            try { w.ResultBody(rs); }
+            catch (Exception e) when (e is not TsqlError) { throw new TsqlError(8115, 16, "Error converting a result value for the client: " + e.Message); }
+            w.Buf.Position = 0; w.Buf.CopyTo(Buf);
+        }
+
+        void ResultBody(Rs rs)
         {
             B(0x81); U16(rs.Names.Count);
             for (int i = 0; i < rs.Names.Count; i++)
@@ -143,14 +152,14 @@ namespace SqlServerStandIn
                     return;
                 case "money":
                     {
-                        if (v == null) { B(0); return; }
+                        if (v == null || !(v is long || v is double dm0 && Math.Abs(dm0) < 9e14)) { B(0); return; }
                         long m = (long)Math.Round(Convert.ToDecimal(v is long ll ? ll : (double)v) * 10000m);
                         B(8); I32((int)(m >> 32)); U32((uint)m);
                         return;
                     }
                 case "decimal":
                     {
-                        if (v == null) { B(0); return; }
+                        if (v == null || v is double dd0 && (double.IsNaN(dd0) || Math.Abs(dd0) >= 7.9e28 / Math.Pow(10, t.Scale))) { B(0); return; }
                         decimal d = v is long dl ? dl : (decimal)(double)v;
                         d = Math.Round(d, t.Scale, MidpointRounding.AwayFromZero);
                         var scaled = decimal.Truncate(Math.Abs(d) * Pow10(t.Scale));
