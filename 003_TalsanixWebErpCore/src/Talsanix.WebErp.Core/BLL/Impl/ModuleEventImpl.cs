@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Web.Compilation;
-using System.Web.Hosting;
 using Talsanix.Web.Core.Entities;
 using Talsanix.Web.Core.Log;
 using Talsanix.Web.Core.Util;
@@ -43,7 +42,8 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         private IList<IModuleEvent> FindHandlers()
         {
             var assemblies = new List<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
-            if (HostingEnvironment.IsHosted)
+            //站点应用域(有虚拟路径)中再取 bin 下引用的程序集；不在站点中时不碰 System.Web 的宿主(Mono 下会换掉当前的配置)
+            if (AppDomain.CurrentDomain.GetData(".appVPath") != null)
             {
                 try
                 {
