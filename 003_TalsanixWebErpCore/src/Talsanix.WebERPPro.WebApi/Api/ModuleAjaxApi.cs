@@ -1682,5 +1682,26 @@ namespace Talsanix.WebErp.Core.Api
             response.data = moduleImpl.GetCommentList(ModuleId, bImpl.Request("idValue", ""), bImpl.Request("stepCode", ""));
             response.success = true;
         }
+
+        /// <summary>
+        /// 登录: 账号与密码交给 ISysUser.Login, 成功后登录信息在会话与令牌缓存中 (BaseImpl.user 从这里读取)
+        /// </summary>
+        [RequestCheck(CheckLogin = false, CheckParams = "LoginAccount,Pwd")]
+        public void Login()
+        {
+            ISysUser sysUser = new SysUserImpl() { dbOperator = dbOperator };
+            response = sysUser.Login(bImpl.Request("LoginAccount", ""), bImpl.Request("Pwd", ""), bImpl.Request("seriesId", ""),
+                bImpl.Request("serverId", "0").ToInt32(), bImpl.LgType, null, bImpl.Request("osClinetInfo", ""));
+        }
+
+        /// <summary>
+        /// 退出登录
+        /// </summary>
+        [RequestCheck(CheckLogin = false)]
+        public void LoginOut()
+        {
+            new SysUserImpl().LoginOut();
+            response.success = true;
+        }
     }
 }

@@ -75,6 +75,8 @@ namespace Talsanix.Data.ADO.Template
                     bool closeCon = this.CloseCon;
                     this.CloseCon = true;
                     var re = ext(GetConnection());
+                    this.CloseCon = closeCon;
+                    Dispose();//先关连接再提交: Mono 的 SqlConnection 在事务范围完成后不能再关闭
                     if (Convert.ToInt32(re) > 0)
                     {
                         ts.Complete();
@@ -83,8 +85,6 @@ namespace Talsanix.Data.ADO.Template
                     {
                         ts.Rollback();
                     }
-                    this.CloseCon = closeCon;
-                    Dispose();
                     return Convert.ToInt32(re);
                 }
                 catch (Exception ex)
