@@ -16,6 +16,8 @@ namespace SqlServerStandIn
 
         /// <summary>目录视图名 (第一次建视图时定下, 之后只读)</summary>
         public static HashSet<string> Names = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>各目录视图的 SQL: 用户视图 (存在 main 里, 不能引用 temp 视图) 引用它们时直接嵌入</summary>
+        public static Dictionary<string, string> Defs = new();
 
         public static void CreateViews(Session s)
         {
@@ -25,10 +27,10 @@ namespace SqlServerStandIn
                 ["sys_objects"] = $@"SELECT name, tsql_objid(name) AS object_id, 1 AS schema_id, 0 AS parent_object_id, t AS type,
                     CASE t WHEN 'U' THEN 'USER_TABLE' WHEN 'V' THEN 'VIEW' WHEN 'P' THEN 'SQL_STORED_PROCEDURE' WHEN 'TR' THEN 'SQL_TRIGGER' ELSE 'SQL_SCALAR_FUNCTION' END AS type_desc,
                     '2020-01-01 00:00:00.000' AS create_date, '2020-01-01 00:00:00.000' AS modify_date, 0 AS is_ms_shipped FROM ({UserObjects})",
-                ["sys_all_objects"] = "SELECT * FROM sys_objects",
-                ["sys_tables"] = "SELECT * FROM sys_objects WHERE type = 'U'",
-                ["sys_views"] = "SELECT * FROM sys_objects WHERE type = 'V'",
-                ["sys_procedures"] = "SELECT * FROM sys_objects WHERE type = 'P'",
+                ["sys_all_objects"] = "SELECT * FROM (@@sys_objects@@)",
+                ["sys_tables"] = "SELECT * FROM (@@sys_objects@@) WHERE type = 'U'",
+                ["sys_views"] = "SELECT * FROM (@@sys_objects@@) WHERE type = 'V'",
+                ["sys_procedures"] = "SELECT * FROM (@@sys_objects@@) WHERE type = 'P'",
                 ["sys_sql_modules"] = "SELECT tsql_objid(name) AS object_id, definition FROM main.__tsql_procs",
                 ["syscomments"] = "SELECT tsql_objid(name) AS id, 1 AS colid, definition AS text FROM main.__tsql_procs UNION ALL SELECT tsql_objid(name), 1, sql FROM main.sqlite_master WHERE type = 'view'",
                 ["sys_schemas"] = "SELECT 'dbo' AS name, 1 AS schema_id, 1 AS principal_id",
@@ -42,7 +44,7 @@ namespace SqlServerStandIn
                     tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'length') AS max_length, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'prec') AS precision, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'scale') AS scale,
                     CASE WHEN p.""notnull"" THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 1 ELSE 0 END AS is_identity, 0 AS is_computed
                     FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
-                ["sys_identity_columns"] = "SELECT * FROM sys_columns WHERE is_identity = 1",
+                ["sys_identity_columns"] = "SELECT * FROM (@@sys_columns@@) WHERE is_identity = 1",
                 ["sys_indexes"] = @"SELECT tsql_objid(tbl_name) AS object_id, name, rowid AS index_id, 2 AS type, CASE WHEN sql LIKE 'CREATE UNIQUE%' THEN 1 ELSE 0 END AS is_unique, CASE WHEN name LIKE 'sqlite!_autoindex%' ESCAPE '!' THEN 1 ELSE 0 END AS is_primary_key FROM main.sqlite_master WHERE type = 'index'",
                 ["sysindexes"] = "SELECT tsql_objid(tbl_name) AS id, name, rowid AS indid FROM main.sqlite_master WHERE type = 'index'",
                 ["sys_check_constraints"] = "SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS parent_column_id, NULL AS definition WHERE 0",
@@ -56,7 +58,7 @@ namespace SqlServerStandIn
                 ["sys_foreign_keys"] = "SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS referenced_object_id WHERE 0",
                 ["sys_default_constraints"] = "SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS parent_column_id, NULL AS definition WHERE 0",
                 ["sys_key_constraints"] = "SELECT NULL AS name, NULL AS object_id, NULL AS parent_object_id, NULL AS type WHERE 0",
-                ["sys_triggers"] = "SELECT name, object_id, 0 AS parent_id FROM sys_objects WHERE type = 'TR'",
+                ["sys_triggers"] = "SELECT name, object_id, 0 AS parent_id FROM (@@sys_objects@@) WHERE type = 'TR'",
                 ["sys_databases"] = "SELECT 'master' AS name, 1 AS database_id",
                 ["sysdatabases"] = "SELECT 'master' AS name, 1 AS dbid",
                 ["information_schema_tables"] = $"SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE t WHEN 'U' THEN 'BASE TABLE' ELSE 'VIEW' END AS TABLE_TYPE FROM ({UserObjects}) WHERE t IN ('U','V')",
@@ -67,7 +69,9 @@ namespace SqlServerStandIn
                 ["information_schema_routines"] = "SELECT 'master' AS ROUTINE_CATALOG, 'dbo' AS ROUTINE_SCHEMA, name AS ROUTINE_NAME, CASE type WHEN 'P' THEN 'PROCEDURE' ELSE 'FUNCTION' END AS ROUTINE_TYPE, definition AS ROUTINE_DEFINITION FROM main.__tsql_procs WHERE type IN ('P','FN')",
                 ["information_schema_views"] = "SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, sql AS VIEW_DEFINITION FROM main.sqlite_master WHERE type = 'view'",
             };
-            if (Names.Count == 0) Names = new HashSet<string>(views.Keys, StringComparer.OrdinalIgnoreCase);
+            foreach (var k in views.Keys.ToList())
+                views[k] = views[k].Replace("@@sys_objects@@", views["sys_objects"]).Replace("@@sys_columns@@", views["sys_columns"]);
+            if (Names.Count == 0) { Defs = views; Names = new HashSet<string>(views.Keys, StringComparer.OrdinalIgnoreCase); }
             foreach (var kv in views) s.Exec("CREATE TEMP VIEW IF NOT EXISTS " + Gen.Q(kv.Key) + " AS " + kv.Value);
         }
     }

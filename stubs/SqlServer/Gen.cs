@@ -48,6 +48,7 @@ namespace SqlServerStandIn
                         var name = TableName(nt.SchemaObject);
                         var alias = nt.Alias?.Value;
                         tables[alias ?? nt.SchemaObject.BaseIdentifier.Value] = name;
+                        if (Inline && Catalog.Defs.TryGetValue(name, out var cat)) return "(" + cat + ") AS " + Q(alias ?? name);
                         return Q(name) + (alias != null ? " AS " + Q(alias) : "");
                     }
                 case VariableTableReference vt:

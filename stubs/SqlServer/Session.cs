@@ -193,6 +193,7 @@ namespace SqlServerStandIn
 
         TsqlError SqliteErr(string msg)
         {
+            if (Program.Verbose) Console.Error.WriteLine("  [sqlite error] " + msg);
             Match m;
             if ((m = Regex.Match(msg, @"UNIQUE constraint failed: ([^.\s]+)\.(.+)$")).Success)
             {
