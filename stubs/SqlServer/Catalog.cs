@@ -38,11 +38,13 @@ namespace SqlServerStandIn
                 ["systypes"] = $"SELECT column1 AS name, column2 AS xtype, column2 AS xusertype, column3 AS length, column4 AS prec, column5 AS scale, 1 AS uid FROM ({Types})",
                 ["syscolumns"] = $@"SELECT tsql_objid(m.name) AS id, p.name AS name, p.cid + 1 AS colid, p.cid + 1 AS colorder, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'xtype') AS xtype, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'xtype') AS xusertype,
                     tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'length') AS length, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'prec') AS prec, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'scale') AS scale,
-                    CASE WHEN p.""notnull"" THEN 0 ELSE 1 END AS isnullable, CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 128 ELSE 0 END AS status, 0 AS iscomputed
+                    CASE WHEN p.""notnull"" OR p.pk > 0 THEN 0 ELSE 1 END AS isnullable, CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 128 ELSE 0 END AS status, 0 AS iscomputed,
+                    CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 1 ELSE 0 END AS colstat, 0 AS cdefault, 0 AS domain, 0 AS number, 0 AS typestat,
+                    tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'prec') AS xprec, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'scale') AS xscale
                     FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
                 ["sys_columns"] = $@"SELECT tsql_objid(m.name) AS object_id, p.name AS name, p.cid + 1 AS column_id, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'xtype') AS system_type_id, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'xtype') AS user_type_id,
                     tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'length') AS max_length, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'prec') AS precision, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'scale') AS scale,
-                    CASE WHEN p.""notnull"" THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 1 ELSE 0 END AS is_identity, 0 AS is_computed
+                    CASE WHEN p.""notnull"" OR p.pk > 0 THEN 0 ELSE 1 END AS is_nullable, CASE WHEN p.pk > 0 AND m.sql LIKE '%AUTOINCREMENT%' THEN 1 ELSE 0 END AS is_identity, 0 AS is_computed
                     FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
                 ["sys_identity_columns"] = "SELECT * FROM (@@sys_columns@@) WHERE is_identity = 1",
                 ["sys_indexes"] = @"SELECT tsql_objid(tbl_name) AS object_id, name, rowid AS index_id, 2 AS type, CASE WHEN sql LIKE 'CREATE UNIQUE%' THEN 1 ELSE 0 END AS is_unique, CASE WHEN name LIKE 'sqlite!_autoindex%' ESCAPE '!' THEN 1 ELSE 0 END AS is_primary_key FROM main.sqlite_master WHERE type = 'index'",
@@ -63,7 +65,7 @@ namespace SqlServerStandIn
                 ["sysdatabases"] = "SELECT 'master' AS name, 1 AS dbid",
                 ["information_schema_tables"] = $"SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE t WHEN 'U' THEN 'BASE TABLE' ELSE 'VIEW' END AS TABLE_TYPE FROM ({UserObjects}) WHERE t IN ('U','V')",
                 ["information_schema_columns"] = $@"SELECT 'master' AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, m.name AS TABLE_NAME, p.name AS COLUMN_NAME, p.cid + 1 AS ORDINAL_POSITION, p.dflt_value AS COLUMN_DEFAULT,
-                    CASE WHEN p.""notnull"" THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, CASE WHEN tsql_coltype(m.name, p.name, p.type) = 'INTEGER' THEN 'int' ELSE tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'name') END AS DATA_TYPE,
+                    CASE WHEN p.""notnull"" OR p.pk > 0 THEN 'NO' ELSE 'YES' END AS IS_NULLABLE, CASE WHEN tsql_coltype(m.name, p.name, p.type) = 'INTEGER' THEN 'int' ELSE tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'name') END AS DATA_TYPE,
                     tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'charlen') AS CHARACTER_MAXIMUM_LENGTH, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'numprec') AS NUMERIC_PRECISION, tsql_typeinfo(tsql_coltype(m.name, p.name, p.type), 'numscale') AS NUMERIC_SCALE
                     FROM ({UserObjects}) m JOIN pragma_table_info(m.name) p WHERE m.t IN ('U','V')",
                 ["information_schema_routines"] = "SELECT 'master' AS ROUTINE_CATALOG, 'dbo' AS ROUTINE_SCHEMA, name AS ROUTINE_NAME, CASE type WHEN 'P' THEN 'PROCEDURE' ELSE 'FUNCTION' END AS ROUTINE_TYPE, definition AS ROUTINE_DEFINITION FROM main.__tsql_procs WHERE type IN ('P','FN')",
