@@ -1505,6 +1505,19 @@ CREATE TABLE [dbo].[wms_billflowconfirm] (
     [comfirmAdvice] nvarchar(2000) NULL
 )
 GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='wms_billflowcomfirm' AND xtype='U')
+CREATE TABLE [dbo].[wms_billflowcomfirm] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [modid] varchar(50) NULL,
+    [keyvalue] varchar(100) NULL,
+    [stepcode] int NULL,
+    [operatorid] int NULL,
+    [comfirmFlag] int NULL DEFAULT 0,
+    [comfirmOper] nvarchar(max) NULL,
+    [comfirmDate] datetime NULL,
+    [comfirmAdvice] nvarchar(2000) NULL
+)
+GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemauditchangelog' AND xtype='U')
 CREATE TABLE [dbo].[p_systemauditchangelog] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
@@ -1591,7 +1604,9 @@ CREATE TABLE [dbo].[p_systembillauditattach] (
     [unionparentfield] nvarchar(200) NULL,
     [unionCond] nvarchar(2000) NULL,
     [displaymode] int NULL,
-    [orderid] int NULL
+    [orderid] int NULL,
+    [isVisible] int NULL DEFAULT 0,
+    [ShowMobile] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systembillauditattachdetail' AND xtype='U')
@@ -1962,18 +1977,11 @@ CREATE TABLE [dbo].[p_wxuserbindcustomer] (
 GO
 
 -- roles / purview
-IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemroletab' AND xtype='U')
-CREATE TABLE [dbo].[p_systemroletab] (
-    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [roleName] nvarchar(200) NULL,
-    [enableflag] int NULL DEFAULT 1
-)
-GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemrolesettab' AND xtype='U')
 CREATE TABLE [dbo].[p_systemrolesettab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
     [roleName] nvarchar(200) NULL,
-    [enableflag] int NULL DEFAULT 1,
+    [enableflag] int NULL DEFAULT 0,
     [ReadPurview] nvarchar(max) NULL,
     [EditPurview] nvarchar(max) NULL,
     [remark] nvarchar(200) NULL

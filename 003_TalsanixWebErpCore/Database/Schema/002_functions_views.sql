@@ -282,3 +282,12 @@ AS
 SELECT tab AS ModuleId, id, attachname, attachType, attachIMG, unionmodule, unionvalue, unionCond, library, params, orderid, isVisible
 FROM p_systemdlltabattach
 GO
+
+-- p_systemRoleTab: the roles as DataImpl.GetRoles lists them; roles are kept in p_systemRoleSetTab
+-- (SaveRolePrev/SaveRoleUser/GetRoleUsers/p_getAuthorityByEmpid), so this is a view of it.
+IF OBJECT_ID('p_systemRoleTab') IS NOT NULL DROP VIEW p_systemRoleTab
+GO
+CREATE VIEW p_systemRoleTab
+AS
+SELECT id, roleName, enableflag, ReadPurview, EditPurview, remark FROM p_systemrolesettab
+GO

@@ -943,7 +943,8 @@ GO
 
 -- p_getAuthorityByEmpid: a user's rights of one kind (@typeId 1 operate rights "operview", 2 read rights "redview"):
 -- the menu ids of the roles he belongs to (p_systemRoleSetTab.EditPurview / ReadPurview) and his own
--- (p_employeetab.OperView / RedView); DataImpl.GetUserPrev and SysUserImpl read column pid.
+-- (p_employeetab.OperView / RedView); roles in use have enableflag 0 (DataImpl.DelRoles sets 1). DataImpl.GetUserPrev
+-- and SysUserImpl read column pid.
 IF OBJECT_ID('p_getAuthorityByEmpid') IS NOT NULL DROP PROCEDURE p_getAuthorityByEmpid
 GO
 CREATE PROCEDURE p_getAuthorityByEmpid
@@ -963,7 +964,7 @@ BEGIN
     BEGIN
         SET @p = NULL
         SELECT @roleId = MIN(r.id) FROM p_systemrolesettab r INNER JOIN p_systemroleopersettab o ON o.roleId = r.id
-        WHERE o.roleOperatorId = @empid AND ISNULL(r.enableflag, 1) = 1 AND r.id > @roleId
+        WHERE o.roleOperatorId = @empid AND ISNULL(r.enableflag, 0) = 0 AND r.id > @roleId
         IF @roleId IS NULL BREAK
         SELECT @p = CASE WHEN @typeId = 1 THEN EditPurview ELSE ReadPurview END FROM p_systemrolesettab WHERE id = @roleId
         IF ISNULL(@p, '') <> ''
