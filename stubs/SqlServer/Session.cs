@@ -620,6 +620,7 @@ namespace SqlServerStandIn
             o = w;
             r.SkipAllHeaders();
             int type = r.U16();
+            if (Program.Verbose) Console.Error.WriteLine("[tm] request " + type + " trancount " + TranCount);
             try
             {
                 switch (type)
