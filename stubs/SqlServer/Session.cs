@@ -91,7 +91,7 @@ namespace SqlServerStandIn
             if (TranCount > 0) { try { Exec("ROLLBACK"); } catch { } TranCount = 0; savepoints.Clear(); }
             var temps = Query("SELECT name FROM temp.sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%'", null).Rows.Select(r => (string)r[0]).ToList();
             foreach (var t in temps) Exec("DROP TABLE temp." + Gen.Q(t));
-            NoCount = XactAbort = false; cursors.Clear(); Identity = null;
+            NoCount = XactAbort = ParseOnly = FmtOnly = false; cursors.Clear(); Identity = null; bulkTable = null;
         }
 
         // ---------- SQLite 执行 ----------
