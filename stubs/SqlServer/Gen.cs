@@ -195,7 +195,9 @@ namespace SqlServerStandIn
             var inner = new QuerySpecification { FromClause = qs.FromClause, WhereClause = qs.WhereClause, GroupByClause = qs.GroupByClause, HavingClause = qs.HavingClause, OrderByClause = qs.OrderByClause, TopRowFilter = qs.TopRowFilter, UniqueRowFilter = qs.UniqueRowFilter };
             foreach (var e in qs.SelectElements) inner.SelectElements.Add(e);
             var parts = qs.SelectElements.OfType<SelectScalarExpression>().Select(e => Expr(e.Expression));
-            var sb = new StringBuilder("SELECT group_concat(__x, '') AS \"XML_F52E2B61-18A1-11d1-B105-00805F49916B\" FROM (SELECT " + string.Join(" || ", parts.Select(p => "ifnull(" + p + ",'')")) + " AS __x");
+            // 列名 [data()] 的值之间以空格分隔
+            var sep = qs.SelectElements.OfType<SelectScalarExpression>().Any(e => e.ColumnName?.Value == "data()") ? "' '" : "''";
+            var sb = new StringBuilder("SELECT group_concat(__x, " + sep + ") AS \"XML_F52E2B61-18A1-11d1-B105-00805F49916B\" FROM (SELECT " + string.Join(" || ", parts.Select(p => "ifnull(" + p + ",'')")) + " AS __x");
             if (qs.FromClause != null) sb.Append(" FROM ").Append(string.Join(", ", qs.FromClause.TableReferences.Select(TableSource)));
             if (qs.WhereClause != null) sb.Append(" WHERE ").Append(Bool(qs.WhereClause.SearchCondition));
             if (qs.GroupByClause != null) sb.Append(" GROUP BY ").Append(string.Join(", ", qs.GroupByClause.GroupingSpecifications.OfType<ExpressionGroupingSpecification>().Select(g => Expr(g.Expression))));
