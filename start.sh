@@ -42,5 +42,5 @@ fastcgi-mono-server4 /applications=/:"$SITE" /socket=tcp:127.0.0.1:$FCGI_PORT > 
 echo $! >> "$RUN/pids"
 nginx -c "$RUN/nginx.conf" > "$RUN/nginx.log" 2>&1 &
 echo $! >> "$RUN/pids"
-for i in $(seq 1 100); do curl -s -o /dev/null "http://127.0.0.1:$SITE_PORT/" && break; sleep 0.2; done
+for i in $(seq 1 150); do [ "$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$SITE_PORT/Api/ModuleAjaxApi.ashx")" = 200 ] && break; sleep 0.2; done
 echo "Talsanix: http://127.0.0.1:$SITE_PORT/  (例: curl 'http://127.0.0.1:$SITE_PORT/Api/ModuleAjaxApi.ashx?method=...')"

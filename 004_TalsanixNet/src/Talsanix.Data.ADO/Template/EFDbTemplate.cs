@@ -75,16 +75,17 @@ namespace Talsanix.Data.ADO.Template
                     bool closeCon = this.CloseCon;
                     this.CloseCon = true;
                     var re = ext(GetConnection());
-                    this.CloseCon = closeCon;
-                    Dispose();//先关连接再提交: Mono 的 SqlConnection 在事务范围完成后不能再关闭
                     if (Convert.ToInt32(re) > 0)
                     {
                         ts.Complete();
+                        ts.Rollback();//结束事务范围 (已 Complete 则提交) 后再关连接: Mono 的 SqlConnection 在已完成的事务范围内不能关闭
                     }
                     else
                     {
                         ts.Rollback();
                     }
+                    this.CloseCon = closeCon;
+                    Dispose();
                     return Convert.ToInt32(re);
                 }
                 catch (Exception ex)
