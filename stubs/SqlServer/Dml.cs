@@ -55,6 +55,7 @@ namespace SqlServerStandIn
         {
             if (rs.Rows.Count == 0) return;
             int n = rs.Names.Count;
+            cols ??= ImplicitColumns(table, n);
             var colSql = cols != null ? " (" + string.Join(", ", cols.Select(Gen.Q)) + ")" : "";
             var sql = "INSERT INTO " + Gen.Q(table) + colSql + " VALUES (" + string.Join(", ", Enumerable.Range(0, n).Select(i => "@c" + i)) + ")";
             foreach (var row in rs.Rows)
@@ -147,6 +148,13 @@ namespace SqlServerStandIn
             var sp = ins.InsertSpecification;
             var table = TargetTable(sp.Target, g);
             var cols = sp.Columns.Select(c => c.MultiPartIdentifier.Identifiers.Last().Value).ToList();
+            if (cols.Count == 0)
+            {
+                // 不写列名时值对应除身份列以外的各列 (SQL Server 的规则)
+                int nv = sp.InsertSource is ValuesInsertSource { IsDefaultValues: false } v0 && v0.RowValues.Count > 0 ? v0.RowValues[0].ColumnValues.Count
+                    : sp.InsertSource is SelectInsertSource { Select: QuerySpecification q0 } && !q0.SelectElements.Any(e => e is SelectStarExpression) ? q0.SelectElements.Count : -1;
+                if (nv > 0 && ImplicitColumns(table, nv) is List<string> ic) cols = ic;
+            }
             var colSql = cols.Count > 0 ? " (" + string.Join(", ", cols.Select(Gen.Q)) + ")" : "";
             string src;
             switch (sp.InsertSource)
@@ -184,6 +192,16 @@ namespace SqlServerStandIn
             if (outCols != null) Output(res, sp.OutputClause, sp.OutputIntoClause, f, g);
             RowCount = changes;
             Done(f, changes, true, 0xC3);
+        }
+
+        /// <summary>INSERT 不写列名而表有身份列时, 值对应的列 (除身份列外的各列); 用不着时 null</summary>
+        List<string> ImplicitColumns(string table, int values)
+        {
+            if (!HasIdentity(table)) return null;
+            var all = Query("SELECT name, type, pk FROM pragma_table_info(@t) ORDER BY cid", new() { ["@t"] = table }).Rows;
+            var ident = all.FirstOrDefault(r => (long)r[2] == 1 && string.Equals((string)r[1], "INTEGER", StringComparison.OrdinalIgnoreCase));
+            if (ident == null || all.Count - 1 != values) return null;
+            return all.Where(r => r != ident).Select(r => (string)r[0]).ToList();
         }
 
         /// <summary>表的列与声明类型 (按列序)</summary>
