@@ -62,6 +62,21 @@ namespace Talsanix.Tests
             Assert.Equal(1L, Convert.ToInt64(db.ExecuteScalar("select count(1) from t_item where name='kept'")));
         }
 
+        [Fact]
+        public void DelegateTransactionCommitsThroughSqlClient()
+        {
+            // SqlHandler (SQL Server 替身) + TransactionScope: 返回 >0 时提交, 0 时回滚
+            using (var host = new SqlServerStandInHost())
+            {
+                var db = new DbTemplate(host.ConnectionString, "System.Data.SqlClient");
+                db.ExecuteNonQuery("create table t_tran (id int identity(1,1) primary key, name varchar(20))");
+                ExcuteInTran(db, "insert into t_tran (name) values ('kept')", 1);
+                ExcuteInTran(db, "insert into t_tran (name) values ('rolled')", 0);
+                Assert.Equal("kept", db.ExecuteScalar("select name from t_tran"));
+                Assert.Equal(1, db.ExecuteScalar("select count(1) from t_tran"));
+            }
+        }
+
         static void ExcuteInTran(DbTemplate db, string sql, int result)
         {
             db.ExecuteNonQuery(con =>
