@@ -189,7 +189,7 @@ namespace SqlServerStandIn
             });
             F("col_length", a =>
             {
-                var t = ObjName(Val.Str(a[0])); var c = Val.Str(a[1]); if (t == null || c == null) return null;
+                var t = ObjName(Val.Str(a[0])); var c = Val.Str(a[1])?.TrimEnd(); if (t == null || c == null) return null; // sysname 比较忽略尾部空格
                 var rs = s.Query("SELECT type FROM pragma_table_info(@t) WHERE name = @c COLLATE NOCASE", new() { ["@t"] = t, ["@c"] = c });
                 if (rs.Rows.Count == 0) return null;
                 return (long)(SqlT.Parse((string)rs.Rows[0][0]) ?? SqlT.Of("int")).MaxLength;
@@ -197,7 +197,7 @@ namespace SqlServerStandIn
             F("columnproperty", a =>
             {
                 var t = NameOfId(s, Convert.ToInt64(a[0] ?? 0L)); if (t == null) return null;
-                var rs = s.Query("SELECT type, \"notnull\", pk FROM pragma_table_info(@t) WHERE name = @c COLLATE NOCASE", new() { ["@t"] = t, ["@c"] = Val.Str(a[1]) });
+                var rs = s.Query("SELECT type, \"notnull\", pk FROM pragma_table_info(@t) WHERE name = @c COLLATE NOCASE", new() { ["@t"] = t, ["@c"] = Val.Str(a[1])?.TrimEnd() });
                 if (rs.Rows.Count == 0) return null;
                 var r = rs.Rows[0]; var st = SqlT.Parse((string)r[0]) ?? SqlT.Of("int");
                 return (Val.Str(a[2]) ?? "").ToLowerInvariant() switch
