@@ -20,7 +20,6 @@ namespace Talsanix.Data.Api.BLL
     /// </summary>
     public class ApiHandlerModel
     {
-        DataImpl dataImpl = null;
         AdsOperater adsOperater;
         Hashtable masterData = new Hashtable();
 
@@ -50,8 +49,7 @@ namespace Talsanix.Data.Api.BLL
 
         public ApiHandlerModel(DataImpl _dataImpl, Hashtable _moduleEventHashTab)
         {
-            dataImpl = _dataImpl;
-            adsOperater = dataImpl.dbOperator;
+            adsOperater = _dataImpl.dbOperator;
             moduleEventHashTab = _moduleEventHashTab ?? new Hashtable();
             var md = moduleEventHashTab.Contains("masterdata") ? moduleEventHashTab["masterdata"] : null;
             if (md is JObject)
