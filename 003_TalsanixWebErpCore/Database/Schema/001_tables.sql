@@ -1768,6 +1768,22 @@ CREATE TABLE [dbo].[bmp_productspeciestab] (
     [NAttcOper] nvarchar(2000) NULL
 )
 GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='T_SystemFileTab' AND xtype='U')
+CREATE TABLE [dbo].[T_SystemFileTab] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [FileName] nvarchar(500) NULL,
+    [FileSize] varchar(50) NULL,
+    [FilePath] nvarchar(1000) NULL,
+    [SpeciesNo] varchar(200) NULL,
+    [MenuCode] varchar(50) NULL,
+    [PrimaryKey] varchar(100) NULL,
+    [PrimaryValue] varchar(100) NULL,
+    [CreateID] int NULL,
+    [CreateName] nvarchar(50) NULL,
+    [CreateDate] datetime NULL DEFAULT getdate(),
+    [FileState] int NULL DEFAULT 0
+)
+GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_pubfiletab' AND xtype='U')
 CREATE TABLE [dbo].[p_pubfiletab] (
     [fileid] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
