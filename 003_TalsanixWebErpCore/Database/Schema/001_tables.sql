@@ -52,7 +52,7 @@ CREATE TABLE [dbo].[p_subsystemtab] (
     [subsystip] nvarchar(200) NULL,
     [orderid] int NULL,
     [UseEd] int NULL DEFAULT 1,
-    [visible] int NULL DEFAULT 1,
+    [visible] int NULL DEFAULT 0,
     [webshow] int NULL DEFAULT 1,
     [icon] nvarchar(200) NULL
 )

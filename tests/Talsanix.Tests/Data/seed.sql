@@ -42,14 +42,14 @@ GO
 -- subsystems and menus
 IF NOT EXISTS (SELECT 1 FROM p_formmenuconfigtab)
 BEGIN
-    INSERT INTO p_subsystemtab (SubSysName, orderid, UseEd, visible, webshow) VALUES (N'基础资料', 1, 1, 1, 1)
-    INSERT INTO p_subsystemtab (SubSysName, orderid, UseEd, visible, webshow) VALUES (N'采购管理', 2, 1, 1, 1)
+    INSERT INTO p_subsystemtab (SubSysName, orderid, UseEd, visible, webshow) VALUES (N'基础资料', 1, 1, 0, 1)
+    INSERT INTO p_subsystemtab (SubSysName, orderid, UseEd, visible, webshow) VALUES (N'采购管理', 2, 1, 0, 1)
     INSERT INTO p_formmenuconfigtab (SubSysId, ParentId, MenuCaption, MenuStruct, UrlParams, PurviewId, DllFileName, TargetMode, UseFlag, OrderId)
-    VALUES (1, 0, N'客户档案', '0101', 'BM01', 'BM01', 'Talsanix.PubBrower.dll', 0, 1, 1)
+    VALUES (1, 0, N'客户档案', '01', 'BM01', 'BM01', 'Talsanix.PubBrower.dll', 0, 1, 1)
     INSERT INTO p_formmenuconfigtab (SubSysId, ParentId, MenuCaption, MenuStruct, UrlParams, PurviewId, DllFileName, TargetMode, UseFlag, OrderId, billFlag)
-    VALUES (2, 0, N'采购申请单', '0201', 'PO01', 'PO01', 'Talsanix.PubAccraditation.dll', 0, 1, 2, 1)
+    VALUES (2, 0, N'采购申请单', '01', 'PO01', 'PO01', 'Talsanix.PubAccraditation.dll', 0, 1, 2, 1)
     INSERT INTO p_formmenuconfigtab (SubSysId, ParentId, MenuCaption, MenuStruct, UrlParams, PurviewId, DllFileName, TargetMode, UseFlag, OrderId)
-    VALUES (1, 1, N'联系人', '010101', 'BM02', 'BM02', 'Talsanix.PubBrower.dll', 0, 1, 3)
+    VALUES (1, 1, N'联系人', '0101', 'BM02', 'BM02', 'Talsanix.PubBrower.dll', 0, 1, 3)
 END
 GO
 
@@ -335,11 +335,17 @@ BEGIN
     VALUES ('PO01', 'PO202601010001', 1, N'请尽快采购', 0, 1, N'管理员')
     INSERT INTO P_SystemCheckCommentTab (moduleid, keyValue, stepCode, comment_text, commenttype, operatorid, operatorname)
     VALUES ('PO01', 'PO202601010001', 1, N'已联系供应商', 0, 2, 'zhangsan')
-    INSERT INTO p_systemfirstpagesettab (itemCode, itemTitle, itemType, itemOrder, itemWidth, itemHeight, itemRowNo, enableFlag, itemDataSource, operatorName)
-    VALUES ('todo', N'待办事项', 'grid', 1, 6, 4, 1, 1, 'select * from bil_purchase where isnull(pu_stepover,0)=0', N'管理员')
-    INSERT INTO p_systemfirstpagesettab (itemCode, itemTitle, itemType, itemOrder, itemWidth, itemHeight, itemRowNo, enableFlag, itemDataSource, operatorName)
-    VALUES ('customers', N'客户数', 'count', 2, 3, 2, 1, 1, 'select count(1) from bas_customer', N'管理员')
+    INSERT INTO p_systemfirstpagesettab (itemCode, itemTitle, itemType, itemOrder, itemWidth, itemHeight, itemRowNo, enableFlag, enableType, itemDataSource, operatorName)
+    VALUES ('todo', N'待办事项', 'grid', 1, 6, 4, 1, 1, -1, 'select * from bil_purchase where isnull(pu_stepover,0)=0', N'管理员')
+    INSERT INTO p_systemfirstpagesettab (itemCode, itemTitle, itemType, itemOrder, itemWidth, itemHeight, itemRowNo, enableFlag, enableType, itemDataSource, operatorName)
+    VALUES ('customers', N'客户数', 'count', 2, 3, 2, 1, 1, -1, 'select count(1) from bas_customer', N'管理员')
     INSERT INTO p_systemwebprint (tab, printname, content, downloadCount) VALUES ('BM01', N'客户卡片', '{"panels":[]}', 0)
+    INSERT INTO P_SystemDllFirstPageTab (dllcoid, itemCode, itemOrder, itemWidth, itemHeight, itemRowNo, enableFlag, deleted, operatorName)
+    VALUES ('BM01', 'customers', 1, 3, 2, 1, 1, 0, N'管理员')
+    INSERT INTO P_SystemOperFirstPageTab (operatorId, itemCode, itemOrder, itemWidth, itemHeight, itemRowNo, enableFlag, deleted, operatorName)
+    VALUES (1, 'todo', 1, 6, 4, 1, 1, 0, N'管理员')
+    INSERT INTO p_messagetoollinkdlltab (EmployeeID, LMenuid, Lsubsysid, ObjDll, dllcoid, DllShowCaption, OrderId)
+    VALUES (1, 1, 1, 'Talsanix.PubBrower.dll', 'BM01', N'客户档案', 1)
 END
 GO
 
