@@ -466,7 +466,7 @@ namespace SqlServerStandIn
                 if (((string)exists.Rows[0][0]).Equals(table, StringComparison.OrdinalIgnoreCase)) throw new TsqlError(1913, 16, $"The operation failed because an index or statistics with name '{name}' already exists on table '{table}'.");
                 name = table + "$" + name;
             }
-            Exec(head + Gen.Q(name) + " ON " + Gen.Q(table) + " (" + cols + ")");
+            Exec(head + Gen.Q(name) + " ON " + Gen.Q(table) + " (" + cols + ")" + (ci.FilterPredicate == null ? "" : " WHERE " + g.Bool(ci.FilterPredicate)));
         }
 
         void CreateView(ViewStatementBody vb, Frame f)
