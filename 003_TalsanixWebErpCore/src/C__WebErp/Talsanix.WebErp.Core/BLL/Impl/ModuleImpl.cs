@@ -67,7 +67,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     {
                         effectiveTempRoot = "/" + savePath.Substring(attRoot.Length).TrimStart('\\', '/').Replace("\\", "/");
                     }
-                    webRelPath = effectiveTempRoot.Replace("\\", "/");
+                    webRelPath = "/" + WebConfigUtil.FileVPath.Trim('/') + effectiveTempRoot.Replace("\\", "/");
                     webPath = string.IsNullOrEmpty(AppDomain)
                         ? $"{WebUtil.GetRequestDomain()}{FileUtil.UrlEncode(webRelPath, false, true)}"
                         : $"{AppDomain}{FileUtil.UrlEncode(webRelPath, false, true)}";
