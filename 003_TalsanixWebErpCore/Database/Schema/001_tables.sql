@@ -373,11 +373,11 @@ CREATE TABLE [dbo].[p_systemwordbooktab] (
     [TabOrderId] int NULL,
     [OrderId] int NULL,
     [visible] int NULL DEFAULT 1,
-    [isVisible] int NULL DEFAULT 1,
+    [isVisible] int NULL DEFAULT 0,
     [vislble] int NULL,
     [vislble5] int NULL,
     [Nullable] int NULL DEFAULT 1,
-    [edited] int NULL DEFAULT 1,
+    [edited] int NULL DEFAULT 0,
     [Edit] int NULL,
     [Disabled] int NULL,
     [Disabled2] int NULL,
@@ -454,7 +454,7 @@ CREATE TABLE [dbo].[p_systemwordbooktab] (
     [bs_color] nvarchar(200) NULL,
     [bs_fontsize] int NULL,
     [bs_order] int NULL,
-    [addVisible] int NULL,
+    [addVisible] int NULL DEFAULT 0,
     [ftype] nvarchar(200) NULL,
     [bcolor] nvarchar(200) NULL,
     [FColor] nvarchar(200) NULL,
@@ -484,9 +484,9 @@ CREATE TABLE [dbo].[p_systembillinfo] (
     [TabOrderId] int NULL,
     [OrderId] int NULL,
     [visible] int NULL DEFAULT 1,
-    [isVisible] int NULL DEFAULT 1,
+    [isVisible] int NULL DEFAULT 0,
     [Nullable] int NULL DEFAULT 1,
-    [edited] int NULL DEFAULT 1,
+    [edited] int NULL DEFAULT 0,
     [Edit] int NULL,
     [Disabled] int NULL,
     [Disabled2] int NULL,
@@ -555,9 +555,9 @@ CREATE TABLE [dbo].[p_systembilldetail] (
     [TabOrderId] int NULL,
     [orderid] int NULL,
     [visible] int NULL DEFAULT 1,
-    [isvisible] int NULL DEFAULT 1,
+    [isvisible] int NULL DEFAULT 0,
     [Nullable] int NULL DEFAULT 1,
-    [edited] int NULL DEFAULT 1,
+    [edited] int NULL DEFAULT 0,
     [Disabled] int NULL,
     [Disabled2] int NULL,
     [disableCond] nvarchar(1000) NULL,
@@ -668,9 +668,9 @@ CREATE TABLE [dbo].[p_systemdlltabdetailgrid] (
     [DataFormat] nvarchar(200) NULL,
     [width] int NULL,
     [orderid] int NULL,
-    [isVisible] int NULL DEFAULT 1,
+    [isVisible] int NULL DEFAULT 0,
     [Nullable] int NULL DEFAULT 1,
-    [edited] int NULL DEFAULT 1,
+    [edited] int NULL DEFAULT 0,
     [isSum] int NULL,
     [SumCond] nvarchar(max) NULL,
     [sumCalc] nvarchar(200) NULL,
@@ -697,7 +697,7 @@ CREATE TABLE [dbo].[p_systemdlltabattach] (
     [library] nvarchar(200) NULL,
     [params] nvarchar(200) NULL,
     [orderid] int NULL,
-    [isVisible] int NULL DEFAULT 1
+    [isVisible] int NULL DEFAULT 0
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemdlltabdetailflowtab' AND xtype='U')
@@ -1620,7 +1620,7 @@ CREATE TABLE [dbo].[p_systembillauditattachdetail] (
     [isSum] int NULL,
     [sumCond] nvarchar(max) NULL,
     [calcExpr] nvarchar(1000) NULL,
-    [isVisible] int NULL DEFAULT 1,
+    [isVisible] int NULL DEFAULT 0,
     [orderid] int NULL
 )
 GO
@@ -1640,7 +1640,7 @@ CREATE TABLE [dbo].[p_systembillsource] (
     [detailenablemsg] nvarchar(max) NULL,
     [username] nvarchar(200) NULL,
     [viewoper] nvarchar(2000) NULL,
-    [isvisible] int NULL DEFAULT 1,
+    [isvisible] int NULL DEFAULT 0,
     [orderid] int NULL
 )
 GO
@@ -1653,7 +1653,7 @@ CREATE TABLE [dbo].[p_systembillsourcedetail] (
     [username] nvarchar(200) NULL,
     [sysname] nvarchar(200) NULL,
     [dataformat] nvarchar(200) NULL,
-    [isVisible] int NULL DEFAULT 1,
+    [isVisible] int NULL DEFAULT 0,
     [orderid] int NULL,
     [width] int NULL,
     [isSum] int NULL
@@ -1672,7 +1672,7 @@ CREATE TABLE [dbo].[p_systembillsourcegrid] (
     [isSum] int NULL,
     [dataAlignment] int NULL DEFAULT 0,
     [labelAlign] int NULL DEFAULT 0,
-    [isVisible] int NULL DEFAULT 1,
+    [isVisible] int NULL DEFAULT 0,
     [orderid] int NULL
 )
 GO
@@ -1687,7 +1687,7 @@ CREATE TABLE [dbo].[p_systembillsourcecond] (
     [ControlHeight] int NULL,
     [ControlTop] int NULL,
     [ControlLeft] int NULL,
-    [edited] int NULL DEFAULT 1,
+    [edited] int NULL DEFAULT 0,
     [Disabled2] int NULL,
     [nullable] int NULL DEFAULT 1,
     [sourceSql] nvarchar(max) NULL,
