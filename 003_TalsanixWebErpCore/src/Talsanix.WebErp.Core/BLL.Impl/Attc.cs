@@ -62,6 +62,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 {
                     newdir = "/" + WebConfigUtil.FileVPath + "/" + newdir.TrimStart('/');
                 }
+                FileUtil.ToAbsPath(newdir, AttcPath, out var newRelDir);//本地移动用附件根目录下的目录
                 var functionCode = "BOM_TDPR";
                 if (dataImpl.IsExitPro(functionCode))
                 {
@@ -97,7 +98,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                         }
                         else
                         {
-                            FileUtil.MoveTo(filePath2, newdir, fileLocalPath, AttcPath);
+                            FileUtil.MoveTo(filePath2, newRelDir, fileLocalPath, AttcPath);
                             webPath = BuildLocalAttcWebPath(newdir, fileLocalPath);
                         }
                         var item = new Hashtable {
@@ -152,7 +153,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     }
                     else
                     {
-                        res = FileUtil.MoveTo(filePath2, newdir, newName, AttcPath);
+                        res = FileUtil.MoveTo(filePath2, newRelDir, newName, AttcPath);
                         var item = new Hashtable {
                             { "fileid",  fileId},
                             { "sname" ,newName},

@@ -300,7 +300,8 @@ namespace Talsanix.WebErp.Core.Api
                             hs["filename"] = filename;
                             if (isModuleAttc)
                             {
-                                res = moduleImpl.AddAttcFileInfo(hs);
+                                res = ToAttcStorage((FileUtil.PathInfo)res.data, hs);
+                                if (res.success) res = moduleImpl.AddAttcFileInfo(hs);
                             }
                             if (res.success)
                             {
@@ -391,12 +392,14 @@ namespace Talsanix.WebErp.Core.Api
                     {
                         if ((position + bFile.Length) >= totSize)
                         {
-                            hs["fPath"] = ((FileUtil.PathInfo)response.data).RelativePath;//总数据
-                            hs["totTime"] = GetVideoInfo(((FileUtil.PathInfo)response.data).SavePath);
-                            response = moduleImpl.AddAttcFileInfo(hs);
+                            FileUtil.PathInfo saved = (FileUtil.PathInfo)response.data;
+                            hs["fPath"] = saved.RelativePath;//总数据
+                            hs["totTime"] = GetVideoInfo(saved.SavePath);
+                            response = ToAttcStorage(saved, hs);
+                            if (response.success) response = moduleImpl.AddAttcFileInfo(hs);
                             if (!response.success)
                             {
-                                FileUtil.DeleteFile(((FileUtil.PathInfo)response.data).SavePath, this.AttcPath);
+                                FileUtil.DeleteFile(saved.SavePath, this.AttcPath);
                             }
                             else
                             {
@@ -586,6 +589,18 @@ namespace Talsanix.WebErp.Core.Api
         {
             DataImpl d = new DataImpl() { dbOperator = this.dbOperator };
             response.success = d.SaveAttcViewModule(this.ModuleId, this.UserId, StructUtil.ToInt32(bImpl.Request("vtype", "")));
+        }
+
+        /// <summary>
+        /// 附件存到 MinIO 时(AttachmentStorage=Minio)把已存的本地文件传上去, 登记 MinIO 标记路径; 本地副本登记后由 AddAttcFileInfo 删除
+        /// </summary>
+        private BaseResponse ToAttcStorage(FileUtil.PathInfo saved, Hashtable hs)
+        {
+            BaseResponse res;
+            AttachmentStorageUtil.TryUploadPathInfo(dataImpl, saved, out res);
+            hs["fPath"] = saved.RelativePath;
+            hs["savePath"] = saved.SavePath;
+            return res;
         }
 
         public static long GetVideoInfo(string filePath)
