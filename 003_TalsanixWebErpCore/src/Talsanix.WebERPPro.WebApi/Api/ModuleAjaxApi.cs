@@ -536,6 +536,9 @@ namespace Talsanix.WebErp.Core.Api
                     module = moduleImpl.GetBaseModule(ModuleId, MenuId);
                     break;
             }
+            module.IdValue = bImpl.Request("idValue", "");
+            response.data = moduleImpl.GetBillState(module, bImpl.Request("stepCode", ""));
+            response.success = response.data != null;
         }
         #endregion
 
@@ -555,7 +558,7 @@ namespace Talsanix.WebErp.Core.Api
             data["id"] = id;
             data["tab"] = ModuleId;
             data["ban"] = 1;
-            moduleImpl.AddOrUpdTable(JSON.Encode(data), "P_pubrpsettab", "id", id <= 0);
+            response = moduleImpl.AddOrUpdTable(JSON.Encode(data), "P_pubrpsettab", "id", id <= 0);
         }
 
         [RequestCheck(CheckParams = "ModuleIds", Log = false)]
@@ -804,7 +807,7 @@ namespace Talsanix.WebErp.Core.Api
             int detailId = StructUtil.ToInt32(bImpl.Request("detailId", ""));
             string record = bImpl.Request("record", "");
             string lrecord = bImpl.Request("leftRecord", "");
-            string pms = bImpl.Request("pams", "");
+            string pms = bImpl.Request("pms", "");
             response = moduleImpl.GetAuditDetailData(detailId, record, lrecord, pms);
         }
 
@@ -1033,7 +1036,7 @@ namespace Talsanix.WebErp.Core.Api
         public void GetAttcFiles()
         {
             string dot = bImpl.Request("dot", "&");
-            response = moduleImpl.GetAttcFilePaths(ModuleId, bImpl.Request("idValue", ""), bImpl.Request("specNo", ""), bImpl.Request("stepCode", ""), "&");
+            response = moduleImpl.GetAttcFilePaths(ModuleId, bImpl.Request("idValue", ""), bImpl.Request("specNo", ""), bImpl.Request("stepCode", ""), dot);
         }
 
 
