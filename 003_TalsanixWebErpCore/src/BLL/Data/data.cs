@@ -418,7 +418,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// <returns></returns>
         public int GetModuleAddTplId(string moduleId)
         {
-            string sql = @"select top 1 isnull(_ban_dbcode,0) _ban_dbcode from P_pubrpsettab  where tab=@menuCode and ban=1 order by orderid";
+            string sql = @"select top 1 id from P_pubrpsettab  where tab=@menuCode and ban=1 order by orderid";
             object o = dbOperator.ExecuteScalar(sql, dbOperator.GetParameter("@menuCode", moduleId, DbType.String));
             return o == null || o == DBNull.Value ? 0 : o.ToInt32();
         }

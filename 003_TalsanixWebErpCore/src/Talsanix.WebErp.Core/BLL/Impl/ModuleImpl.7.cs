@@ -299,7 +299,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             module.IdValue = idValue;
             BillStateEn state = GetBillState(module, stepCode);
 
-            response.data = dataImpl.GetAuditBackSteps(moduleId, idValue, stepCode, state?.BillType + "", isBase);
+            response.data = dataImpl.GetBackStepCodes(moduleId, idValue, stepCode, isBase);
             //other表示新版工作流
             response.other = module.NewWFVer ? 1 : 0;
             response.success = true;

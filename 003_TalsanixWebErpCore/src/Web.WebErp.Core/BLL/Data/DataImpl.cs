@@ -89,7 +89,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// </summary>
         /// <param name="moduleId"></param>
         /// <returns></returns>
-        private DataTable GetSortColumns(string moduleId, string userId, string userName)
+        public DataTable GetSortColumns(string moduleId, string userId, string userName)
         {
             String sb = @"select id,FieldName,isnull(ISNULL(username1,sysname),FieldName) FieldCaption,bs_field defaultvalue,bs_color FontColor,bs_fontsize fontsize from p_systemwordbooktab";
             List<DbParameter> pas = new List<DbParameter>();

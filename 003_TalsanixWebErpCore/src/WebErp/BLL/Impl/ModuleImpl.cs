@@ -423,7 +423,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// <returns></returns>
         public IList<Hashtable> GetSchemesList(string menuId)
         {
-            DataTable dt = dataImpl.GetSchemesList(menuId, user.UserId);
+            DataTable dt = dataImpl.GetReportProjectList(menuId, user.UserId);
             var lstHt = dt.Rows.Cast<DataRow>().Select(row => new Hashtable
                             {
                                 {"name", row["projectname"]},

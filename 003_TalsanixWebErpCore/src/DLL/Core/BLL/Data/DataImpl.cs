@@ -104,7 +104,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return dbOperator.ExecuteDataTable(sql, dbOperator.GetParameter("@groupId", groupId, DbType.Int32));
         }
 
-        private DataTable GetReportProjectList(string menuId, string userid)
+        public DataTable GetReportProjectList(string menuId, string userid)
         {
             string sql;
             DataTable datatable;

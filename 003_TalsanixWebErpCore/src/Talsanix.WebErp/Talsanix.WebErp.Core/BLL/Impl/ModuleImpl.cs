@@ -224,7 +224,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                         mobileCards = ConvertOldMobileCard(dataImpl.GetMobileColumns(module.ModuleId));
                     }
 
-                    DataTable dtrc = dataImpl.GetCardColumnRows(module.ModuleId, user.UserId, user.UserName);
+                    DataTable dtrc = dataImpl.GetSortColumns(module.ModuleId, user.UserId, user.UserName);
                     cardCols = (from DataRow row in dtrc.Rows select new RowColumn(row,false,util)).ToList<Component>();
                 }
 

@@ -108,7 +108,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             {
                 ds.Tables.Add(dbOperator.GetList(new Criteria("id", menuid)));
             }
-            return ds.Tables[0];
+            return ds.Tables[ds.Tables.Count - 1];
         }
 
         [Triggers]

@@ -22,7 +22,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// <param name="stepCode"></param>
         /// <param name="isBase"></param>
         /// <returns></returns>
-        private DataTable GetBackStepCodes(string moduleId, string idValue, string stepCode, bool isBase)
+        public DataTable GetBackStepCodes(string moduleId, string idValue, string stepCode, bool isBase)
         {
             try
             {
