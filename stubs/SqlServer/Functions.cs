@@ -206,6 +206,13 @@ namespace SqlServerStandIn
                     "allowsnull" => (long)r[1] == 0 ? 1L : 0L, "precision" => st.Name == "decimal" ? st.Prec : st.IsString ? st.Len : 10L, "scale" => (long)st.Scale, "iscomputed" => 0L, _ => null
                 };
             });
+            // SQLite 的索引都不是聚集索引 (表按 rowid 存放)
+            F("indexproperty", a =>
+            {
+                var rs = s.Query("SELECT sql FROM main.sqlite_master WHERE type = 'index' AND name = @n COLLATE NOCASE", new() { ["@n"] = Val.Str(a[1]) });
+                if (rs.Rows.Count == 0) return null;
+                return (Val.Str(a[2]) ?? "").ToLowerInvariant() switch { "isclustered" => 0L, "isunique" => (rs.Rows[0][0] as string ?? "UNIQUE").StartsWith("CREATE UNIQUE", StringComparison.OrdinalIgnoreCase) || rs.Rows[0][0] == null ? 1L : 0L, _ => null };
+            });
             F("ident_current", a =>
             {
                 var t = ObjName(Val.Str(a[0])); if (t == null) return null;
