@@ -202,6 +202,13 @@ namespace Talsanix.Tests
                 return body != null;
             }
 
+            //Mono 的 SimpleWorkerRequest 不发送 TransmitFile/WriteFile 的文件内容
+            public override void SendResponseFromFile(string filename, long offset, long length)
+            {
+                var b = File.ReadAllBytes(filename);
+                SendResponseFromMemory(b, b.Length);
+            }
+
             public override void EndOfRequest()
             {
                 base.EndOfRequest();

@@ -34,7 +34,7 @@ namespace Talsanix.Tests
             if (line == null || !line.StartsWith("listening")) throw new InvalidOperationException("stand-in did not start: " + proc.StandardError.ReadToEnd());
             proc.ErrorDataReceived += (s, e) => { };
             proc.BeginErrorReadLine();
-            ConnectionString = "Data Source=127.0.0.1," + port + ";Initial Catalog=talsanix;User ID=sa;Password=sa;Connect Timeout=10";
+            ConnectionString = "Data Source=127.0.0.1," + port + ";Database=talsanix;User ID=sa;Password=sa;Connect Timeout=10";
         }
 
         private static void Run(string file, string args)
