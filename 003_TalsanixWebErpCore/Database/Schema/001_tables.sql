@@ -262,7 +262,8 @@ CREATE TABLE [dbo].[p_systemdlltab] (
     [CusAddTpl] nvarchar(max) NULL,
     [AuditWidth] int NULL,
     [AuditHeight] int NULL,
-    [ApplyComfirm] int NULL
+    [ApplyComfirm] int NULL,
+    [printsql1] nvarchar(max) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systembilltype' AND xtype='U')
@@ -834,11 +835,17 @@ GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemsearchtexttab' AND xtype='U')
 CREATE TABLE [dbo].[p_systemsearchtexttab] (
     [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-    [src_modid] nvarchar(200) NULL,
-    [target_modid] nvarchar(200) NULL,
+    [keyvalue] nvarchar(200) NULL,
+    [src_modid] varchar(50) NULL,
+    [src_modtitle] nvarchar(200) NULL,
+    [target_modid] varchar(50) NULL,
+    [target_modtitle] nvarchar(200) NULL,
     [target_dllname] nvarchar(200) NULL,
+    [key_fieldname] nvarchar(200) NULL,
+    [key_fieldcnname] nvarchar(200) NULL,
     [key_context] nvarchar(1000) NULL,
-    [keyvalue] nvarchar(200) NULL
+    [operatedate] datetime NULL DEFAULT getdate(),
+    [operatorname] nvarchar(200) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemcolumnsstyletab' AND xtype='U')
@@ -976,7 +983,11 @@ CREATE TABLE [dbo].[p_systemcardtab] (
     [orderid] int NULL,
     [mxorderid] int NULL,
     [visible] int NULL DEFAULT 1,
-    [isforbidden] int NULL
+    [isforbidden] int NULL,
+    [cardcss] int NULL,
+    [cardcssvalue] nvarchar(200) NULL,
+    [AllowModify] int NULL,
+    [AllowAdd] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemcarddetailtab' AND xtype='U')
@@ -1743,6 +1754,7 @@ CREATE TABLE [dbo].[p_fm_filetab] (
     [owner_body_id] int NULL,
     [source] nvarchar(200) NULL,
     [deleted] int NULL DEFAULT 0,
+    [pathname] nvarchar(1000) NULL,
     [ID] int NULL
 )
 GO
@@ -1782,6 +1794,21 @@ CREATE TABLE [dbo].[T_SystemFileTab] (
     [CreateName] nvarchar(50) NULL,
     [CreateDate] datetime NULL DEFAULT getdate(),
     [FileState] int NULL DEFAULT 0
+)
+GO
+IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='sl_rate_sheet_bill' AND xtype='U')
+CREATE TABLE [dbo].[sl_rate_sheet_bill] (
+    [id] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [bill_id] varchar(100) NULL,
+    [owner_la_rela_id] varchar(100) NULL,
+    [pathname] nvarchar(1000) NULL,
+    [filename] nvarchar(500) NULL,
+    [sName] nvarchar(500) NULL,
+    [creator] int NULL,
+    [date_created] datetime NULL DEFAULT getdate(),
+    [owner_body_id] varchar(100) NULL,
+    [deleted] int NULL DEFAULT 0,
+    [sl_account_no] varchar(100) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_pubfiletab' AND xtype='U')

@@ -179,6 +179,13 @@ BEGIN
     INSERT INTO p_systemwordbooktab (tab, FieldName, username, username1, sysname, FieldType, width, OrderId, visible, vislble, edited, Edit, addVisible, tagid, Nullable, ControlWidth)
     VALUES ('BM02', 'Title', N'职务', N'职务', N'职务', 0, 100, 5, 1, 0, 0, 0, 0, 1, 1, 200)
 
+    -- BM02.cust_id picks a customer (GetFieldData: fieldsql / fieldsqlid / fieldsqlname; GetFieldUnionData: unionValue);
+    -- BM01's card columns in bs_order (ModuleImpl.SetMain -> GetSortColumns)
+    UPDATE p_systemwordbooktab SET fieldsqlTag = '2', FieldSQL = 'select id,custname from bas_customer', fieldsqlid = 'id', fieldsqlname = 'custname',
+        unionValue = 'select id,custname,phone from bas_customer where id={cust_id}', unionFields = 'custname,phone'
+    WHERE tab = 'BM02' AND FieldName = 'cust_id'
+    UPDATE p_systemwordbooktab SET bs_order = OrderId - 1 WHERE tab = 'BM01' AND FieldName IN ('CustCode', 'CustName', 'Phone')
+
     -- the detail grid of BM01: rows of BM02 whose cust_id is the customer's id
     INSERT INTO p_systemdlltabdetail (tab, tabKey, detailName, detailSQL, detailType, isVisible, formkey, detailKey, orderid,
         UnionModule, UnionMenuCode, unionValue, UnionField, unionparentfield, UnionKey, autoRefresh, DllCoid, title, attachname, TableName, IdField, AddFlag, DeleteFlag, EditFlag)
@@ -193,9 +200,9 @@ BEGIN
 
     -- audit flow of BM01: 1 部门审核 (zhangsan) -> 2 经理审批 (lisi)
     INSERT INTO p_systemdlltabflow (typecode, stepcode, stepname, stepgroup, OperUser, ViewUser, stepapplytext, stepbacktext, stepsql, orderid)
-    VALUES ('BM01', 1, N'部门审核', 0, 'zhangsan', 'zhangsan,lisi', N'审核', N'退回', 'select * from bas_customer where id=''{id}''', 1)
+    VALUES ('BM01', 1, N'部门审核', 0, 'zhangsan', 'zhangsan,lisi', N'审核', N'退回', 'select * from bas_customer where isnull(cu_stepover,0)=0 and cu_stepcode=1', 1)
     INSERT INTO p_systemdlltabflow (typecode, stepcode, stepname, stepgroup, OperUser, ViewUser, stepapplytext, stepbacktext, stepsql, orderid)
-    VALUES ('BM01', 2, N'经理审批', 0, 'lisi', 'zhangsan,lisi', N'审批', N'退回', 'select * from bas_customer where id=''{id}''', 2)
+    VALUES ('BM01', 2, N'经理审批', 0, 'lisi', 'zhangsan,lisi', N'审批', N'退回', 'select * from bas_customer where isnull(cu_stepover,0)=0 and cu_stepcode=2', 2)
     INSERT INTO p_systemdlltabflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
     VALUES ('BM01', 0, 1, N'部门审核', 0, 2, 0, 0, 'zhangsan', 'zhangsan,lisi')
     INSERT INTO p_systemdlltabflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
@@ -252,9 +259,9 @@ BEGIN
 
     -- audit flow: 1 部门审核 (zhangsan) -> 2 经理审批 (lisi)
     INSERT INTO p_systembillflow (typecode, stepcode, stepname, stepgroup, OperUser, ViewUser, stepapplytext, stepbacktext, stepsql, billmodifyfields, orderid)
-    VALUES ('PO01', 1, N'部门审核', 0, 'zhangsan', 'zhangsan,lisi', N'审核', N'退回', 'select * from bil_purchase where pu_billdocument_id=''{pu_billdocument_id}''', 'pu_remark', 1)
+    VALUES ('PO01', 1, N'部门审核', 0, 'zhangsan', 'zhangsan,lisi', N'审核', N'退回', 'select * from bil_purchase where isnull(pu_stepover,0)=0 and pu_stepcode=1', 'pu_remark', 1)
     INSERT INTO p_systembillflow (typecode, stepcode, stepname, stepgroup, OperUser, ViewUser, stepapplytext, stepbacktext, stepsql, billmodifyfields, orderid)
-    VALUES ('PO01', 2, N'经理审批', 0, 'lisi', 'zhangsan,lisi', N'审批', N'退回', 'select * from bil_purchase where pu_billdocument_id=''{pu_billdocument_id}''', '', 2)
+    VALUES ('PO01', 2, N'经理审批', 0, 'lisi', 'zhangsan,lisi', N'审批', N'退回', 'select * from bil_purchase where isnull(pu_stepover,0)=0 and pu_stepcode=2', '', 2)
     INSERT INTO p_systembillflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
     VALUES ('PO01', 0, 1, N'部门审核', 0, 2, 0, 0, 'zhangsan', 'zhangsan,lisi')
     INSERT INTO p_systembillflowtypestep (typecode, billtype, stepcode, stepname, stepgroup, nextstepcode, autostep, StepClosed, operuser, viewuser)
@@ -271,6 +278,31 @@ BEGIN
     VALUES ('w', 'PO01', 'pu_amount', N'金额', 1, 1, 200, 40, 230, 4, 4, 1, '0.00')
     INSERT INTO wms_control_property (model, menuid, FieldName, FieldCaption, FieldType, FieldDataType, ControlWidth, ControlTop, ControlLeft, TabOrderId, orderid, Nullable, DataFormat)
     VALUES ('w', 'PO01', 'pu_remark', N'备注', 0, 0, 420, 70, 10, 5, 5, 1, '')
+
+    -- bill sources of PO01: 0 = pick customers (grid + their contacts), 2 = copy an earlier bill (with its lines)
+    INSERT INTO p_systembillsource (typecode, username, sourcetype, sourcekeyfield, sourceresult, formkey, sourcesql, detailsql, isvisible, orderid)
+    VALUES ('PO01', N'选择客户', 0, 'id', 'custname', 'S-PO01-1', 'select id,custcode,custname,phone from bas_customer',
+        'select * from bas_custcontact where cust_id={id}', 0, 1)
+    INSERT INTO p_systembillsource (typecode, username, sourcetype, sourcekeyfield, sourceresult, formkey, sourcesql, detailsql, isvisible, orderid)
+    VALUES ('PO01', N'复制单据', 2, 'pu_billdocument_id', 'pu_supplier', 'S-PO01-2', 'select pu_billdocument_id,pu_billdate,pu_supplier,pu_amount from bil_purchase',
+        'select pd_goods,pd_qty,pd_price,pd_amount from bil_purchasedetail where pd_billdocument_id=''{pu_billdocument_id}''', 0, 2)
+    INSERT INTO p_systembillsourcegrid (sourceid, sourcekey, FieldName, username, width, isVisible, orderid) VALUES (1, 'S-PO01-1', 'custcode', N'客户编码', 100, 0, 1)
+    INSERT INTO p_systembillsourcegrid (sourceid, sourcekey, FieldName, username, width, isVisible, orderid) VALUES (1, 'S-PO01-1', 'custname', N'客户名称', 160, 0, 2)
+    INSERT INTO p_systembillsourcegrid (sourceid, sourcekey, FieldName, username, width, isVisible, orderid) VALUES (2, 'S-PO01-2', 'pu_billdocument_id', N'单据编号', 140, 0, 1)
+    INSERT INTO p_systembillsourcegrid (sourceid, sourcekey, FieldName, username, width, isVisible, orderid) VALUES (2, 'S-PO01-2', 'pu_supplier', N'供应商', 160, 0, 2)
+    INSERT INTO p_systembillsourcedetail (sourceid, sourcekey, FieldName, username, width, isVisible, orderid) VALUES (1, 'S-PO01-1', 'contactname', N'联系人', 100, 0, 1)
+    INSERT INTO p_systembillsourcedetail (sourceid, sourcekey, FieldName, username, width, isVisible, orderid) VALUES (2, 'S-PO01-2', 'pd_goods', N'物品', 160, 0, 1)
+    INSERT INTO p_systembillsourcedetail (sourceid, sourcekey, FieldName, username, width, isVisible, orderid) VALUES (2, 'S-PO01-2', 'pd_qty', N'数量', 80, 0, 2)
+
+    -- the audit window's extra tab of PO01 at both steps (p_systembillauditAttach, GetAuditInfoDetails / GetAuditDetailData)
+    INSERT INTO p_systembillauditAttach (typecode, stepcode, formkey, attachname, attachtype, attachsql, unionvalue, unionparentfield, displaymode, isVisible, orderid)
+    VALUES ('PO01', 1, 'A-PO01-1', N'采购明细', 0, 'select * from bil_purchasedetail where pd_billdocument_id=''{pu_billdocument_id}''', 'pd_billdocument_id', 'pu_billdocument_id', 0, 0, 1)
+    INSERT INTO p_systembillauditAttach (typecode, stepcode, formkey, attachname, attachtype, attachsql, unionvalue, unionparentfield, displaymode, isVisible, orderid)
+    VALUES ('PO01', 2, 'A-PO01-2', N'采购明细', 0, 'select * from bil_purchasedetail where pd_billdocument_id=''{pu_billdocument_id}''', 'pd_billdocument_id', 'pu_billdocument_id', 0, 0, 1)
+    INSERT INTO p_systembillauditAttachDetail (attachId, fieldname, username, width, isVisible, orderid) VALUES (1, 'pd_goods', N'物品', 160, 0, 1)
+    INSERT INTO p_systembillauditAttachDetail (attachId, fieldname, username, width, isVisible, orderid) VALUES (1, 'pd_amount', N'金额', 100, 0, 2)
+    INSERT INTO p_systembillauditAttachDetail (attachId, fieldname, username, width, isVisible, orderid) VALUES (2, 'pd_goods', N'物品', 160, 0, 1)
+    INSERT INTO p_systembillauditAttachDetail (attachId, fieldname, username, width, isVisible, orderid) VALUES (2, 'pd_amount', N'金额', 100, 0, 2)
 
     -- bills
     INSERT INTO bil_purchase (pu_billdocument_id, pu_billdate, pu_supplier, pu_amount, pu_remark, pu_operator) VALUES ('PO202601010001', '2026-01-01', N'东方办公用品', 350, N'办公用品', N'管理员')
@@ -333,6 +365,8 @@ BEGIN
     VALUES (1, N'管理员', N'采购申请待审', N'采购申请单 PO202601010001 等待审核', 'PO01', 0, 0, 2, 'zhangsan')
     INSERT INTO p_systemmessagetab (NoticeUserID, NoticeUserName, Title, Msg, DllCoid, ReadFlag, DeleteFlag, CreateUserID, CreateUserName)
     VALUES (1, N'管理员', N'新客户', N'新增客户 C002', 'BM01', 0, 0, 3, 'lisi')
+    INSERT INTO p_systemNotification_cloud (UserId, messid, DLLCoid, ModuleName, DllFileName, menuid, msg, billdocument_id, stepcode)
+    VALUES (1, 'M0001', 'PO01', N'采购申请单', 'Talsanix.PubAccraditation.dll', 2, N'采购申请单 PO202601010001 已提交', 'PO202601010001', 1)
     INSERT INTO P_SystemCheckCommentTab (moduleid, keyValue, stepCode, comment_text, commenttype, operatorid, operatorname)
     VALUES ('PO01', 'PO202601010001', 1, N'请尽快采购', 0, 1, N'管理员')
     INSERT INTO P_SystemCheckCommentTab (moduleid, keyValue, stepCode, comment_text, commenttype, operatorid, operatorname)
