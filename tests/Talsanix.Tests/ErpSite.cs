@@ -19,7 +19,12 @@ namespace Talsanix.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "erp_" + Guid.NewGuid().ToString("N"));
         private readonly OutsideSite.Runner runner;
 
-        public ErpSite()
+        public ErpSite() : this("")
+        {
+        }
+
+        /// <summary>appSettings: 加进 Web.config 的 appSettings 的行 (如 SecureAttachmentDownload=1)</summary>
+        internal ErpSite(string appSettings)
         {
             var root = OutsideSite.FindRoot();
             var scripts = Directory.GetFiles(Path.Combine(root, "003_TalsanixWebErpCore", "Database", "Schema"), "*.sql");
@@ -36,7 +41,7 @@ namespace Talsanix.Tests
             Directory.CreateDirectory(Path.Combine(Dir, "Api"));
             foreach (var f in Directory.GetFiles(Path.Combine(site, "Api"))) File.Copy(f, Path.Combine(Dir, "Api", Path.GetFileName(f)));
             File.Copy(Path.Combine(site, "Global.asax"), Path.Combine(Dir, "Global.asax"));
-            var config = File.ReadAllText(Path.Combine(site, "Web.config"));
+            var config = File.ReadAllText(Path.Combine(site, "Web.config")).Replace("</appSettings>", appSettings + "</appSettings>");
             var start = config.IndexOf("Data Source=127.0.0.1,14330");
             var end = config.IndexOf('"', start);
             File.WriteAllText(Path.Combine(Dir, "Web.config"), config.Substring(0, start) + Db.ConnectionString + config.Substring(end));
@@ -59,6 +64,12 @@ namespace Talsanix.Tests
             var text = runner.Send(page, query, form == null ? null : "application/x-www-form-urlencoded", form == null ? null : Encoding.UTF8.GetBytes(form));
             if (!text.StartsWith("{")) throw new InvalidOperationException(text);
             return (Hashtable)JSON.Decode(text);
+        }
+
+        /// <summary>请求 page?query, 请求体 body 的类型为 contentType (上传文件等), 返回应答原文</summary>
+        public string SendRaw(string page, string query, string contentType = null, byte[] body = null)
+        {
+            return runner.Send(page, query, contentType, body);
         }
 
         /// <summary>以种子数据的用户登录, 返回令牌 (之后的请求带 token=...)</summary>

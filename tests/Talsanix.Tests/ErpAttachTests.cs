@@ -1,0 +1,251 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Hosting;
+using Talsanix.Web.Core.Util;
+using Talsanix.Web.Core.Util.Storage;
+using Talsanix.WebErp.Core.Util;
+using Xunit;
+
+namespace Talsanix.Tests
+{
+    /// <summary>ERP-17..23 附件: FileUploadApi (上传/移动/打包下载/删除/阅览模式), 受控下载, MinIO 存储</summary>
+    [Collection("Erp")]
+    public class ErpAttachTests
+    {
+        private const string Api = "/Api/FileUploadApi.ashx";
+        private static readonly byte[] Text = Encoding.UTF8.GetBytes("合同正文 v1");
+        private readonly ErpSite site;
+
+        public ErpAttachTests(ErpSite site)
+        {
+            this.site = site;
+        }
+
+        private Hashtable Call(string query, string contentType = null, byte[] body = null)
+        {
+            var text = site.SendRaw(Api, query, contentType, body);
+            Assert.True(text.StartsWith("{"), text);
+            return (Hashtable)JSON.Decode(text);
+        }
+
+        /// <summary>表单上传一个文件 (multipart)</summary>
+        private Hashtable Upload(string token, string query, string fileName, byte[] content)
+        {
+            var b = "----attc" + Guid.NewGuid().ToString("N");
+            var head = Encoding.UTF8.GetBytes("--" + b + "\r\nContent-Disposition: form-data; name=\"f\"; filename=\"" + fileName + "\"\r\nContent-Type: application/octet-stream\r\n\r\n");
+            var tail = Encoding.UTF8.GetBytes("\r\n--" + b + "--\r\n");
+            return Call("method=DoWebUpload&token=" + token + "&" + query, "multipart/form-data; boundary=" + b, head.Concat(content).Concat(tail).ToArray());
+        }
+
+        private string FileAt(string relPath)
+        {
+            var path = Path.Combine(site.Dir, "fileRoot", relPath);
+            return File.Exists(path) ? File.ReadAllText(path) : null;
+        }
+
+        [Fact]
+        public void AppChunkedUploadJoinsTheChunksAndRegistersTheFile()
+        {
+            var token = site.SignIn();
+            var q = "&token=" + token + "&menucode=BM01&key=id&value=71&fileNo=01&filename=a.txt&username=zhangsan&userid=2&filesize=9";
+            Assert.Equal(0, Convert.ToInt32(Call("method=DoCheck" + q)["other"]));
+            Assert.True((bool)Call("method=DoData&position=0" + q, "application/octet-stream", Encoding.UTF8.GetBytes("abcd"))["success"]);
+            Assert.True((bool)Call("method=DoData&position=4" + q, "application/octet-stream", Encoding.UTF8.GetBytes("efghi"))["success"]);
+            Assert.Equal(1, Convert.ToInt32(Call("method=DoCheck" + q)["other"]));//临时文件已在
+            Assert.True((bool)Call("method=DoComplete" + q)["success"]);
+            Assert.Equal("abcdefghi", FileAt("Attachment/BM01/71/01/a.txt"));
+
+            var r = Call("method=DoUpload&ModuleId=BM01" + q.Replace("value=71", "value=72"), "application/octet-stream", Encoding.UTF8.GetBytes("one piece"));
+            Assert.True((bool)r["success"], (string)r["msg"]);
+            Assert.Equal("one piece", FileAt("Attachment/BM01/72/01/a.txt"));
+            Assert.Equal(2, site.Exec("select count(1) from T_SystemFileTab where MenuCode='BM01' and PrimaryValue in ('71','72')"));
+        }
+
+        [Fact]
+        public void WebUploadReadsEveryBodyFormMeasuresVideosAndChecksTheUploadRight()
+        {
+            var token = site.SignIn();
+            var q = "ModuleId=BM01&idValue=81&speciesno=0101&totsize=" + Text.Length + "&token=" + token;
+            Assert.True((bool)Upload(token, "ModuleId=BM01&idValue=81&speciesno=0101", "form.txt", Text)["success"]);
+            var gz = new MemoryStream();
+            var b64 = Encoding.ASCII.GetBytes(Convert.ToBase64String(Text));
+            using (var z = new GZipStream(gz, CompressionMode.Compress)) z.Write(b64, 0, b64.Length);
+            var form = "data=" + HttpUtility.UrlEncode(Convert.ToBase64String(gz.ToArray()));
+            Assert.True((bool)Call("method=DoWebUpload&encode=1&gzip=1&filename=gz.txt&" + q, "application/x-www-form-urlencoded", Encoding.ASCII.GetBytes(form))["success"]);
+            Assert.True((bool)Call("method=DoWebUpload&encode=3&filename=bytes.txt&" + q, "text/plain", Encoding.ASCII.GetBytes(string.Join(",", Text)))["success"]);
+            Assert.True((bool)Call("method=DoWebUpload&filename=b64.txt&" + q, "text/plain", Encoding.ASCII.GetBytes(Convert.ToBase64String(Text)))["success"]);
+            foreach (var f in new[] { "form.txt", "gz.txt", "bytes.txt", "b64.txt" }) Assert.Equal("合同正文 v1", FileAt("Attachment/BM01/81/" + f));
+
+            //原始字节的视频: 时长经 MediaToolkit (ffprobe) 量出
+            var mp4 = Path.Combine(site.Dir, "clip.mp4");
+            Process.Start(new ProcessStartInfo("ffmpeg", "-v error -y -f lavfi -i testsrc=duration=3:size=64x48:rate=10 -pix_fmt yuv420p " + mp4) { UseShellExecute = false }).WaitForExit();
+            var video = File.ReadAllBytes(mp4);
+            var r = Call("method=DoWebUpload&encode=2&filename=clip.mp4&ModuleId=BM01&idValue=81&speciesno=0101&totsize=" + video.Length + "&token=" + token, "application/octet-stream", video);
+            Assert.True((bool)r["success"], (string)r["msg"]);
+            Assert.Equal(3, site.Exec("select tottime from p_fm_filetab where sname='clip.mp4' and webpath='/fileRoot/Attachment/BM01/81/clip.mp4'"));
+
+            //自由目录
+            var free = (Hashtable)Upload(token, "folder=docs", "free.txt", Text)["data"];
+            Assert.StartsWith("/fileRoot/WebUpload/docs/", (string)free["RelativePath"]);
+            //lisi 没有上传 0201 类附件的权限
+            var refused = Upload(site.SignIn("lisi"), "ModuleId=BM01&idValue=82&speciesno=0201", "po.txt", Text);
+            Assert.False((bool)refused["success"]);
+            Assert.StartsWith("您没有上传该类附件的权限", (string)refused["msg"]);
+            Assert.Null(FileAt("Attachment/BM01/82/po.txt"));
+        }
+
+        [Fact]
+        public void MoveFileToMovesARecordsAttachmentToAnotherRecord()
+        {
+            var token = site.SignIn();
+            Upload(token, "ModuleId=BM01&idValue=91&speciesno=0101", "mv.txt", Text);
+            var r = Call("method=MoveFileTo&ModuleId=BM01&filename=mv.txt&sid=91&tid=92&specno=0101&newname=mv2.txt&token=" + token);
+            Assert.True((bool)r["success"], (string)r["msg"]);
+            Assert.Null(FileAt("Attachment/BM01/91/mv.txt"));
+            Assert.Equal("合同正文 v1", FileAt("92/0101/mv2.txt"));
+            Assert.Equal("/fileRoot/92/0101/mv2.txt", site.Exec("select webpath from p_fm_filetab where sname='mv2.txt'"));
+        }
+
+        [Fact]
+        public void DownLoadFielsZipsTheSelectedFiles()
+        {
+            var token = site.SignIn();
+            Upload(token, "ModuleId=BM01&idValue=101&speciesno=0101", "z1.txt", Text);
+            Upload(token, "ModuleId=BM01&idValue=101&speciesno=0101", "z2.txt", Text);
+            var r = Call("method=DownLoadFiels&ModuleId=BM01&idValue=101&speciesno=0101&token=" + token
+                + "&urls=/fileRoot/Attachment/BM01/101/z1.txt;/fileRoot/Attachment/BM01/101/z2.txt;/fileRoot/../Web.config");
+            Assert.True((bool)r["success"], (string)r["msg"]);
+            using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.Combine(site.Dir, ((string)r["data"]).TrimStart('/'))))
+            {
+                Assert.Equal(new[] { "z1.txt", "z2.txt" }, zip.Cast<ICSharpCode.SharpZipLib.Zip.ZipEntry>().Select(e => e.Name).OrderBy(n => n).ToArray());
+            }
+        }
+
+        [Fact]
+        public void DoDeleteRemovesByIdAndByPathAndRefusesWithoutTheRight()
+        {
+            var token = site.SignIn();
+            var q = "ModuleId=BM01&idValue=111&speciesno=0201";
+            var id = (string)((Hashtable)Upload(token, q, "d1.txt", Text)["data"])["fileId"];
+            Upload(token, q, "d2.txt", Text);
+
+            var refused = Call("method=DoDelete&" + q + "&fileId=" + id + "&token=" + site.SignIn("lisi"));//0201 类只有管理员可删
+            Assert.Equal("您没有删除该类附件的权限,节点编号：0201", refused["msg"]);
+            Assert.True((bool)Call("method=DoDelete&" + q + "&fileId=" + id + "&token=" + token)["success"]);//上传人可删
+            Assert.True((bool)Call("method=DoDelete&" + q + "&folder=/fileRoot/Attachment/BM01/111/&filename=d2.txt&token=" + token)["success"]);
+            Assert.Null(FileAt("Attachment/BM01/111/d1.txt"));
+            Assert.Null(FileAt("Attachment/BM01/111/d2.txt"));
+            Assert.Equal(0, site.Exec("select count(1) from p_fm_filetab where sname in ('d1.txt','d2.txt')"));
+        }
+
+        [Fact]
+        public void SaveViewModuleKeepsTheUsersViewType()
+        {
+            Assert.Equal("没有访问权限", Call("method=SaveViewModule&ModuleId=BM01&vtype=2")["msg"]);
+            var token = site.SignIn();
+            Assert.True((bool)Call("method=SaveViewModule&ModuleId=BM01&vtype=2&token=" + token)["success"]);
+            Assert.True((bool)Call("method=SaveViewModule&ModuleId=BM01&vtype=3&token=" + token)["success"]);
+            Assert.Equal(3, site.Exec("select viewType from p_fm_webcussettab where dllcoid='BM01' and operatorId=2"));
+        }
+
+        [Fact]
+        public void SecureDownloadServesAttachmentsOnlyWithAValidTicket()
+        {
+            using (var secure = new ErpSite("<add key=\"SecureAttachmentDownload\" value=\"1\" />"))
+            {
+                var t = new ErpAttachTests(secure);
+                var token = secure.SignIn();
+                t.Upload(token, "ModuleId=BM01&idValue=121&speciesno=0101", "s.txt", Text);
+                var pub = (string)((Hashtable)t.Upload(token, "folder=pub", "p.txt", Text)["data"])["RelativePath"];
+                const string url = "/fileRoot/Attachment/BM01/121/s.txt";
+                Assert.Equal("403 没有下载该附件的权限", secure.InSite(typeof(ErpAttachInSite), "Get", url, ""));
+                var files = (string)secure.Send("/Api/ModuleAjaxApi.ashx", "method=GetAttcFiles&ModuleId=BM01&idValue=121&speciesno=0101&token=" + token)["data"];
+                var link = files.Split(',').First(u => u.StartsWith(url));
+                var ticket = link.Substring(link.IndexOf(SecureAttachmentTicketUtil.TicketKey + "="));
+                Assert.Equal("200 合同正文 v1", secure.InSite(typeof(ErpAttachInSite), "Get", url, ticket));
+                Assert.Equal("403 没有下载该附件的权限", secure.InSite(typeof(ErpAttachInSite), "Get", "/fileRoot/Attachment/BM01/121/z.txt", ticket));
+                Assert.Equal("200 合同正文 v1", secure.InSite(typeof(ErpAttachInSite), "Get", pub, ""));//公开目录 WebUpload/ 不要票据
+            }
+        }
+
+        [Fact]
+        public void MinioStorageKeepsUploadsInS3AndDeletesThem()
+        {
+            using (var s3 = new OutsideStandIn("s3", "--access-key ak --secret-key sk --bucket talsanix"))
+            using (var minio = new ErpSite(string.Format("<add key=\"AttachmentStorage\" value=\"Minio\" /><add key=\"MinioEndpoint\" value=\"{0}\" /><add key=\"MinioAccessKey\" value=\"ak\" />"
+                + "<add key=\"MinioSecretKey\" value=\"sk\" /><add key=\"MinioPublicBaseUrl\" value=\"{0}/talsanix\" />", s3.Url)))
+            {
+                var t = new ErpAttachTests(minio);
+                var token = minio.SignIn();
+                var r = t.Upload(token, "ModuleId=BM01&idValue=131&speciesno=0101", "m.txt", Text);
+                Assert.True((bool)r["success"], (string)r["msg"]);
+                const string key = "fileRoot/Attachment/BM01/131/m.txt";
+                Assert.Equal("minio://" + key, minio.Exec("select webpath from p_fm_filetab where sname='m.txt'"));
+                Assert.Equal(s3.Url + "/talsanix/" + key, ((Hashtable)r["data"])["WebPath"]);
+                Assert.Null(t.FileAt("Attachment/BM01/131/m.txt"));//本地副本已删
+                Assert.Equal("True", minio.InSite(typeof(ErpAttachInSite), "Exists", key));
+
+                Assert.True((bool)t.Call("method=DoDelete&ModuleId=BM01&idValue=131&speciesno=0101&fileId=" + ((Hashtable)r["data"])["fileId"] + "&token=" + token)["success"]);
+                Assert.Equal("False", minio.InSite(typeof(ErpAttachInSite), "Exists", key));
+            }
+        }
+    }
+
+    /// <summary>在网站的应用域里执行: 下载文件, 查 MinIO 对象</summary>
+    public static class ErpAttachInSite
+    {
+        /// <summary>GET path?query, 返回 "状态码 内容" (含 TransmitFile 送出的文件)</summary>
+        public static string Get(string path, string query)
+        {
+            var output = new StringWriter();
+            var wr = new FileRequest(path, query, output);
+            HttpRuntime.ProcessRequest(wr);
+            wr.Done.WaitOne(20000);
+            return wr.Status + " " + output;
+        }
+
+        private class FileRequest : SimpleWorkerRequest
+        {
+            public readonly ManualResetEvent Done = new ManualResetEvent(false);
+            public int Status;
+            private readonly string path;
+
+            public FileRequest(string path, string query, TextWriter output) : base(path.TrimStart('/'), query, output)
+            {
+                this.path = path;
+            }
+
+            public override string GetUriPath() { return path; }
+            public override string GetFilePath() { return path; }
+            public override string GetPathInfo() { return ""; }
+            public override void SendStatus(int statusCode, string statusDescription) { Status = statusCode; }
+
+            public override void SendResponseFromFile(string filename, long offset, long length)
+            {
+                var b = File.ReadAllBytes(filename);
+                SendResponseFromMemory(b, b.Length);
+            }
+
+            public override void EndOfRequest()
+            {
+                base.EndOfRequest();
+                Done.Set();
+            }
+        }
+
+        public static string Exists(string key)
+        {
+            MinioStorageConfig cfg;
+            string msg;
+            MinioStorageConfig.TryCreate(out cfg, out msg);
+            return new MinioS3Client(cfg).ObjectExists(key).ToString();
+        }
+    }
+}
