@@ -776,9 +776,7 @@ CREATE TABLE [dbo].[p_formcolumnattributetab] (
     [GroupTitle] nvarchar(200) NULL,
     [OrderBy] nvarchar(200) NULL,
     [IsFilter] int NULL,
-    [sql] nvarchar(max) NULL,
-    [ordinal_position] nvarchar(200) NULL,
-    [COLUMN_NAME] nvarchar(200) NULL
+    [sql] nvarchar(max) NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_systemcmptab' AND xtype='U')
@@ -2639,8 +2637,7 @@ CREATE TABLE [dbo].[p_tablename] (
     [Tm_ClassNO] nvarchar(200) NULL,
     [lastdate] datetime NULL,
     [selectStepCount] int NULL,
-    [selectStep5Id] int NULL,
-    [modulename] nvarchar(200) NULL
+    [selectStep5Id] int NULL
 )
 GO
 IF NOT EXISTS (SELECT * FROM sysobjects WHERE name='p_basemixinfotab' AND xtype='U')
@@ -2746,8 +2743,7 @@ CREATE TABLE [dbo].[P_designBI_DataTab] (
     [dataType] int NULL,
     [content] nvarchar(max) NULL,
     [parentId] int NULL,
-    [editTime] datetime NULL,
-    [exist] nvarchar(200) NULL
+    [editTime] datetime NULL
 )
 GO
 
