@@ -5,9 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using System.Web;
-using System.Web.Hosting;
 using Talsanix.Web.Core.Util;
 using Talsanix.Web.Core.Util.Storage;
 using Talsanix.WebErp.Core.Util;
@@ -165,13 +163,13 @@ namespace Talsanix.Tests
                 t.Upload(token, "ModuleId=BM01&idValue=121&speciesno=0101", "s.txt", Text);
                 var pub = (string)((Hashtable)t.Upload(token, "folder=pub", "p.txt", Text)["data"])["RelativePath"];
                 const string url = "/fileRoot/Attachment/BM01/121/s.txt";
-                Assert.Equal("403 没有下载该附件的权限", secure.InSite(typeof(ErpAttachInSite), "Get", url, ""));
+                Assert.Equal("没有下载该附件的权限", secure.SendRaw(url, ""));
                 var files = (string)secure.Send("/Api/ModuleAjaxApi.ashx", "method=GetAttcFiles&ModuleId=BM01&idValue=121&speciesno=0101&token=" + token)["data"];
                 var link = files.Split(',').First(u => u.StartsWith(url));
                 var ticket = link.Substring(link.IndexOf(SecureAttachmentTicketUtil.TicketKey + "="));
-                Assert.Equal("200 合同正文 v1", secure.InSite(typeof(ErpAttachInSite), "Get", url, ticket));
-                Assert.Equal("403 没有下载该附件的权限", secure.InSite(typeof(ErpAttachInSite), "Get", "/fileRoot/Attachment/BM01/121/z.txt", ticket));
-                Assert.Equal("200 合同正文 v1", secure.InSite(typeof(ErpAttachInSite), "Get", pub, ""));//公开目录 WebUpload/ 不要票据
+                Assert.Equal("合同正文 v1", secure.SendRaw(url, ticket));
+                Assert.Equal("没有下载该附件的权限", secure.SendRaw("/fileRoot/Attachment/BM01/121/z.txt", ticket));
+                Assert.Equal("合同正文 v1", secure.SendRaw(pub, ""));//公开目录 WebUpload/ 不要票据
             }
         }
 
@@ -198,48 +196,9 @@ namespace Talsanix.Tests
         }
     }
 
-    /// <summary>在网站的应用域里执行: 下载文件, 查 MinIO 对象</summary>
+    /// <summary>在网站的应用域里执行: 查 MinIO 对象</summary>
     public static class ErpAttachInSite
     {
-        /// <summary>GET path?query, 返回 "状态码 内容" (含 TransmitFile 送出的文件)</summary>
-        public static string Get(string path, string query)
-        {
-            var output = new StringWriter();
-            var wr = new FileRequest(path, query, output);
-            HttpRuntime.ProcessRequest(wr);
-            wr.Done.WaitOne(20000);
-            return wr.Status + " " + output;
-        }
-
-        private class FileRequest : SimpleWorkerRequest
-        {
-            public readonly ManualResetEvent Done = new ManualResetEvent(false);
-            public int Status;
-            private readonly string path;
-
-            public FileRequest(string path, string query, TextWriter output) : base(path.TrimStart('/'), query, output)
-            {
-                this.path = path;
-            }
-
-            public override string GetUriPath() { return path; }
-            public override string GetFilePath() { return path; }
-            public override string GetPathInfo() { return ""; }
-            public override void SendStatus(int statusCode, string statusDescription) { Status = statusCode; }
-
-            public override void SendResponseFromFile(string filename, long offset, long length)
-            {
-                var b = File.ReadAllBytes(filename);
-                SendResponseFromMemory(b, b.Length);
-            }
-
-            public override void EndOfRequest()
-            {
-                base.EndOfRequest();
-                Done.Set();
-            }
-        }
-
         public static string Exists(string key)
         {
             MinioStorageConfig cfg;
