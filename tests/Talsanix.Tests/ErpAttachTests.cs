@@ -117,8 +117,17 @@ namespace Talsanix.Tests
             var token = site.SignIn();
             Upload(token, "ModuleId=BM01&idValue=101&speciesno=0101", "z1.txt", Text);
             Upload(token, "ModuleId=BM01&idValue=101&speciesno=0101", "z2.txt", Text);
-            var r = Call("method=DownLoadFiels&ModuleId=BM01&idValue=101&speciesno=0101&token=" + token
-                + "&urls=/fileRoot/Attachment/BM01/101/z1.txt;/fileRoot/Attachment/BM01/101/z2.txt;/fileRoot/../Web.config");
+            const string q = "method=DownLoadFiels&ModuleId=BM01&idValue=101&speciesno=0101&urls=/fileRoot/Attachment/BM01/101/z1.txt;/fileRoot/Attachment/BM01/101/z2.txt;/fileRoot/../Web.config&token=";
+            site.Exec("update bmp_productspeciestab set downloadOper='zhangsan' where SpeciesNo='0101'");
+            try
+            {
+                Assert.Equal("没有可下载的文件，人员对模块BM01的下载权限不足，请检查！", Call(q + site.SignIn("lisi"))["msg"]);
+            }
+            finally
+            {
+                site.Exec("update bmp_productspeciestab set downloadOper='' where SpeciesNo='0101'");
+            }
+            var r = Call(q + token);
             Assert.True((bool)r["success"], (string)r["msg"]);
             using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.Combine(site.Dir, ((string)r["data"]).TrimStart('/'))))
             {
