@@ -22,6 +22,10 @@ for d in 004_TalsanixNet 002_TalsanixWebCore 003_TalsanixWebErpCore 001_Talsanix
   [ -d "$d/bin/Debug/net48" ] && cp -r "$d/bin/Debug/net48/." "$SITE/bin/"
 done
 
+# JsEngine 的求值程序集 bin/Talsanix.Evaluator.dll: 运行中才生成的话 ASP.NET 会因 bin/ 变化重启应用 (会话与令牌丢失), 所以启动前生成
+rm -f "$SITE/bin/Talsanix.Evaluator.dll"
+(cd "$SITE/bin" && csharp -r:./Talsanix.Web.Core.dll -e 'new Microsoft.JScript.JScriptCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters { OutputAssembly = System.IO.Path.GetFullPath("Talsanix.Evaluator.dll") }, "class Evaluator { public function Eval(expr : String) : String { return eval(expr); } }");' >/dev/null)
+
 # SQL Server 替身: 新库, 建结构, 示例数据 (管理员 admin 等, 见 tests/Talsanix.Tests/Data/seed.sql)
 rm -f "$RUN/talsanix.db"
 INIT=()
