@@ -37,6 +37,9 @@ namespace Talsanix.Tests
             {
                 if (f.EndsWith(".dll") || f.EndsWith(".so")) File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
             }
+            // JsEngine.Eval 第一次求值时把 Talsanix.Evaluator.dll 写进网站的 bin/, 网站因 bin/ 改动而重启 (这里的宿主随之失效): 先生成好
+            new Microsoft.JScript.JScriptCodeProvider().CompileAssemblyFromSource(new System.CodeDom.Compiler.CompilerParameters { OutputAssembly = Path.Combine(bin, "Talsanix.Evaluator.dll") },
+                "class Evaluator { public function Eval(expr : String) : String { return eval(expr); } }");
             var site = Path.Combine(root, "site");
             Directory.CreateDirectory(Path.Combine(Dir, "Api"));
             foreach (var f in Directory.GetFiles(Path.Combine(site, "Api"))) File.Copy(f, Path.Combine(Dir, "Api", Path.GetFileName(f)));
