@@ -327,7 +327,8 @@ BEGIN
 END
 GO
 
--- context menu of BM01: 0 = SQL action, 1 = stored procedure action (ModuleImpl.GoContextMenuClick)
+-- context menu of BM01: 0 = SQL action, 1 = stored procedure action (ModuleImpl.GoContextMenuClick; the procedure's
+-- parameters are filled in order from dllpar1..dllpar10, the action's {..} names them)
 IF OBJECT_ID('p_demo_customerstat') IS NOT NULL DROP PROCEDURE p_demo_customerstat
 GO
 CREATE PROCEDURE p_demo_customerstat
@@ -351,8 +352,8 @@ IF NOT EXISTS (SELECT 1 FROM p_systempopupmenu WHERE tab = 'BM01')
 BEGIN
     INSERT INTO p_systempopupmenu (tab, formkey, menuname, orderid, actiontype, action, menutype, visible, ifrefresh, beforemsg)
     VALUES ('BM01', 'F-BM01', N'标记重要客户', 1, 0, 'update bas_customer set Remark=N''重要客户'' where id={id}', 0, 0, 1, N'确定标记为重要客户？')
-    INSERT INTO p_systempopupmenu (tab, formkey, menuname, orderid, actiontype, action, menutype, visible, ifrefresh)
-    VALUES ('BM01', 'F-BM01', N'联系人统计', 2, 1, 'p_demo_customerstat {id}', 0, 0, 0)
+    INSERT INTO p_systempopupmenu (tab, formkey, menuname, orderid, actiontype, action, dllpar1, menutype, visible, ifrefresh)
+    VALUES ('BM01', 'F-BM01', N'联系人统计', 2, 1, 'p_demo_customerstat {id}', '{id}', 0, 0, 0)
 END
 GO
 
