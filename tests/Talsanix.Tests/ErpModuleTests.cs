@@ -211,8 +211,17 @@ namespace Talsanix.Tests
         [Fact]
         public void Erp9_AttachmentLists()
         {
-            Assert.True((bool)Call("GetAttcFiles", "ModuleId", "BM01", "idValue", "1", "dot", ";")["success"]);
-            Assert.NotNull(Rows(Call("GetAttcData", "ModuleId", "BM01", "idValue", "1", "specNo", "0101")));
+            var token = site.SignIn();
+            foreach (var name in new[] { "报价单.txt", "合同九.txt" })
+            {
+                var b = "----erp9";
+                var body = Encoding.UTF8.GetBytes("--" + b + "\r\nContent-Disposition: form-data; name=\"f\"; filename=\"" + name + "\"\r\nContent-Type: text/plain\r\n\r\n" + name + "\r\n--" + b + "--\r\n");
+                Assert.Contains("\"success\":true", site.SendRaw("/Api/FileUploadApi.ashx", "method=DoWebUpload&ModuleId=BM01&idValue=2&speciesno=0101&token=" + token, "multipart/form-data; boundary=" + b, body));
+            }
+            var files = Col(Rows(Call("GetAttcData", "ModuleId", "BM01", "idValue", "2", "specNo", "0101")), "sname");
+            Assert.Contains("报价单.txt", files);
+            Assert.Contains("合同九.txt", files);
+            Assert.Contains("?;zhangsan;", (string)Call("GetAttcFiles", "ModuleId", "BM01", "idValue", "2", "dot", ";")["data"]);//分隔符取自 dot
             Assert.True((bool)Call("GetSpecificAttachModules", "ModuleId", "BM01")["success"]);
             Assert.Equal("参数无效:idValue", Call("GetAttcFiles", "ModuleId", "BM01")["msg"]);
         }
