@@ -111,6 +111,8 @@ namespace Talsanix.Tests
             Assert.Equal("021-55550001", Col(Rows(Call("GetFieldUnionData", "id", fid, "record", "{\"cust_id\":1}")), "phone"));
             Assert.True((bool)Call("ContextMenuClick", "ModuleId", "BM01", "mid", "1", "data", "{\"id\":2}")["success"]);
             Assert.Equal("重要客户", site.Exec("select remark from bas_customer where id=2"));
+            Assert.Equal("联系人数：2", Call("ContextMenuClick", "ModuleId", "BM01", "mid", "2", "data", "{\"id\":1}")["msg"]);//存储过程
+            Assert.Equal("客户不存在", Call("ContextMenuClick", "ModuleId", "BM01", "mid", "2", "data", "{\"id\":99}")["msg"]);
             Assert.Equal("参数无效:_fId或id", Call("GetFieldData", "ModuleId", "BM01")["msg"]);
         }
 
