@@ -267,6 +267,9 @@ namespace SqlServerStandIn
                             BooleanComparisonType.NotLessThan => ">=", BooleanComparisonType.NotGreaterThan => "<=", _ => "<>"
                         };
                         var l = Expr(c.FirstExpression); var r = Expr(c.SecondExpression);
+                        // 数值与字符串常量比较: 按 SQL Server 的类型优先级把字符串转成数值
+                        if (c.SecondExpression is StringLiteral s2 && Kind(c.FirstExpression) == 'N' && IsNumText(s2.Value)) r = s2.Value.Trim();
+                        if (c.FirstExpression is StringLiteral s1 && Kind(c.SecondExpression) == 'N' && IsNumText(s1.Value)) l = s1.Value.Trim();
                         if (Kind(c.FirstExpression) == 'D' || Kind(c.SecondExpression) == 'D' || IsDateLit(c.FirstExpression) || IsDateLit(c.SecondExpression)) { l = "tsql_dnorm(" + l + ")"; r = "tsql_dnorm(" + r + ")"; }
                         if (HasCollation(c.FirstExpression) || HasCollation(c.SecondExpression) || !NeedsNoCase(c.FirstExpression, c.SecondExpression)) return "(" + l + " " + op + " " + r + ")";
                         return "(" + l + ") " + op + " (" + r + ") COLLATE NOCASE";
@@ -308,6 +311,8 @@ namespace SqlServerStandIn
             }
             throw new TsqlError(40000, 16, "The stand-in does not support predicate " + b.GetType().Name + ".");
         }
+
+        static bool IsNumText(string v) => decimal.TryParse(v.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _);
 
         // ---------- 表达式 ----------
         /// <summary>静态类别: S 字符串, N 数值, D 日期, 0 未知</summary>
