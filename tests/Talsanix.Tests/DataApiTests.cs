@@ -73,6 +73,8 @@ namespace Talsanix.Tests
             var answer = req.Path == "/token" ? "{\"code\":\"0\",\"token\":\"T-1\"}" : "{\"code\":\"0\",\"msg\":\"ok\",\"data\":[{\"no\":\"x1\"},{\"no\":\"x2\"}]}";
             var bytes = Encoding.UTF8.GetBytes(answer);
             ctx.Response.ContentType = "application/json";
+            ctx.Response.ContentLength64 = bytes.Length;
+            ctx.Response.KeepAlive = false;
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
         }
@@ -185,7 +187,7 @@ namespace Talsanix.Tests
             V2Id = AddApi("url,dllcoid,reqDataType,resDataType,method,actionType,eType,eTypeCode,ver,dataSource,condition,isSucceedCond,tokenApiId,finshAction,finshDataPm,finshDataType,disableTag",
                 $"'{url}/v2?access_token={{token}}','12',1,1,1,0,'AfterModuleDataChange',0,2,'@select ''{{idvalue}}'' as billid, ''{{code}}'' as code','''{{code}}''=''A1''','0',{tokenId},'@insert into t_apiresult (no,src) values (''{{no}}'',''v2-{{billid}}'')','data',1,1",
                 "0,'code','{code}'", "2,'X-Token','v2'", "3,'bill','{billid}'", "1,'success','code'");
-            AddApi("url,reqDataType,resDataType,method,actionType,actionDelay,ver,disableTag", $"'{url}/loop1',1,1,0,1,1500,1,1");
+            AddApi("url,reqDataType,resDataType,method,actionType,actionDelay,ver,disableTag", $"'{url}/loop1',1,1,0,1,3000,1,1");
             AddApi("url,reqDataType,resDataType,method,actionType,actionDelay,ver,isSucceedCond,disableTag", $"'{url}/loop2',1,1,0,1,1000,2,'0',1", "1,'success','code'");
 
             // 网站: web.config 的默认连接指向替身库, bin 为测试输出的程序集 (含 Talsanix.Data.Api)
