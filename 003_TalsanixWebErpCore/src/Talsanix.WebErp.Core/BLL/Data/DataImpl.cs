@@ -90,7 +90,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
 	                         isnull(px.sName,'') +'.'+tf.vname namec,tf.sName,tf.vname as sVName,tf.fileSize,tf.creator,tf.CreateTime,tf.ID as PhotoID,1 as istrue,isnull(px.ID,0)as ParentID,
 	                         0 as owner_dept_id,px.owner_body_id as owner_body_id,
 	                         pathname=stuff((select '.'+ti.sname from P_fm_FileTab ti where ti.parentid=0 and px.dllcoid like ti.dllcoid+'%'  for xml path('')),1,0,'')+
-                             case WHEN pathname IS not NULL THEN '.'+px.sName end+'.'+tf.vname,
+                             case WHEN px.pathname IS not NULL THEN '.'+px.sName end+'.'+tf.vname,
                       tf.fileNo,tf.source,tf.fileLock,tf.stepcode,tf.speciesno
                        from P_fm_FileTab tf(nolock)
                        left join  P_fm_FileTab px (nolock) on px.id=tf.parentid
