@@ -147,6 +147,7 @@ namespace Talsanix.Tests
             db.Db().ExecuteNonQuery(@"insert into p_systemEventApiTab (title,dllcoid,actionType,eType,ver,orderValue) values ('a','12,13',0,'AfterModuleDataChange',null,2);
                 insert into p_systemEventApiTab (title,dllcoid,actionType,eType,ver,orderValue) values ('b','-1',0,'AfterModuleDataChange',1,1);
                 insert into p_systemEventApiTab (title,dllcoid,actionType,eType,ver,orderValue) values ('c','13',0,'AfterModuleDataDelete',1,3);
+                insert into p_systemEventApiTab (title,dllcoid,actionType,eType,ver,orderValue) values ('d','',1,'',2,4);
                 insert into P_systemEventApiPmsTab (apiId,pmType,name,value) values (1,0,'code','{code}');
                 insert into p_systemEventApiActionTab (apiId,atype,action,orderValue,[disable]) values (1,0,'@select 1',1,0);
                 insert into p_systemEventApiActionTab (apiId,atype,action,orderValue,[disable]) values (1,1,'@select 2',2,1);");
@@ -154,6 +155,8 @@ namespace Talsanix.Tests
             Assert.Equal(new[] { "b", "a" }, impl.GetApi("AfterModuleDataChange", "13", "").AsEnumerable().Select(r => r["title"].ToString()));
             Assert.Equal(new[] { "b" }, impl.GetApi("AfterModuleDataChange", "14", "").AsEnumerable().Select(r => r["title"].ToString()));
             Assert.Equal("c", impl.GetApiById(3).Rows[0]["title"]);
+            Assert.Equal(new[] { "d" }, impl.GetApiByType(1, 2).AsEnumerable().Select(r => r["title"].ToString()));
+            Assert.Equal(0, impl.GetApiByType(1, 1).Rows.Count);
             Assert.Equal("{code}", impl.GetApiPms(1).Rows[0]["value"]);
             Assert.Equal(1, impl.GetApiAction(1).Rows.Count);
         }
@@ -223,8 +226,6 @@ namespace Talsanix.Tests
     public class DataApiPushTests : IClassFixture<DataApiSiteFixture>
     {
         private readonly DataApiSiteFixture f;
-        /// <summary>DataImpl.GetApiByType 的 isnull(ver,1)='2' (整数与字符串比较) 替身还不支持</summary>
-        private const string StandInPending = "SQL Server 替身: 整数表达式与字符串常量比较";
 
         public DataApiPushTests(DataApiSiteFixture f)
         {
@@ -247,7 +248,7 @@ namespace Talsanix.Tests
             Assert.Equal("True/0/手动推送/首次推送", log["succeed"] + "/" + log["returnCode"] + "/" + log["action"] + "/" + log["pushState"]);
         }
 
-        [Fact(Skip = StandInPending)]
+        [Fact]
         public void SavingARecordPushesTheV2EventApiWithTokenAndCondition()
         {
             f.Site.Save("12", "8", "A1");
@@ -268,7 +269,7 @@ namespace Talsanix.Tests
             Assert.Single(f.Api.Wait("/v2", 2, 1500));
         }
 
-        [Fact(Skip = StandInPending)]
+        [Fact]
         public void LoopApisFireOnTheirDelay()
         {
             Assert.True(f.Api.Wait("/loop1", 2, 10000).Count >= 2);
