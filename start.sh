@@ -34,10 +34,11 @@ dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll --port $SQL_PORT -
 echo $! >> "$RUN/pids"
 for i in $(seq 1 100); do grep -q "^listening" "$RUN/sqlserver.log" && break; sleep 0.2; done
 
-# 外部服务的替身 (stubs/OutsideServices): IP 定位 8091, JMessage IM 8092, S3/MinIO 8093 (端口与 site/Web.config 一致)
+# 外部服务的替身 (stubs/OutsideServices): IP 定位 8091, JMessage IM 8092, S3/MinIO 8093, JPush 8094 (端口与 site/Web.config 一致)
 D=stubs/OutsideServices/bin/Debug/net10.0/OutsideServices.dll
 dotnet $D iploc --port 8091 --table stubs/OutsideServices/iploc.csv > "$RUN/iploc.log" 2>&1 & echo $! >> "$RUN/pids"
 dotnet $D jmessage --port 8092 --appkey talsanix-appkey --secret talsanix-secret > "$RUN/jmessage.log" 2>&1 & echo $! >> "$RUN/pids"
+dotnet $D jpush --port 8094 > "$RUN/jpush.log" 2>&1 & echo $! >> "$RUN/pids"
 dotnet $D s3 --port 8093 --access-key talsanix --secret-key talsanix-minio-secret --bucket talsanix > "$RUN/s3.log" 2>&1 & echo $! >> "$RUN/pids"
 
 # 网站

@@ -2,6 +2,7 @@
 //   iploc    --port N --table 文件      IP 定位服务 (BaiduDituApi 所调的 opengps IPLocHiAcc), 见 IpLocation.cs
 //   jmessage --port N --appkey K --secret S   极光 JMessage IM REST 服务 (用户注册, 发消息, 历史消息), 见 JMessage.cs
 //   s3       --port N --access-key A --secret-key S --bucket B [--bucket B2] [--region R]   S3 对象存储 (MinIO), 见 S3.cs
+//   jpush    --port N                   极光推送 JPush v3 (收下并记录推送), 见 JPush.cs
 // 启动后在标准输出打印一行 "listening N", 直到进程被结束.
 using System.Net;
 
@@ -13,7 +14,7 @@ namespace OutsideServices
         {
             if (args.Length == 0)
             {
-                Console.Error.WriteLine("usage: OutsideServices iploc|jmessage|s3 --port N ...");
+                Console.Error.WriteLine("usage: OutsideServices iploc|jmessage|jpush|s3 --port N ...");
                 return 2;
             }
             var opts = new Dictionary<string, List<string>>();
@@ -30,6 +31,7 @@ namespace OutsideServices
             {
                 case "iploc": handle = new IpLocation(Opt("table")).Handle; break;
                 case "jmessage": handle = new JMessage(Opt("appkey"), Opt("secret")).Handle; break;
+                case "jpush": handle = new JPush().Handle; break;
                 case "s3": handle = new S3(Opt("access-key"), Opt("secret-key"), opts["bucket"], Opt("region", "us-east-1")).Handle; break;
                 default: Console.Error.WriteLine("unknown role " + args[0]); return 2;
             }
