@@ -347,7 +347,7 @@ namespace Talsanix.Tests
             var dst = Path.GetTempFileName();
             File.WriteAllText(src, "附件 abc");
             var results = new System.Collections.Generic.List<object>();
-            client.PutObject(key, src);
+            for (int i = 0; i < 3; i++) client.PutObject(key, src);//每次上传都要释放应答, 否则第三次等到超时
             results.Add(client.ObjectExists(key));
             client.DownloadObject(key, dst);
             results.Add(File.ReadAllText(dst));

@@ -24,7 +24,9 @@ namespace Talsanix.Web.Core.Util.Storage
             string payloadHash = ComputeFileHash(filePath);
             using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                SendStream("PUT", objectKey, fs, fs.Length, payloadHash, null, HttpStatusCode.OK);
+                using (SendStream("PUT", objectKey, fs, fs.Length, payloadHash, null, HttpStatusCode.OK))
+                {
+                }
             }
         }
 
