@@ -192,7 +192,7 @@ namespace Talsanix.Web.Core.Util
         }
 
         /// <summary>
-        /// 图片处理: 按 EXIF 方向摆正; toThum 时原图在 xxx_high 目录, 在去掉 _high 的目录生成宽 ThumWidth 的图;
+        /// 图片处理: 按 EXIF 方向摆正; toThum 时原图在 xxx_high 目录, 在 xxx_thum 目录生成宽 ThumWidth 的 png 缩略图;
         /// compress 时把图片按 JPEG 重新压缩; wait 为否时在后台处理
         /// </summary>
         public static void ToThumImg(string savePath, bool toThum, bool compress, bool wait)
@@ -206,11 +206,12 @@ namespace Talsanix.Web.Core.Util
                     var dir = Path.GetDirectoryName(savePath);
                     if (toThum && dir.EndsWith("_high"))
                     {
-                        var target = Path.Combine(dir.Substring(0, dir.Length - 5), Path.GetFileName(savePath));
+                        //缩略图: 原图目录 xxx_high 旁的 xxx_thum/同名.png (附件存储与删除按此查找)
+                        var target = Path.Combine(dir.Substring(0, dir.Length - 5) + "_thum", Path.GetFileNameWithoutExtension(savePath) + ".png");
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
                         using (var bmp = ImageUtil.ReSize(savePath, ThumWidth, 100000))
                         {
-                            bmp.Format(target, !compress && savePath.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? ImageFormat.Png : ImageFormat.Jpeg);
+                            bmp.Format(target, ImageFormat.Png);
                         }
                     }
                     else if (compress)
