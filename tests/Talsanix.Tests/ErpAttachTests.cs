@@ -173,6 +173,7 @@ namespace Talsanix.Tests
                 var pub = (string)((Hashtable)t.Upload(token, "folder=pub", "p.txt", Text)["data"])["RelativePath"];
                 const string url = "/fileRoot/Attachment/BM01/121/s.txt";
                 Assert.Equal("没有下载该附件的权限", secure.SendRaw(url, ""));
+                Assert.Equal("没有下载该附件的权限", secure.SendRaw(url, "token=" + token));//已登录也要票据
                 var files = (string)secure.Send("/Api/ModuleAjaxApi.ashx", "method=GetAttcFiles&ModuleId=BM01&idValue=121&speciesno=0101&token=" + token)["data"];
                 var link = files.Split(',').First(u => u.StartsWith(url));
                 var ticket = link.Substring(link.IndexOf(SecureAttachmentTicketUtil.TicketKey + "="));

@@ -9,7 +9,7 @@ using Talsanix.WebErp.Core.Util;
 namespace Talsanix.WebErp.Core.Api
 {
     /// <summary>
-    /// 受控附件下载：凭有效的下载票据(SecureAttachmentTicketUtil)或已登录的会话放行，否则返回403
+    /// 受控附件下载：凭有效的下载票据(SecureAttachmentTicketUtil, 附件列表给出的地址带票据)放行，否则返回403
     /// </summary>
     public class SecureAttachmentHandler : IHttpHandler, IRequiresSessionState
     {
@@ -24,9 +24,7 @@ namespace Talsanix.WebErp.Core.Api
 
         public void ProcessRequest(HttpContext context)
         {
-            var user = new OptBaseImpl().user;
-            bool allowed = SecureAttachmentTicketUtil.TryValidate(context.Request.QueryString[SecureAttachmentTicketUtil.TicketKey], requestPath)
-                           || (user != null && user.UserId != BaseImpl.AnonymousUserId);
+            bool allowed = SecureAttachmentTicketUtil.TryValidate(context.Request.QueryString[SecureAttachmentTicketUtil.TicketKey], requestPath);
             if (!allowed)
             {
                 context.Response.StatusCode = 403;
