@@ -101,7 +101,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                       case when substring(dt.pathname,0,CHARINDEX('.',dt.pathname))='driving' then 'driving' 
 						 ELSE ''end+
                       case when CHARINDEX('.',ltrim(dt.pathname))<>0 then 'rapid.'+dt.filename ELSE   'rapid'  end
-                      as namec,isnull(dt.sName,'') as sName,dt.filename sVName,1,0,0,creator,
+                      as namec,isnull(dt.sName,'') as sName,dt.filename sVName,0 as fileSize,creator,
                       CONVERT(datetime,dt.date_created,120) as CreateTime,0,
                     1 as istrue,isnull(dt.owner_la_rela_id,-1),0,owner_body_id,
                    
