@@ -54,6 +54,8 @@ namespace Talsanix.Data.ADO.Abstract
 		{
 			get
 			{
+				lock (marsDict)
+				{
 				if (marsDict.ContainsKey(ConnectionString))
 					return marsDict[ConnectionString];
 				var d = ConfigUtil.ToConDict(ConnectionString);
@@ -62,6 +64,7 @@ namespace Talsanix.Data.ADO.Abstract
 				else
 					marsDict[ConnectionString] = false;
 				return marsDict[ConnectionString];
+				}
 			}
 		}
 
@@ -110,6 +113,8 @@ namespace Talsanix.Data.ADO.Abstract
 				providerName = (ConfigUtil.providerName ?? "").ToLower();
 			}
 			key = constr.ToLower().Replace(" ", "").Replace("=", "").Replace(";", "");
+			lock (adoDict)//多个请求同时创建时, Dictionary 不能并发写
+			{
 			if (adoDict.ContainsKey(key))
 			{
 				return adoDict[key];
@@ -136,6 +141,7 @@ namespace Talsanix.Data.ADO.Abstract
 			}
 			adoDict.Add(key, af);
 			return af;
+			}
 		}
 
 		/// <summary>
