@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using System.Web;
-using System.Web.SessionState;
-using Talsanix.Web.Core.BLL;
-using Talsanix.WebErp.Core.BLL.Impl;
 using Talsanix.WebErp.Core.Util;
 
 namespace Talsanix.WebErp.Core.Api
@@ -11,7 +8,7 @@ namespace Talsanix.WebErp.Core.Api
     /// <summary>
     /// 受控附件下载：凭有效的下载票据(SecureAttachmentTicketUtil, 附件列表给出的地址带票据)放行，否则返回403
     /// </summary>
-    public class SecureAttachmentHandler : IHttpHandler, IRequiresSessionState
+    public class SecureAttachmentHandler : IHttpHandler
     {
         private readonly string requestPath;
 
