@@ -272,8 +272,9 @@ namespace Talsanix.Tests
         [Fact]
         public void LoopApisFireOnTheirDelay()
         {
-            Assert.True(f.Api.Wait("/loop1", 2, 10000).Count >= 2);
-            Assert.True(f.Api.Wait("/loop2", 2, 12000).Count >= 2);
+            // 第三次请求到达时, 前两次的日志已写 (日志在收到返回之后才写)
+            Assert.True(f.Api.Wait("/loop1", 3, 30000).Count >= 3);
+            Assert.True(f.Api.Wait("/loop2", 3, 30000).Count >= 3);
             Assert.True(Convert.ToInt32(f.Db.Db().ExecuteScalar("select count(*) from p_systemEventApiLogTab where url like '%/loop2%'")) >= 2);
             Assert.True(Convert.ToInt32(f.Db.Db().ExecuteScalar("select count(*) from p_systemEventApiLogTab where action = '循环推送'")) >= 2);
         }
