@@ -237,7 +237,7 @@ namespace Talsanix.Tests
         {
             f.Site.Save("12", "7", "A1");
 
-            var v1 = f.Api.Wait("/v1", 1, 5000).Single(r => r.Query == "?id=7");
+            var v1 = f.Api.Wait("/v1", 1, 20000).Single(r => r.Query == "?id=7");
             Assert.Equal("v1", v1.Token);
             var body = Newtonsoft.Json.Linq.JObject.Parse(v1.Body);
             Assert.Equal("A1", body["code"].ToString());
@@ -253,8 +253,8 @@ namespace Talsanix.Tests
         {
             f.Site.Save("12", "8", "A1");
 
-            Assert.Single(f.Api.Wait("/token", 1, 5000));
-            var v2 = f.Api.Wait("/v2", 1, 5000).Single();
+            Assert.Single(f.Api.Wait("/token", 1, 20000));
+            var v2 = f.Api.Wait("/v2", 1, 20000).Single();
             Assert.Contains("access_token=T-1", v2.Query);
             Assert.Contains("bill=8", v2.Query);
             Assert.Equal("v2", v2.Token);

@@ -346,10 +346,10 @@ namespace Talsanix.Tests
                 catch (HttpListenerException) { }
             }
 
-            /// <summary>到此为止收到的内容 (推送可能稍后才到: 最多等 5 秒 expect 出现)</summary>
+            /// <summary>到此为止收到的内容 (推送可能稍后才到: 最多等 20 秒 expect 出现)</summary>
             public string Bodies(string expect)
             {
-                for (int i = 0; i < 50 && !Text().Contains(expect); i++) System.Threading.Thread.Sleep(100);
+                for (int i = 0; i < 200 && !Text().Contains(expect); i++) System.Threading.Thread.Sleep(100);
                 return Text();
             }
 

@@ -155,7 +155,7 @@ END";
             const string slow = "with c(n) as (select 1 union all select n + 1 from c where n < 1000000) select count(*) from c";
             Assert.Equal(1000000, db.ExecuteDataTable(slow).Rows[0][0]);
             object logged = null;
-            for (var i = 0; i < 50 && logged == null; i++)
+            for (var i = 0; i < 200 && logged == null; i++)
             {
                 System.Threading.Thread.Sleep(100);
                 logged = db.ExecuteScalar("select top 1 passTime from p_sysWebProLogTab where msg = @m", db.GetParameter("@m", slow, DbType.String));

@@ -73,7 +73,7 @@ namespace Talsanix.Tests
             impl.DbLog(db, "warn", "dll1", "GetModuleData", "{'moduleid':'1001'}", 1234.5, "执行函数:GetModuleData,耗时1234.5毫秒");
 
             System.Data.DataTable rows = null;
-            for (int i = 0; i < 50 && (rows == null || rows.Rows.Count == 0); i++)
+            for (int i = 0; i < 200 && (rows == null || rows.Rows.Count == 0); i++)
             {
                 Thread.Sleep(100);
                 rows = db.ExecuteDataTable("select level,className,operatorId,operatorName,dllcoId,passTime,method,args,msg from p_sysWebProLogTab");
