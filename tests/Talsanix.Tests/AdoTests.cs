@@ -77,6 +77,17 @@ namespace Talsanix.Tests
             }
         }
 
+        [Fact]
+        public void SlowQueryOnSQLiteReturnsItsRows()
+        {
+            // 超过 500 毫秒的查询记慢查询日志 (ADO-2): SQLite 上不查 SQL Server 的日志表, 照常返回结果
+            var db = new DbTemplate(NewDb(), "System.Data.SQLite");
+            var sTime = DateTime.Now;
+            var dt = db.ExecuteDataTable("with recursive c(x) as (select 1 union all select x+1 from c where x<5000000) select x from c where x % 1000000 = 0");
+            Assert.True((DateTime.Now - sTime).TotalMilliseconds > 500);
+            Assert.Equal(5, dt.Rows.Count);
+        }
+
         static void ExcuteInTran(DbTemplate db, string sql, int result)
         {
             db.ExecuteNonQuery(con =>

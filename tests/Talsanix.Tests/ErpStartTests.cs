@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using Talsanix.WebErp.Core.BLL.Impl.ADO;
 using Xunit;
 
@@ -33,7 +34,10 @@ namespace Talsanix.Tests
             Assert.Equal("用户名或密码错误", wrong["msg"]);
             Assert.Equal("没有访问权限", site.Send("/Api/ModuleAjaxApi.ashx", "method=GetRoles")["msg"]);
 
-            var token = site.SignIn();
+            var login = (Hashtable)site.Send("/Api/ModuleAjaxApi.ashx", "method=Login&LoginAccount=zhangsan&Pwd=123456")["data"];
+            Assert.Equal("zhangsan", login["UserName"]);
+            Assert.False(login.ContainsKey("InPwd") || login.ContainsKey("Pwd") || login.ContainsKey("ConnectionString"));//密码与连接串只留在服务器
+            var token = (string)login["Token"];
             var roles = site.Send("/Api/ModuleAjaxApi.ashx", "method=GetRoles&token=" + token);
             Assert.True((bool)roles["success"]);
             Assert.Equal(true, site.Send("/Api/ModuleAjaxApi.ashx", "method=LoginOut&token=" + token)["success"]);

@@ -32,11 +32,14 @@ namespace Talsanix.Web.Core.Entities
         public string RoleIds { get; set; }
         public string DepCode { get; set; }
         public string ClientId { get; set; }
+        [JsonIgnore]
         public string Pwd { get; set; }
         /// <summary>登录时输入的密码</summary>
+        [JsonIgnore]
         public string InPwd { get; set; }
         public string Token { get; set; }
         /// <summary>用户所在服务器(账套)的数据库连接</summary>
+        [JsonIgnore]
         public string ConnectionString { get; set; }
         /// <summary>登录设备的操作系统</summary>
         public string LoginOs { get; set; }

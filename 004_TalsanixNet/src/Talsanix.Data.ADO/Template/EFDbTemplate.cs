@@ -779,7 +779,7 @@ namespace Talsanix.Data.ADO.Template
         /// <param name="pma">参数</param>
         private void ProLog(double passT, string sql,DbParameter[] pma)
         {
-            if (sql.IndexOf("p_sysWebProLogTab") > -1) return;
+            if (sql.IndexOf("p_sysWebProLogTab") > -1 || !(Ado is Talsanix.Data.ADO.DbHandlers.SqlHandler)) return;
             var conStr = ConnectionString;
             var lastCheckTime = DateTime.Now;
             bool has = false;
