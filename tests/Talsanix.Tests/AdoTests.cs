@@ -82,10 +82,13 @@ namespace Talsanix.Tests
         {
             // 超过 500 毫秒的查询记慢查询日志 (ADO-2): SQLite 上不查 SQL Server 的日志表, 照常返回结果
             var db = new DbTemplate(NewDb(), "System.Data.SQLite");
-            var sTime = DateTime.Now;
-            var dt = db.ExecuteDataTable("with recursive c(x) as (select 1 union all select x+1 from c where x<5000000) select x from c where x % 1000000 = 0");
-            Assert.True((DateTime.Now - sTime).TotalMilliseconds > 500);
-            Assert.Equal(5, dt.Rows.Count);
+            for (var n = 5; ; n *= 4)//行数加到查询超过 500 毫秒 (快机器上也要到慢查询那一步)
+            {
+                var sTime = DateTime.Now;
+                var dt = db.ExecuteDataTable("with recursive c(x) as (select 1 union all select x+1 from c where x<" + n + "000000) select x from c where x % 1000000 = 0");
+                Assert.Equal(n, dt.Rows.Count);
+                if ((DateTime.Now - sTime).TotalMilliseconds > 500) break;
+            }
         }
 
         static void ExcuteInTran(DbTemplate db, string sql, int result)
