@@ -207,12 +207,12 @@ namespace SqlServerStandIn
         /// <summary>表的列与声明类型 (按列序)</summary>
         Dictionary<string, SqlT> ColumnTypes(string table) => TableColumns(table);
 
-        /// <summary>写入日期列的字符串常量先规范成存储格式 (与参数, getdate() 的格式一致, 比较才对)</summary>
+        /// <summary>写入日期列的字符串常量先规范成存储格式 (与参数, getdate() 的格式一致, 比较才对); bit 列的 'True'/'False', '1'/'0' 转成 1/0 (同 SQL Server)</summary>
         static string ValueFor(Dictionary<string, SqlT> types, string col, ScalarExpression v, Gen g)
         {
-            if (v is StringLiteral sl && types.TryGetValue(col, out var t) && t != null && t.IsDate)
+            if (v is StringLiteral sl && types.TryGetValue(col, out var t) && t != null && (t.IsDate || t.Name == "bit"))
             {
-                try { return Gen.Lit(Val.Str(Val.To(sl.Value, t))); } catch (TsqlError) { }
+                try { return t.IsDate ? Gen.Lit(Val.Str(Val.To(sl.Value, t))) : Val.Str(Val.To(sl.Value, t)); } catch (TsqlError) { }
             }
             return g.Expr(v);
         }

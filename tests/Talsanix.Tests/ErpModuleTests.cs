@@ -309,6 +309,65 @@ namespace Talsanix.Tests
             Assert.Empty((ArrayList)Call("GetCommentList", "ModuleId", "BM01", "idValue", "none")["data"]);
         }
 
+        // #15: 明细表格, 有空字段的记录, 删除桌面项, 打印任务, 未知右键菜单, 配置示例
+        [Fact]
+        public void Erp1_DetailGridWithColumns()
+        {
+            var lists = new[] { Rows(Call("GetModuleDetail", "ModuleId", "BM01")),
+                (ArrayList)((Hashtable)Call("GetModuleIniParams", "ModuleId", "BM01", "MenuId", "1")["data"])["Details"],
+                (ArrayList)((Hashtable)Call("GetAddOrUpdFields", "ModuleId", "BM01", "idValue", "1", "details", "1")["other"])["Details"] };
+            foreach (var list in lists)
+            {
+                var grid = (Hashtable)Assert.Single(list);
+                Assert.Equal("联系人", grid["title"]);
+                Assert.Equal("contactname,mobile,title", Col((ArrayList)grid["columns"], "name"));
+            }
+        }
+
+        [Fact]
+        public void Erp2_RecordWithEmptyFieldListed()
+        {
+            var id = (string)Call("AddOrUpd", "ModuleId", "BM01", "isadd", "1", "datas", "{\"custcode\":\"T1502\",\"custname\":\"无电话\",\"phone\":\"\"}")["other"];
+            Assert.Equal("T1502", Col(Rows(Call("GetModuleData", "ModuleId", "BM01", "w", " and id=" + id)), "custcode"));
+            Assert.Contains("T1502", Col(Rows(Call("GanttGetModuleData", "ModuleId", "BM01")), "custcode"));
+            Call("Delete", "ModuleId", "BM01", "ids", id);//其他测试列出全部客户
+        }
+
+        [Fact]
+        public void Erp10_DeletedDesktopItemHidden()
+        {
+            Assert.Contains("customers", Col(Rows(As("lisi", "GetBSDesktopData")), "itemcode"));
+            var id = site.Exec("select id from P_SystemOperFirstPageTab where operatorId=3 and itemCode='customers'").ToString();
+            Assert.True((bool)As("lisi", "DeleteBSDesktop", "table", "extend", "ids", id)["success"]);
+            Assert.DoesNotContain("customers", Col(Rows(As("lisi", "GetBSDesktopData")), "itemcode"));
+        }
+
+        [Fact]
+        public void Erp11_PrintJobRecordAndData()
+        {
+            var printId = Convert.ToString(((Hashtable)Call("GetPrintInfo", "ModuleId", "BM01", "name", "客户卡片", "record", "{\"id\":1}")["data"])["printId"]);
+            Assert.Equal("1", site.Exec("select billdocumentId from p_systemWebPrintTab where id=" + printId));
+            var data = (Hashtable)Call("GetWebPrintInfo", "ModuleId", "BM01", "name", "客户卡片", "record", "{\"id\":1}", "printId", printId)["other"];
+            Assert.Equal("华东贸易有限公司", data["custname"]);
+        }
+
+        [Fact]
+        public void Erp4_ContextMenuUnknownId()
+        {
+            var r = Call("ContextMenuClick", "ModuleId", "BM01", "mid", "999", "data", "{\"id\":1}");
+            Assert.False((bool)r["success"]);
+            Assert.DoesNotContain("服务器错误", r["msg"] + "");
+        }
+
+        [Fact]
+        public void Erp5_CardGroupTaskColumnsAndTimeEvents()
+        {
+            Assert.Equal("基本信息", ((Hashtable)Assert.Single(Rows(Call("GetModuleCardGroup", "ModuleId", "BM01"))))["groupName"]);
+            Assert.Equal("pu_billdocument_id,pu_supplier,pu_amount", Col(Rows(Call("GetTaskColumns", "ModuleId", "PO01", "TaskModuleId", "PO01")), "name"));
+            Assert.NotEmpty(Rows(Call("GetTimeEvent")));
+            Assert.Equal("BM01", Col(Rows(Call("GetTimeChangeList")), "dllcoid"));
+        }
+
         /// <summary>本机的极光推送替身: 记下 POST 的内容</summary>
         private sealed class PushRecorder : IDisposable
         {

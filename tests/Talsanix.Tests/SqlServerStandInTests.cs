@@ -91,6 +91,18 @@ END";
         }
 
         [Fact]
+        public void BitColumnTakesStringLiterals()
+        {
+            Insert("B1", "开关", 1m);
+            db.ExecuteNonQuery("update t_goods set enabled='False' where code='B1'");
+            Assert.Equal(1, db.ExecuteScalar("select count(1) from t_goods where code='B1' and isnull(enabled,1) <> 1"));
+            db.ExecuteNonQuery("update t_goods set enabled='True' where code='B1'");
+            Assert.Equal(0, db.ExecuteScalar("select count(1) from t_goods where code='B1' and isnull(enabled,1) <> 1"));
+            db.ExecuteNonQuery("insert into t_goods (code, enabled) values ('B2', '0')");
+            Assert.Equal(false, db.ExecuteScalar("select enabled from t_goods where code='B2'"));
+        }
+
+        [Fact]
         public void PagingByCountSqlAndRowNumber()
         {
             for (var i = 1; i <= 25; i++) Insert("P" + i, "分页" + i, i);

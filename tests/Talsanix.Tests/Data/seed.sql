@@ -394,3 +394,34 @@ BEGIN
     EXEC p_billApply 'PO01', 'PO202601010001', 1, N'管理员', '1', @msg OUTPUT
 END
 GO
+
+-- 模块配置示例 (#15)
+-- BM01: the 联系人 tab is a detail grid with its own columns (p_systemdlltabdetailgrid; with UnionModule it would be the
+-- embedded module BM02 without them); search conditions that also hold for an empty (NULL) field, as ReqSearchCondition
+-- adds every condition, empty values too; the print SQL of GetPrintInfo / GetWebPrintInfo (p_systemdlltab.PrintSQL).
+UPDATE p_systemdlltabdetail SET UnionModule = NULL WHERE tab = 'BM01' AND detailKey = 'BM02'
+UPDATE wms_control SET WhereCond = 'and isnull(' + FieldName + ','''') like ''%{value}%''' WHERE formkey = 'C-BM01'
+UPDATE p_systemdlltab SET PrintSQL = 'select * from bas_customer where id={id}' WHERE DllCoid = 'BM01' AND PrintSQL IS NULL
+GO
+-- BM01's card group (GetModuleCardGroup: p_systemCardTab.sourceKey = module formkey, its rows in p_systemCardDetailTab by
+-- the group's formkey; rows without colname are the card's lines), the task columns of PO01 and BM01 (GetTaskColumns:
+-- stepCode 998 in p_systembillstepgrid / p_systemdlltabflowstepgrid, isVisible 0 = shown), a time event (GetTimeEvent:
+-- P_SystemDevHisTab) and a timed view (GetTimeChangeList: BI_TimeChangeList)
+IF NOT EXISTS (SELECT 1 FROM p_systemcardtab WHERE sourceKey = 'F-BM01')
+BEGIN
+    INSERT INTO p_systemcardtab (formkey, sourceKey, maincard, name, groupname, groupvisible, orderid, mxorderid, visible)
+    VALUES ('K-BM01', 'F-BM01', 1, N'客户卡片', N'基本信息', 1, 1, 0, 1)
+    INSERT INTO p_systemcarddetailtab (sourceKey, colid, rowid, displaytext, fieldWidth, rowheight, fontsize, fbold, visible, orderid)
+    VALUES ('K-BM01', 1, 1, '{custname}', 100, 24, 14, 1, 1, 1)
+    INSERT INTO p_systemcarddetailtab (sourceKey, colid, rowid, displaytext, fieldWidth, rowheight, fontsize, fbold, visible, orderid)
+    VALUES ('K-BM01', 1, 2, N'电话：{phone}', 100, 20, 12, 0, 1, 2)
+    INSERT INTO p_systembillstepgrid (typecode, stepcode, FieldName, username, width, orderid, isVisible, dataformat) VALUES ('PO01', 998, 'pu_billdocument_id', N'单据编号', 140, 1, 0, '')
+    INSERT INTO p_systembillstepgrid (typecode, stepcode, FieldName, username, width, orderid, isVisible, dataformat) VALUES ('PO01', 998, 'pu_supplier', N'供应商', 160, 2, 0, '')
+    INSERT INTO p_systembillstepgrid (typecode, stepcode, FieldName, username, width, orderid, isVisible, dataformat) VALUES ('PO01', 998, 'pu_amount', N'金额', 100, 3, 0, '0.00')
+    INSERT INTO p_systemdlltabflowstepgrid (typecode, stepcode, FieldName, username, width, orderid, isVisible, dataformat) VALUES ('BM01', 998, 'CustCode', N'客户编码', 100, 1, 0, '')
+    INSERT INTO p_systemdlltabflowstepgrid (typecode, stepcode, FieldName, username, width, orderid, isVisible, dataformat) VALUES ('BM01', 998, 'CustName', N'客户名称', 160, 2, 0, '')
+    INSERT INTO P_SystemDevHisTab (EmployeeId, devid, devname, logindate) VALUES (1, 'V1.0', N'系统上线', '2026-01-01')
+    INSERT INTO BI_TimeChangeList (dllcoid, loadDll, title, desp, showTime, showMode, refreshTime)
+    VALUES ('BM01', 'Talsanix.PubBrower.dll', N'客户档案', N'客户数', 10, 0, 60)
+END
+GO

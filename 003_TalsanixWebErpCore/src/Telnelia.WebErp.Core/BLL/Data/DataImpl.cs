@@ -285,7 +285,12 @@ namespace Talsanix.WebErp.Core.BLL.Data
         }
         private DataTable GetBaesModuleDetailsPrivate(string fromkey, string userid, string username)
         {
+            // 另一产品的明细配置 (p_systemcmptab/p_formreporttab) 不参与编译, 见 README; ERP 的明细表格为 p_systemDlltabDetail (列按 detailKey 取)
+#if GUBUY
             string sql = @"SELECT dtl.TabName,dtlCButtonClick,p_formreporttab.* ,dtlsqljson FROM   p_systemcmptab dtl inner join  p_formreporttab on dtl.formkey=p_formreporttab.FormKey where  dtl.Style LIKE '%@p_formreporttab@%' AND ControlID=@key";
+#else
+            string sql = @"select *, detailKey fromkey from p_systemDlltabDetail where tabKey=@key and isnull(isVisible,0)=0 order by orderid";
+#endif
             return dbOperator.ExecuteDataTable(sql, dbOperator.GetParameter("@key", fromkey, DbType.String));
         }
 
@@ -466,7 +471,11 @@ namespace Talsanix.WebErp.Core.BLL.Data
             try
             {
              
+#if GUBUY
                 return GetBaseDetailColumnRowsPrivate(fromkey, userId, userName, id);
+#else
+                return GetDetailGridColumns(fromkey, userId, userName, id);
+#endif
             }
             catch (Exception)
             {

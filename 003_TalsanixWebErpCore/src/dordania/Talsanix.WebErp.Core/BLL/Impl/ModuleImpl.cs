@@ -168,7 +168,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             var md = GetModule(moduleId);
             var idField = md.IdField;
             string recordId = record?[idField]?.ToString() ?? "";
-            heads.Add("billdocumentId", recordId);
+            heads.Add("billdocumentid", recordId);
             if (row != null)
             {
                 foreach(DictionaryEntry de in row)

@@ -33,10 +33,10 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         private BaseResponse GoContextMenuClick(SysPoPupMenuBtn btn, Hashtable record, Hashtable leftRecord, string moduleId, int menuid)
         {
             BaseResponse response = new BaseResponse();
-            btn.Record = record;
-            btn.ModuleId = moduleId;
             if (btn != null)
             {
+                btn.Record = record;
+                btn.ModuleId = moduleId;
                 switch (btn.actiontype)
                 {
                     case 0://执行Sql
