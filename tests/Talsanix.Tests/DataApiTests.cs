@@ -113,6 +113,13 @@ namespace Talsanix.Tests
             ModuleEventImpl.Instance.CallAfterModuleDataChange(module, ActionType.Add, new BaseResponse(true, ""));
         }
 
+        /// <summary>模块 moduleId 的记录审核了一步 (direction: F 通过, R 不通过)</summary>
+        public void Audit(string moduleId, string idValue, string direction)
+        {
+            var module = new ModuleBase { ModuleId = moduleId, IdValue = idValue, MasterData = new Hashtable { { "id", idValue } } };
+            ModuleEventImpl.Instance.CallAfterModuleAuditStateChange(module, new BillStateEn { Direction = direction }, new BaseResponse(true, ""));
+        }
+
         public override object InitializeLifetimeService()
         {
             return null;
@@ -190,6 +197,11 @@ namespace Talsanix.Tests
             V2Id = AddApi("url,dllcoid,reqDataType,resDataType,method,actionType,eType,eTypeCode,ver,dataSource,condition,isSucceedCond,tokenApiId,finshAction,finshDataPm,finshDataType,disableTag",
                 $"'{url}/v2?access_token={{token}}','12',1,1,1,0,'AfterModuleDataChange',0,2,'@select ''{{idvalue}}'' as billid, ''{{code}}'' as code','''{{code}}''=''A1''','0',{tokenId},'@insert into t_apiresult (no,src) values (''{{no}}'',''v2-{{billid}}'')','data',1,1",
                 "0,'code','{code}'", "2,'X-Token','v2'", "3,'bill','{billid}'", "1,'success','code'");
+            // 审核事件接口 (eTypeCode 31 = 审核通过): v1 /a1, v2 /a2
+            AddApi("url,dllcoid,reqDataType,resDataType,method,actionType,eType,eTypeCode,ver,isSucceedCond,disableTag",
+                $"'{url}/a1?id={{idvalue}}','14',1,1,1,0,'AfterModuleAuditStateChange',31,1,'0',1", "1,'success','code'");
+            AddApi("url,dllcoid,reqDataType,resDataType,method,actionType,eType,eTypeCode,ver,isSucceedCond,disableTag",
+                $"'{url}/a2','14',1,1,1,0,'AfterModuleAuditStateChange',31,2,'0',1", "3,'id','{idvalue}'", "1,'success','code'");
             AddApi("url,reqDataType,resDataType,method,actionType,actionDelay,ver,disableTag", $"'{url}/loop1',1,1,0,1,3000,1,1");
             AddApi("url,reqDataType,resDataType,method,actionType,actionDelay,ver,isSucceedCond,disableTag", $"'{url}/loop2',1,1,0,1,1000,2,'0',1", "1,'success','code'");
 
@@ -267,6 +279,18 @@ namespace Talsanix.Tests
             // 条件 '{code}'='A1' 不成立时不发送
             f.Site.Save("12", "9", "B2");
             Assert.Single(f.Api.Wait("/v2", 2, 1500));
+        }
+
+        [Fact]
+        public void AuditApisFireOnAPassNotOnARejection()
+        {
+            f.Site.Audit("14", "5", "R");
+            f.Site.Audit("14", "6", "F");
+            foreach (var path in new[] { "/a1", "/a2" })
+            {
+                f.Api.Wait(path, 1, 20000);
+                Assert.Contains("id=6", Assert.Single(f.Api.Wait(path, 2, 1500)).Query);
+            }
         }
 
         [Fact]

@@ -309,6 +309,59 @@ namespace Talsanix.Tests
             Assert.Empty((ArrayList)Call("GetCommentList", "ModuleId", "BM01", "idValue", "none")["data"]);
         }
 
+        // 审核 (#16): 拒绝的审核不改数据, 审核人保存步骤字段, 知会确认, 通过后推送下一步的审核人
+
+        [Fact]
+        public void Erp7_RefusedBillAuditSavesNothing()
+        {
+            var no = NewBill("拒绝审核");
+            Call("BillApply", "ModuleId", "PO01", "idValue", no);
+            Func<string, string, string, Hashtable> audit = (user, step, remark) => As(user, "BillAudit", "ModuleId", "PO01", "idValue", no, "stepCode", step,
+                "master", "{\"pu_billdocument_id\":\"" + no + "\",\"pu_remark\":\"" + remark + "\"}", "detail", "[{\"pd_goods\":\"笔\",\"pd_qty\":8,\"pd_price\":10,\"pd_amount\":80}]");
+            var saved = "select isnull(pu_remark,'') from bil_purchase where pu_billdocument_id='" + no + "'";
+            Assert.False((bool)audit("lisi", "1", "李四")["success"]);//不是当前步骤的审核人
+            Assert.Equal("", site.Exec(saved));
+            Assert.True((bool)audit("zhangsan", "1", "张三")["success"]);
+            Assert.True((bool)As("lisi", "BillAudit", "ModuleId", "PO01", "idValue", no, "stepCode", "2")["success"]);
+            Assert.Equal("数据已审核完成", audit("lisi", "2", "李四")["msg"]);
+            Assert.Equal("张三", site.Exec(saved));
+        }
+
+        [Fact]
+        public void Erp7_BaseAuditSavesTheStepFields()
+        {
+            var cust = (string)Call("AddOrUpd", "ModuleId", "BM01", "isadd", "1", "datas", "{\"custcode\":\"T702\",\"custname\":\"审核改字段\"}")["other"];
+            Call("BaseApply", "ModuleId", "BM01", "idValue", cust);
+            var r = Call("BaseAudit", "ModuleId", "BM01", "idValue", cust, "stepCode", "1", "audit", "1", "datas", "{\"id\":" + cust + ",\"remark\":\"审核时改\"}");
+            Assert.True((bool)r["success"], r["msg"] as string);
+            Assert.Equal("审核时改", site.Exec("select remark from bas_customer where id=" + cust));
+        }
+
+        [Fact]
+        public void Erp14_StepAndAuditorComfirmOpersSeeTheMessage()
+        {
+            var no = NewBill("知会");
+            Call("BillApply", "ModuleId", "PO01", "idValue", no);
+            Assert.True((bool)Call("BillAudit", "ModuleId", "PO01", "idValue", no, "stepCode", "1", "comfirmOpers", "管理员")["success"]);
+            Assert.True((bool)Call("SeeOneAuditMsg", "ModuleId", "PO01", "idValue", no)["data"]);//步骤 2 的知会人 (种子数据)
+            Assert.True((bool)As("管理员", "SeeOneAuditMsg", "ModuleId", "PO01", "idValue", no)["data"]);//审核人指定的知会人
+            Assert.False((bool)As("lisi", "SeeOneAuditMsg", "ModuleId", "PO01", "idValue", no)["data"]);
+        }
+
+        [Fact]
+        public void Erp27_PassPushesTheNextAuditorWithHerCount()
+        {
+            using (var jpush = new PushRecorder())
+            {
+                site.InSite(typeof(ErpModuleInSite), "SetAppSetting", "JPushApiUrl", jpush.Url);
+                var no = NewBill("推送");
+                Call("BillApply", "ModuleId", "PO01", "idValue", no);
+                Assert.True((bool)Call("BillAudit", "ModuleId", "PO01", "idValue", no, "stepCode", "1")["success"]);
+                var total = "\"total\":" + site.Exec("select count(1) from wms_billflowoper where stepover=0 and modid='PO01' and operators='lisi'") + ",";
+                Assert.Contains(jpush.Bodies(total).Split('\n'), l => l.Contains("\"alias\":[\"TSX_3\"]") && l.Contains(total));//lisi 待审的单据数
+            }
+        }
+
         /// <summary>本机的极光推送替身: 记下 POST 的内容</summary>
         private sealed class PushRecorder : IDisposable
         {

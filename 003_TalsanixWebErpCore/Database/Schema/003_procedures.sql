@@ -121,6 +121,41 @@ BEGIN
 END
 GO
 
+-- p_system_flowcomfirm: records to be confirmed (知会, p_baseflowcomfirm / wms_billflowcomfirm, confirmed by DataImpl.ComfirmMsg):
+-- one row for each employee named in @opers, on the step the record's flow row stands on.
+IF OBJECT_ID('p_system_flowcomfirm') IS NOT NULL DROP PROCEDURE p_system_flowcomfirm
+GO
+CREATE PROCEDURE p_system_flowcomfirm
+    @modType INT,
+    @typeCode VARCHAR(50),
+    @keyvalue VARCHAR(100),
+    @opers NVARCHAR(2000)
+AS
+BEGIN
+    SET NOCOUNT ON
+    DECLARE @list NVARCHAR(2000), @name NVARCHAR(100), @pos INT, @uid INT, @stepCode INT
+    IF @modType = 1
+        SELECT @stepCode = stepcode FROM p_baseflowoper WHERE modid = @typeCode AND keyvalue = @keyvalue
+    ELSE
+        SELECT @stepCode = stepcode FROM wms_billflowoper WHERE modid = @typeCode AND keyvalue = @keyvalue
+    IF @stepCode IS NULL RETURN 0
+    SET @list = REPLACE(REPLACE(ISNULL(@opers, ''), ';', ','), ' ', '') + ','
+    WHILE LEN(@list) > 0
+    BEGIN
+        SET @pos = CHARINDEX(',', @list)
+        SET @name = LEFT(@list, @pos - 1)
+        SET @list = SUBSTRING(@list, @pos + 1, LEN(@list))
+        SET @uid = NULL
+        IF @name <> '' SELECT TOP 1 @uid = EmployeeId FROM p_employeetab WHERE EmployeeName = @name AND ISNULL(Sign, 0) = 0
+        IF @uid IS NOT NULL AND @modType = 1
+            INSERT INTO p_baseflowcomfirm (modid, keyvalue, stepcode, operatorid, comfirmFlag) VALUES (@typeCode, @keyvalue, @stepCode, @uid, 0)
+        IF @uid IS NOT NULL AND @modType = 2
+            INSERT INTO wms_billflowcomfirm (modid, keyvalue, stepcode, operatorid, comfirmFlag) VALUES (@typeCode, @keyvalue, @stepCode, @uid, 0)
+    END
+    RETURN 1
+END
+GO
+
 -- p_system_flowapply: submit (@comfirmType=1) or withdraw (2) a record into/out of its audit flow.
 IF OBJECT_ID('p_system_flowapply') IS NOT NULL DROP PROCEDURE p_system_flowapply
 GO
@@ -136,7 +171,7 @@ AS
 BEGIN
     SET NOCOUNT ON
     DECLARE @table VARCHAR(100), @idField VARCHAR(100), @prefix VARCHAR(20), @sql NVARCHAR(2000)
-    DECLARE @cur INT, @stepover INT, @billtype INT, @first INT, @cnt INT, @operators NVARCHAR(2000)
+    DECLARE @cur INT, @stepover INT, @billtype INT, @first INT, @cnt INT, @operators NVARCHAR(2000), @comfirm NVARCHAR(2000)
     SET @msg = ''
     EXEC p_system_flowmodule @typeCode, @modType, @table OUTPUT, @idField OUTPUT, @prefix OUTPUT
     IF @table IS NULL OR ISNULL(@idField, '') = ''
@@ -237,10 +272,11 @@ BEGIN
     END
     EXEC p_system_flowsetstate @table, @idField, @prefix, @billDocumentId, 'A', @first, @billtype, @operatorid, @operatorName
     IF @modType = 1
-        SELECT TOP 1 @operators = operuser FROM p_systemdlltabflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @first
+        SELECT TOP 1 @operators = operuser, @comfirm = comfirmOper FROM p_systemdlltabflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @first
     ELSE
-        SELECT TOP 1 @operators = operuser FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @first
+        SELECT TOP 1 @operators = operuser, @comfirm = comfirmOper FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @first
     EXEC p_system_flownotify @typeCode, @billDocumentId, @first, @operators
+    EXEC p_system_flowcomfirm @modType, @typeCode, @billDocumentId, @comfirm
     RETURN 1
 END
 GO
@@ -267,7 +303,7 @@ BEGIN
     SET NOCOUNT ON
     DECLARE @table VARCHAR(100), @idField VARCHAR(100), @prefix VARCHAR(20)
     DECLARE @cur INT, @stepover INT, @billtype INT, @operators NVARCHAR(2000), @next INT, @stepName NVARCHAR(100), @action VARCHAR(1)
-    DECLARE @passed VARCHAR(1000), @s INT
+    DECLARE @passed VARCHAR(1000), @s INT, @comfirm NVARCHAR(2000)
     SET @msg = ''
     SET @Direction = UPPER(ISNULL(@Direction, 'F'))
     EXEC p_system_flowmodule @typeCode, @modType, @table OUTPUT, @idField OUTPUT, @prefix OUTPUT
@@ -414,11 +450,12 @@ BEGIN
     EXEC p_system_flowsetstate @table, @idField, @prefix, @billDocumentId, @action, @next, @billtype, @operatorid, @operatorName
     SET @operators = NULL
     IF @action = 'A' AND @modType = 1
-        SELECT TOP 1 @operators = operuser FROM p_systemdlltabflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @next
+        SELECT TOP 1 @operators = operuser, @comfirm = comfirmOper FROM p_systemdlltabflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @next
     IF @action = 'A' AND @modType = 2
-        SELECT TOP 1 @operators = operuser FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @next
+        SELECT TOP 1 @operators = operuser, @comfirm = comfirmOper FROM p_systembillflowtypestep WHERE typecode = @typeCode AND ISNULL(billtype, 0) = @billtype AND stepcode = @next
     IF @action <> 'A' SET @next = 0
     EXEC p_system_flownotify @typeCode, @billDocumentId, @next, @operators
+    EXEC p_system_flowcomfirm @modType, @typeCode, @billDocumentId, @comfirm
     RETURN 1
 END
 GO
@@ -478,6 +515,7 @@ BEGIN
     BEGIN TRY
         IF @own = 1 BEGIN TRAN
         EXEC @r = p_system_flowaudit 1, @typeCode, @stepCode, @billDocumentId, @operatorid, @operatorName, @auditAdvice, @Direction, @backStepCode, @auditSignature, @msg OUTPUT
+        IF @r = 1 EXEC p_system_flowcomfirm 1, @typeCode, @billDocumentId, @comfirm_opers
         IF @own = 1 BEGIN IF @r = 1 COMMIT ELSE ROLLBACK END
         RETURN @r
     END TRY
@@ -578,6 +616,7 @@ BEGIN
     BEGIN TRY
         IF @own = 1 BEGIN TRAN
         EXEC @r = p_system_flowaudit 2, @typeCode, @stepCode, @billDocumentId, @operatorid, @operatorName, @auditAdvice, @Direction, @backStepCode, @auditSignature, @msg OUTPUT
+        IF @r = 1 EXEC p_system_flowcomfirm 2, @typeCode, @billDocumentId, @comfirm_opers
         IF @own = 1 BEGIN IF @r = 1 COMMIT ELSE ROLLBACK END
         RETURN @r
     END TRY
@@ -678,7 +717,9 @@ BEGIN
     DECLARE @own INT
     SET @msg = ''
     IF @SaveType IN (2, 3) AND ISNULL(@comfirmFlag, 0) <> 3 AND ISNULL(@KeyValue, '') <> ''
-       AND EXISTS (SELECT 1 FROM p_baseflowoper WHERE modid = @modid AND keyvalue = @KeyValue AND (ISNULL(stepcode, 0) > 0 OR stepover = 1))
+       AND EXISTS (SELECT 1 FROM p_baseflowoper WHERE modid = @modid AND keyvalue = @KeyValue AND (ISNULL(stepcode, 0) > 0 OR stepover = 1)
+           AND NOT (@SaveType = 2 AND ISNULL(stepover, 0) = 0
+           AND CHARINDEX(',' + ISNULL(@operatorname, '') + ',', ',' + REPLACE(REPLACE(ISNULL(operators, ''), ';', ','), ' ', '') + ',') > 0))
     BEGIN
         SET @msg = CASE WHEN @SaveType = 3 THEN N'数据已提交审核，不能删除' ELSE N'数据已提交审核，不能修改' END
         RETURN 0
@@ -744,7 +785,7 @@ AS
 BEGIN
     SET NOCOUNT ON
     DECLARE @typeCode VARCHAR(50), @detailTable VARCHAR(100), @detailPrefix VARCHAR(20), @tmp VARCHAR(120)
-    DECLARE @cols NVARCHAR(4000), @name VARCHAR(128), @colid INT, @maxcol INT, @cmd NVARCHAR(MAX), @own INT
+    DECLARE @cols NVARCHAR(4000), @name VARCHAR(128), @colid INT, @maxcol INT, @cmd NVARCHAR(MAX), @own INT, @operName NVARCHAR(50)
     SET @msg = ''
     SELECT TOP 1 @typeCode = typeCode, @detailTable = DetailTable, @detailPrefix = NULLIF(detailprefix, '')
     FROM p_systembilltype WHERE billSeq = @operateway OR typeCode = @operateway
@@ -756,10 +797,17 @@ BEGIN
         SET @msg = N'未找到单据类型【' + ISNULL(@operateway, '') + N'】'
         RETURN -1
     END
-    IF ISNULL(@auditFlag, 0) = 0 AND @Fbilltagid = 2
-       AND EXISTS (SELECT 1 FROM wms_billflowoper WHERE modid = @typeCode AND keyvalue = @billdocument_id AND (ISNULL(stepcode, 0) > 0 OR stepover = 1))
+    -- 审核时 (@auditFlag) 的保存: 单据未审核完成, 且操作员是当前步骤的审核人 (同 p_system_flowaudit)
+    SELECT @operName = EmployeeName FROM p_employeetab WHERE EmployeeId = @Operatorid
+    IF @Fbilltagid = 2
+       AND EXISTS (SELECT 1 FROM wms_billflowoper WHERE modid = @typeCode AND keyvalue = @billdocument_id AND (ISNULL(stepcode, 0) > 0 OR stepover = 1)
+           AND (ISNULL(@auditFlag, 0) = 0 OR stepover = 1 OR (ISNULL(operators, '') <> '' AND ISNULL(@operName, '') <> N'管理员'
+           AND CHARINDEX(',' + ISNULL(@operName, '') + ',', ',' + REPLACE(REPLACE(operators, ';', ','), ' ', '') + ',') = 0)))
     BEGIN
         SET @msg = N'单据已提交审核，不能修改'
+        IF ISNULL(@auditFlag, 0) <> 0
+            SELECT @msg = CASE WHEN stepover = 1 THEN N'数据已审核完成' ELSE N'【' + ISNULL(@operName, '') + N'】不是当前步骤的审核人' END
+            FROM wms_billflowoper WHERE modid = @typeCode AND keyvalue = @billdocument_id
         RETURN -1
     END
     SET @own = CASE WHEN @@TRANCOUNT = 0 THEN 1 ELSE 0 END

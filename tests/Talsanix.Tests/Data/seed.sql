@@ -394,3 +394,8 @@ BEGIN
     EXEC p_billApply 'PO01', 'PO202601010001', 1, N'管理员', '1', @msg OUTPUT
 END
 GO
+
+-- 审核通知人 (#16)
+-- PO01 第 2 步 (经理审批) 的知会人 zhangsan: 单据到这一步时记入 wms_billflowcomfirm, 由 SeeOneAuditMsg 确认
+UPDATE p_systembillflowtypestep SET comfirmOper = 'zhangsan' WHERE typecode = 'PO01' AND stepcode = 2
+GO

@@ -20,7 +20,7 @@ namespace Talsanix.WebErp.Core.BLL.Abstract
             : this()
         {
             OperEvent = ev;
-            AcType = aType;
+            if (aType != ActionType.None) AcType = aType;//审核事件不给类型, 由 AuditDirection 得出
         }
         public ModuleEventPms(OperateEvent ev, ActionType aType, ModuleBase module, SysPoPupMenuBtn btn = null, BillStateEn stateEn = null, BaseResponse response = null, FileUtil.PathInfo fInfo = null)
             : this(ev, aType)

@@ -18,7 +18,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// <param name="exec">审核动作，返回是否成功</param>
         public void BasePush(string i_parmaryvalue, string i_stepcode, string i_menuid, Func<bool> exec)
         {
-            Push(@"select operators,ToolsName menuname,'1'+CAST(b.dllid as varchar(10)) id from P_baseflowOper a,P_systemdlltab b where a.modid=b.DllCoid and keyvalue=@keyvalue and a.stepover=0",
+            Push(@"select operators,ToolsName menuname,'1'+CAST(b.dllid as varchar(10)) id,a.modid,a.stepcode from P_baseflowOper a,P_systemdlltab b where a.modid=b.DllCoid and keyvalue=@keyvalue and a.stepover=0",
                 i_parmaryvalue, i_stepcode, i_menuid, exec, helper => helper.push_base_oper_message());
         }
 
@@ -27,7 +27,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// </summary>
         public void BillPush(string i_billid, string i_stepcode, string i_menuid, Func<bool> exec)
         {
-            Push(@"select operators,typeName menuname,'2'+CAST(b.id as varchar(10)) id from wms_billflowOper a,p_systembilltype b where a.modid=b.typeCode and keyvalue=@keyvalue and a.stepover=0",
+            Push(@"select operators,typeName menuname,'2'+CAST(b.id as varchar(10)) id,a.modid,a.stepcode from wms_billflowOper a,p_systembilltype b where a.modid=b.typeCode and keyvalue=@keyvalue and a.stepover=0",
                 i_billid, i_stepcode, i_menuid, exec, helper => helper.push_bill_oper_message());
         }
 
@@ -44,6 +44,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     beforeUsers = dt.Rows[0]["operators"]?.ToString() ?? "";
                     beforeMenuName = dt.Rows[0]["menuname"]?.ToString() ?? "";
                     beforeId = Convert.ToInt32(dt.Rows[0]["id"]?.ToString() ?? "0");
+                    menuId = dt.Rows[0]["modid"]?.ToString() ?? menuId;//PushHelper 按模块编号 (流程记录的 modid) 统计待审数
                 }
             }
             catch (Exception ex)
@@ -55,6 +56,9 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
             try
             {
+                //审核后记录所在的步骤: PushHelper 按它找下一步的审核人 (流程结束时仍为审核前的步骤)
+                var after = dbOperator.ExecuteDataTable(beforeSql, dbOperator.GetParameter("@keyvalue", keyValue, DbType.String));
+                if (after != null && after.Rows.Count > 0) stepCode = after.Rows[0]["stepcode"]?.ToString() ?? stepCode;
                 send(new PushHelper(keyValue, stepCode, menuId, beforeUsers, beforeMenuName, beforeId) { dbOperator = dbOperator });
             }
             catch (Exception ex)
