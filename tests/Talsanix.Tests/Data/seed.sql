@@ -425,3 +425,8 @@ BEGIN
     VALUES ('BM01', 'Talsanix.PubBrower.dll', N'客户档案', N'客户数', 10, 0, 60)
 END
 GO
+
+-- 审核通知人 (#16)
+-- PO01 第 2 步 (经理审批) 的知会人 zhangsan: 单据到这一步时记入 wms_billflowcomfirm, 由 SeeOneAuditMsg 确认
+UPDATE p_systembillflowtypestep SET comfirmOper = 'zhangsan' WHERE typecode = 'PO01' AND stepcode = 2
+GO
