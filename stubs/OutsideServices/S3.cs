@@ -2,6 +2,7 @@
 // 每个请求查 AWS SigV4 签名 (Authorization: AWS4-HMAC-SHA256 Credential=.., SignedHeaders=.., Signature=..):
 // 按收到的方法、原样路径、查询串、签名头重算规范请求与签名, 核对 x-amz-content-sha256 与请求体, x-amz-date 与本机时间相差不超过 15 分钟.
 // 支持 PUT (存对象; 带 x-amz-copy-source 时复制), GET, HEAD, DELETE; 不支持分段上传、列表、建桶 (桶由 --bucket 给出).
+// 桶按允许公开下载的桶回答 (MinIO 的 download 策略): 不带 Authorization 的 GET/HEAD 不查签名, 其它不带签名的请求 403.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
@@ -32,7 +33,9 @@ namespace OutsideServices
             var raw = req.RawUrl ?? "/";
             var q = raw.IndexOf('?');
             var rawPath = q < 0 ? raw : raw.Substring(0, q);
-            var authError = CheckSignature(req, rawPath, q < 0 ? "" : raw.Substring(q + 1), body);
+            //公开下载的桶: MinioPublicBaseUrl 的地址由浏览器直接打开
+            var publicRead = req.Headers["Authorization"] == null && (req.HttpMethod == "GET" || req.HttpMethod == "HEAD");
+            var authError = publicRead ? null : CheckSignature(req, rawPath, q < 0 ? "" : raw.Substring(q + 1), body);
             if (authError != null)
             {
                 await Error(res, 403, authError.Value.code, authError.Value.msg, rawPath);

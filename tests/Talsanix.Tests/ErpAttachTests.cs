@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Web;
 using Talsanix.Web.Core.Util;
@@ -48,6 +49,34 @@ namespace Talsanix.Tests
             return File.Exists(path) ? File.ReadAllText(path) : null;
         }
 
+        /// <summary>ModuleAjaxApi 的应答</summary>
+        private Hashtable Erp(string query, string token)
+        {
+            return site.Send("/Api/ModuleAjaxApi.ashx", "method=" + query + "&token=" + token);
+        }
+
+        /// <summary>记录的附件名 (GetAttcData)</summary>
+        private string AttcNames(string idValue, string token)
+        {
+            return string.Join(",", ((ArrayList)Erp("GetAttcData&ModuleId=BM01&specNo=0101&idValue=" + idValue, token)["data"]).Cast<Hashtable>().Select(h => h["sname"]).OrderBy(n => n));
+        }
+
+        /// <summary>DownLoadFiels 给出的 zip 里各文件的内容 (排序)</summary>
+        private string[] ZipTexts(string link)
+        {
+            using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.Combine(site.Dir, link.Split('?')[0].TrimStart('/'))))
+            {
+                return zip.Cast<ICSharpCode.SharpZipLib.Zip.ZipEntry>().Select(e => new StreamReader(zip.GetInputStream(e)).ReadToEnd()).OrderBy(t => t, StringComparer.Ordinal).ToArray();
+            }
+        }
+
+        /// <summary>附件存到 s3 替身的网站设置</summary>
+        private static string MinioSettings(OutsideStandIn s3)
+        {
+            return string.Format("<add key=\"AttachmentStorage\" value=\"Minio\" /><add key=\"MinioEndpoint\" value=\"{0}\" /><add key=\"MinioAccessKey\" value=\"ak\" />"
+                + "<add key=\"MinioSecretKey\" value=\"sk\" /><add key=\"MinioPublicBaseUrl\" value=\"{0}/talsanix\" />", s3.Url);
+        }
+
         [Fact]
         public void AppChunkedUploadJoinsTheChunksAndRegistersTheFile()
         {
@@ -59,6 +88,7 @@ namespace Talsanix.Tests
             Assert.Equal(1, Convert.ToInt32(Call("method=DoCheck" + q)["other"]));//临时文件已在
             Assert.True((bool)Call("method=DoComplete" + q)["success"]);
             Assert.Equal("abcdefghi", FileAt("Attachment/BM01/71/01/a.txt"));
+            Assert.Equal("文件已存在,您确定要覆盖？", Call("method=DoCheck" + q)["msg"]);
 
             var r = Call("method=DoUpload&ModuleId=BM01" + q.Replace("value=71", "value=72"), "application/octet-stream", Encoding.UTF8.GetBytes("one piece"));
             Assert.True((bool)r["success"], (string)r["msg"]);
@@ -107,8 +137,8 @@ namespace Talsanix.Tests
             var r = Call("method=MoveFileTo&ModuleId=BM01&filename=mv.txt&sid=91&tid=92&specno=0101&newname=mv2.txt&token=" + token);
             Assert.True((bool)r["success"], (string)r["msg"]);
             Assert.Null(FileAt("Attachment/BM01/91/mv.txt"));
-            Assert.Equal("合同正文 v1", FileAt("92/0101/mv2.txt"));
-            Assert.Equal("/fileRoot/92/0101/mv2.txt", site.Exec("select webpath from p_fm_filetab where sname='mv2.txt'"));
+            Assert.Equal("合同正文 v1", FileAt("Attachment/BM01/92/0101/mv2.txt"));
+            Assert.Equal("/fileRoot/Attachment/BM01/92/0101/mv2.txt", site.Exec("select webpath from p_fm_filetab where sname='mv2.txt'"));
         }
 
         [Fact]
@@ -153,6 +183,73 @@ namespace Talsanix.Tests
         }
 
         [Fact]
+        public void EachRecordKeepsItsOwnAttachments()
+        {
+            var token = site.SignIn();
+            const string q = "ModuleId=BM01&speciesno=0101&idValue=";
+            Upload(token, q + "141", "a.txt", Text);
+            Upload(token, q + "141", "b.txt", Text);
+            Upload(token, q + "142", "b.txt", Encoding.UTF8.GetBytes("记录 142"));
+            Assert.Equal("a.txt,b.txt", AttcNames("141", token));
+            Assert.Equal("b.txt", AttcNames("142", token));
+            Assert.EndsWith("/Attachment/BM01/142/b.txt", ((string)Erp("GetAttcFiles&ModuleId=BM01&idValue=142", token)["data"]).Split('?')[0]);
+            Assert.Contains("a.txt", string.Join(",", ((ArrayList)Erp("GetAttcTreeData&ModuleId=BM01", token)["data"]).Cast<Hashtable>().Select(h => h["sVName"])));
+
+            //同名文件: 只移动/删除所指记录的
+            Assert.True((bool)Call("method=MoveFileTo&ModuleId=BM01&filename=b.txt&sid=142&tid=143&specno=0101&token=" + token)["success"]);
+            Assert.Equal("记录 142", FileAt("Attachment/BM01/143/0101/b.txt"));
+            Assert.Equal("b.txt", AttcNames("143", token));
+            Assert.Equal("a.txt,b.txt", AttcNames("141", token));
+            Assert.True((bool)Call("method=DoDelete&" + q + "141&folder=/fileRoot/Attachment/BM01/141/&filename=b.txt&token=" + token)["success"]);
+            Assert.Equal("a.txt", AttcNames("141", token));
+            Assert.Equal("b.txt", AttcNames("143", token));
+
+            //删除记录只删它的附件
+            Assert.True((bool)Erp("Delete&ModuleId=BM01&ids=141", token)["success"]);
+            Assert.Equal("", AttcNames("141", token));
+            Assert.Null(FileAt("Attachment/BM01/141/a.txt"));
+            Assert.Equal("b.txt", AttcNames("143", token));
+            Assert.Equal("记录 142", FileAt("Attachment/BM01/143/0101/b.txt"));
+        }
+
+        [Fact]
+        public void AttachModulesAreTheModulesAttachmentRows()
+        {
+            var token = site.SignIn();
+            Assert.Equal("客户档案,联系人", string.Join(",", ((ArrayList)Erp("GetAttachModules&ModuleId=BM01", token)["data"]).Cast<Hashtable>().Select(h => h["Title"])));
+            Assert.Equal("联系人", ((Hashtable)Assert.Single((ArrayList)Erp("GetSpecificAttachModules&ModuleId=BM01", token)["data"]))["title"]);
+        }
+
+        [Fact]
+        public void DownLoadFielsZipsTheFilesWithATicketAndFromMinio()
+        {
+            var expected = new[] { "合同正文 v1", "第二份" };
+            using (var secure = new ErpSite("<add key=\"SecureAttachmentDownload\" value=\"1\" />"))
+            {
+                var t = new ErpAttachTests(secure);
+                var token = secure.SignIn();
+                t.Upload(token, "ModuleId=BM01&idValue=161&speciesno=0101", "y1.txt", Text);
+                t.Upload(token, "ModuleId=BM01&idValue=161&speciesno=0101", "y2.txt", Encoding.UTF8.GetBytes(expected[1]));
+                var link = (string)t.Call("method=DownLoadFiels&ModuleId=BM01&idValue=161&speciesno=0101&urls=/fileRoot/Attachment/BM01/161/y1.txt;/fileRoot/Attachment/BM01/161/y2.txt&token=" + token)["data"];
+                Assert.Contains("?" + SecureAttachmentTicketUtil.TicketKey + "=", link);
+                Assert.StartsWith("PK", secure.SendRaw(link.Split('?')[0], link.Split('?')[1]));//票据放行 zip
+                Assert.Equal(expected, t.ZipTexts(link));
+            }
+            using (var s3 = new OutsideStandIn("s3", "--access-key ak --secret-key sk --bucket talsanix"))
+            using (var minio = new ErpSite(MinioSettings(s3)))
+            {
+                var t = new ErpAttachTests(minio);
+                var token = minio.SignIn();
+                t.Upload(token, "ModuleId=BM01&idValue=162&speciesno=0101", "y1.txt", Text);
+                t.Upload(token, "ModuleId=BM01&idValue=162&speciesno=0101", "y2.txt", Encoding.UTF8.GetBytes(expected[1]));
+                var links = (string)t.Erp("GetAttcFiles&ModuleId=BM01&idValue=162", token)["data"];
+                var r = t.Call("method=DownLoadFiels&ModuleId=BM01&idValue=162&speciesno=0101&urls=" + HttpUtility.UrlEncode(links.Replace(',', ';')) + "&token=" + token);
+                Assert.True((bool)r["success"], (string)r["msg"]);
+                Assert.Equal(expected, t.ZipTexts((string)r["data"]));
+            }
+        }
+
+        [Fact]
         public void SaveViewModuleKeepsTheUsersViewType()
         {
             Assert.Equal("没有访问权限", Call("method=SaveViewModule&ModuleId=BM01&vtype=2")["msg"]);
@@ -187,8 +284,7 @@ namespace Talsanix.Tests
         public void MinioStorageKeepsUploadsInS3AndDeletesThem()
         {
             using (var s3 = new OutsideStandIn("s3", "--access-key ak --secret-key sk --bucket talsanix"))
-            using (var minio = new ErpSite(string.Format("<add key=\"AttachmentStorage\" value=\"Minio\" /><add key=\"MinioEndpoint\" value=\"{0}\" /><add key=\"MinioAccessKey\" value=\"ak\" />"
-                + "<add key=\"MinioSecretKey\" value=\"sk\" /><add key=\"MinioPublicBaseUrl\" value=\"{0}/talsanix\" />", s3.Url)))
+            using (var minio = new ErpSite(MinioSettings(s3)))
             {
                 var t = new ErpAttachTests(minio);
                 var token = minio.SignIn();
@@ -199,6 +295,8 @@ namespace Talsanix.Tests
                 Assert.Equal(s3.Url + "/talsanix/" + key, ((Hashtable)r["data"])["WebPath"]);
                 Assert.Null(t.FileAt("Attachment/BM01/131/m.txt"));//本地副本已删
                 Assert.Equal("True", minio.InSite(typeof(ErpAttachInSite), "Exists", key));
+                var link = (string)t.Erp("GetAttcFiles&ModuleId=BM01&idValue=131", token)["data"];
+                Assert.Equal(Text, new WebClient().DownloadData(link));//公开下载的桶: 链接不带签名也能打开
 
                 Assert.True((bool)t.Call("method=DoDelete&ModuleId=BM01&idValue=131&speciesno=0101&fileId=" + ((Hashtable)r["data"])["fileId"] + "&token=" + token)["success"]);
                 Assert.Equal("False", minio.InSite(typeof(ErpAttachInSite), "Exists", key));

@@ -71,6 +71,15 @@ namespace Talsanix.Web.Core.Resource {
         }
         
         /// <summary>
+        ///   查找类似 文件已存在,您确定要覆盖？ 的本地化字符串。
+        /// </summary>
+        internal static string FileExistCover {
+            get {
+                return ResourceManager.GetString("FileExistCover", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   查找类似 参数无效 的本地化字符串。
         /// </summary>
         internal static string InvalidParameter {

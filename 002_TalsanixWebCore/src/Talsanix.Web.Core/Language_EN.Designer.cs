@@ -71,6 +71,15 @@ namespace Talsanix.Web.Core.Resource {
         }
         
         /// <summary>
+        ///   查找类似 The file already exists, do you want to overwrite it? 的本地化字符串。
+        /// </summary>
+        internal static string FileExistCover {
+            get {
+                return ResourceManager.GetString("FileExistCover", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   查找类似 Invalid parameter 的本地化字符串。
         /// </summary>
         internal static string InvalidParameter {

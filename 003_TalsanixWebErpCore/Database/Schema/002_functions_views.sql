@@ -87,7 +87,8 @@ END
 GO
 
 -- dbo.fun_fm_getRelativePath(dirId, moduleCodeOrIdValue, specNo): folder of a record's attachments:
--- <directory path>/<record id>[/<attachment species>] (DataImpl.GetAcFileFolder).
+-- <directory path>/<record id>[/<attachment species>] (DataImpl.GetAcFileFolder); the record id is not added again
+-- when the directory is the record's own (DataImpl.GetAlbumDirId: PID = record id).
 IF OBJECT_ID('fun_fm_getRelativePath') IS NOT NULL DROP FUNCTION fun_fm_getRelativePath
 GO
 CREATE FUNCTION fun_fm_getRelativePath (@id VARCHAR(50), @moduleOrId NVARCHAR(200), @specNo VARCHAR(200))
@@ -96,7 +97,7 @@ AS
 BEGIN
     DECLARE @path NVARCHAR(2000)
     SET @path = dbo.fun_getRelativePath(@id)
-    IF ISNULL(@moduleOrId, '') <> ''
+    IF ISNULL(@moduleOrId, '') <> '' AND NOT EXISTS (SELECT 1 FROM p_fm_directorytab WHERE CAST(dirId AS VARCHAR(50)) = @id AND PID = @moduleOrId)
         SET @path = CASE WHEN @path = '' THEN @moduleOrId ELSE @path + '/' + @moduleOrId END
     IF ISNULL(@specNo, '') <> ''
         SET @path = CASE WHEN @path = '' THEN @specNo ELSE @path + '/' + @specNo END

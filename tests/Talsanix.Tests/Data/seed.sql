@@ -394,3 +394,16 @@ BEGIN
     EXEC p_billApply 'PO01', 'PO202601010001', 1, N'管理员', '1', @msg OUTPUT
 END
 GO
+
+-- 附件模块 (#14)
+-- attachment folders: BM01 (p_systemdlltab.dirid 1) and PO01 (p_systembilltype.dirId 2) under Attachment (3); each record's
+-- folder (DataImpl.GetAlbumDirId, PID = record id) is made under its module's; BM01's attachment module 联系人 (BM02)
+IF NOT EXISTS (SELECT 1 FROM p_fm_directorytab)
+BEGIN
+    INSERT INTO p_fm_directorytab (PID, ParentId, sName, dllcoid) VALUES ('BM01', 3, 'BM01', 'BM01')
+    INSERT INTO p_fm_directorytab (PID, ParentId, sName, dllcoid) VALUES ('PO01', 3, 'PO01', 'PO01')
+    INSERT INTO p_fm_directorytab (PID, ParentId, sName, dllcoid) VALUES (NULL, 0, 'Attachment', NULL)
+END
+IF NOT EXISTS (SELECT 1 FROM p_systemdlltabattach WHERE tab = 'BM01')
+    INSERT INTO p_systemdlltabattach (tab, attachname, attachType, unionmodule, unionvalue, orderid, isVisible) VALUES ('BM01', N'联系人', 1, 'BM02', 'cust_id', 1, 0)
+GO

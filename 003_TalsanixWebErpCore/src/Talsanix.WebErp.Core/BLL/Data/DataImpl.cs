@@ -231,7 +231,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                 dbOperator.ExecuteScalar(sql, dbOperator.GetParameter("@moduleCode", moduleCode))
                 );
 
-            return dirId;
+            return string.IsNullOrEmpty(dirId) ? GetAlbumDirId(moduleCode, moduleCodeOrIdValue, isUpload) : dirId;//记录的附件目录 (P_fm_DirectoryTab, PID=记录值)
         }
         public int GetPmsCount(string name)
         {

@@ -237,7 +237,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             //附件模块处理
             if (attcId > 0)
             {
-                var attcRows = dataImpl.GetAttcModules("", attcId);
+                var attcRows = dataImpl.GetModuleAttachments("", attcId);
                 if (attcRows.Rows.Count > 0)
                 {
                     var unionCondString = (DataTableUtil.Get(attcRows.Rows[0], "unionCond",null))?.ToString() ?? "";

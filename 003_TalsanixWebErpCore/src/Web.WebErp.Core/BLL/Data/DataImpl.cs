@@ -462,7 +462,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// </summary>
         /// <param name="moduleId">菜单Id</param>
         /// <returns></returns>
-        private DataTable GetModuleAttachments(String moduleId, Int32 id = 0)
+        public DataTable GetModuleAttachments(String moduleId, Int32 id = 0)
         {
             string sb = "select id,orderid, attachname,unionmodule,unionvalue,attachtype,attachimg,unionCond,library,params from p_systemdlltabattach where isnull(isVisible,0)=0 and tab=@tab order by orderid";
             if (id > 0)

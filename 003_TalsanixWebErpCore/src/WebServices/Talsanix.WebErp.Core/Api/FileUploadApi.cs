@@ -479,6 +479,7 @@ namespace Talsanix.WebErp.Core.Api
             //去掉目录，只保留文件名称
 
             ArrayList fls = new ArrayList();
+            ArrayList temps = new ArrayList();
             DataImpl d = new DataImpl() { dbOperator = this.dbOperator };
             bool hasAut = true;
             for (int i = 0; i < urls.Length; i++)
@@ -498,6 +499,16 @@ namespace Talsanix.WebErp.Core.Api
                         continue;
                     }
                 }
+                if (AttachmentStorageUtil.TryDownloadToTemp(d, url, WebConfigUtil.FilePath + "/downLoadTemp", out string minioTemp, out BaseResponse minioRes))
+                {
+                    //MinIO 的附件先下载到临时文件再打包
+                    if (minioRes.success)
+                    {
+                        fls.Add(minioTemp);
+                        temps.Add(minioTemp);
+                    }
+                    continue;
+                }
                 string fPath;
                 string turl =  FileUtil.ToAbsPath(url,this.AttcPath, out fPath) ;
                 if (FileUtil.CheckFileAuthory(turl, this.AttcPath))
@@ -516,11 +527,12 @@ namespace Talsanix.WebErp.Core.Api
             if (fls.Count > 0)
             {
                 ZipUtil.GoZip(fls.SJoin(";"), zipPath, "");
+                foreach (string temp in temps) File.Delete(temp);
                 DateTimeUtil.SetTimeOut((obj) =>
                 {
                     if (File.Exists(zipPath)) File.Delete(zipPath);
                 }, 600000);
-                response.data = string.Format("/{0}/{1}", WebConfigUtil.FileVPath, vPath);
+                response.data = SecureAttachmentTicketUtil.AppendTicketIfNeeded(string.Format("/{0}{1}", WebConfigUtil.FileVPath, vPath), 0, user, user.ServerId);//受控下载时带票据
                 response.success = true;
             }
             else

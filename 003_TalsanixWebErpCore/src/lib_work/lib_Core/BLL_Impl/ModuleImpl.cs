@@ -142,7 +142,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// </summary>
         protected IList<BaseModule> GetAttachModules(string moduleId)
         {
-            IList<BaseModule> modules = dataImpl.GetAttcModules(moduleId, 0)
+            IList<BaseModule> modules = dataImpl.GetModuleAttachments(moduleId, 0)
                 .AsEnumerable().Select<DataRow, BaseModule>(row => {
                     var unionmodule = DataTableUtil.Get(row, "unionmodule", "")?.ToString() ?? "";
                     var attachname = DataTableUtil.Get(row, "attachname", "")?.ToString() ?? "";
@@ -167,7 +167,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
         protected object GetAttachModuleCfgs(string moduleId)
         {
-            var modules = dataImpl.GetAttcModules(moduleId, 0).AsEnumerable().Select(
+            var modules = dataImpl.GetModuleAttachments(moduleId, 0).AsEnumerable().Select(
                 row =>
                 {
                     var unionmodule = DataTableUtil.Get(row, "unionmodule", "")?.ToString() ?? "";
@@ -199,7 +199,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
         protected IList<object> GetSpecificModules(string moduleId)
         {
-            IList<object> modules = dataImpl.GetAttcModules(moduleId, 0).Rows.Cast<DataRow>()
+            IList<object> modules = dataImpl.GetModuleAttachments(moduleId, 0).Rows.Cast<DataRow>()
                 .Where(row =>
                 {
                     var unionmodule = DataTableUtil.Get(row, "unionmodule", null)?.ToString() ?? "";
