@@ -210,6 +210,14 @@ namespace Talsanix.Tests
             Assert.Null(FileAt("Attachment/BM01/141/a.txt"));
             Assert.Equal("b.txt", AttcNames("143", token));
             Assert.Equal("记录 142", FileAt("Attachment/BM01/143/0101/b.txt"));
+
+            //删除被拒绝 (已提交审核) 时附件留下
+            var id = (string)Erp("AddOrUpd&ModuleId=BM01&isadd=1&datas=" + Uri.EscapeDataString("{\"custcode\":\"F144\",\"custname\":\"附件保留\"}"), token)["other"];
+            Erp("BaseApply&ModuleId=BM01&idValue=" + id, token);
+            Upload(token, q + id, "c.txt", Text);
+            Assert.False((bool)Erp("Delete&ModuleId=BM01&ids=" + id, token)["success"]);
+            Assert.Equal("c.txt", AttcNames(id, token));
+            site.Exec("delete bas_customer where id=" + id);//其他测试列出全部客户
         }
 
         [Fact]

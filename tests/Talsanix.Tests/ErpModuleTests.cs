@@ -394,6 +394,7 @@ namespace Talsanix.Tests
             var r = Call("BaseAudit", "ModuleId", "BM01", "idValue", cust, "stepCode", "1", "audit", "1", "datas", "{\"id\":" + cust + ",\"remark\":\"审核时改\"}");
             Assert.True((bool)r["success"], r["msg"] as string);
             Assert.Equal("审核时改", site.Exec("select remark from bas_customer where id=" + cust));
+            site.Exec("delete bas_customer where id=" + cust);//其他测试列出全部客户 (审核完成的记录不能从模块删除)
         }
 
         [Fact]

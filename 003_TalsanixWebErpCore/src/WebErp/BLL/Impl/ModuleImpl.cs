@@ -341,7 +341,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                       res.success ? "成功" : "失败", sql), "操作模块");
 
                     #region 附件处理
-                    DelAttcFile(moduleId, idValue);
+                    if (res.success) DelAttcFile(moduleId, idValue);//删除被拒绝时记录仍在, 附件留下
                     #endregion
                     eventHandler.CallAfterModuleDataDelete(module, res);
                 }
