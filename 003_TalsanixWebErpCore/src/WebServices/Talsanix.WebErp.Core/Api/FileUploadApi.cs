@@ -480,6 +480,7 @@ namespace Talsanix.WebErp.Core.Api
 
             ArrayList fls = new ArrayList();
             ArrayList temps = new ArrayList();
+            string path = string.Format("{0}/downLoadTemp", WebConfigUtil.FilePath);
             DataImpl d = new DataImpl() { dbOperator = this.dbOperator };
             bool hasAut = true;
             for (int i = 0; i < urls.Length; i++)
@@ -499,7 +500,7 @@ namespace Talsanix.WebErp.Core.Api
                         continue;
                     }
                 }
-                if (AttachmentStorageUtil.TryDownloadToTemp(d, url, WebConfigUtil.FilePath + "/downLoadTemp", out string minioTemp, out BaseResponse minioRes))
+                if (AttachmentStorageUtil.TryDownloadToTemp(d, url, path, out string minioTemp, out BaseResponse minioRes))
                 {
                     //MinIO 的附件先下载到临时文件再打包
                     if (minioRes.success)
@@ -517,7 +518,6 @@ namespace Talsanix.WebErp.Core.Api
                 }
             }
 
-            string path = string.Format("{0}/downLoadTemp", WebConfigUtil.FilePath);
             string vPath = string.Format("/downLoadTemp/{0}.zip", DateTime.Now.ToString("yyyyMMddhhmmss"));
             string zipPath = string.Format("{0}/{1}", WebConfigUtil.FilePath, vPath);
             if (!Directory.Exists(path))
