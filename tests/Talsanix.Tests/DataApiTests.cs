@@ -303,4 +303,43 @@ namespace Talsanix.Tests
             Assert.True(Convert.ToInt32(f.Db.Db().ExecuteScalar("select count(*) from p_systemEventApiLogTab where action = '循环推送'")) >= 2);
         }
     }
+
+    /// <summary>API-1 删除事件: 经 ERP 网站删除模块记录, v1 的删除后接口只在记录删掉时推送</summary>
+    [Collection("Erp")]
+    public class DataApiDeleteEventTests
+    {
+        private readonly ErpSite site;
+
+        public DataApiDeleteEventTests(ErpSite site)
+        {
+            this.site = site;
+        }
+
+        [Fact]
+        public void DeleteApiFiresOnlyWhenTheRecordIsDeleted()
+        {
+            using (var api = new ApiEndpoint())
+            {
+                var token = Uri.EscapeDataString(site.SignIn());
+                Func<string, Hashtable> erp = q => site.Send("/Api/ModuleAjaxApi.ashx", q + "&ModuleId=BM01&token=" + token);
+                Func<string, string> add = code => (string)erp("method=AddOrUpd&isadd=1&datas=" + Uri.EscapeDataString("{\"custcode\":\"" + code + "\",\"custname\":\"删除事件\"}"))["other"];
+                site.Exec($"insert into p_systemEventApiTab (url,dllcoid,reqDataType,resDataType,method,actionType,eType,eTypeCode,ver,isSucceedCond,disableTag) values ('http://127.0.0.1:{api.Port}/del?id={{idvalue}}','BM01',1,1,1,0,'AfterModuleDataDelete',3,1,'0',1)");
+                try
+                {
+                    var kept = add("T2001");
+                    erp("method=BaseApply&idValue=" + kept);
+                    Assert.Equal("数据已提交审核，不能删除", erp("method=Delete&ids=" + kept)["msg"]);
+                    site.Exec("delete bas_customer where id=" + kept);//其他测试列出全部客户
+                    var gone = add("T2002");
+                    Assert.True((bool)erp("method=Delete&ids=" + gone)["success"]);
+                    api.Wait("/del", 1, 20000);
+                    Assert.Equal("?id=" + gone, Assert.Single(api.Wait("/del", 2, 1500)).Query);
+                }
+                finally
+                {
+                    site.Exec("delete p_systemEventApiTab where eType='AfterModuleDataDelete'");
+                }
+            }
+        }
+    }
 }

@@ -398,6 +398,20 @@ namespace Talsanix.Tests
         }
 
         [Fact]
+        public void Erp7_BaseAuditWindowShowsTheStepsDetailTab()
+        {
+            var cust = (string)Call("AddOrUpd", "ModuleId", "BM01", "isadd", "1", "datas", "{\"custcode\":\"T703\",\"custname\":\"审核明细页\"}")["other"];
+            Call("BaseApply", "ModuleId", "BM01", "idValue", cust);
+            var tabs = (ArrayList)((Hashtable)Call("GetBaseAuditInfo", "ModuleId", "BM01", "idValue", cust)["data"])["rightTabs"];
+            var grid = (Hashtable)Assert.Single(tabs);//第 1 步配置了 联系人 明细 (种子数据)
+            Assert.Equal("联系人", grid["title"]);
+            Assert.Equal("contactname,mobile,title", Col((ArrayList)grid["columns"], "name"));
+            Call("BaseAudit", "ModuleId", "BM01", "idValue", cust, "stepCode", "1", "audit", "1");
+            Assert.Empty((ArrayList)((Hashtable)As("lisi", "GetBaseAuditInfo", "ModuleId", "BM01", "idValue", cust)["data"])["rightTabs"]);
+            site.Exec("delete bas_customer where id=" + cust);//其他测试列出全部客户
+        }
+
+        [Fact]
         public void Erp14_StepAndAuditorComfirmOpersSeeTheMessage()
         {
             var no = NewBill("知会");

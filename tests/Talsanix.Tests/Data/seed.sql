@@ -443,3 +443,9 @@ END
 IF NOT EXISTS (SELECT 1 FROM p_systemdlltabattach WHERE tab = 'BM01')
     INSERT INTO p_systemdlltabattach (tab, attachname, attachType, unionmodule, unionvalue, orderid, isVisible) VALUES ('BM01', N'联系人', 1, 'BM02', 'cust_id', 1, 0)
 GO
+
+-- 审核窗口的明细页 (#20)
+-- BM01 第 1 步 (部门审核) 的审核窗口显示 联系人 明细 (p_systemdlltabdetail 的 detailKey BM02), 可改 contactname
+IF NOT EXISTS (SELECT 1 FROM p_systemdlltabdetailflowtab WHERE typecode = 'BM01')
+    INSERT INTO p_systemdlltabdetailflowtab (typecode, stepcode, detailKey, detailName, modifyFields) VALUES ('BM01', 1, 'BM02', N'联系人', 'contactname')
+GO

@@ -309,7 +309,12 @@ namespace Talsanix.WebErp.Core.BLL.Data
         }
         private DataTable GetBaesModuleDetailsByFromkeyPrivate(string fromkey)
         {
+            // 同 GetBaesModuleDetailsPrivate: ERP 的明细为 p_systemDlltabDetail; fromkey 为 "','" 连接的 detailKey, 调用方以 formkey 比对小写的 detailKey
+#if GUBUY
             string sql = @"SELECT  top 1 dtl.TabName,dtlCButtonClick,p_formreporttab.JsFunOnLoad  ,dtlsqljson FROM   p_systemcmptab dtl inner join  p_formreporttab on dtl.formkey=p_formreporttab.FormKey where  dtl.Style LIKE '%@p_formreporttab@%'  and dtl.FormKey=@key";
+#else
+            string sql = @"select lower(detailKey) formkey, detailKey fromkey, * from p_systemDlltabDetail where charindex(char(39) + detailKey + char(39), char(39) + @key + char(39)) > 0 and isnull(isVisible,0)=0 order by orderid";
+#endif
             return dbOperator.ExecuteDataTable(sql, dbOperator.GetParameter("@key", fromkey, DbType.String));
         }
 

@@ -343,7 +343,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     #region 附件处理
                     if (res.success) DelAttcFile(moduleId, idValue);//删除被拒绝时记录仍在, 附件留下
                     #endregion
-                    eventHandler.CallAfterModuleDataDelete(module, res);
+                    if (res.success) eventHandler.CallAfterModuleDataDelete(module, res);
                 }
             }
             return res;
