@@ -159,7 +159,7 @@ namespace Talsanix.Data.Api.BLL
                             {
                                 var itemValue = Convert.ToString(item[parentkey]).Replace("'", "''");
                                 condList.Add(numberType != null && numberType.IsValueType
-                                            ? string.Format("{0}", item[parentkey])
+                                            ? string.Format("'{0}'", itemValue)
                                             : module.IsSpecModule ? string.Format(" {0} like '{1}__' or {0}='{1}' ", fieldname, itemValue)
                                               : string.Format(" {0} like '{1}%' ", fieldname, itemValue));
                             }
@@ -516,7 +516,7 @@ namespace Talsanix.Data.Api.BLL
                 //清空参数，不然会有fid参数导致条件引发报错,
                 pms = null;
 
-                if (!string.IsNullOrEmpty(col)
+                if (!string.IsNullOrEmpty(col) && Regex.IsMatch(col, @"^[\w\.\[\]`]+$")
                     && !string.IsNullOrEmpty(value)
                     && new[] { ">", "<", "=", ">=", "<=", "<>", "in", "like" }.Contains(op))
                 {
@@ -540,7 +540,7 @@ namespace Talsanix.Data.Api.BLL
                         value = op == "in"
                                     ? string.Format("('{0}')", value.Replace(",", "','"))
                                     : op == "like"
-                                          ? (value.IndexOf("%") > -1 ? value : string.Format("'%{0}%'", value))
+                                          ? (value.IndexOf("%") > -1 ? string.Format("'{0}'", value) : string.Format("'%{0}%'", value))
                                           : string.Format("'{0}'", value);
                     }
                     sql = string.Format("and {0} {1} {2}", col, op, value);
@@ -611,6 +611,7 @@ namespace Talsanix.Data.Api.BLL
                                 {
                                     foreach (DictionaryEntry entry in pms)
                                     {
+                                        if (!Regex.IsMatch(Convert.ToString(entry.Key), @"^[\w\.]+$")) continue;
                                         wheres[entry.Key == null ? "" : entry.Key.ToString()] = string.Format(" and {0} like '{1}%'", entry.Key, Convert.ToString(entry.Value).Replace("'", "''"));
                                     }
                                 }
