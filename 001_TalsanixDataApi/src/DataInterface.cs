@@ -776,7 +776,19 @@ namespace Talsanix.Data.Api.BLL
 
                                                                                         if (!string.IsNullOrEmpty(defaultValue))
                                                                                         {
-                                                                                            fileVal = "";
+                                                                                            if (defaultValue.StartsWith("@"))
+                                                                                            {
+                                                                                                string sql6 = defaultValue.TrimStart('@');
+
+                                                                                                sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson3, "");
+                                                                                                sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson2, "");
+
+                                                                                                fileVal = dbOperator.ExecuteScalar(sql6, true)?.ToString() ?? "";
+                                                                                            }
+                                                                                            else
+                                                                                            {
+                                                                                                fileVal = defaultValue;
+                                                                                            }
                                                                                         }
 
                                                                                         if (column1 != null && (column1.Value.Type.ToString() ?? "").Equals("null", StringComparison.CurrentCultureIgnoreCase))
@@ -851,7 +863,19 @@ namespace Talsanix.Data.Api.BLL
 
                                                                                         if (!string.IsNullOrEmpty(defaultValue))
                                                                                         {
-                                                                                            fileVal = "";
+                                                                                            if (defaultValue.StartsWith("@"))
+                                                                                            {
+                                                                                                string sql6 = defaultValue.TrimStart('@');
+
+                                                                                                sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson3, "");
+                                                                                                sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson2, "");
+
+                                                                                                fileVal = dbOperator.ExecuteScalar(sql6, true)?.ToString() ?? "";
+                                                                                            }
+                                                                                            else
+                                                                                            {
+                                                                                                fileVal = defaultValue;
+                                                                                            }
                                                                                         }
 
                                                                                         fileNames3 += dtlColumnName + ",";
@@ -1001,7 +1025,19 @@ namespace Talsanix.Data.Api.BLL
 
                                                                                 if (!string.IsNullOrEmpty(defaultValue))
                                                                                 {
-                                                                                    fileVal = "";
+                                                                                    if (defaultValue.StartsWith("@"))
+                                                                                    {
+                                                                                        string sql6 = defaultValue.TrimStart('@');
+
+                                                                                        sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson3, "");
+                                                                                        sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson2, "");
+
+                                                                                        fileVal = dbOperator.ExecuteScalar(sql6, true)?.ToString() ?? "";
+                                                                                    }
+                                                                                    else
+                                                                                    {
+                                                                                        fileVal = defaultValue;
+                                                                                    }
                                                                                 }
 
                                                                                 fileNames3 += dtlColumnName + ",";
