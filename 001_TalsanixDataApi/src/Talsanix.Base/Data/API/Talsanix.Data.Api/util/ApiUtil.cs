@@ -217,7 +217,7 @@ namespace Talsanix.Data.Api.util
                     {
                         if (!string.IsNullOrEmpty(item))
                         {
-                            var keyvalueArr = (item + "=").Split('=');
+                            var keyvalueArr = (item.Contains("=") ? item : item + "=").Split(new[] { '=' }, 2);
 
                             if (!querycp.ContainsKey(keyvalueArr[0]))
                             {
@@ -256,7 +256,7 @@ namespace Talsanix.Data.Api.util
                 {
                     if (!string.IsNullOrEmpty(item))
                     {
-                        var keyvalueArr = (item+"=").Split('=');
+                        var keyvalueArr = (item.Contains("=") ? item : item + "=").Split(new[] { '=' }, 2);
 
                         if (!newQuerypms.ContainsKey(keyvalueArr[0]))
                         {
