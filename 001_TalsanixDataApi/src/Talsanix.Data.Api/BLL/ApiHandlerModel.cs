@@ -259,10 +259,11 @@ namespace Talsanix.Data.Api.BLL
             var cusMsg = api.CustomMsg;
             if (!string.IsNullOrEmpty(cusMsg))
             {
-                cusMsg = ApiUtil.ReplaceHashtableValue(cusMsg, resultPms);
-                cusMsg = ApiUtil.ReplaceJsonValue(reqPms.JResult, cusMsg);
+                var isSql = cusMsg.StartsWith("@");
+                cusMsg = ApiUtil.ReplaceHashtableValue(cusMsg, isSql ? EscapeSql(resultPms) : resultPms);
+                cusMsg = ApiUtil.ReplaceJsonValue(isSql ? EscapeSqlToken(reqPms.JResult) as JObject : reqPms.JResult, cusMsg);
                 cusMsg = ReplaceValue(cusMsg, null);
-                if (cusMsg.StartsWith("@"))
+                if (isSql)
                 {
                     return adsOperater.ExecuteScalar(ApiUtil.Replace(cusMsg, "@", ""), true)?.ToString() ?? "";
                 }
@@ -311,7 +312,8 @@ namespace Talsanix.Data.Api.BLL
         {
             if (string.IsNullOrEmpty(action)) return;
             var cmd = action;
-            if (resultPms != null) cmd = ApiUtil.ReplaceHashtableValue(cmd, resultPms);
+            if (resultPms != null) cmd = ApiUtil.ReplaceHashtableValue(cmd, EscapeSql(resultPms));
+            data = EscapeSqlToken(data);
             if (data is JObject)
             {
                 cmd = ApiUtil.ReplaceJsonValue((JObject)data, cmd);
@@ -378,6 +380,30 @@ namespace Talsanix.Data.Api.BLL
         {
             var cmd = ToCommand(ReplaceValue(source, row));
             return cmd == null ? null : adsOperater.ExecuteDataTable(cmd, true);
+        }
+
+        static Hashtable EscapeSql(Hashtable pms)
+        {
+            if (pms == null) return null;
+            var escaped = new Hashtable();
+            foreach (DictionaryEntry item in pms)
+            {
+                escaped[item.Key] = item.Value is JToken ? (object)EscapeSqlToken((JToken)item.Value)
+                    : item.Value is string ? (object)((string)item.Value).Replace("'", "''") : item.Value;
+            }
+            return escaped;
+        }
+
+        internal static JToken EscapeSqlToken(JToken token)
+        {
+            if (token == null) return null;
+            var copy = token.DeepClone();
+            IEnumerable<JToken> tokens = copy is JContainer ? ((JContainer)copy).DescendantsAndSelf() : new[] { copy };
+            foreach (var v in tokens.OfType<JValue>().Where(n => n.Type == JTokenType.String).ToList())
+            {
+                v.Value = v.Value.ToString().Replace("'", "''");
+            }
+            return copy;
         }
 
         static string ToCommand(string action)
