@@ -34,6 +34,7 @@ namespace Talsanix.Data.Api.BLL
         }
         private ApiModel apiModel { get; set; }
         private string token { get; set; }
+        private bool isTokenRetry = false;
         Hashtable moduleEventHashTab = new Hashtable();
         Hashtable masterData = new Hashtable();
         Hashtable queryData = new Hashtable();
@@ -159,10 +160,12 @@ namespace Talsanix.Data.Api.BLL
                         if (mConfig != null)//根据返回值判断是否过期，过期就重新生成token，并且重新请求
                         {
                             var errval = ApiUtil.GetJSONValue(reqPms.JResult, mConfig.Value);
-                            if (mConfig != null && errval != null && errval.ToString().Equals(apiModel.isTokenErrorCond))
+                            if (mConfig != null && errval != null && errval.ToString().Equals(apiModel.isTokenErrorCond) && !isTokenRetry)
                             {
                                 token = "";
+                                isTokenRetry = true;
                                 DoSend(model);
+                                isTokenRetry = false;
                                 return;
                             }
                         }
@@ -365,7 +368,7 @@ namespace Talsanix.Data.Api.BLL
                             {
                                 if (pmsRows.Any(n => n.UnionPmsId.Equals(pmsRow.Id)))
                                 {
-                                    plist.Add(exeSqlresult.Rows.Cast<DataRow>().Select(item => GetUnionPmValue(model, pmsRows, pmsRow, sourceRow, item)));
+                                    plist = exeSqlresult.Rows.Cast<DataRow>().Select(item => GetUnionPmValue(model, pmsRows, pmsRow, sourceRow, item)).ToList();
                                 }
                                 else
                                 {
@@ -405,9 +408,12 @@ namespace Talsanix.Data.Api.BLL
                                 value = ApiUtil.ReplaceHashtableValue(value, err);
                                 value = (adsOperater.ExecuteScalar(value, true))?.ToString() ?? "";
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
-
+                                value = "";
+                                model.GoOn = false;
+                                model.Ex = ex;
+                                model.ErrMsg = string.Format("sql参数解析出错！参数id{0}", pmsRow.Id);
                             }
                         }
                         else
@@ -770,14 +776,14 @@ namespace Talsanix.Data.Api.BLL
                                         sqlcomvalue = ApiUtil.ReplaceHashtableValue(sqlcomvalue, queryData);
                                         if (result.Type == JTokenType.Object)
                                         {
-                                            sqlcomvalue = ApiUtil.ReplaceJsonValue((JObject)result, sqlcomvalue);
+                                            sqlcomvalue = ApiUtil.ReplaceJsonValue((JObject)ApiHandlerModel.EscapeSqlToken(result), sqlcomvalue);
                                         }
                                         else
                                         {
-                                            sqlcomvalue = sqlcomvalue.Replace("{value}", result + "");
-                                            sqlcomvalue = sqlcomvalue.Replace("{}", result + "");
+                                            sqlcomvalue = sqlcomvalue.Replace("{value}", (result + "").Replace("'", "''"));
+                                            sqlcomvalue = sqlcomvalue.Replace("{}", (result + "").Replace("'", "''"));
                                         }
-                                        sqlcomvalue = ApiUtil.ReplaceJsonValue(reqPms.JResult, sqlcomvalue);
+                                        sqlcomvalue = ApiUtil.ReplaceJsonValue(ApiHandlerModel.EscapeSqlToken(reqPms.JResult) as JObject, sqlcomvalue);
                                         sb.Append(ApiUtil.Replace(sqlcomvalue, "@", ""));
                                         sb.Append(';');
                                         i++;
@@ -860,7 +866,7 @@ namespace Talsanix.Data.Api.BLL
                                         {
                                             foreach (var p in obj)
                                             {
-                                                var pobj = (JObject)p.Value;
+                                                var pobj = p.Value;
                                                 if (sqlcom.StartsWith("@"))
                                                 {
                                                     sqlcomvalue = ReplaceSqlVal(sqlcom);
@@ -870,7 +876,7 @@ namespace Talsanix.Data.Api.BLL
                                                     sqlcomvalue = ApiUtil.ReplaceHashtableValue(sqlcomvalue, queryData);
                                                     if (pobj.Type == JTokenType.Object)
                                                     {
-                                                        sqlcomvalue = ApiUtil.ReplaceJsonValue(pobj, sqlcomvalue);
+                                                        sqlcomvalue = ApiUtil.ReplaceJsonValue((JObject)pobj, sqlcomvalue);
                                                     }
                                                     else
                                                     {
