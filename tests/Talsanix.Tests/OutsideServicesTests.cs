@@ -266,7 +266,7 @@ namespace Talsanix.Tests
             Assert.True((bool)site.Send("/Api/IMApi.ashx", "method=GetIMInfo&token=" + token)["success"]);
 
             var begin = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss");
-            foreach (var m in new[] { "zhangsan,lisi,你好", "lisi,zhangsan,收到", "wangwu,lisi,开会" })
+            foreach (var m in new[] { "7,lisi,你好", "lisi,7,收到", "zhangsan,lisi,开会" })
             {
                 var p = m.Split(',');
                 using (var wc = new WebClient { Encoding = Encoding.UTF8 })

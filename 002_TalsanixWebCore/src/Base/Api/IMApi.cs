@@ -22,7 +22,7 @@ namespace Talsanix.Web.Core.Api
         /// </summary>
         public void GetHisMessage()
         {
-            var userCode = bImpl.Request("usercode", "");
+            var userCode = user.UserId.ToString();
             var begin = bImpl.Request("begin", "");
             var end = bImpl.Request("end", "");
             var cursor = bImpl.Request("cursor", "");
