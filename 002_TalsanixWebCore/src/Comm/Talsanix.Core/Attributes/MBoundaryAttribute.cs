@@ -88,7 +88,7 @@ namespace Talsanix.Web.Core.Attributes
             }
 
             args.FlowBehavior = Continue ?
-                FlowBehavior.Continue : FlowBehavior.Return;
+                FlowBehavior.Continue : FlowBehavior.ThrowException;
             //  将错误抽象化为业务级别错误，向上传递。
             if (args.Exception is CusException)
             {
