@@ -83,8 +83,10 @@ namespace Talsanix.Web.Core.Util
                 request.Timeout = 5000;
                 request.ContentType = "application/x-www-form-urlencoded;charset=utf-8";
                 byte[] postBytes = Encoding.UTF8.GetBytes(BuildQuery(parameters, "utf8"));
+                request.ContentLength = postBytes.Length;
                 writer = request.GetRequestStream();
                 writer.Write(postBytes, 0, postBytes.Length);
+                writer.Close();
             }
             else
             {
@@ -106,7 +108,7 @@ namespace Talsanix.Web.Core.Util
 
                 response = (HttpWebResponse)request.GetResponse();
                 responseStream = response.GetResponseStream();
-                var encoding = Encoding.GetEncoding(response.CharacterSet);
+                var encoding = string.IsNullOrEmpty(response.CharacterSet) ? Encoding.UTF8 : Encoding.GetEncoding(response.CharacterSet);
 
                 #region 处理Gzip数据流
 
