@@ -107,7 +107,7 @@ namespace Talsanix.MobileApi.Print
         /// </summary>
         public static StringBuilder GetPrintPagePrintCommandStr(StringBuilder stringBuilder, int printNum)
         {
-            stringBuilder.Append("1A 4F 01");
+            stringBuilder.Append("1A 4F 01 ");
             PrintHelper.GetPrintCommandStr(stringBuilder, printNum + "");
             stringBuilder.Append("\r\n");
             return stringBuilder;
@@ -128,7 +128,7 @@ namespace Talsanix.MobileApi.Print
         /// </summary>
         public static StringBuilder GetPrintPageSkipCommandStr(StringBuilder stringBuilder, int stopPosition, int offset)
         {
-            stringBuilder.Append("1A 0C 01");
+            stringBuilder.Append("1A 0C 01 ");
             //单字节 类型 停止纸张位置（可用值1 和 2；1位停在标记位置之后，2位定位打印机指定的下一个标签上；）
             PrintHelper.GetPrintCommandStr(stringBuilder, stopPosition, false);
             //纸张偏移值
