@@ -96,7 +96,7 @@ namespace Talsanix.Web.Core.Log
                 }
                 catch (Exception e)
                 {
-                    Error(message, e);
+                    Error(happenobj, message, e);
                 }
             }
         }
