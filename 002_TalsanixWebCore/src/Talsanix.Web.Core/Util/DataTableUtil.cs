@@ -224,7 +224,7 @@ namespace Talsanix.Web.Core.Util
                 DataRow row = tab.NewRow();
                 foreach (DictionaryEntry de in t)
                 {
-                    row[de.Key.ToString()] = de.Value.ToString();
+                    row[de.Key.ToString()] = de.Value?.ToString() ?? (object)DBNull.Value;
                 }
                 tab.Rows.Add(row);
             }
