@@ -132,7 +132,16 @@ namespace Talsanix.Web.Core.Util
             StreamReader reader = null;
             try
             {
-                reader = new StreamReader(new TcpClient(host, 13).GetStream());
+                var client = new TcpClient();
+                var ar = client.BeginConnect(host, 13, null, null);
+                if (!ar.AsyncWaitHandle.WaitOne(3000))
+                {
+                    client.Close();
+                    return DateTime.MinValue;
+                }
+                client.EndConnect(ar);
+                client.ReceiveTimeout = 3000;
+                reader = new StreamReader(client.GetStream());
                 LastSysTime = DateTime.UtcNow;
                 timestr = reader.ReadToEnd();
                 reader.Close();
@@ -158,6 +167,8 @@ namespace Talsanix.Web.Core.Util
                 return DateTime.MinValue;
             }
 
+            try
+            {
             if (timestr.Substring(38, 9) != "UTC(NIST)")
             {
                 return DateTime.MinValue;
@@ -190,6 +201,11 @@ namespace Talsanix.Web.Core.Util
                 year += 1900;
             }
             return new DateTime(year, month, day, hour, minute, second);
+            }
+            catch (Exception)
+            {
+                return DateTime.MinValue;
+            }
         }
 
         /// <summary>
