@@ -15,7 +15,8 @@ namespace Talsanix.Web.Core.Util
         /// </summary>
         public static bool Exists(string email, string server, int port)
         {
-            var tcpc = new TcpClient();
+            using (var tcpc = new TcpClient())
+            {
             tcpc.Connect(server, port);
             var stream = new StreamReader(tcpc.GetStream(), Encoding.Default);
             stream.ReadLine();
@@ -40,6 +41,7 @@ namespace Talsanix.Web.Core.Util
 
             OperaStream(tcpc, "QUIT");
             return true;
+            }
         }
 
         /// <summary>
@@ -47,7 +49,8 @@ namespace Talsanix.Web.Core.Util
         /// </summary>
         public static string ToHtml(string email)
         {
-            return "<a href=\"mailto:" + email + "\">" + email + "</a>";
+            var encoded = System.Net.WebUtility.HtmlEncode(email);
+            return "<a href=\"mailto:" + encoded + "\">" + encoded + "</a>";
         }
 
         /// <summary>
