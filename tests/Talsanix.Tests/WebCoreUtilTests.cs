@@ -158,6 +158,8 @@ namespace Talsanix.Tests
             Assert.Equal("/fileRoot/WebUpload/b/z.txt", r.data);
             Assert.Equal(9, FileUtil.MoveTo("/fileRoot/WebUpload/a/1/x.txt", "WebUpload/b", "z.txt", root).data);
             Assert.False(FileUtil.MoveTo("/fileRoot/WebUpload/a/1/x.txt", "../../etc", "z.txt", root).success);
+            File.WriteAllText(root + ".txt", "x");
+            Assert.False(FileUtil.MoveTo("../" + Path.GetFileName(root) + ".txt", "WebUpload/b", "o.txt", root).success);//根目录外的源文件
             Assert.Equal("z(1).txt", FileUtil.CreateAttcFileName(Path.Combine(root, "WebUpload", "b"), "z.txt", 1));
             Assert.True(FileUtil.DeleteFile("/fileRoot/WebUpload/b/z.txt", root).success);
             Directory.Delete(root, true);

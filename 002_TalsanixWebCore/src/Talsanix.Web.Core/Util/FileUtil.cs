@@ -312,13 +312,15 @@ namespace Talsanix.Web.Core.Util
         {
             string rel;
             var src = ToAbsPath(srcPath, absBasePath, out rel);
+            if (!IsPathInRoot(src, Root(absBasePath)))
+                return new BaseResponse(false, LanguageUtil.NoAuthory);
             if (!File.Exists(src))
                 return new BaseResponse(false, LanguageUtil.LoadFailed + ":" + Path.GetFileName(src));
             string webRelPath, webPath;
             var target = GetFileSavePath(relDir, null, "", absBasePath, ref newName, out webRelPath, out webPath);
             if (!CheckFileAuthory(target, Root(absBasePath)))
                 return new BaseResponse(false, LanguageUtil.NoAuthory);
-            if (string.Equals(Path.GetFullPath(src), Path.GetFullPath(target), StringComparison.Ordinal))
+            if (string.Equals(Path.GetFullPath(src), Path.GetFullPath(target), Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
                 return new BaseResponse(true, "") { data = webRelPath };
             if (File.Exists(target))
             {
@@ -344,6 +346,7 @@ namespace Talsanix.Web.Core.Util
             var savePath = GetFileSavePath(dir, null, appDomain, null, ref name, out webRelPath, out webPath);
             string msg;
             if (!CheckSaveViewFolderLength(savePath, out msg)) return new BaseResponse(false, msg);
+            if (!CheckFileAuthory(savePath, Root(null))) return new BaseResponse(false, LanguageUtil.NoAuthory);
             Directory.CreateDirectory(Path.GetDirectoryName(savePath));
             file.SaveAs(savePath);
             ToThumImg(savePath, toThum, WebConfigUtil.Get("ComprAttImg", "").ToBoolean(), true);
