@@ -84,9 +84,9 @@ namespace Talsanix.Web.Core.Util
                 XmlDocument xdoc = new XmlDocument();
                 xdoc.XmlResolver = null;
                 xdoc.LoadXml(header);
-                Uri ur = new Uri(path);
+                Uri ur = new Uri(path, UriKind.RelativeOrAbsolute);
                 string dir = Path.GetDirectoryName(path);
-                if (!Directory.Exists(dir))
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 {
                     Directory.CreateDirectory(dir);
                 }
