@@ -55,7 +55,7 @@ namespace Talsanix.Web.Core.Util
         /// 支付密码
         /// 6位纯数字
         /// </summary>
-        public static readonly Regex PayPasswordReg = new Regex(@"[\d]{6,6}$");
+        public static readonly Regex PayPasswordReg = new Regex(@"^[\d]{6,6}$");
 
         /// <summary>
         /// 手机号
