@@ -176,6 +176,13 @@ namespace Talsanix.Web.Core.Util
                 return response;
             }
 
+            string ext = Path.GetExtension(fileName).ToLower().Trim().Trim(new char[] { '.' });
+            if (!FileUtil.CheckFileType(ext))
+            {
+                response.msg = "非法文件！";
+                return response;
+            }
+
             TempPathInfo pathInfo = BuildTempPath(uploadToken);
             if (!File.Exists(pathInfo.TempFilePath))
             {
@@ -268,13 +275,14 @@ namespace Talsanix.Web.Core.Util
                 return fileName;
             }
 
+            bool isHttpUrl = fileName.StartsWith("http", StringComparison.OrdinalIgnoreCase);
             fileName = fileName.Replace("\\", "/");
             if (fileName.IndexOf("/") > -1)
             {
                 fileName = fileName.Split(new char[] { '/' }).Last();
             }
 
-            if (fileName.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+            if (isHttpUrl)
             {
                 fileName = fileName.Split(new char[] { '/' }).Last().Split(new char[] { '?' }).First();
             }
