@@ -274,15 +274,15 @@ namespace Talsanix.Web.Core.Util
             float tscale = tw / th;      //画板的宽比高
 
             //设置图片的宽、高
-            if (tscale > yscale)
+            if (tscale * yscale > 1)
             {
                 IcoHeight = th;
-                IcoWidth = yscale * IcoHeight;
+                IcoWidth = IcoHeight / yscale;
             }
             else
             {
                 IcoWidth = tw;
-                IcoHeight = IcoWidth / yscale;
+                IcoHeight = IcoWidth * yscale;
             }
 
             Graphics g = Graphics.FromImage(bmp);//开始绘图
