@@ -45,7 +45,13 @@ namespace Talsanix.Web.Core.Util
                 return null;
             if (jo.GetType() == typeof(string) || jo.GetType() == typeof(String))
             {
-                jo = JsonConvert.DeserializeObject(jo.ToString());
+                try
+                {
+                    jo = JsonConvert.DeserializeObject(jo.ToString());
+                }
+                catch (JsonException)
+                {
+                }
             }
             object o = toObject(jo);
             return o;
