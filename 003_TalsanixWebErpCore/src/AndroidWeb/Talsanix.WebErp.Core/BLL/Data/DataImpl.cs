@@ -261,7 +261,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         {
             string w1A = string.IsNullOrEmpty(userId) ? "" : "and a.UserId=@userId";
             string w1B = string.IsNullOrEmpty(userId) ? "" : "and NoticeUserID=@userId";
-            var sql = string.Format(@"select top 100 * from (select distinct top 100 '['+b.MenuCaption+']'+'=>'+isnull(a.billdocument_id,'')+msg as AuditMessages,
+            var sql = string.Format(@"select top 100 * from (select * from (select distinct top 100 '['+b.MenuCaption+']'+'=>'+isnull(a.billdocument_id,'')+msg as AuditMessages,
                 a.UserId, a.Created as OperateDate,a.id,a.messid,a.DLLCoid moduleid,Cnt1 num, case when isnull(a.DllFileName,'')<>'' then  a.DllFileName when isnull(b.dllfilename1,'')='' then b.DllFileName  else b.dllfilename1 end  dllname,b.MenuCaption modulename
                 ,billdocument_id keyvalue,stepcode ,ISNULL(MenuMode_Mobile,0) menumode,b.menuid,
                 case when ISNULL(c.DllCoid,'')='' 
@@ -276,10 +276,12 @@ namespace Talsanix.WebErp.Core.BLL.Data
 
                 where isnull(a.billdocument_id,'')<>'' and isnull(a.status,0)=0 
                 and isnull(a.Cnt1,0)<>0 {0} order by a.Created desc
+                ) t1
                 union all
-                select top 100 Msg, NoticeUserID, CreateDate, id,1,DllCoid,0,'',Title,MsgDetail,0,0,0,0,
+                select * from (select top 100 Msg, NoticeUserID, CreateDate, id,1 messid,DllCoid,0 num,'' dllname,Title,MsgDetail,0 stepcode,0 menumode,0 menuid,0 hasSearch,
                 2 tablecode,templetename tplname
                 from p_systemMessageTab with(nolock) where   DeleteFlag=0 {1}  order by CreateDate desc
+                ) t2
                 ) cc order by OperateDate desc", w1A, w1B);
 
             DataTable dt;
