@@ -112,6 +112,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             string sql = "p_SystemSetUserPurview";
             DataSet ds = dbOperator.ExecuteDataSet(sql, CommandType.StoredProcedure, list.ToArray());
             r.msg = pMsg.Value.ToString();
+            r.success = true;
             return r;
         }
 
@@ -279,7 +280,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// <returns></returns>
         public BaseResponse ExcuteStore(string proName, object[] vals)
         {
-            BaseResponse r = new BaseResponse() { success=true};
+            BaseResponse r = new BaseResponse() { success=false};
             DbParameter[] param = dbOperator.GetStoreParams(proName);
             DbParameter pMsg = dbOperator.GetParameter("@msg", "", DbType.String, 5000, ParameterDirection.Output);
             DbParameter pReturn = dbOperator.GetParameter("@return", -1, DbType.Int32, 4, ParameterDirection.ReturnValue);
