@@ -220,7 +220,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             }
             else
             {
-                sql = @"if @sourceType='' begin
+                sql = @"if @ban='' begin
                 select orderid,ban,bantab aliastab,bandesc alias,_ban_dbcode 'tab',cusopurl,0 billId from p_pubrpsettab where tab=@tab and ban=1 
                 union select orderid,ban,bantab alias,bandesc alias,bandesc 'tab','' cusopurl,0 billId from p_pubrpsettab where tab=@tab and ban=2
                 union select orderid,ban,bantab alias,bandesc alias,bandesc 'tab','' cusopurl,0 billId from p_pubrpsettab where tab=@tab and ban=3
@@ -527,7 +527,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                 }
                 pms.Add(dbOperator.GetParameter("@ygid", names, DbType.String));
                 string path = WebConfigUtil.Get("opspath", "");
-                String sql = @"select top 1 case when isnull(u.pfilename,'')='' then 'sgylife'+u.ygid else u.pfilename1 end file1,
+                String sql = @"select case when isnull(u.pfilename,'')='' then 'sgylife'+u.ygid else u.pfilename1 end file1,
                   u.pfilename1,u.yhname,yggh,ygid from P_yonghu u left join P_erp2acc eac on eac.yhname=u.ygid 
                   where u.yggh in ({0}) or u.ygid=@ygid order by u.ygid";
                 string[] froms = new string[] { "jpg", "bmp", "png" };
@@ -592,6 +592,17 @@ namespace Talsanix.WebErp.Core.BLL.Data
             var sql = GetBackAuditStepsSql(moduleId, idValue, isBase);
             DataTable dt = dbOperator.ExecuteDataTable(sql, dbOperator.GetParameter("@tTab", moduleId + "_auditstep_log", DbType.String), dbOperator.GetParameter("@id", idValue, DbType.String), dbOperator.GetParameter("@tab", moduleId, DbType.String), dbOperator.GetParameter("@pTab", moduleId + "_auditstep_log", DbType.String));
             string[] codes = (stepCode + ",").Split(',');
+            if (!dt.Columns.Contains("isLastRow"))
+            {
+                dt.Columns.Add("isLastRow", typeof(bool));
+            }
+            foreach (string col in new string[] { "curr", "currDept", "currUserPic", "next", "nextDept", "nextUserPic" })
+            {
+                if (!dt.Columns.Contains(col))
+                {
+                    dt.Columns.Add(col);
+                }
+            }
             //存储下标
             for (int i = 0; i < dt.Rows.Count; i++)
             {
