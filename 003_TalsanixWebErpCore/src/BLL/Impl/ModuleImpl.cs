@@ -40,7 +40,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             }
             var pms = PublicUtil.GetParamValue(module.ScanSql).ToDictionary(p => p.ToLower(), p => scanValue);
 
-            string sql = DealQuerySql(module.DetailSql, pms);
+            string sql = DealQuerySql(module.ScanSql, pms);
             ret.data = dbOperator.ExecuteDataTable(sql);
             ret.success = true;
             return ret;
@@ -203,6 +203,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     {
                         foreach (DictionaryEntry de in ht)
                         {
+                            if (!Regex.IsMatch(de.Key?.ToString() ?? "", @"^[\w\.]+$")) continue;
                             css[de.Key?.ToString()??""] = string.Format(" and {0} like '{1}%'", de.Key, de.Value?.ToString().Replace("'", "''"));
                         }
                     }
