@@ -138,7 +138,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     if (!string.IsNullOrEmpty(tmps))
                     {
                         atStepNextCode = tmps.Split(',');
-                        _atStepCode = srcDt.Rows.Cast<DataRow>().Where(row => atStepNextCode.Contains(row.Get("stepcode")?.ToString() ?? "")).Min(row => row.Get("stepcode").ToInt32());
+                        _atStepCode = srcDt.Rows.Cast<DataRow>().Where(row => atStepNextCode.Contains(row.Get("stepcode")?.ToString() ?? "")).Select(row => row.Get("stepcode").ToInt32()).DefaultIfEmpty(_atStepCode).Min();
                     }
                 }
                 else if (_atStepCode == 0)
@@ -166,7 +166,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                         {
                             if (!string.IsNullOrEmpty(str))
                             {
-                                operUser = operUser.Replace(str, "");
+                                operUser = string.Join(",", operUser.Split(',').Where(u => u != str));
                             }
                         }
                         operUser = operUser.Replace(",,", ",");
