@@ -59,7 +59,8 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             {
                 var rName = row["name"] + "";
                 var isnullable = StructUtil.ToBoolean(row["isnullable"]);
-                object itemVal = source.ContainsKey(rName) ? source[rName] : "";
+                var lName = rName.ToLower();
+                object itemVal = source.ContainsKey(rName) ? source[rName] : (source.ContainsKey(lName) ? source[lName] : "");
                 if (itemVal is string)
                 {
                     itemVal = (itemVal + "").Trim();
@@ -134,18 +135,14 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 var dsResult = dbOperator.ExecuteDataSet(sql, true);
                 response.success = true;
                 var dictResult = DataImpl.DecodeSaveResult(dsResult);
-                if (dictResult == null)
-                {
-                    continue;
-                }
-                UpdStrModule strModule;
-                dictResult.TryGetValue(speciesNo, out strModule);
+                UpdStrModule strModule = null;
+                if (dictResult != null) dictResult.TryGetValue(speciesNo, out strModule);
                 response.success = SaveStrFieldByPms(lstField, strModule);
                 if (strModule != null)
                 {
                     response.other = strModule.IdValue;
-                    response.msg = response.success ? LanguageUtil.Success : LanguageUtil.Fail;
                 }
+                response.msg = response.success ? LanguageUtil.Success : LanguageUtil.Fail;
             }
             return response;
         }
