@@ -586,6 +586,8 @@ namespace Talsanix.WebErp.Core.Entities.Control
         {
             get
             {
+                if (_value != null)
+                    return _value;
                 return defaultsource != null && defaultsource.StartsWith("{#p_", StringComparison.OrdinalIgnoreCase) &&
                        string.IsNullOrEmpty((defaultval ?? "").ToString())
                     ? defaultsource
