@@ -21,6 +21,7 @@ namespace Talsanix.Tests
                 "select * from t where name={name} and code='{name}' and id={id} and pid={parent.id} and op='{loginname}'", PmType.Sql, User);
             Assert.Equal("select * from t where name='华东' and code='华东' and id=5 and pid=9 and op='zhangsan'", sql);
             Assert.Equal("select 1", PublicUtil.ReqSqlPms(row, null, "select 1", PmType.Sql, User));//没有参数时原样
+            Assert.Equal("select * from t where code='O''Brien'", PublicUtil.ReqSqlPms(new Hashtable { { "name", "O'Brien" } }, null, "select * from t where code='{name}'", PmType.Sql, User));
         }
 
         [Fact]

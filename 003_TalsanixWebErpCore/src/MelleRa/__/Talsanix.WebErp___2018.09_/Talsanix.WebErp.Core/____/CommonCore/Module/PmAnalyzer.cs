@@ -234,6 +234,7 @@ namespace Talsanix.WebErp.Core.Entities
                 {
                     if (sourcestr.IndexOf("('{" + pm + "}')", StringComparison.Ordinal) > -1)
                     {
+                        ret = ret.Replace("''", "'").Replace("'", "''");
                         ret = ret.Replace(",", "','");
                         return ret;
                     }
@@ -269,6 +270,7 @@ namespace Talsanix.WebErp.Core.Entities
                         ret = row == null ? "" : DealVal(row[pm]);
                     }
                 }
+                ret = ret.Replace("''", "'").Replace("'", "''");
                 if (ret.IndexOf(",", StringComparison.Ordinal) > -1)
                 {
                     var regx = new Regex(@"\ +in\ ?\('{" + pm + "}'", RegexOptions.IgnoreCase);
