@@ -218,6 +218,14 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 request.AddQueryParameters("TemplateParam", s);
                 CommonResponse response = client.GetCommonResponse(request);
                 var data = Encoding.UTF8.GetString(response.HttpResponse.Content);
+                var body = JsonConvert.DeserializeObject<Dictionary<string, object>>(data);
+                object retCode = null;
+                if (body == null || !body.TryGetValue("Code", out retCode) || !"OK".Equals(retCode?.ToString()))
+                {
+                    resultMsg = "发送短信失败";
+                    log.Debug(resultMsg + "：" + data);
+                    return false;
+                }
                 string _phone = phone.Substring(phone.Length - 4);
                 resultMsg = string.Format("已向尾号{0}发送验证码，请注意查收！", _phone);
 
