@@ -464,7 +464,7 @@ namespace Talsanix.WebErp.Core.Util
             result = Regex.Replace(result, @"s+", "ss");
             result = Regex.Replace(result, @"h+", "hh");
             result = Regex.Replace(result, @"H+", "HH");
-            result = Regex.Replace(result, @"i+", "MM");
+            result = Regex.Replace(result, @"i+", "mm");
             return result;
         }
         /// <summary>
@@ -737,8 +737,8 @@ namespace Talsanix.WebErp.Core.Util
                 var paramss = url.Split('?').Last().Split('&');
                 foreach (var item in paramss)
                 {
-                    var tmpArr = item.Split('=');
-                    if (tmpArr[0].ToLower() != "username" && tmpArr[0].ToLower() != "password")
+                    var tmpArr = item.Split(new[] { '=' }, 2);
+                    if (tmpArr.Length > 1 && tmpArr[0].ToLower() != "username" && tmpArr[0].ToLower() != "password")
                     {
                         data[tmpArr[0].ToLower()] = tmpArr[1];
 
@@ -776,7 +776,7 @@ namespace Talsanix.WebErp.Core.Util
                 isEn = parameters.Any(str => str.Trim().StartsWith(enKey, StringComparison.OrdinalIgnoreCase));
                 foreach (var item in parameters)
                 {
-                    var tmp = item.Split('=');
+                    var tmp = item.Split(new[] { '=' }, 2);
                     if (tmp.Length > 1)
                     {
                         //对加密段进行处理
