@@ -241,6 +241,7 @@ namespace Talsanix.Tests
             Assert.Equal("没有权限访问！", Call("GetBSDesktopAdminBase")["msg"]);
             Assert.Contains("BM01", Col(Rows(Call("GetDeskQueryResult", "textField", "q", "q", "客户")), "target_modid"));
             Assert.Equal("错误的table参数", Call("DeleteBSDesktop", "table", "bad", "ids", "1")["msg"]);
+            Assert.Equal("没有权限访问！", Call("DeleteBSDesktop", "table", "admin", "ids", "1")["msg"]);
         }
 
         [Fact]

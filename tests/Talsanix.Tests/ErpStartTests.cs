@@ -33,6 +33,7 @@ namespace Talsanix.Tests
             Assert.False((bool)wrong["success"]);
             Assert.Equal("用户名或密码错误", wrong["msg"]);
             Assert.Equal("没有访问权限", site.Send("/Api/ModuleAjaxApi.ashx", "method=GetRoles")["msg"]);
+            Assert.Equal("没有访问权限", site.Send("/Api/ModuleAjaxApi.ashx", "method=GetModuleData&ModuleId=BM01")["msg"]);
 
             var login = (Hashtable)site.Send("/Api/ModuleAjaxApi.ashx", "method=Login&LoginAccount=zhangsan&Pwd=123456")["data"];
             Assert.Equal("zhangsan", login["UserName"]);

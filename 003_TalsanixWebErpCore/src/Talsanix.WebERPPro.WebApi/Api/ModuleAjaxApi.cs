@@ -121,7 +121,7 @@ namespace Talsanix.WebErp.Core.Api
         /// <summary>
         /// 获取数据
         /// </summary>
-        [RequestCheck(CheckLogin = false, CheckParams = "ModuleId")]
+        [RequestCheck(CheckParams = "ModuleId")]
         public void GetModuleData()
         {
             string record = bImpl.Request("record", "") ?? "";
@@ -1087,7 +1087,7 @@ namespace Talsanix.WebErp.Core.Api
         /// <summary>
         ///保存审核流程图配置
         /// </summary>
-        [RequestCheck(CheckLogin = false, CheckParams = "ModuleId,ModuleType,billType")]
+        [RequestCheck(CheckParams = "ModuleId,ModuleType,billType")]
         public void UpdateFlowChartOption()
         {
             int ModuleType = int.Parse(bImpl.Request("ModuleType", "")); //单据还是审核
@@ -1096,7 +1096,7 @@ namespace Talsanix.WebErp.Core.Api
             response = moduleImpl.UpdateFlowChartOption(ModuleId, ModuleType, billType, options);
         }
 
-        [RequestCheck(CheckLogin = false, CheckParams = "ModuleId,ModuleType,billType")]
+        [RequestCheck(CheckParams = "ModuleId,ModuleType,billType")]
         public void UpdatePartFlowChartOption()
         {
             int ModuleType = int.Parse(bImpl.Request("ModuleType", "")); //单据还是审核
@@ -1167,7 +1167,12 @@ namespace Talsanix.WebErp.Core.Api
                 {"module","P_SystemDllFirstPageTab" },
                 {"moduleOper","P_SystemDllOperFirstPageTab" }
             };
-            if (tableMap.Keys.Contains(table))
+            if (table == "admin" && user.UserName != "管理员")
+            {
+                response.msg = "没有权限访问！";
+                response.success = false;
+            }
+            else if (tableMap.Keys.Contains(table))
             {
                 if (table == "extend" || table == "module")
                 {
@@ -1207,7 +1212,12 @@ namespace Talsanix.WebErp.Core.Api
                 {"extend","P_SystemOperFirstPageTab" },
                 {"module","P_SystemDllFirstPageTab" }
             };
-            if (tableMap.Keys.Contains(table))
+            if (table == "admin" && user.UserName != "管理员")
+            {
+                response.msg = "没有权限访问！";
+                response.success = false;
+            }
+            else if (tableMap.Keys.Contains(table))
             {
                 if (table == "extend")
                 {
