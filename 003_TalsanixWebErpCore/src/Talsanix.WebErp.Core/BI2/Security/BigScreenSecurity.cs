@@ -172,7 +172,8 @@ namespace Talsanix.WebErp.Core.BI2.Security
         {
             if (IPAddress.IsLoopback(address)) return true;
             var bytes = address.GetAddressBytes();
-            if (address.AddressFamily == AddressFamily.InterNetwork) return bytes[0] == 10 || bytes[0] == 127 || (bytes[0] == 169 && bytes[1] == 254) || (bytes[0] == 172 && bytes[1] >= 16 && bytes[1] <= 31) || (bytes[0] == 192 && bytes[1] == 168) || bytes[0] >= 224;
+            if (address.AddressFamily == AddressFamily.InterNetwork) return bytes[0] == 0 || bytes[0] == 10 || bytes[0] == 127 || (bytes[0] == 100 && bytes[1] >= 64 && bytes[1] <= 127) || (bytes[0] == 169 && bytes[1] == 254) || (bytes[0] == 172 && bytes[1] >= 16 && bytes[1] <= 31) || (bytes[0] == 192 && bytes[1] == 168) || bytes[0] >= 224;
+            if (address.AddressFamily == AddressFamily.InterNetworkV6 && address.IsIPv4MappedToIPv6) return IsPrivateAddress(address.MapToIPv4());
             if (address.AddressFamily == AddressFamily.InterNetworkV6) return address.IsIPv6LinkLocal || address.IsIPv6SiteLocal || address.IsIPv6Multicast || (bytes[0] & 0xfe) == 0xfc;
             return true;
         }
