@@ -93,9 +93,11 @@ namespace Talsanix.WebErp.Core.BI2.Validation
 
             var expectedComponentByBindingId = new HashSet<Guid>(
                 components.Values.Select(component => component.ComponentBindingId));
-            var componentIdByBindingId = components.Values.ToDictionary(
-                component => component.ComponentBindingId,
-                component => component.ComponentId);
+            var componentIdByBindingId = components.Values
+                .GroupBy(component => component.ComponentBindingId)
+                .ToDictionary(
+                    group => group.Key,
+                    group => group.First().ComponentId);
 
             var seen = new HashSet<Guid>();
             foreach (var property in bindings.Properties())
