@@ -98,7 +98,11 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                         }
                         else
                         {
-                            FileUtil.MoveTo(filePath2, newRelDir, fileLocalPath, AttcPath);
+                            var localMoveRes = FileUtil.MoveTo(filePath2, newRelDir, fileLocalPath, AttcPath);
+                            if (!localMoveRes.success)
+                            {
+                                return localMoveRes;
+                            }
                             webPath = BuildLocalAttcWebPath(newdir, fileLocalPath);
                         }
                         var item = new Hashtable {
@@ -154,6 +158,10 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     else
                     {
                         res = FileUtil.MoveTo(filePath2, newRelDir, newName, AttcPath);
+                        if (!res.success)
+                        {
+                            return res;
+                        }
                         var item = new Hashtable {
                             { "fileid",  fileId},
                             { "sname" ,newName},
