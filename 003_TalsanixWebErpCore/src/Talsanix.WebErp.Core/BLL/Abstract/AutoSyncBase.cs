@@ -132,7 +132,15 @@ namespace Talsanix.WebErp.Core.BLL.Abstract
                         Hashtable[] dts = dtSync.ToHashTable().ToArray();
                         DateTimeUtil.SetTimeOut(delegate (object o)
                         {
-                            DoAllSend(dts, current);
+                            try
+                            {
+                                DoAllSend(dts, current);
+                            }
+                            finally
+                            {
+                                if (StrictSingleCycle)
+                                    ScheduleNextCycle(delay, "======" + name + " start from all send======");
+                            }
                         }, 10);
                     }
                 }
