@@ -330,27 +330,27 @@ namespace Talsanix.WebErp.Core.BLL.Abstract
         }
         public virtual void BeforeModuleDataChange(ModuleBase module, ActionType aType, BaseResponse response)
         {
-            OnEvent(new ModuleEventPms(OperateEvent.BeforeModuleDataChange, aType, module));
+            OnEvent(new ModuleEventPms(OperateEvent.BeforeModuleDataChange, aType, module, null, null, response));
         }
         public virtual void AfterModuleDataChange(ModuleBase module, ActionType aType, BaseResponse response)
         {
-            OnEvent(new ModuleEventPms(OperateEvent.AfterModuleDataChange, aType, module));
+            OnEvent(new ModuleEventPms(OperateEvent.AfterModuleDataChange, aType, module, null, null, response));
         }
         public virtual void BeforeModuleDataDelete(ModuleBase module, ActionType aType, BaseResponse response)
         {
-            OnEvent(new ModuleEventPms(OperateEvent.BeforeModuleDataDelete, aType, module));
+            OnEvent(new ModuleEventPms(OperateEvent.BeforeModuleDataDelete, aType, module, null, null, response));
         }
         public virtual void AfterModuleDataDelete(ModuleBase module, ActionType aType, BaseResponse response)
         {
-            OnEvent(new ModuleEventPms(OperateEvent.AfterModuleDataDelete, aType, module));
+            OnEvent(new ModuleEventPms(OperateEvent.AfterModuleDataDelete, aType, module, null, null, response));
         }
         public virtual void BeforeModuleStateChange(ModuleBase module, ActionType aType, BaseResponse response)
         {
-            OnEvent(new ModuleEventPms(OperateEvent.BeforeModuleStateChange, aType, module));
+            OnEvent(new ModuleEventPms(OperateEvent.BeforeModuleStateChange, aType, module, null, null, response));
         }
         public virtual void AfterModuleStateChange(ModuleBase module, ActionType aType, BaseResponse response)
         {
-            OnEvent(new ModuleEventPms(OperateEvent.AfterModuleStateChange, aType, module));
+            OnEvent(new ModuleEventPms(OperateEvent.AfterModuleStateChange, aType, module, null, null, response));
         }
         public virtual void BeforeModuleAuditStateChange(ModuleBase module, Entities.BillStateEn stateEn, BaseResponse response)
         {
