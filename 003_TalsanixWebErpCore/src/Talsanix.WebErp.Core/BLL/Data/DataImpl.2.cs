@@ -56,9 +56,13 @@ namespace Talsanix.WebErp.Core.BLL.Data
                         $"select top 1 * from {module.MasterTable} where {module.IdField}=@idValue",
                         this.dbOperator.GetParameter("@idValue", idValue, DbType.String));
                     if (curTab.Rows.Count > 0)
-                        data = data.Rows.Cast<DataRow>()
+                    {
+                        var shownData = data.Clone();
+                        data.Rows.Cast<DataRow>()
                             .Where(row => this.IsFlowStepShown(row, module, idValue, curTab))
-                            .CopyToDataTable();
+                            .CopyToDataTable(shownData, LoadOption.OverwriteChanges);
+                        data = shownData;
+                    }
                 }
 
                 return data;
@@ -192,7 +196,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             try
             {
                 var reg = new Regex(
-                    "select|insert|delete|from|count\\(|drop table|update|truncate|asc\\(|mid\\(|char\\(|xp_cmdshell|exec master|netlocalgroup administrators|:|net user|\"|or|and");
+                    "select|insert|delete|from|count\\(|drop table|update|truncate|asc\\(|mid\\(|char\\(|xp_cmdshell|exec master|netlocalgroup administrators|:|net user|\"|or|and", RegexOptions.IgnoreCase);
                 if (reg.IsMatch(cond)) return false;
                 string sql = $"select case when {cond} then 1 else 0 end";
                 if (this.dbOperator.ValidateCmd(sql)) return dbOperator.ExecuteScalar(sql, true).ToBoolean();
