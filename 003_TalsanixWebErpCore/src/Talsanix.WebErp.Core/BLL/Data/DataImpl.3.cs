@@ -214,7 +214,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                     ,b.[condition]
 
 	                from [P_SystemDllFirstPageTab]  b
-	                inner join [P_SystemFirstPageSetTab] b1 on b.itemCode=b1.itemCode and b1.enableType in (-1, 1)
+	                inner join [P_SystemFirstPageSetTab] b1 on b.itemCode=b1.itemCode and b1.enableType in (-1, 2)
 	                left join [P_SystemDllOperFirstPageTab] a on a.itemCode=b.itemCode and a.dllcoid=b.dllcoid and a.operatorid=@operatorId
 	                where b.dllcoid=@dllcoid and b.enableFlag=1 
 	                order by a.id");
