@@ -121,27 +121,27 @@ namespace Talsanix.WebErp.Core.BLL.Data
                     sqlPrimary = @"
                          SELECT 
                                 id,pId,
-                                 case when namec like '%.%' THEN replace(namec,sName+'.',sVName+'.') ELSE sVname END namec,
+                                 case when namec like '%.%' THEN replace(namec,concat(sName,'.'),concat(sVName,'.')) ELSE sVname END namec,
                                  case when namec like '%.%' THEN 'file' ELSE 'folder' end `type`,
                                  sName,sVName,filesize,creator,CreateTime,PhotoID,istrue,ParentID,owner_dept_id,owner_body_id,pathname,
                                  fileNo,source,fileLock,stepcode,ifnull(speciesno,'') as speciesno
                          FROM
                          (  select tf.id,tf.dllcoid as pId,concat(
-	                         ifnull(px.sName,''),'.'+vname) as namec,tf.sName,vname as sVName,tf.fileSize,tf.creator,tf.CreateTime,tf.ID as PhotoID,1 as istrue,ifnull(px.ID,0)as ParentID,
+	                         ifnull(px.sName,''),'.',vname) as namec,tf.sName,vname as sVName,tf.fileSize,tf.creator,tf.CreateTime,tf.ID as PhotoID,1 as istrue,ifnull(px.ID,0)as ParentID,
 	                         0 as owner_dept_id,px.owner_body_id as owner_body_id,
 	                         concat(group_concat(ti.sname SEPARATOR '.'),'.',px.sName,'.',tf.vname) as pathname,
                              tf.fileNo,tf.source,tf.fileLock,tf.stepcode,ifnull(tf.speciesno,'') as speciesno
-                       from P_fm_FileTab tf(nolock)
-                       left join  P_fm_FileTab px (nolock) on px.id=tf.parentid
-                       left join  P_fm_FileTab ti (nolock) on ti.parentid=0 and locate(ti.dllcoid,px.dllcoid)>0
+                       from P_fm_FileTab tf
+                       left join  P_fm_FileTab px on px.id=tf.parentid
+                       left join  P_fm_FileTab ti on ti.parentid=0 and locate(ti.dllcoid,px.dllcoid)>0
                        where tf.dllcoid=@moduleCode and  (tf.parentid<>0 or tf.sName='diningFile')
                            {0}
                        group by tf.id,tf.dllcoid,px.sName,tf.vname,tf.sName,tf.fileSize,tf.creator,tf.CreateTime,px.ID,px.owner_body_id,tf.fileNo,tf.source,tf.fileLock,tf.stepcode,tf.speciesno
                     union all
                     select dt.bill_id as id,dt.owner_la_rela_id as pId,
-                      case when substr(dt.pathname,0,instr(dt.pathname,'.'))='driving' then 'driving' 
-						 ELSE ''end+
-                      case when instr(trim(dt.pathname),'.')<>0 then concat('rapid.',dt.filename) ELSE   'rapid'  end
+                      concat(case when substr(dt.pathname,0,instr(dt.pathname,'.'))='driving' then 'driving' 
+						 ELSE ''end,
+                      case when instr(trim(dt.pathname),'.')<>0 then concat('rapid.',dt.filename) ELSE   'rapid'  end)
                       as namec,ifnull(dt.sName,'') as sName,dt.filename as sVName,1,0,0,creator,
                       CONVERT(dt.date_created,datetime) as CreateTime,0,
                     1 as istrue,ifnull(dt.owner_la_rela_id,-1),0,owner_body_id,
@@ -153,22 +153,22 @@ namespace Talsanix.WebErp.Core.BLL.Data
                     where deleted=0 and (dt.owner_la_rela_id =@moduleCode or sl_account_no in (@moduleCode)) and @moduleCode != 'dining_order'
                     ) as tab
                     ";
-                    sqlPrimary = string.Format(sqlPrimary, !string.IsNullOrWhiteSpace(specNo) ? " and isnull(tf.speciesno,'')=@specNo " : "");
+                    sqlPrimary = string.Format(sqlPrimary, !string.IsNullOrWhiteSpace(specNo) ? " and ifnull(tf.speciesno,'')=@specNo " : "");
                     break;
                 default:
                     sqlPrimary = @"
                          SELECT 
                                 id,pId,
-                                 case when namec like '%.%' THEN replace(namec,sName+'.',sVName+'.') ELSE sVname END namec,
+                                 case when namec like '%.%' THEN replace(namec,sName||'.',sVName||'.') ELSE sVname END namec,
                                  case when namec like '%.%' THEN 'file' ELSE 'folder' end tb_type ,
                                  sName,sVName,filesize,creator,CreateTime,PhotoID,istrue,ParentID,owner_dept_id,owner_body_id,pathname,
                                  fileNo,source,fileLock,stepcode,nvl(speciesno,'') as speciesno
                          FROM
                          (  select tf.id,tf.dllcoid as pId,px.sName|| '.' ||vname as namec,tf.sName,vname as sVName,tf.fileSize,tf.creator,tf.CreateTime,tf.ID as PhotoID,1 as istrue,nvl(px.ID,0) as ParentID,
 	                         0 as owner_dept_id,px.owner_body_id as owner_body_id,
-                             pathname WM_CONCAT('.'),
+                             LISTAGG(ti.sname,'.') WITHIN GROUP (ORDER BY ti.sname)||'.'||px.sName||'.'||tf.vname as pathname,
                              tf.fileNo,tf.source,tf.fileLock,tf.stepcode,tf.speciesno
-                       from P_fm_FileTab tf(nolock)
+                       from P_fm_FileTab tf
                        inner join  P_fm_FileTab px  on px.id=tf.parentid
                        inner join  P_fm_FileTab ti  on ti.parentid=0 and instr(px.dllcoid, ti.dllcoid)>0
                        where tf.dllcoid=@moduleCode and ( tf.parentid<>0 or tf.sName='diningFile') {0}
