@@ -94,11 +94,11 @@ if col_length('dbo.p_systemAppLabelPrintTab', 'publishedOrderId') is null
     alter table dbo.p_systemAppLabelPrintTab add publishedOrderId int null;
 if col_length('dbo.p_systemAppLabelPrintTab', 'publishedPrintCount') is null
     alter table dbo.p_systemAppLabelPrintTab add publishedPrintCount int null;
-update dbo.p_systemAppLabelPrintTab
+exec(N'update dbo.p_systemAppLabelPrintTab
 set publishedName=isnull(publishedName,printName),
     publishedOrderId=isnull(publishedOrderId,orderId),
     publishedPrintCount=isnull(publishedPrintCount,printCount)
-where publishedVersion>0;
+where publishedVersion>0;');
 if not exists
 (
     select 1 from sys.indexes
