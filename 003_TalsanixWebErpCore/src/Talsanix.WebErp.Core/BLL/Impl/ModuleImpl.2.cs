@@ -175,7 +175,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                             foreach (Hashtable item in leftRecords)
                             {
                                 var itemValue = string.Format("{0}", item[valueField]).Replace("'", "''");
-                                filterList.Add(fieldType != null && fieldType.IsValueType ? itemValue : (module.IsSpecModule ? string.Format(" {0} like '{1}__' or {0}='{1}' ", fieldName, itemValue)
+                                filterList.Add(fieldType != null && fieldType.IsValueType ? string.Format("'{0}'", itemValue) : (module.IsSpecModule ? string.Format(" {0} like '{1}__' or {0}='{1}' ", fieldName, itemValue)
                                     : string.Format(isTask?" {0} = '{1}' ":" {0} like '{1}%' ", fieldName, itemValue)));
                             }
                             if (!string.IsNullOrEmpty(ListUtil.SJoin(filterList, ',')))
