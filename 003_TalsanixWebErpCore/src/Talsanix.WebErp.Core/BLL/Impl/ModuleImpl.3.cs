@@ -324,18 +324,13 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
                     Hashtable mainRow = new Hashtable();
                     ssql = DealQuerySql(ssql, pms: mainRow, leftPms: mainRow);
-                    bool hasWhere = ssql.Contains("where") || ssql.Contains("Where");
-                    if (!hasWhere)
-                    {
-                        ssql = ssql + "  where 1=1 ";
-                    }
                     string cond = " and " + unField + " in ( ";
                     foreach (var pk in mainData)
                     {
                         cond += string.Format("'{0}',", Convert.ToString(pk[parField]).Replace("'", "''"));
                     }
                     string cond_ = cond.Substring(0, cond.Length - 1);
-                    ssql = ssql + cond_ + " )";
+                    ssql = new SqlAnalyzer(ssql).InsertWhere(new Dictionary<string, string> { { unField, cond_ + " )" } }, true, false, false);
                     DataTable detlDt0 = dbOperator.ExecuteDataTable(ssql, 0, -1, out tot, true);
                     var dt = dataImpl.GetColorAndBoxColumns(dModuleId);
                     List<ComboBox> boxs = dt.Rows.Cast<DataRow>().Where(row => !string.IsNullOrEmpty(DataTableUtil.Get(row, "fieldsql", null) == null ? "" : DataTableUtil.Get(row, "fieldsql", null).ToString())).Select(row => util.CreateControl(row, module, false) as ComboBox).Where(box => box != null && box.valueField != box.displayField).ToList();
