@@ -73,18 +73,17 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
                 br.success = true;
                 Dictionary<string, UpdStrModule> dicUpdStrModuleList = DataImpl.DecodeSaveResult(ds);
-                if (dicUpdStrModuleList == null) continue;
-                UpdStrModule updStrModule;
-                dicUpdStrModuleList.TryGetValue(strGuidKey, out updStrModule);
+                UpdStrModule updStrModule = null;
+                if (dicUpdStrModuleList != null) dicUpdStrModuleList.TryGetValue(strGuidKey, out updStrModule);
 
                 /// 更新到业务表
                 br.success =SaveStrFieldByPms(actFields, updStrModule);
                 if (updStrModule != null)
                 {
                     br.other = updStrModule.IdValue;
-                    br.msg = br.success?LanguageUtil.Success : LanguageUtil.Fail;
-                    onFinish?.Invoke(source,br.success);
                 }
+                br.msg = br.success?LanguageUtil.Success : LanguageUtil.Fail;
+                onFinish?.Invoke(source,br.success);
             }
             return br;
         }
@@ -154,7 +153,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         /// <returns></returns>
         protected string BuildActionSql(List<FieldModel> fieldList, Hashtable source, string tabName,string identityField, out string updStrKey,string idFields="", bool isAdd = false)
         {
-            string[] pms = idFields.Split(',');
+            string[] pms = idFields.ToLower().Split(',');
             string strSql;
 
             /// 是否有特殊值更新值
