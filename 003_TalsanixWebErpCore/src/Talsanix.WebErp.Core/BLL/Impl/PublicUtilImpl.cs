@@ -331,7 +331,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     
                 foreach (var com in multiCon)
                 {
-                    if (condition_com_mult == null && i > 0 || com != condition_com_mult) {
+                    if (condition_com_mult == null ? i > 0 : com != condition_com_mult) {
                         coms.Remove(com);
                     }
                     i++;
