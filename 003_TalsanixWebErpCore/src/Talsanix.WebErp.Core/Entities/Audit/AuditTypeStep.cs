@@ -12,7 +12,7 @@ namespace Talsanix.WebErp.Core.Entities.Audit
         /// 单据类型
         /// </summary>
         [JsonIgnore]
-        public Int32 BillType { get { return DataTableUtil.Get(row, "id", "0").ToInt32(); } }
+        public Int32 BillType { get { return DataTableUtil.Get(row, "billType", "0").ToInt32(); } }
         /// <summary>
         /// 退回步骤
         /// </summary>
