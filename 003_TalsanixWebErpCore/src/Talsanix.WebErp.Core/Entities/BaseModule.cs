@@ -205,7 +205,7 @@ namespace Talsanix.WebErp.Core.Entities
                 }
                 if (UpdateCond.IndexOf("{", StringComparison.Ordinal) < 0)
                 {
-                    _updateAble = StructUtil.ToBoolean(JsEngine.Eval(UpdateCond, null));
+                    _updateAble = StructUtil.ToBoolean(JsEngine.Eval(UpdateCond, null)) && !IsReport;
                 }
                 else
                 {
