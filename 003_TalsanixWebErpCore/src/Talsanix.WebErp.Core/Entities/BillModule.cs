@@ -94,7 +94,7 @@ namespace Talsanix.WebErp.Core.Entities
         {
             get
             {
-                _masterSql = DataTableUtil.Get(_row, "MasterSql", null) as string;
+                _masterSql = DataTableUtil.Get(_row, "MasterSql", _masterSql, null) as string;
                 if (!string.IsNullOrEmpty(_masterSql) && !string.IsNullOrEmpty(OtherCond))
                 {
                     var condMap = new Dictionary<string, string> { { "$other", OtherCond } };
