@@ -127,7 +127,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                                 {
                                     retIds.Add(response.other);
                                     module.MasterData = row;
-                                    eventHandler.CallAfterModuleDataChange(module, (isAdd ?? false)? ActionType.Insert: ActionType.Update,response);
+                                    eventHandler.CallAfterModuleDataChange(module, (isCopy || (isAdd ?? false))? ActionType.Insert: ActionType.Update,response);
                                 }
                             }
                         }else if (isCopy&& copyChildRows.Count > 0)
@@ -140,7 +140,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                                 {
                                     retIds.Add(response.other);
                                     module.MasterData = row;
-                                    eventHandler.CallAfterModuleDataChange(module, (isAdd ?? false) ? ActionType.Insert : ActionType.Update, response);
+                                    eventHandler.CallAfterModuleDataChange(module, (isCopy || (isAdd ?? false)) ? ActionType.Insert : ActionType.Update, response);
                                     num = this.AddOrUpd(module, copyChildRows, null, leftRecord, false, true, comfirmFlag, false).success ? 1 : 0;
                                 }
                                 else if (!string.IsNullOrEmpty(response.msg))
@@ -157,7 +157,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                             {
                                 retIds.Add(response.other);
                                 module.MasterData = row;
-                                eventHandler.CallAfterModuleDataChange(module, (isAdd ?? false) ? ActionType.Insert : ActionType.Update, response);
+                                eventHandler.CallAfterModuleDataChange(module, (isCopy || (isAdd ?? false)) ? ActionType.Insert : ActionType.Update, response);
                             }
                         }
                         if (response.success && (response.other?.ToString() ?? "") == "99")
