@@ -519,7 +519,7 @@ WHERE m.ModuleId=@moduleId AND m.TeamId=@teamId
                         ServerId = reader.GetInt32(4),
                         MenuId = reader.IsDBNull(5) ? (int?)null : reader.GetInt32(5),
                         ScreenInternalId = reader.GetInt64(6),
-                        ModuleName = reader.IsDBNull(12) ? reader.GetString(7) : reader.GetString(12),
+                        ModuleName = string.IsNullOrEmpty(NullableString(reader, 12)) ? reader.GetString(7) : reader.GetString(12),
                         Revision = revision,
                         SchemaVersion = reader.GetInt32(9),
                         DocumentJson = reader.GetString(10),
