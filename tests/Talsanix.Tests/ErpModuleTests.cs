@@ -73,6 +73,7 @@ namespace Talsanix.Tests
             Assert.Equal(2L, Convert.ToInt64(page["tot"]));
             Assert.Equal("C001", Col(Rows(Call("GetModuleData", "ModuleId", "BM01", "pms", "{\"custname\":\"华\"}", "w", " and id<=2")), "custcode"));
             Assert.Equal("C002", Col(Rows(Call("GetModuleData", "ModuleId", "BM01", "pms", "{\"_colpm\":\"custcode\",\"_colpmoper\":\"=\",\"_colpmval\":\"C002\",\"_fid\":0}")), "custcode"));
+            Assert.Equal("C001,C002", Col(Rows(Call("GetModuleData", "ModuleId", "BM01", "pms", "{\"_colpm\":\"custcode\",\"_colpmoper\":\"like\",\"_colpmval\":\"C00%\",\"_fid\":0}")), "custcode"));//自带 % 的值也加引号
             Assert.Equal("王经理,赵会计", Col(Rows(Call("GetModuleDetailData", "ModuleId", "BM01", "detailId", "1", "leftRecord", "{\"id\":1}")), "contactname"));
             Assert.Equal("钱厂长", Col(Rows(Call("GetModuleData", "ModuleId", "BM01", "detailId", "1", "leftRecord", "{\"id\":2}")), "contactname"));
             var details = (Hashtable)Call("GetModuleDetailsData", "ModuleId", "BM01", "ids", "1")["data"];

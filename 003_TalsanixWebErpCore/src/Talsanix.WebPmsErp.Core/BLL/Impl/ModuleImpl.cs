@@ -67,7 +67,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                         }
                         else if (oper == "like")
                         {
-                            val = val.IndexOf("%") > -1 ? val :string.Format("'%{0}%'", val) ;
+                            val = val.IndexOf("%") > -1 ? string.Format("'{0}'", val) :string.Format("'%{0}%'", val) ;
                         }
                         else
                         {
@@ -198,6 +198,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 else
                 {
                     var sourceModules = dataImpl.GetBillSourceList(id, "", "2");
+                    if (sourceModules.Rows.Count == 0) continue;
                     if (sourceModules.Rows.Count > 0)
                     {
                         var sm = new BillSourceModule(sourceModules.Rows[0]) { ModuleId = id };
@@ -334,7 +335,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     {
                         var fsp = ListUtil.SJoin(fs, ',');
                         var selectstr =an.QueryPart.Replace("*", fsp);
-                        query = query.Replace(an.QueryPart, selectstr);
+                        query = query.Replace(an.QueryPart.ToLower(), selectstr.ToLower());
 
                     }
                 }
