@@ -119,10 +119,11 @@ namespace Talsanix.WebErp.Core.BLL.Data
                 List<DbParameter> parameters = new List<DbParameter>();
                 string idList = BuildCsvInClause(ids, "detailIds", parameters);
                 if (string.IsNullOrEmpty(idList)) return new DataTable();
-                if (sql.IndexOf("where", StringComparison.CurrentCultureIgnoreCase) > -1)
+                int whereIndex = IndexOfTopLevelWhere(sql);
+                if (whereIndex > -1)
                 {
                     string where = string.Format("({0}) in ({1})", BuiltinFuncs.IdentifierT, idList);
-                    sql = Regex.Replace(sql, Regex.Escape(" where "), new MatchEvaluator(m => " where " + where + " and "), RegexOptions.IgnoreCase);
+                    sql = sql.Substring(0, whereIndex) + "where " + where + " and " + sql.Substring(whereIndex + 5);
                 }
                 else
                 {
@@ -137,6 +138,22 @@ namespace Talsanix.WebErp.Core.BLL.Data
 
                 throw;
             }
+        }
+
+        private static int IndexOfTopLevelWhere(string sql)
+        {
+            int depth = 0;
+            for (int i = 0; i < sql.Length; i++)
+            {
+                char ch = sql[i];
+                if (ch == '(') depth++;
+                else if (ch == ')') depth--;
+                else if (depth == 0 && i > 0 && char.IsWhiteSpace(sql[i - 1])
+                    && i + 5 < sql.Length && char.IsWhiteSpace(sql[i + 5])
+                    && string.Compare(sql, i, "where", 0, 5, StringComparison.OrdinalIgnoreCase) == 0)
+                    return i;
+            }
+            return -1;
         }
 
         public DataTable GetModuleIdFieldRow(string keyName, string key)
