@@ -73,13 +73,14 @@ namespace Talsanix.WebErp.Core.Util
                 NPOI.HSSF.UserModel.HSSFRow headerRow = (NPOI.HSSF.UserModel.HSSFRow)sheet.GetRow(0);
                 int cellCount = headerRow.LastCellNum;
 
-                for (int j = headerRow.FirstCellNum; j < cellCount; j++)
+                for (int j = 0; j < cellCount; j++)
                 {
-                    System.Data.DataColumn column = new System.Data.DataColumn(headerRow.GetCell(j).StringCellValue);
-                    if (!dt.Columns.Contains(column.ColumnName))
+                    System.Data.DataColumn column = new System.Data.DataColumn(headerRow.GetCell(j)?.ToString() ?? "");
+                    if (dt.Columns.Contains(column.ColumnName))
                     {
-                        dt.Columns.Add(column);
+                        column.ColumnName = "";
                     }
+                    dt.Columns.Add(column);
                 }
                 int rowCount = sheet.LastRowNum + 1;
 
