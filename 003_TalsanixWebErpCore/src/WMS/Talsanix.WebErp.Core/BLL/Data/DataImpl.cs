@@ -157,9 +157,18 @@ namespace Talsanix.WebErp.Core.BLL.Data
                     isGetting = true;
                     Thread thread = new Thread(() =>
                     {
-                        MsgCacheTab = ((AdsOperater)new DbTemplate(constr, "")).ExecuteDataTable(sql, true);
-                        LastGetTime = DateTime.Now;
-                        isGetting = false;
+                        try
+                        {
+                            MsgCacheTab = ((AdsOperater)new DbTemplate(constr, "")).ExecuteDataTable(sql, true);
+                            LastGetTime = DateTime.Now;
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        finally
+                        {
+                            isGetting = false;
+                        }
                     });
                     thread.IsBackground = true;
                     thread.Start();
