@@ -408,8 +408,12 @@ namespace Talsanix.WebErp.Core.BLL.Data
         /// <returns></returns>
         private List<string> GetPrimaryKeyColumns(string tabname)
         {
-            string sql = @"SELECT COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE where TABLE_NAME = @tabname";
-            DataTable dt = dbOperator.ExecuteDataTable(sql, dbOperator.GetParameter("@tabname", tabname, DbType.String));
+            string dbo;
+            AdsOperater dboper = GetOtherDbOper(tabname, out dbo);
+            string sql = @"SELECT k.COLUMN_NAME FROM INFORMATION_SCHEMA.KEY_COLUMN_USAGE k
+                inner join INFORMATION_SCHEMA.TABLE_CONSTRAINTS t on k.CONSTRAINT_NAME=t.CONSTRAINT_NAME and k.CONSTRAINT_SCHEMA=t.CONSTRAINT_SCHEMA and k.TABLE_NAME=t.TABLE_NAME
+                where t.CONSTRAINT_TYPE='PRIMARY KEY' and k.TABLE_NAME = PARSENAME(@tabname,1)";
+            DataTable dt = dboper.ExecuteDataTable(sql, dboper.GetParameter("@tabname", dbo, DbType.String));
             List<Object> keys = dt.Rows.Cast<DataRow>().Select(row => row["COLUMN_NAME"]).ToList();
             List<string> result = new List<string>();
             foreach (var key in keys)
