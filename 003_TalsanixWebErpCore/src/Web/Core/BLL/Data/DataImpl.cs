@@ -273,7 +273,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             string[] strOpers = nextSelectStepOper.Split(',');
 
 
-            string strSql = "select '1' as isSelect, userId as opercode, userName as opername from wms_users " +
+            string strSql = "select '0' as isSelect, userId as opercode, userName as opername from wms_users " +
                             "where roleId in (select roleId from wms_usersDW where dwCode in (select dwCode from [dbo].[wms_usersDW] where usersid=@usersid)) " +
                             " and usersWorkStatus = 1 and isdeleted=0";
 
