@@ -331,7 +331,7 @@ namespace Talsanix.WebErp.Core.Entities
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string AddHint
         {
-            get { return ( DataTableUtil.Get(_row, "addhint",_speciesNo,null) +"") ?? ""; }
+            get { return ( DataTableUtil.Get(_row, "addhint",_addHint,null) +"") ?? ""; }
             set { _addHint = value; }
         }
 
