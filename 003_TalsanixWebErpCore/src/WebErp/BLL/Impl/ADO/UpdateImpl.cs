@@ -80,7 +80,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl.ADO
         {
             StringBuilder sqlBuilder = new StringBuilder();
             sqlBuilder.AppendFormat(@"if col_length('{0}', 'selectLeaf ') is null 
-	                            exec('alter table {0} add selectLeaf int default 1;')", "p_systemdlltab");
+	                            exec('alter table {0} add selectLeaf int default 1 with values;')", "p_systemdlltab");
             dbOperator.ExecuteNonQuery(sqlBuilder.ToString(), true);
         }
 
