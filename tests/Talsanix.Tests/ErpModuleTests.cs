@@ -94,6 +94,12 @@ namespace Talsanix.Tests
             Assert.Contains("custname", Col(Rows(Call("GetAddOrUpdFields", "ModuleId", "BM01", "idValue", id)), "name"));
             Assert.True((bool)Call("Delete", "ModuleId", "BM01", "ids", id)["success"]);
             Assert.Equal(0, site.Exec("select count(1) from bas_customer where id=" + id));
+            var kept = (string)Call("AddOrUpd", "ModuleId", "BM01", "isadd", "1", "datas", "{\"custcode\":\"T302\",\"custname\":\"测试四\"}")["other"];
+            var free = (string)Call("AddOrUpd", "ModuleId", "BM01", "isadd", "1", "datas", "{\"custcode\":\"T303\",\"custname\":\"测试五\"}")["other"];
+            Call("BaseApply", "ModuleId", "BM01", "idValue", kept);
+            Assert.Equal("数据已提交审核，不能删除", Call("Delete", "ModuleId", "BM01", "ids", kept + "," + free)["msg"]);//前一条的失败不被后一条的成功盖掉
+            Assert.Equal(0, site.Exec("select count(1) from bas_customer where id=" + free));
+            site.Exec("delete bas_customer where id=" + kept);
             Assert.True((bool)Call("SaveModuleAddTpl", "ModuleId", "BM01", "tpl", "{custname}")["success"]);
             Assert.Equal("参数无效:tpl", Call("SaveModuleAddTpl", "ModuleId", "BM01")["msg"]);
         }

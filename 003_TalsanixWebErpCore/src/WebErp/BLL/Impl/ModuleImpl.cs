@@ -265,6 +265,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         public BaseResponse Delete(string moduleId, string ids)
         {
             var res = new BaseResponse();//对象
+            BaseResponse failRes = null;//记录首个删除失败的结果
             //获取模块实体对象
             var module = GetBaseModule(moduleId, MenuId);
             if (module == null) return res;
@@ -336,6 +337,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
                     var sql = deleteSql.ToString();
                     res = dataImpl.BaseDataSave(module, sql, 3, 0);
+                    if (!res.success && failRes == null) failRes = res;
                     //Log
                     SysLog(string.Format("{0}删除{1}模块数据:{2}{3}@#@{4}", user.UserName, module.Title, t,
                       res.success ? "成功" : "失败", sql), "操作模块");
@@ -346,7 +348,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     if (res.success) eventHandler.CallAfterModuleDataDelete(module, res);
                 }
             }
-            return res;
+            return failRes ?? res;
         }
 
         /// <summary>
