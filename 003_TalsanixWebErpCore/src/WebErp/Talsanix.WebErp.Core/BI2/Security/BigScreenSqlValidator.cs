@@ -53,6 +53,12 @@ namespace Talsanix.WebErp.Core.BI2.Security
                 if (node.SchemaObject != null && node.SchemaObject.ServerIdentifier != null) HasLinkedServerAccess = true;
                 base.ExplicitVisit(node);
             }
+            public override void ExplicitVisit(SchemaObjectFunctionTableReference node)
+            {
+                if (node.SchemaObject != null && node.SchemaObject.DatabaseIdentifier != null && !string.IsNullOrWhiteSpace(node.SchemaObject.DatabaseIdentifier.Value)) _databaseNames.Add(node.SchemaObject.DatabaseIdentifier.Value);
+                if (node.SchemaObject != null && node.SchemaObject.ServerIdentifier != null) HasLinkedServerAccess = true;
+                base.ExplicitVisit(node);
+            }
             public override void ExplicitVisit(OpenRowsetTableReference node) { HasExternalDataAccess = true; base.ExplicitVisit(node); }
             public override void ExplicitVisit(OpenQueryTableReference node) { HasExternalDataAccess = true; base.ExplicitVisit(node); }
             public override void ExplicitVisit(AdHocTableReference node) { HasExternalDataAccess = true; base.ExplicitVisit(node); }
