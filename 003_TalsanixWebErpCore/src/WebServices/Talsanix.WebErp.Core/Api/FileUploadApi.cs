@@ -518,7 +518,7 @@ namespace Talsanix.WebErp.Core.Api
                 }
             }
 
-            string vPath = string.Format("/downLoadTemp/{0}.zip", DateTime.Now.ToString("yyyyMMddhhmmss"));
+            string vPath = string.Format("/downLoadTemp/{0}_{1}.zip", DateTime.Now.ToString("yyyyMMddhhmmss"), Guid.NewGuid().ToString("N"));
             string zipPath = string.Format("{0}/{1}", WebConfigUtil.FilePath, vPath);
             if (!Directory.Exists(path))
             {
