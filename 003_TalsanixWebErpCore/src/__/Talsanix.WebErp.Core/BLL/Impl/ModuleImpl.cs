@@ -266,7 +266,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                    
                     modelD.ValidMsg = colCnName + "不能为空!";
                 }
-                if (!string.IsNullOrEmpty(modelD.ValidMsg) && field != null && (field.FieldType == (int)Talsanix.WebErp.Core.Entities.Enums.ControlType.LabPic || field.FieldType == (int)Talsanix.WebErp.Core.Entities.Enums.ControlType.LabPicEx))
+                if (string.IsNullOrEmpty(modelD.ValidMsg) && field != null && (field.FieldType == (int)Talsanix.WebErp.Core.Entities.Enums.ControlType.LabPic || field.FieldType == (int)Talsanix.WebErp.Core.Entities.Enums.ControlType.LabPicEx))
                 {
                     var valueField = modelD.hasSpecVal ? (modelD.pmFiledValue ?.ToString()??"") : (modelD.FiledValue ?.ToString()??"");
                     if (!string.IsNullOrEmpty(valueField) && valueField.IndexOf("%") < 0)
