@@ -74,7 +74,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 foreach (var ht_resource in list_resource)
                 {
                     var res = ht_resource["speciesno"]?.ToString() ?? "";
-                    if (_resourceid.IndexOf(res) > -1)
+                    if (_resourceid == res)
                     {
                         is_math = true;
                         ht_vals.Add("treeId", ht_resource["treeId"]?.ToString() + "_" + (i + 1).ToString());
@@ -140,7 +140,11 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 dsNames = (Hashtable)JSON.Decode(recStr);
             }            
             response.data = GetPrintInfo(moduleId, printName, dsNames);
-            response.success = true;
+            response.success = response.data != null;
+            if (!response.success)
+            {
+                response.msg = "操作失败，请重试！";
+            }
             return response;
         }
 
