@@ -125,6 +125,8 @@ namespace Talsanix.Tests
             Assert.Contains("__RowIndex>20", page);
 
             Assert.Contains("select top 1000000000", new SqlAnalyzer(sql).BuildTopText());
+            Assert.DoesNotContain("from y", new SqlAnalyzer("select a,(select b from y where y.k=x.k) c from x where x.d=1").BuildCoutCmdText());//数的是外层 from x, 不是列里子查询的 from
+            Assert.False(new SqlAnalyzer("EXEC p_x 1").IsSelectString);
         }
 
         [Fact]

@@ -34,7 +34,7 @@ namespace Talsanix.Data.ADO.Util
             CmdText = source;
             _cmdText = (source + " ").TrimStart();
 
-            _isSelect = !_cmdText.Contains("exec ");
+            _isSelect = !Regex.IsMatch(_cmdText, @"\bexec\s", RegexOptions.IgnoreCase);
             FromPart = QueryPart = OldWhere = Having = GroupBy = OrderBy = MainPart = AllMainPart = "";
             DoAnalyze();
         }
@@ -65,9 +65,9 @@ namespace Talsanix.Data.ADO.Util
             }
             _cmdText = new Regex(@"ORDER\ +BY", RegexOptions.Multiline | RegexOptions.IgnoreCase).Replace(_cmdText, "order by");
             _cmdText = new Regex(@"\/\*[^\/\*]+\*\/", RegexOptions.Multiline).Replace(_cmdText, "");
-            _cmdText = new Regex(@"--[^\r\n].*\r\n", RegexOptions.Multiline).Replace(_cmdText, "\r\n");
+            _cmdText = new Regex(@"--[^\r\n].*\r?\n", RegexOptions.Multiline).Replace(_cmdText, "\r\n");
             _cmdText = new Regex(@"\r\n", RegexOptions.Multiline).Replace(_cmdText, " ");
-            _cmdText = new Regex(@"\r", RegexOptions.Multiline).Replace(_cmdText, " ");
+            _cmdText = new Regex(@"[\r\n]", RegexOptions.Multiline).Replace(_cmdText, " ");
             _cmdText = new Regex(@"\ +", RegexOptions.Multiline).Replace(_cmdText, " ");
             _cmdText = new Regex(@"\t+", RegexOptions.Multiline).Replace(_cmdText, " ");
             _cmdText = new Regex(@",\ ", RegexOptions.Multiline).Replace(_cmdText, ",");
@@ -77,17 +77,19 @@ namespace Talsanix.Data.ADO.Util
             DoAnalyzePart();
             _withIndex = GetRegIndex(_cmdText, "with");
             _sIndex = GetRegIndex(_cmdText, _withIndex >= 0 ? @"\)\ +select" : "select");
-            _fIndex = GetRegIndex(_cmdText, "from", false, _sIndex);
-            var qPart = QueryPartReg.Match(MainPart);
+            _fIndex = GetRegIndex(dealCmdStr(), "from", false, _sIndex);
+            var maskedMain = MaskParens(MainPart ?? "");
+            var qPart = QueryPartReg.Match(maskedMain);
+            if (qPart.Length == 0) qPart = QueryPartReg.Match(MainPart);
             if (qPart.Length > 0 || (qPart = UnionQueryPartReg.Match(MainPart)).Length > 0)
             {
-                QueryPart = qPart.Value;
+                QueryPart = MainPart.Substring(qPart.Index, qPart.Length);
             }
-            if ((qPart = TopQueryPartReg.Match(MainPart)).Length > 0)
-                QueryPart = qPart.Value;
-            if ((qPart = FromPartReg.Match(MainPart ?? "")).Length >0)
+            if ((qPart = TopQueryPartReg.Match(maskedMain)).Length > 0)
+                QueryPart = MainPart.Substring(qPart.Index, qPart.Length);
+            if ((qPart = FromPartReg.Match(maskedMain)).Length >0)
             {
-                FromPart = qPart.Value;
+                FromPart = MainPart.Substring(qPart.Index, qPart.Length);
             }
         }
         private int GetRegIndex(string source, string regText, bool last = false, int startIndex = 0)
@@ -118,6 +120,20 @@ namespace Talsanix.Data.ADO.Util
                 }
             }
             return  ss;
+        }
+        private static string MaskParens(string source)
+        {
+            var pars = new Regex(@"\(([^\(|\)]){0,}\)");
+            var ss = source;
+            MatchCollection mc;
+            while ((mc = pars.Matches(ss)).Count > 0)
+            {
+                foreach (Match cc in mc)
+                {
+                    ss = ss.Replace(cc.Value, new string('1', cc.Value.Length));
+                }
+            }
+            return ss;
         }
         private void DoAnalyzePart()
         {
@@ -404,7 +420,9 @@ namespace Talsanix.Data.ADO.Util
             }
             else if (!string.IsNullOrEmpty(otherQuery))
             {
-                cmdT = cmdT.Substring(0, _sIndex) + " select " + otherQuery + " " + cmdT.Substring(_sIndex + "select".Length);
+                var rest = cmdT.Substring(_sIndex + "select".Length);
+                var topLen = Regex.Match(rest, @"^\s*top\s+\d+\s", RegexOptions.IgnoreCase).Length;
+                cmdT = cmdT.Substring(0, _sIndex) + " select " + rest.Substring(0, topLen) + otherQuery + " " + rest.Substring(topLen);
             }
             return cmdT;
         }
@@ -414,7 +432,12 @@ namespace Talsanix.Data.ADO.Util
             if (!_isSelect) return "";
             if ((_isUnion || !string.IsNullOrEmpty(GroupBy) || _sIndex > _fIndex) | outer)
             {
-                var otherSql = string.Format("select {0}  from ({1} \r\n) a;", aggCmd, _cmdText.Substring(0, _cmdText.Length - OrderBy.Length));
+                var countBody = _cmdText.Substring(0, _cmdText.Length - OrderBy.Length);
+                var maskedCmd = dealCmdStr();
+                var unionOrderIndex = GetRegIndex(maskedCmd, "order by", true);
+                if (_isUnion && unionOrderIndex > GetRegIndex(maskedCmd, "union", true))
+                    countBody = _cmdText.Substring(0, unionOrderIndex);
+                var otherSql = string.Format("select {0}  from ({1} \r\n) a;", aggCmd, countBody);
                 return otherSql;
             }
             return string.Format("select {0}\r\n from {1}\r\n {2}\r\n {3}\r\n {4};",
