@@ -349,9 +349,12 @@ namespace Talsanix.Data.ADO.Template
                     _result = ExecuteDataTableByReader(cmdText, cmdType, pma, start, count, out tot,isCloseCon);
                 }
                 DateTime eTime = DateTime.Now;
-                if ((eTime - sTime).TotalSeconds > 20 && !SlowQuerys.ContainsKey(execKey))
+                if ((eTime - sTime).TotalSeconds > 20)
                 {
-                    SlowQuerys.Add(execKey, true);
+                    lock (lockObj)
+                    {
+                        if (!SlowQuerys.ContainsKey(execKey)) SlowQuerys.Add(execKey, true);
+                    }
                 }
                 if ((eTime - sTime).TotalMilliseconds > 500)
                 {
@@ -538,7 +541,7 @@ namespace Talsanix.Data.ADO.Template
                     }
                     if (count > 0)
                     {
-                        SetParamter(cmdType, cmdText, null);
+                        SetParamter(cmdType, cmdText, pma);
                         if (start < tot)
                         {
                             Adapter.Fill(start, count, _result);
@@ -548,7 +551,7 @@ namespace Talsanix.Data.ADO.Template
                     {
                         if (count < 0)
                         {
-                            SetParamter(cmdType, cmdText, null);
+                            SetParamter(cmdType, cmdText, pma);
                             Adapter.Fill(_result);
                         }
                     }
