@@ -15,7 +15,15 @@ namespace Talsanix.Data.ADO.Util
         public EFTransaction(TransactionScopeOption scopeOption, TransactionOptions option)
         {
             System.Threading.Monitor.Enter(_MyLock);
-            tran = new TransactionScope(scopeOption, option);
+            try
+            {
+                tran = new TransactionScope(scopeOption, option);
+            }
+            catch
+            {
+                System.Threading.Monitor.Exit(_MyLock);
+                throw;
+            }
         }
         public void Complete()
         {
