@@ -262,6 +262,8 @@ namespace Talsanix.Data.ADO.Abstract
 		{
 			Con = null;
 			List<DbConnection> dl = null;
+			lock (conDict)
+			{
 			if (conDict.ContainsKey(ConnectionString))
 			{
 				dl = conDict[ConnectionString];
@@ -288,6 +290,7 @@ namespace Talsanix.Data.ADO.Abstract
 			}
 			dl.Add(Con);
 			return Con;
+			}
 		}
 
 		/// <summary>
