@@ -114,7 +114,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return r;
         }
 
-        // 采购(gubuy)产品的单据表信息 (P_TableName); ERP 的单据配置见 DataImpl.GetBillModule (DLL/Core GetBillConfig). 不参与编译, 见 README
+        // 采购(gubuy)产品的单据表信息 (P_TableName); ERP 的单据配置见 DataImpl.GetBillModule (DataImpl.BillSource.cs 的 GetBillConfig). 不参与编译, 见 README
 #if GUBUY
         /// <summary>
         /// 获取单据表信息
@@ -165,7 +165,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return dt;
         }
 
-        // 以下为采购(gubuy)产品的取数 (P_TableName、P_Step5deptab、viewebillcolumninfo 等表), ERP 调用 DLL/Core 里的同职方法; 不参与编译, 见 README
+        // 以下为采购(gubuy)产品的取数 (P_TableName、P_Step5deptab、viewebillcolumninfo 等表), ERP 调用 DataImpl.BillSource.cs 里的同职方法; 不参与编译, 见 README
 #if GUBUY
         /// <summary>
         /// 单据字段
@@ -244,7 +244,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                 cmd.Parameters.Add(param);
             }
         }
-        // 以下为采购(gubuy)产品的取数 (P_TableName、P_Step5deptab、viewebillcolumninfo 等表), ERP 调用 DLL/Core 里的同职方法; 不参与编译, 见 README
+        // 以下为采购(gubuy)产品的取数 (P_TableName、P_Step5deptab、viewebillcolumninfo 等表), ERP 调用 DataImpl.BillSource.cs 里的同职方法; 不参与编译, 见 README
 #if GUBUY
         /// <summary>
         /// 获取单据源物料数据
@@ -434,7 +434,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return StructUtil.ToInt32(dbOperator.ExecuteScalar(sql, dbOperator.GetParameter("@tab", moduleId, DbType.String)));
         }
 
-        // 以下为采购(gubuy)产品的取数 (P_TableName、P_Step5deptab、viewebillcolumninfo 等表), ERP 调用 DLL/Core 里的同职方法; 不参与编译, 见 README
+        // 以下为采购(gubuy)产品的取数 (P_TableName、P_Step5deptab、viewebillcolumninfo 等表), ERP 调用 DataImpl.BillSource.cs 里的同职方法; 不参与编译, 见 README
 #if GUBUY
         /// <summary>
         /// 获取岗位审批节点相关信息
