@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Talsanix.Tests
 {
-    /// <summary>ADO-1..ADO-4: 数据访问层 (SQLite 通过 SQLiteHandler)</summary>
+    /// <summary>数据访问层 (SQLite 通过 SQLiteHandler)</summary>
     public class AdoTests
     {
         static string NewDb()
@@ -80,7 +80,7 @@ namespace Talsanix.Tests
         [Fact]
         public void SlowQueryOnSQLiteReturnsItsRows()
         {
-            // 超过 500 毫秒的查询记慢查询日志 (ADO-2): SQLite 上不查 SQL Server 的日志表, 照常返回结果
+            // 超过 500 毫秒的查询记慢查询日志: SQLite 上不查 SQL Server 的日志表, 照常返回结果
             var db = new DbTemplate(NewDb(), "System.Data.SQLite");
             for (var n = 5; ; n *= 4)//行数加到查询超过 500 毫秒 (快机器上也要到慢查询那一步)
             {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Talsanix.Tests
 {
-    /// <summary>BI-P: 升级步骤 1148 (UpdateImpl.CheckUpdate) 执行内嵌的 Database/BI2 脚本</summary>
+    /// <summary>升级步骤 1148 (UpdateImpl.CheckUpdate) 执行内嵌的 Database/BI2 脚本</summary>
     public class BI2SchemaMigrationTests
     {
         static int Bi2Tables(DbTemplate db)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Talsanix.Tests
 {
-    /// <summary>BI-Q / BI-R / BI-J: BI2 的 SQL 校验、数据集定义校验、分享令牌</summary>
+    /// <summary>BI2 的 SQL 校验、数据集定义校验、分享令牌</summary>
     public class BI2ValidationTests
     {
         static readonly BigScreenSqlValidator Sql = new BigScreenSqlValidator();

@@ -126,7 +126,7 @@ namespace Talsanix.Tests
         }
     }
 
-    /// <summary>API-4 接口表升级, API-5 接口配置读取 (替身库)</summary>
+    /// <summary>接口表升级, 接口配置读取 (替身库)</summary>
     [Collection("DataApi")]
     public class DataApiUpdateTests : IDisposable
     {
@@ -233,7 +233,7 @@ namespace Talsanix.Tests
         }
     }
 
-    /// <summary>API-1 v1 事件推送, API-2 v2 事件/循环推送 (条件, 令牌接口, 参数, 返回解析, 完成操作, 日志), API-3 启动时的循环接口</summary>
+    /// <summary>v1 事件推送, v2 事件/循环推送 (条件, 令牌接口, 参数, 返回解析, 完成操作, 日志), 启动时的循环接口</summary>
     [Collection("DataApi")]
     public class DataApiPushTests : IClassFixture<DataApiSiteFixture>
     {
@@ -304,7 +304,7 @@ namespace Talsanix.Tests
         }
     }
 
-    /// <summary>API-1 删除事件: 经 ERP 网站删除模块记录, v1 的删除后接口只在记录删掉时推送</summary>
+    /// <summary>删除事件: 经 ERP 网站删除模块记录, v1 的删除后接口只在记录删掉时推送</summary>
     [Collection("Erp")]
     public class DataApiDeleteEventTests
     {

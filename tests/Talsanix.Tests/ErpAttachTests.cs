@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Talsanix.Tests
 {
-    /// <summary>ERP-17..23 附件: FileUploadApi (上传/移动/打包下载/删除/阅览模式), 受控下载, MinIO 存储</summary>
+    /// <summary>附件: FileUploadApi (上传/移动/打包下载/删除/阅览模式), 受控下载, MinIO 存储</summary>
     [Collection("Erp")]
     public class ErpAttachTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Talsanix.Tests
 {
-    /// <summary>ERP-34: 各组动作所依赖的规则 (参数替换, 条件求值, 行样式, 菜单与权限)</summary>
+    /// <summary>各组动作所依赖的规则 (参数替换, 条件求值, 行样式, 菜单与权限)</summary>
     public class ErpModuleRuleTests
     {
         private static readonly LoginUserInfo User = new LoginUserInfo { UserId = "2", UserName = "zhangsan" };

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Talsanix.Tests
 {
-    /// <summary>ERP-1..16: 登录后经 Api/ModuleAjaxApi.ashx 调用各组动作, 结果取自替身上的种子数据</summary>
+    /// <summary>登录后经 Api/ModuleAjaxApi.ashx 调用各组动作, 结果取自替身上的种子数据</summary>
     [Collection("Erp")]
     public class ErpModuleTests
     {
@@ -51,7 +51,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp1_ModuleConfigMenuConditionAndDetails()
+        public void ModuleConfigMenuConditionAndDetails()
         {
             var cfg = (Hashtable)Call("GetModuleCfg", "ModuleId", "BM01")["data"];
             Assert.Equal("客户档案", cfg["Title"]);
@@ -66,7 +66,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp2_GridDataPagingSearchDetailsCounts()
+        public void GridDataPagingSearchDetailsCounts()
         {
             var page = Call("GetModuleData", "ModuleId", "BM01", "page", "1", "limit", "1", "w", " and id<=2");
             Assert.Single(Rows(page));
@@ -84,7 +84,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp3_AddUpdateDeleteAndAddTemplate()
+        public void AddUpdateDeleteAndAddTemplate()
         {
             var add = Call("AddOrUpd", "ModuleId", "BM01", "isadd", "1", "datas", "{\"custcode\":\"T301\",\"custname\":\"测试三\",\"phone\":\"1\"}");
             Assert.True((bool)add["success"], add["msg"] as string);
@@ -105,7 +105,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp4_QuerySqlFieldSearchDefaultValueAndEvalCond()
+        public void QuerySqlFieldSearchDefaultValueAndEvalCond()
         {
             var s = MD5Util.Encrypt("select id,custname from bas_customer where id<=2", "");
             Assert.Equal("北方机械厂", Col(Rows(Call("ExcAuQuerySql", "s", s, "textField", "custname", "custname", "北方")), "custname"));
@@ -124,7 +124,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp5_SchemesAndTasks()
+        public void SchemesAndTasks()
         {
             Assert.True((bool)Call("SaveSchemes", "MenuId", "1", "name", "北京客户", "vals", "{\"phone\":\"010\"}")["success"]);
             Assert.False((bool)Call("SaveSchemes", "MenuId", "1", "name", "北京客户", "vals", "{}")["success"]);//同名已存在
@@ -150,7 +150,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp6_BillNumberSaveDetailApplyAndState()
+        public void BillNumberSaveDetailApplyAndState()
         {
             var no = NewBill("南方文具");
             Assert.StartsWith("PO" + DateTime.Now.ToString("yyyyMMdd"), no);
@@ -169,7 +169,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp7_AuditStepsHistoryBatchAndPush()
+        public void AuditStepsHistoryBatchAndPush()
         {
             using (var jpush = new PushRecorder())
             {
@@ -201,11 +201,12 @@ namespace Talsanix.Tests
                 Assert.True((bool)Call("GetBaseAuditInfo", "ModuleId", "BM01", "idValue", cust, "stepCode", "1")["success"]);
                 Assert.Equal("0", ((Hashtable)Call("CommonAudit", "ModuleId", "BM01", "idValue", cust, "stepCode", "1", "audit", "0", "remark", "资料不全")["other"])["flowState"]);
                 Assert.Equal("参数无效:stepId或stepCode", Call("BaseAudit", "ModuleId", "BM01", "idValue", cust)["msg"]);
+                site.Exec("delete bas_customer where id=" + cust);//其他测试列出全部客户
             }
         }
 
         [Fact]
-        public void Erp8_FlowChartDataAndOptions()
+        public void FlowChartDataAndOptions()
         {
             var steps = Rows(Call("GetFlowChartData", "ModuleId", "PO01", "ModuleType", "1", "idValue", "PO202601010001"));
             Assert.Equal("部门审核,经理审批", Col(steps, "stepName"));
@@ -218,7 +219,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp9_AttachmentLists()
+        public void AttachmentLists()
         {
             var token = site.SignIn();
             foreach (var name in new[] { "报价单.txt", "合同九.txt" })
@@ -236,7 +237,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp10_Desktop()
+        public void Desktop()
         {
             Assert.Contains("todo", Col(Rows(Call("GetBSDesktopData")), "itemcode"));
             Assert.Equal("customers", Col(Rows(Call("GetBSDesktopModuleData", "dllcoid", "BM01")), "itemcode"));
@@ -252,7 +253,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp11_PrintTemplatesAndDownloadCount()
+        public void PrintTemplatesAndDownloadCount()
         {
             Assert.Equal("{\"panels\":[]}", ((Hashtable)Call("GetWebPrintInfo", "ModuleId", "PO01", "name", "采购申请单", "record", "{}")["data"])["content"]);
             var id = (string)Call("AddOrUpdWebPrint", "ModuleId", "BM01", "name", "客户标签", "content", "{\"panels\":[1]}")["data"];
@@ -265,7 +266,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp12_ExportWithDetails()
+        public void ExportWithDetails()
         {
             var data = (Hashtable)Call("GetExportData", "ModuleId", "BM01", "w", " and id<=2", "midAnddids", "{\"BM01\":1}")["data"];
             Assert.Equal(2, ((ArrayList)data["mainData"]).Count);
@@ -273,7 +274,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp13_MapAreas()
+        public void MapAreas()
         {
             Assert.Equal("310000", Col(Rows(Call("GetArea", "cityname", "上海")), "code"));
             Assert.Equal("310115", Col((ArrayList)((Hashtable)Rows(Call("GetAreasToTree", "cityname", "上海市"))[0])["children"], "speciesno"));
@@ -284,7 +285,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp14_AuditMessages()
+        public void AuditMessages()
         {
             Assert.Contains("采购申请单 PO202601010001 等待审核", Col(Rows(As("管理员", "GetAuditMsgTab")), "AuditMessages"));
             Assert.True((bool)Call("SeeOneAuditMsg", "ModuleId", "PO01", "idValue", "PO202601010001")["success"]);
@@ -295,7 +296,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp15_RolesUsersAndRights()
+        public void RolesUsersAndRights()
         {
             Assert.Contains("业务员", Col(Rows(Call("GetRoles")), "rolename"));
             var role = (string)Call("SaveRoles", "add", "1", "datas", "[{\"rolename\":\"采购员\",\"enableflag\":0}]")["other"];
@@ -310,16 +311,16 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp16_Comments()
+        public void Comments()
         {
             Assert.True((bool)Call("SaveComment", "record", "{\"moduleid\":\"BM01\",\"keyvalue\":\"2\",\"stepcode\":1,\"comment_text\":\"价格已确认\",\"commenttype\":0,\"operatorid\":2,\"operatorname\":\"zhangsan\"}")["success"]);
             Assert.Equal("价格已确认", Col((ArrayList)Call("GetCommentList", "ModuleId", "BM01", "idValue", "2", "stepCode", "1")["data"], "content"));
             Assert.Empty((ArrayList)Call("GetCommentList", "ModuleId", "BM01", "idValue", "none")["data"]);
         }
 
-        // #15: 明细表格, 有空字段的记录, 删除桌面项, 打印任务, 未知右键菜单, 配置示例
+        // 明细表格, 有空字段的记录, 删除桌面项, 打印任务, 未知右键菜单, 配置示例
         [Fact]
-        public void Erp1_DetailGridWithColumns()
+        public void DetailGridWithColumns()
         {
             var lists = new[] { Rows(Call("GetModuleDetail", "ModuleId", "BM01")),
                 (ArrayList)((Hashtable)Call("GetModuleIniParams", "ModuleId", "BM01", "MenuId", "1")["data"])["Details"],
@@ -333,7 +334,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp2_RecordWithEmptyFieldListed()
+        public void RecordWithEmptyFieldListed()
         {
             var id = (string)Call("AddOrUpd", "ModuleId", "BM01", "isadd", "1", "datas", "{\"custcode\":\"T1502\",\"custname\":\"无电话\",\"phone\":\"\"}")["other"];
             Assert.Equal("T1502", Col(Rows(Call("GetModuleData", "ModuleId", "BM01", "w", " and id=" + id)), "custcode"));
@@ -342,7 +343,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp10_DeletedDesktopItemHidden()
+        public void DeletedDesktopItemHidden()
         {
             Assert.Contains("customers", Col(Rows(As("lisi", "GetBSDesktopData")), "itemcode"));
             var id = site.Exec("select id from P_SystemOperFirstPageTab where operatorId=3 and itemCode='customers'").ToString();
@@ -351,7 +352,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp11_PrintJobRecordAndData()
+        public void PrintJobRecordAndData()
         {
             var printId = Convert.ToString(((Hashtable)Call("GetPrintInfo", "ModuleId", "BM01", "name", "客户卡片", "record", "{\"id\":1}")["data"])["printId"]);
             Assert.Equal("1", site.Exec("select billdocumentId from p_systemWebPrintTab where id=" + printId));
@@ -360,7 +361,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp4_ContextMenuUnknownId()
+        public void ContextMenuUnknownId()
         {
             var r = Call("ContextMenuClick", "ModuleId", "BM01", "mid", "999", "data", "{\"id\":1}");
             Assert.False((bool)r["success"]);
@@ -368,7 +369,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp5_CardGroupTaskColumnsAndTimeEvents()
+        public void CardGroupTaskColumnsAndTimeEvents()
         {
             Assert.Equal("基本信息", ((Hashtable)Assert.Single(Rows(Call("GetModuleCardGroup", "ModuleId", "BM01"))))["groupName"]);
             Assert.Equal("pu_billdocument_id,pu_supplier,pu_amount", Col(Rows(Call("GetTaskColumns", "ModuleId", "PO01", "TaskModuleId", "PO01")), "name"));
@@ -376,10 +377,10 @@ namespace Talsanix.Tests
             Assert.Equal("BM01", Col(Rows(Call("GetTimeChangeList")), "dllcoid"));
         }
 
-        // 审核 (#16): 拒绝的审核不改数据, 审核人保存步骤字段, 知会确认, 通过后推送下一步的审核人
+        // 审核: 拒绝的审核不改数据, 审核人保存步骤字段, 知会确认, 通过后推送下一步的审核人
 
         [Fact]
-        public void Erp7_RefusedBillAuditSavesNothing()
+        public void RefusedBillAuditSavesNothing()
         {
             var no = NewBill("拒绝审核");
             Call("BillApply", "ModuleId", "PO01", "idValue", no);
@@ -395,7 +396,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp7_BaseAuditSavesTheStepFields()
+        public void BaseAuditSavesTheStepFields()
         {
             var cust = (string)Call("AddOrUpd", "ModuleId", "BM01", "isadd", "1", "datas", "{\"custcode\":\"T702\",\"custname\":\"审核改字段\"}")["other"];
             Call("BaseApply", "ModuleId", "BM01", "idValue", cust);
@@ -406,7 +407,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp7_BaseAuditWindowShowsTheStepsDetailTab()
+        public void BaseAuditWindowShowsTheStepsDetailTab()
         {
             var cust = (string)Call("AddOrUpd", "ModuleId", "BM01", "isadd", "1", "datas", "{\"custcode\":\"T703\",\"custname\":\"审核明细页\"}")["other"];
             Call("BaseApply", "ModuleId", "BM01", "idValue", cust);
@@ -420,7 +421,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp14_StepAndAuditorComfirmOpersSeeTheMessage()
+        public void StepAndAuditorComfirmOpersSeeTheMessage()
         {
             var no = NewBill("知会");
             Call("BillApply", "ModuleId", "PO01", "idValue", no);
@@ -431,7 +432,7 @@ namespace Talsanix.Tests
         }
 
         [Fact]
-        public void Erp27_PassPushesTheNextAuditorWithHerCount()
+        public void PassPushesTheNextAuditorWithHerCount()
         {
             using (var jpush = new PushRecorder())
             {

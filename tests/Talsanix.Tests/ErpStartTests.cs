@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Talsanix.Tests
 {
-    /// <summary>ERP-24 启动时的数据库升级, ERP-25 登录</summary>
+    /// <summary>启动时的数据库升级, 登录</summary>
     [Collection("Erp")]
     public class ErpStartTests
     {

@@ -222,7 +222,7 @@ namespace Talsanix.Tests
     {
     }
 
-    /// <summary>WEB-2 IP 定位, WEB-3 IM, WEB-4 UEditor 后台, WEB-10 MinIO/S3 客户端: 经项目代码到 stubs/OutsideServices 的替身</summary>
+    /// <summary>IP 定位, IM, UEditor 后台, MinIO/S3 客户端: 经项目代码到 stubs/OutsideServices 的替身</summary>
     [Collection("Outside")]
     public class OutsideServicesTests
     {

@@ -212,7 +212,7 @@ namespace Talsanix.Tests
     {
     }
 
-    /// <summary>WEB-1 接口分派 (BaseHandler + RequestCheck), WEB-9 WebUtil.Send (BaiduDituApi 经本机 HttpListener)</summary>
+    /// <summary>接口分派 (BaseHandler + RequestCheck), WebUtil.Send (BaiduDituApi 经本机 HttpListener)</summary>
     [Collection("WebCore")]
     public class WebCoreHandlerTests
     {

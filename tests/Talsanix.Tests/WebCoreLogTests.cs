@@ -49,7 +49,7 @@ namespace Talsanix.Tests
         }
     }
 
-    /// <summary>WEB-6 日志: LoggerHandler.DbLog 写入 p_sysWebProLogTab</summary>
+    /// <summary>日志: LoggerHandler.DbLog 写入 p_sysWebProLogTab</summary>
     public class WebCoreLogTests : IClassFixture<SqlServerStandIn>
     {
         private readonly SqlServerStandIn server;

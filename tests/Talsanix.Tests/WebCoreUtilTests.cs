@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Talsanix.Tests
 {
-    /// <summary>WEB-7 语言, WEB-8 设置, WEB-12 表达式 (JsEngine 经 JScript 替身到 Jint), WEB-14 工具, 附件文件保存</summary>
+    /// <summary>语言, 设置, 表达式 (JsEngine 经 JScript 替身到 Jint), 工具, 附件文件保存</summary>
     [Collection("WebCore")]
     public class WebCoreUtilTests
     {

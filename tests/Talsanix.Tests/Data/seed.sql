@@ -395,7 +395,7 @@ BEGIN
 END
 GO
 
--- 模块配置示例 (#15)
+-- 模块配置示例
 -- BM01: the 联系人 tab is a detail grid with its own columns (p_systemdlltabdetailgrid; with UnionModule it would be the
 -- embedded module BM02 without them); search conditions that also hold for an empty (NULL) field, as ReqSearchCondition
 -- adds every condition, empty values too; the print SQL of GetPrintInfo / GetWebPrintInfo (p_systemdlltab.PrintSQL).
@@ -426,12 +426,12 @@ BEGIN
 END
 GO
 
--- 审核通知人 (#16)
+-- 审核通知人
 -- PO01 第 2 步 (经理审批) 的知会人 zhangsan: 单据到这一步时记入 wms_billflowcomfirm, 由 SeeOneAuditMsg 确认
 UPDATE p_systembillflowtypestep SET comfirmOper = 'zhangsan' WHERE typecode = 'PO01' AND stepcode = 2
 GO
 
--- 附件模块 (#14)
+-- 附件模块
 -- attachment folders: BM01 (p_systemdlltab.dirid 1) and PO01 (p_systembilltype.dirId 2) under Attachment (3); each record's
 -- folder (DataImpl.GetAlbumDirId, PID = record id) is made under its module's; BM01's attachment module 联系人 (BM02)
 IF NOT EXISTS (SELECT 1 FROM p_fm_directorytab)
@@ -444,7 +444,7 @@ IF NOT EXISTS (SELECT 1 FROM p_systemdlltabattach WHERE tab = 'BM01')
     INSERT INTO p_systemdlltabattach (tab, attachname, attachType, unionmodule, unionvalue, orderid, isVisible) VALUES ('BM01', N'联系人', 1, 'BM02', 'cust_id', 1, 0)
 GO
 
--- 审核窗口的明细页 (#20)
+-- 审核窗口的明细页
 -- BM01 第 1 步 (部门审核) 的审核窗口显示 联系人 明细 (p_systemdlltabdetail 的 detailKey BM02), 可改 contactname
 IF NOT EXISTS (SELECT 1 FROM p_systemdlltabdetailflowtab WHERE typecode = 'BM01')
     INSERT INTO p_systemdlltabdetailflowtab (typecode, stepcode, detailKey, detailName, modifyFields) VALUES ('BM01', 1, 'BM02', N'联系人', 'contactname')
