@@ -18,6 +18,21 @@ namespace Talsanix.Data.Api.BLL
 
         }
 
+        /// <summary>
+        /// 明细字段的默认值: @ 开头为 SQL (先取明细行、再取主表的参数值), 否则为值本身
+        /// </summary>
+        private string DetailDefaultValue(string defaultValue, JObject dataJson3, JObject dataJson2)
+        {
+            if (!defaultValue.StartsWith("@"))
+            {
+                return defaultValue;
+            }
+            string sql6 = defaultValue.TrimStart('@');
+            sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson3, "");
+            sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson2, "");
+            return dbOperator.ExecuteScalar(sql6, true)?.ToString() ?? "";
+        }
+
         public string UpdateLserpData(string url,string apiNo,string data)
         {
             int spIndex = url.IndexOf('?');
@@ -776,19 +791,7 @@ namespace Talsanix.Data.Api.BLL
 
                                                                                         if (!string.IsNullOrEmpty(defaultValue))
                                                                                         {
-                                                                                            if (defaultValue.StartsWith("@"))
-                                                                                            {
-                                                                                                string sql6 = defaultValue.TrimStart('@');
-
-                                                                                                sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson3, "");
-                                                                                                sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson2, "");
-
-                                                                                                fileVal = dbOperator.ExecuteScalar(sql6, true)?.ToString() ?? "";
-                                                                                            }
-                                                                                            else
-                                                                                            {
-                                                                                                fileVal = defaultValue;
-                                                                                            }
+                                                                                            fileVal = DetailDefaultValue(defaultValue, dataJson3, dataJson2);
                                                                                         }
 
                                                                                         if (column1 != null && (column1.Value.Type.ToString() ?? "").Equals("null", StringComparison.CurrentCultureIgnoreCase))
@@ -863,19 +866,7 @@ namespace Talsanix.Data.Api.BLL
 
                                                                                         if (!string.IsNullOrEmpty(defaultValue))
                                                                                         {
-                                                                                            if (defaultValue.StartsWith("@"))
-                                                                                            {
-                                                                                                string sql6 = defaultValue.TrimStart('@');
-
-                                                                                                sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson3, "");
-                                                                                                sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson2, "");
-
-                                                                                                fileVal = dbOperator.ExecuteScalar(sql6, true)?.ToString() ?? "";
-                                                                                            }
-                                                                                            else
-                                                                                            {
-                                                                                                fileVal = defaultValue;
-                                                                                            }
+                                                                                            fileVal = DetailDefaultValue(defaultValue, dataJson3, dataJson2);
                                                                                         }
 
                                                                                         fileNames3 += dtlColumnName + ",";
@@ -1025,19 +1016,7 @@ namespace Talsanix.Data.Api.BLL
 
                                                                                 if (!string.IsNullOrEmpty(defaultValue))
                                                                                 {
-                                                                                    if (defaultValue.StartsWith("@"))
-                                                                                    {
-                                                                                        string sql6 = defaultValue.TrimStart('@');
-
-                                                                                        sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson3, "");
-                                                                                        sql6 = ApiHandler.ReplaceJsonStrValueCase(sql6, dataJson2, "");
-
-                                                                                        fileVal = dbOperator.ExecuteScalar(sql6, true)?.ToString() ?? "";
-                                                                                    }
-                                                                                    else
-                                                                                    {
-                                                                                        fileVal = defaultValue;
-                                                                                    }
+                                                                                    fileVal = DetailDefaultValue(defaultValue, dataJson3, dataJson2);
                                                                                 }
 
                                                                                 fileNames3 += dtlColumnName + ",";
