@@ -107,19 +107,7 @@ namespace Talsanix.Data.ADO.Util
 
         private string dealCmdStr()
         {
-
-            Regex pars = new Regex(@"\(([^\(|\)]){0,}\)");
-            var ss = _cmdText;
-            MatchCollection mc;
-            while ((mc = pars.Matches(ss)).Count > 0)
-            {
-                foreach (Match cc in mc)
-                {
-                    var mcStr = cc.Value;
-                    ss = ss.Replace(mcStr, string.Join("1", new string[mcStr.Length + 1]));
-                }
-            }
-            return  ss;
+            return MaskParens(_cmdText);
         }
         private static string MaskParens(string source)
         {
