@@ -54,7 +54,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 if (!(module is BillModule))//单据模块没有这个限制
                 {
 
-                    result += !string.IsNullOrEmpty(identityField) ? string.Format(endSql, updStrKey, tabName, identityField, "@@identity", "@@identity") : string.Format(endSql, updStrKey, tabName, module.IdField, string.Format("'{0}'", module.IdValue), "@@identity");
+                    result += !string.IsNullOrEmpty(identityField) ? string.Format(endSql, updStrKey, tabName, identityField, "@@identity", "@@identity") : string.Format(endSql, updStrKey, tabName, module.IdField, string.Format("'{0}'", module.IdValue?.Replace("'", "''")), "@@identity");
                 }
             }
             else
@@ -65,10 +65,10 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     return result;
                 }
 
-                result = string.Format("update {0} set {1} where {2}='{3}';", tabName, result, module.IdField, module.IdValue);
+                result = string.Format("update {0} set {1} where {2}='{3}';", tabName, result, module.IdField, module.IdValue?.Replace("'", "''"));
                 if (needSelectData)
                 {
-                    result += string.Format(endSql, updStrKey, tabName, module.IdField, string.Format("'{0}'", module.IdValue), string.Format("'{0}'", module.IdValue));
+                    result += string.Format(endSql, updStrKey, tabName, module.IdField, string.Format("'{0}'", module.IdValue?.Replace("'", "''")), string.Format("'{0}'", module.IdValue?.Replace("'", "''")));
                 }
                 else
                 {
@@ -93,7 +93,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             string result = "";
             if (module != null && !string.IsNullOrEmpty(tabName) && ids != null && ids.Count > 0)
             {
-                result = string.Format("delete from {0} where {1} in('{2}');", tabName, module.IdField, ListUtil.SJoin(ids, "','"));
+                result = string.Format("delete from {0} where {1} in('{2}');", tabName, module.IdField, ListUtil.SJoin(ids.Cast<object>().Select(id => (id + "").Replace("'", "''")).ToArray(), "','"));
             }
             return result;
         }

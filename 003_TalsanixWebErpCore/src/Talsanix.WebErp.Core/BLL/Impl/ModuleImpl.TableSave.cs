@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 
 namespace Talsanix.WebErp.Core.BLL.Impl
 {
@@ -213,7 +214,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
                 string idWhere = string.Join(" and ",idFields.Where(idf=>!string.IsNullOrEmpty(idf)).Select(idf=>
                 {
-                    if (record.ContainsKey(idf) && (record[idf] == null ? "" : record[idf].ToString()).StartsWith("@@"))
+                    if (record.ContainsKey(idf) && Regex.IsMatch(record[idf] == null ? "" : record[idf].ToString(), @"^@@\w+$"))
                         return string.Format("{0}={1}", idf, record.ContainsKey(idf) ? record[idf] : "");
                     else
                         return string.Format("{0}='{1}'", idf, (record.ContainsKey(idf) ? record[idf] : "")?.ToString()?.Replace("'", "''"));
@@ -243,7 +244,8 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 foreach(var i in Enumerable.Range(0,arr1.Length))
                 {
                     var val = arr2.Length > i ? arr2[i] : "";
-                    who.Add(string.Format(val.StartsWith("@@")?"{0}={1}":"{0}='{1}'",arr1[i],val.StartsWith("@@") ? val : val.Replace("'", "''")));
+                    bool isVar = Regex.IsMatch(val, @"^@@\w+$");
+                    who.Add(string.Format(isVar?"{0}={1}":"{0}='{1}'",arr1[i],isVar ? val : val.Replace("'", "''")));
                 }
              
                 string idWhere = string.Join(" and ", who);
