@@ -315,6 +315,12 @@ namespace Talsanix.Web.Core.Util
                     request.AllowAutoRedirect = false;
                     request.Timeout = RemoteConnectTimeoutMs;
                     request.ReadWriteTimeout = RemoteReadTimeoutMs;
+                    // 连接时再核对实际连接的地址：域名在检查后改解析到本机或内网时拒绝连接
+                    request.ServicePoint.BindIPEndPointDelegate = (servicePoint, remoteEndPoint, retryCount) =>
+                    {
+                        if (IsPrivateOrLocalAddress(remoteEndPoint.Address)) throw new WebException("禁止访问本机或内网文件地址！");
+                        return null;
+                    };
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
                         int statusCode = (int)response.StatusCode;
