@@ -74,7 +74,7 @@ namespace Talsanix.Tests
             var seen = new System.Collections.Generic.List<string>();
             var server = new System.Threading.Thread(() =>
             {
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < 3; i++)
                 {
                     var c = listener.GetContext();
                     using (var sr = new StreamReader(c.Request.InputStream))
@@ -82,6 +82,7 @@ namespace Talsanix.Tests
                     c.Response.Headers.Add("Set-Cookie", "sid=abc; path=/");
                     var body = Encoding.UTF8.GetBytes("{\"ok\":1}");
                     c.Response.ContentType = "application/json; charset=utf-8";
+                    c.Response.StatusCode = i == 2 ? 500 : 200;
                     c.Response.ContentLength64 = body.Length;
                     c.Response.OutputStream.Write(body, 0, body.Length);
                     c.Response.Close();
@@ -96,6 +97,10 @@ namespace Talsanix.Tests
                 Assert.True(pms.Success);
                 Assert.Equal(1L, pms.JResult["ok"]);
                 WebUtil.Send(new RequestParams("http://127.0.0.1:" + port + "/api") { Cookie = pms.Cookie });
+                // 服务返回错误状态: 请求为失败, 返回内容仍可查看
+                var failed = new RequestParams("http://127.0.0.1:" + port + "/api");
+                Assert.Equal("{\"ok\":1}", WebUtil.Send(failed));
+                Assert.False(failed.Success);
                 server.Join(5000);
                 Assert.Equal("POST application/json;charset=utf-8 {\"code\":\"A01\"} cookie=", seen[0]);
                 Assert.EndsWith("cookie=sid=abc", seen[1]);

@@ -272,13 +272,9 @@ namespace Talsanix.Web.Core.Util
                             enc = pms.encoding ?? Encoding.GetEncoding("utf-8");
                         }
                         sr = enc == null ? new System.IO.StreamReader(respstream) : new System.IO.StreamReader(respstream, enc);
-                        if (pms.OnSuccess != null)
-                        {
-                            pms.OnSuccess(respstream);
-                        }
                         pms.encoding = pms.encoding ?? enc;
+                        // 错误状态的返回内容留给调用方查看，请求仍为失败
                         pms.Result = sr.ReadToEnd();
-                        pms.Success = true;
                         return pms.Result;
                     }
                     else
