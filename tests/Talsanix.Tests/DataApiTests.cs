@@ -258,6 +258,11 @@ namespace Talsanix.Tests
             Assert.Equal(new[] { "x1", "x2" }, f.Db.Rows("select no from t_apiresult where src='v1-7' order by id").AsEnumerable().Select(r => r["no"].ToString()));
             var log = f.Db.Rows("select succeed, returnCode, action, pushState from p_systemEventApiLogTab where eventId=" + f.V1Id).Rows[0];
             Assert.Equal("True/0/手动推送/首次推送", log["succeed"] + "/" + log["returnCode"] + "/" + log["action"] + "/" + log["pushState"]);
+            // xml 返回按 {节点.属性} 取值: 节点或属性不存在时取空
+            var xml = "<r code=\"9\"><res code=\"0\"/></r>";
+            Assert.Equal("0", Talsanix.Data.Api.util.ApiUtil.GetXmlValueStr("{res.code}", xml));
+            Assert.Equal("", Talsanix.Data.Api.util.ApiUtil.GetXmlValueStr("{other.code}", xml));
+            Assert.Equal("", Talsanix.Data.Api.util.ApiUtil.GetXmlValueStr("{res.msg}", xml));
         }
 
         [Fact]

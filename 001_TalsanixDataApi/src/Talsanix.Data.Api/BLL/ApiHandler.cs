@@ -445,18 +445,21 @@ namespace Talsanix.Data.Api.BLL
                     if (i + 1 != array.Count())
                     {
                         var childNodes = xe.ChildNodes;
+                        bool found = false;
                         foreach (XmlElement childNode in childNodes)
                         {
                             if (childNode.Name.Equals(array[i]))
                             {
                                 xe = childNode;
+                                found = true;
                                 break;
                             }
                         }
+                        if (!found) return "";
                     }
                     else
                     {
-                        return xe.Attributes[array[i]].Value;
+                        return xe.Attributes[array[i]]?.Value ?? "";
                     }
                 }
             }

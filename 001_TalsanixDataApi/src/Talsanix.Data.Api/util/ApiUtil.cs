@@ -120,18 +120,21 @@ namespace Talsanix.Data.Api.util
                     if (i + 1 != nameArr.Count())
                     {
                         XmlNodeList nodeList = element.ChildNodes; //获取第二层节点
+                        bool found = false;
                         foreach (XmlElement el in nodeList)
                         {
                             if (el.Name.Equals(nameArr[i]))
                             {
                                 element = el;
+                                found = true;
                                 break;
                             }
                         }
+                        if (!found) return "";
                     }
                     else
                     {
-                        return element.Attributes[nameArr[i]].Value;
+                        return element.Attributes[nameArr[i]]?.Value ?? "";
                     }
                 }
             }
