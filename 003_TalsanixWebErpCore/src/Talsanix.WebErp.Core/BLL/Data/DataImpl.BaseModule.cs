@@ -400,7 +400,8 @@ namespace Talsanix.WebErp.Core.BLL.Data
 
 
             return dbOperator.ExecuteDataTable(sql,
-                                               dbOperator.GetParameter("@moduleId", moduleId, DbType.String));
+                                               dbOperator.GetParameter("@moduleId", moduleId, DbType.String),
+                                               dbOperator.GetParameter("@masterTable", dbOperator.ExecuteScalar("select TableName from dbo.v_systemdlltab where DllCoid=@dllcoid", dbOperator.GetParameter("@dllcoid", moduleId, DbType.String))?.ToString() ?? "", DbType.String));
         }
         public DataTable GetColumnNames(string moduleId)
         {
@@ -461,7 +462,8 @@ namespace Talsanix.WebErp.Core.BLL.Data
                         on col.isforbidden=c.isforbidden
                          order by ordernum;";
             return dbOperator.ExecuteDataTable(sql,
-                                               dbOperator.GetParameter("@moduleId", moduleId, DbType.String));
+                                               dbOperator.GetParameter("@moduleId", moduleId, DbType.String),
+                                               dbOperator.GetParameter("@masterTable", dbOperator.ExecuteScalar("select TableName from dbo.v_systemdlltab where DllCoid=@dllcoid", dbOperator.GetParameter("@dllcoid", moduleId, DbType.String))?.ToString() ?? "", DbType.String));
         }
 
         /// <summary>
@@ -519,7 +521,8 @@ namespace Talsanix.WebErp.Core.BLL.Data
             return dbOperator.ExecuteDataTable(sql,
                                                dbOperator.GetParameter("@userId", userId, DbType.String),
                                                dbOperator.GetParameter("@userName", userName, DbType.String),
-                                               dbOperator.GetParameter("@code", fromkey, DbType.String));
+                                               dbOperator.GetParameter("@code", fromkey, DbType.String),
+                                               dbOperator.GetParameter("@mastertable", dbOperator.ExecuteScalar("select top 1 TabName from p_systemcmptab where Style LIKE '%@p_formreporttab@%' and FormKey=@key", dbOperator.GetParameter("@key", fromkey, DbType.String))?.ToString() ?? "", DbType.String));
         }
         public DataTable GetFieldColumnRows(string moduleCode, string fieldId, string userId, string userName, int id = 0)
         {
