@@ -514,7 +514,7 @@ namespace Talsanix.Data.Api.BLL
                 var value = pms["_colpmval"] == null ? "" : pms["_colpmval"].ToString();
                 var fid = pms["_fid"].ToInt32();
                 //清空参数，不然会有fid参数导致条件引发报错,
-                pms = null;
+                pms.Clear();
 
                 if (!string.IsNullOrEmpty(col) && Regex.IsMatch(col, @"^[\w\.\[\]`]+$")
                     && !string.IsNullOrEmpty(value)

@@ -43,7 +43,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     val = new Regex("select|insert|delete|from|count\\(|drop table|update|truncate|asc\\(|mid\\(|char\\(|xp_cmdshell|exec master|netlocalgroup administrators|:|net user|\"|or|and").Replace(val, "").Replace("'","");
 
                     var _fid = StructUtil.ToInt32(pms["_fid"]);
-                    pms = null;
+                    pms.Clear();
                     if (_fid > 0)
                     {
                         var cols = GetColumnRows(null, _fid);
