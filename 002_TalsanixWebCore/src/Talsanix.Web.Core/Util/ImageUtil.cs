@@ -169,7 +169,7 @@ namespace Talsanix.Web.Core.Util
             try
             {
                 ms = new MemoryStream();
-                bitmap.Save(ms, bitmap.RawFormat);
+                bitmap.Save(ms, bitmap.RawFormat.Guid == ImageFormat.MemoryBmp.Guid ? ImageFormat.Png : bitmap.RawFormat);//内存位图没有编码器，存为 png
                 byte[] byteImage = ms.ToArray();
                 return byteImage;
             }
