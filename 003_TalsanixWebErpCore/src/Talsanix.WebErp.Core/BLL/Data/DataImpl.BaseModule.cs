@@ -401,7 +401,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
 
             return dbOperator.ExecuteDataTable(sql,
                                                dbOperator.GetParameter("@moduleId", moduleId, DbType.String),
-                                               dbOperator.GetParameter("@masterTable", dbOperator.ExecuteScalar("select TableName from dbo.v_systemdlltab where DllCoid=@dllcoid", dbOperator.GetParameter("@dllcoid", moduleId, DbType.String))?.ToString() ?? "", DbType.String));
+                                               dbOperator.GetParameter("@masterTable", GetModuleTableName(moduleId), DbType.String));
         }
         public DataTable GetColumnNames(string moduleId)
         {
@@ -421,6 +421,14 @@ namespace Talsanix.WebErp.Core.BLL.Data
             var sqlText = "select colname,isnull(alias,'') alias,masterField,detialDataField,masterFieldValueFrom,isnull(JSControl,'') JSControl,isnull(DataControl,'') DataControl,specName,id from  p_systemcolumnsstyletab where " +
                     sqlTemp.ForUserDataAccessSql("tablename", "cols", user.UserID, true) + " and modulename=@moduleId ";
             return dbOperator.ExecuteDataTable(sqlText, dbOperator.GetParameter("@moduleId", moduleId, DbType.String));
+        }
+
+        /// <summary>
+        /// 模块的主表 (v_systemdlltab.TableName)
+        /// </summary>
+        private string GetModuleTableName(string moduleId)
+        {
+            return dbOperator.ExecuteScalar("select TableName from dbo.v_systemdlltab where DllCoid=@dllcoid", dbOperator.GetParameter("@dllcoid", moduleId, DbType.String))?.ToString() ?? "";
         }
 
         /// <summary>
@@ -463,7 +471,7 @@ namespace Talsanix.WebErp.Core.BLL.Data
                          order by ordernum;";
             return dbOperator.ExecuteDataTable(sql,
                                                dbOperator.GetParameter("@moduleId", moduleId, DbType.String),
-                                               dbOperator.GetParameter("@masterTable", dbOperator.ExecuteScalar("select TableName from dbo.v_systemdlltab where DllCoid=@dllcoid", dbOperator.GetParameter("@dllcoid", moduleId, DbType.String))?.ToString() ?? "", DbType.String));
+                                               dbOperator.GetParameter("@masterTable", GetModuleTableName(moduleId), DbType.String));
         }
 
         /// <summary>

@@ -45,6 +45,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
             bool needSelectData = fieldList.Where(m => m.hasSpecVal).Any();
             System.Guid guid = System.Guid.NewGuid();
             updStrKey = guid.ToString();
+            string idValue = module.IdValue?.Replace("'", "''");
             endSql = string.Format("select '{{0}}' {0},'{{1}}' {1},'{{2}}' {2},{{3}} {3},{{4}} {4};", UpdStrModule.GuidKeyName, UpdStrModule.TableNameName, UpdStrModule.IdFieldName, UpdStrModule.IdValueName, UpdStrModule.IdentityIdName);
             if (isadd)
             {
@@ -54,7 +55,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 if (!(module is BillModule))//单据模块没有这个限制
                 {
 
-                    result += !string.IsNullOrEmpty(identityField) ? string.Format(endSql, updStrKey, tabName, identityField, "@@identity", "@@identity") : string.Format(endSql, updStrKey, tabName, module.IdField, string.Format("'{0}'", module.IdValue?.Replace("'", "''")), "@@identity");
+                    result += !string.IsNullOrEmpty(identityField) ? string.Format(endSql, updStrKey, tabName, identityField, "@@identity", "@@identity") : string.Format(endSql, updStrKey, tabName, module.IdField, string.Format("'{0}'", idValue), "@@identity");
                 }
             }
             else
@@ -65,10 +66,10 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                     return result;
                 }
 
-                result = string.Format("update {0} set {1} where {2}='{3}';", tabName, result, module.IdField, module.IdValue?.Replace("'", "''"));
+                result = string.Format("update {0} set {1} where {2}='{3}';", tabName, result, module.IdField, idValue);
                 if (needSelectData)
                 {
-                    result += string.Format(endSql, updStrKey, tabName, module.IdField, string.Format("'{0}'", module.IdValue?.Replace("'", "''")), string.Format("'{0}'", module.IdValue?.Replace("'", "''")));
+                    result += string.Format(endSql, updStrKey, tabName, module.IdField, string.Format("'{0}'", idValue), string.Format("'{0}'", idValue));
                 }
                 else
                 {

@@ -200,6 +200,11 @@ namespace Talsanix.WebErp.Core.BLL.Impl
         }
 
         /// <summary>
+        /// 主键值为 @@identity 这类 SQL 变量时不加引号
+        /// </summary>
+        private static readonly Regex SqlVarRegex = new Regex(@"^@@\w+$");
+
+        /// <summary>
         /// 构建记录的条件
         /// </summary>
         /// <param name="record"></param>
@@ -214,7 +219,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
 
                 string idWhere = string.Join(" and ",idFields.Where(idf=>!string.IsNullOrEmpty(idf)).Select(idf=>
                 {
-                    if (record.ContainsKey(idf) && Regex.IsMatch(record[idf] == null ? "" : record[idf].ToString(), @"^@@\w+$"))
+                    if (record.ContainsKey(idf) && SqlVarRegex.IsMatch(record[idf] == null ? "" : record[idf].ToString()))
                         return string.Format("{0}={1}", idf, record.ContainsKey(idf) ? record[idf] : "");
                     else
                         return string.Format("{0}='{1}'", idf, (record.ContainsKey(idf) ? record[idf] : "")?.ToString()?.Replace("'", "''"));
@@ -244,7 +249,7 @@ namespace Talsanix.WebErp.Core.BLL.Impl
                 foreach(var i in Enumerable.Range(0,arr1.Length))
                 {
                     var val = arr2.Length > i ? arr2[i] : "";
-                    bool isVar = Regex.IsMatch(val, @"^@@\w+$");
+                    bool isVar = SqlVarRegex.IsMatch(val);
                     who.Add(string.Format(isVar?"{0}={1}":"{0}='{1}'",arr1[i],isVar ? val : val.Replace("'", "''")));
                 }
              
